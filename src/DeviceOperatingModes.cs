@@ -1,0 +1,13 @@
+namespace ToolControlDevice
+{
+	public enum DeviceOperatingModes
+	{
+		Normal,
+		DrawerTraining,
+		Calibration,
+		Audit,
+		Configuration,
+		Diagnostics,
+		ServiceConnectionDiagnostics
+	}
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace ToolControlDevice.Hardware.Interfaces
+{
+	public interface INumPadInputEventProvider
+	{
+		event Action<string> NumPadInputEvent;
+	}
+}

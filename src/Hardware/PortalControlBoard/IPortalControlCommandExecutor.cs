@@ -1,0 +1,9 @@
+using System;
+
+namespace ToolControlDevice.Hardware.PortalControlBoard
+{
+	public interface IPortalControlCommandExecutor : IDisposable
+	{
+		void SendCommandToDevice(AbstractPortalControlCommand portalCommand);
+	}
+}

@@ -1,0 +1,31 @@
+using Common;
+using ToolControlGUI;
+using ToolControlGUI.ServiceInterface;
+using ToolControlGUI.Shared;
+using ToolControlSystem;
+using ToolControlSystem.DbInterface;
+using ToolControlSystem.Enums;
+using ToolControlSystem.ServiceInterface;
+using ToolControlSystem.Wcf;
+using ToolControlSystem.WcfInterface;
+using ToolControlDatabase;
+using ToolControlSystem.LocalizedText;
+using ToolControlDevice.Primary.WpfMessageBoxOverlay;
+using ToolControlSystem.Enums.DeviceCalibration;
+using ToolControlDatabase.Update;
+using ToolControlDatabase.Primary.Update;
+using ToolControlDatabase.Audit;
+
+namespace ToolControlDevice.ServiceInterface
+{
+    /// <summary>
+    /// Join worker for kiosks; it adds nothing to the base join behaviour.
+    /// </summary>
+    public class ToolKioskJoinServiceBGW: AbstractJoinServiceBGW
+    {
+        public ToolKioskJoinServiceBGW(IDeviceInfo info, string deviceSerialNumber, JoinServiceInfo joinInfo, bool restartRequired) 
+            :base(info, deviceSerialNumber, joinInfo, restartRequired)
+        {
+        }
+    }
+}
