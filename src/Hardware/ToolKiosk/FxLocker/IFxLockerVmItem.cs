@@ -1,5 +1,6 @@
 namespace ToolControlDevice.Hardware.ToolKiosk.FxLocker
 {
+    //This might be a temporary interface... it might be button content subset used in another way later
     public interface IFxLockerVmItem
     {
         bool IsSelected { get; set; }

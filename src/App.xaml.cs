@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace ToolControlDevice
+{
+    /// <summary>
+    /// The program's start on the device.
+    /// </summary>
+    public partial class App : Application
+    {
+    }
+}
