@@ -1,4 +1,3 @@
-using Microsoft.Practices.Composite.Presentation.Commands;
 using System;
 using System.Collections.Generic;
 using System.Windows;
