@@ -1,0 +1,35 @@
+// Member names are those the first-commit callers in src/ use.
+// Where callers use several names for one meaning, the names share one value.
+// Values index IDeviceInfo.CurrentEmployeePermissionsAtDevice.
+namespace ToolControlSystem.Enums
+{
+    public enum Permissions
+    {
+        Administrator = 0,
+        DateTimeSetup = 1,
+        Device_DeviceAuditApproval = 2,
+        Device_TestRfidScan = 3,
+        Diagnostics = 4,
+        DropOffBehalfOfOthers = 5,
+        FrontDoorUnlockBypass = 6,
+        HostCommandsChangeConfigTracking = 7,
+        Maintenance = 8,
+        MAINTENANCE_DEBUG = 9,
+        MAINTENANCE_SETUP = 10,
+        ManageCalibration = 11,
+        ManageTrackingBags = 12,
+        PortalEditDashboard = 13,
+        PortalModify = 14,
+        PrinterSetup = 15,
+        RfidTagDiagnostics = 16,
+        Service = 17,
+        ServiceConnection = 18,
+        SshService = 19,
+        ToolControlChangeFoam = 20,
+        ToolCourier = 21,
+        ToolDropOff = 22,
+
+        // Change the service connection.
+        ServiceConnect = ServiceConnection
+    }
+}
