@@ -21,7 +21,7 @@ namespace ToolControlDevice.Hardware.Commands
         /// </summary>
         protected CommandResults mResult = CommandResults.Timeout;
 
-        protected AbstractCommandProvider(HardwareCommands command, Action<CommandResults> callback, bool logSuccessResponse = true,  int timeoutMillisecs = 2000)
+        protected AbstractCommandProvider(HardwareCommands command, Action<CommandResults> callback, bool logSuccessResponse = true,  int timeoutMillisecs = 2000, bool isRetriable = true)
         {
             ResultsCallback = callback;
             mCommand = command;

@@ -8,7 +8,6 @@ namespace ToolControlDevice.Hardware.LockBoard
     using ToolControlSystem.Enums;
     using ToolControlSystem.Wcf;
 
-    using BootLoaderStates = ToolControlDevice.Hardware.Boot.Bootloader.BootLoaderStates;
 
     /// <summary>
     /// Lock board variant of the flash bootloader, which retries the connection on a timer instead
@@ -85,12 +84,12 @@ namespace ToolControlDevice.Hardware.LockBoard
         }
 
         /// <summary>
-        /// Only one boot can run at a time. A second Start before the state returns to Inactive
+        /// Only one boot can run at a time. A second Start before the state returns to Idle
         /// throws.
         /// </summary>
         public override void Start(System.Action<ConditionInfo> callback)
         {
-            if (this.mCurrentState == BootLoaderStates.Inactive)
+            if (this.mCurrentState == BootLoaderStates.Idle)
             {
                 this.mResultsCallback = callback;
                 this.mCurrentState = BootLoaderStates.InitialBootStatusQuery;

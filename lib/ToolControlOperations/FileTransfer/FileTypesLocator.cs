@@ -1,0 +1,85 @@
+using System;
+using System.Configuration;
+using System.IO;
+using ToolControlSystem;
+using ToolControlSystem.Enums;
+using ToolControlSystem.Wcf;
+
+namespace ToolControlOperations.FileTransfer
+{
+    /// <summary>
+    /// Where each kind of file of the device lives: one folder a kind under the program data folder,
+    /// and a fixed name for the kinds that are single files.
+    /// </summary>
+    public class FileTypesLocator
+    {
+        private const string PROGRAM_DATA_FOLDER = "ToolControl";
+        private const string OVERRIDE_SETTING = "ProgramDataFolderOverride";
+
+        /// <summary>A folder that replaces the standard program data folder, e.g. for a simulator run or a test.</summary>
+        public static string ProgramDataFolderOverride { get; set; }
+
+        public string Directory { get; }
+        public string FileName { get; }
+        public string FullPath => Path.Combine(Directory, FileName ?? string.Empty);
+
+        //---------------------------------------------------------------------------------------------
+        /// <summary>
+        /// Sets the device's program data folder: the override (from the property or the
+        /// ProgramDataFolderOverride app setting) or the standard one, created if missing.
+        /// </summary>
+        public static void ConfigForDevice()
+        {
+            ProgramDataFolderOverride ??= ConfigurationManager.AppSettings[OVERRIDE_SETTING];
+            try
+            {
+                System.IO.Directory.CreateDirectory(ProgramDataFolder);
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                throw new ToolControlException(new ConditionInfo(ConditionCodes.AccessFilesystemFailed, ConditionLocations.EnvironmentInitFailed, ex.Message), ex);
+            }
+        }
+
+        //---------------------------------------------------------------------------------------------
+        public FileTypesLocator(FileTypes type, bool doesNotReplicateUsingKeepouts = true)
+            : this(new WcfFileTransferRequest { Type = type }, null, doesNotReplicateUsingKeepouts)
+        {
+        }
+
+        //---------------------------------------------------------------------------------------------
+        /// <summary>The request's own file name wins over the kind's fixed name; a local file server path replaces the program data folder.</summary>
+        public FileTypesLocator(WcfFileTransferRequest request, string localFileServerPath = null, bool doesNotReplicateUsingKeepouts = true)
+        {
+            (string folder, string fileName) = Locate(request.Type);
+            Directory = Path.Combine(localFileServerPath ?? ProgramDataFolder, folder);
+            FileName = string.IsNullOrEmpty(request.FileName) ? fileName : request.FileName;
+        }
+
+        //---------------------------------------------------------------------------------------------
+        public void CreateDirectoryIfDoesNotExist()
+        {
+            System.IO.Directory.CreateDirectory(Directory);
+        }
+
+        //---------------------------------------------------------------------------------------------
+        private static string ProgramDataFolder =>
+            ProgramDataFolderOverride ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), PROGRAM_DATA_FOLDER);
+
+        //---------------------------------------------------------------------------------------------
+        /// <summary>The folder of a kind of file, and its name where the kind is one file.</summary>
+        private static (string folder, string fileName) Locate(FileTypes type)
+        {
+            switch (type)
+            {
+                case FileTypes.Log: return ("Logs", null);
+                case FileTypes.DeviceConfigOverride: return ("Config", "DeviceConfigOverride.xml");
+                case FileTypes.FirmwareVersionsFile: return ("Firmware", "FirmwareVersions.xml");
+                case FileTypes.FileType_LockBoardApplication: return ("Firmware", "LockBoard.s19");
+                case FileTypes.CameraFirmware: return ("Firmware", "Camera.s19");
+                case FileTypes.BatteryControlBootloader: return ("Firmware", "BatteryControl.s19");
+                default: return (type.ToString(), null);
+            }
+        }
+    }
+}
