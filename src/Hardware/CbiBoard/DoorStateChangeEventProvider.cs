@@ -24,7 +24,7 @@ namespace ToolControlDevice.Hardware.CbiBoard
                 // Lines with another shape, a non-numeric address or an unknown state word raise
                 // no event.
                 if (pieces.Length == 4 && pieces[2] == "Latch" &&
-                    int.TryParse(pieces[3], out int latchAddress))
+                    int.TryParse(pieces[3].TrimEnd('>'), out int latchAddress))
                 {
                     if (pieces[1] == "Open")
                     {
