@@ -1,6 +1,6 @@
 // Member names are those the first-commit callers in src/ use.
 // Where callers use several names for one meaning, the names share one value.
-namespace ToolControlSystem.Enums
+namespace ToolControlSystem
 {
     public enum GuiTypes
     {
