@@ -73,6 +73,7 @@ namespace ToolControlOperations.FileTransfer
             switch (type)
             {
                 case FileTypes.Log: return ("Logs", null);
+                case FileTypes.SQLite: return ("Database", null);
                 case FileTypes.DeviceConfigOverride: return ("Config", "DeviceConfigOverride.xml");
                 case FileTypes.FirmwareVersionsFile: return ("Firmware", "FirmwareVersions.xml");
                 case FileTypes.FileType_LockBoardApplication: return ("Firmware", "LockBoard.s19");
