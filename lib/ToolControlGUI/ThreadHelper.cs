@@ -1,6 +1,9 @@
 using System;
+using System.Globalization;
+using System.Threading;
 using System.Threading.Tasks;
 using Common;
+using ToolControlSystem.Enums;
 
 namespace ToolControlGUI
 {
@@ -24,6 +27,36 @@ namespace ToolControlGUI
                     Log.Write(ex);
                 }
             });
+        }
+    
+
+        //---------------------------------------------------------------------------------------------
+        /// <summary>
+        /// Makes the language the culture of the screens: of threads started from now on, and of the
+        /// calling thread unless <paramref name="onlyNewThreads"/> is set.
+        /// </summary>
+        public static void SetGuiCulture(Languages language, bool onlyNewThreads = false)
+        {
+            CultureInfo culture = CultureInfo.GetCultureInfo(GetCultureName(language));
+            CultureInfo.DefaultThreadCurrentCulture = culture;
+            CultureInfo.DefaultThreadCurrentUICulture = culture;
+            if (!onlyNewThreads)
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+                Thread.CurrentThread.CurrentUICulture = culture;
+            }
+            Log.Write($"GUI culture set to {culture.Name}");
+        }
+
+        //---------------------------------------------------------------------------------------------
+        private static string GetCultureName(Languages language)
+        {
+            switch (language)
+            {
+                case Languages.English:
+                default:
+                    return "en-US";
+            }
         }
     }
 }
