@@ -33,13 +33,16 @@ namespace ToolControlDatabase
         //---------------------------------------------------------------------------------------------
         public static DbConnection GetDbConnection(DbConnectionStringBuilder connectionString)
         {
-            return new SqliteConnection(connectionString.ConnectionString);
+            return new SqliteScopeConnection(connectionString.ConnectionString);
         }
 
         //---------------------------------------------------------------------------------------------
+        /// <summary>A command on the connection, inside the transaction the connection has open, if any.</summary>
         public static DbCommand GetDbCommand(string commandText, DbConnection connection)
         {
-            return new SqliteCommand(commandText, (SqliteConnection)connection);
+            SqliteCommand command = ((SqliteConnection)connection).CreateCommand();
+            command.CommandText = commandText;
+            return command;
         }
 
         //---------------------------------------------------------------------------------------------
