@@ -1,0 +1,27 @@
+// Member names are those the first-commit callers in src/ use.
+namespace ToolControlSystem.Enums
+{
+    /// <summary>The kind of records a database stream request asks the service for.</summary>
+    public enum DbStreamDataTypes
+    {
+        Batteries_AtLocation = 0,
+        Customization = 1,
+        CustomizationEmployeesRelation = 2,
+        CustomizationLocationsRelation = 3,
+        Device = 4,
+        DeviceParameters_AtLocation = 5,
+        Devices = 6,
+        DrawerData = 7,
+        Employee = 8,
+        IssuedTools_AtLocation = 9,
+        Location = 10,
+        Pallets_AtLocation = 11,
+        PocketSignatures_AtLocation = 12,
+        Pockets_AtLocation = 13,
+        Rois_AtLocation = 14,
+        ToolMaintenance_AtLocation = 15,
+        ToolParentChilds_AtLocation = 16,
+        ToolStatus_AtLocation = 17,
+        Tools_AtLocation = 18,
+    }
+}
