@@ -4,18 +4,39 @@ using Microsoft.Data.Sqlite;
 namespace ToolControlDatabase
 {
     /// <summary>
-    /// A SQLite connection that joins an ambient <see cref="TransactionScope"/> when asked to
-    /// (EnlistTransaction): it begins a local transaction that commits or rolls back with the scope.
-    /// Commands made through <see cref="DalFactory.GetDbCommand"/> run inside it.
+    /// A SQLite connection that joins the ambient <see cref="TransactionScope"/> when it is opened
+    /// inside one (or when EnlistTransaction is called): it begins a local transaction that commits
+    /// or rolls back with the scope. Commands made through <see cref="DalFactory.GetDbCommand"/> run
+    /// inside it. Closing the connection before its scope ends defers the close to the scope's end,
+    /// so the scope's work is not lost.
     /// </summary>
     internal sealed class SqliteScopeConnection : SqliteConnection, IEnlistmentNotification
     {
         private SqliteTransaction mScopeTransaction;
+        private bool mCloseWhenScopeEnds;
 
         //---------------------------------------------------------------------------------------------
         public SqliteScopeConnection(string connectionString)
             : base(connectionString)
         {
+        }
+
+        //---------------------------------------------------------------------------------------------
+        public override void Open()
+        {
+            base.Open();
+            EnlistTransaction(System.Transactions.Transaction.Current);
+        }
+
+        //---------------------------------------------------------------------------------------------
+        public override void Close()
+        {
+            if (mScopeTransaction != null)
+            {
+                mCloseWhenScopeEnds = true;
+                return;
+            }
+            base.Close();
         }
 
         //---------------------------------------------------------------------------------------------
@@ -59,6 +80,11 @@ namespace ToolControlDatabase
         {
             mScopeTransaction.Dispose();
             mScopeTransaction = null;
+            if (mCloseWhenScopeEnds)
+            {
+                mCloseWhenScopeEnds = false;
+                base.Close();
+            }
             enlistment.Done();
         }
     }
