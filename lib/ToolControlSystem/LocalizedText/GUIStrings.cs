@@ -133,10 +133,12 @@ namespace ToolControlSystem.LocalizedText
         public static string DrawerAbbrev => "Drw";
         public static string DrawerHeights => "Drawer heights";
         public static string DropChute => "Drop chute";
+        public static string DropChuteRetrieve => "Drop chute retrieve";
         public static string DropOffCompartment => "Drop off compartment";
         public static string DualBadgeScannersRequired => "Dual badge scanners required";
         public static string Editing => "Editing";
         public static string Elevated => "Elevated";
+        public static string Empty => "Empty";
         public static string EnterServiceInfo => "Enter service info";
         public static string EnterUserName => "Enter user name";
         public static string Erasing => "Erasing";
@@ -151,6 +153,7 @@ namespace ToolControlSystem.LocalizedText
         public static string FoamChangesDispositionOldToolsPrompt => "Foam changes disposition old tools";
         public static string FoamFile => "Foam file";
         public static string FoamFileMatchError => "Foam file match error";
+        public static string Frame => "Frame";
         public static string ForceHardwareReinitialize => "Force hardware reinitialize";
         public static string Found => "Found";
         public static string From => "From";
@@ -256,6 +259,7 @@ namespace ToolControlSystem.LocalizedText
         public static string OpenError => "Open error";
         public static string Opening => "Opening";
         public static string Options => "Options";
+        public static string Other => "Other";
         public static string OtherUsers => "Other users";
         public static string OutOfRange => "Out of range";
         public static string Owner => "Owner";
