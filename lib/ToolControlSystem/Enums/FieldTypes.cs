@@ -12,6 +12,9 @@ namespace ToolControlSystem.Enums
         ColorTag = 1,
         CustomerId = 2,
         SerialNumber = 3,
-        ToolAliasTrainingFlag = 4
+        ToolAliasTrainingFlag = 4,
+
+        // A pocket's detection tolerance (WcfPocketValidator).
+        Tolerance = 5
     }
 }

@@ -30,6 +30,12 @@ namespace ToolControlSystem.Enums
         SecondaryBadgeReaderDeviceID = 11,
         ServicePrimaryJoinServiceUrl = 12,
         ServiceSecureCredentials = 13,
-        ShutdownAndLatestStatus = 14
+        ShutdownAndLatestStatus = 14,
+
+        // Read into WcfDeviceParameters.ZoomIDEnabled; restored from the service's backup.
+        ZoomIDEnabled = 15,
+        // The station's printer assignments (printer name, printer type), written by the printer editor.
+        LabelPrinter = 16,
+        ReceiptPrinter = 17
     }
 }

@@ -1,0 +1,51 @@
+using System.Data.Common;
+using ToolControlSystem.Enums;
+using ToolControlSystem.Wcf;
+
+namespace ToolControlDatabase.Update
+{
+    /// <summary>
+    /// The parameters the service sets for its devices: the single row of the ServiceParameters
+    /// table. Works on the caller's connection and never closes it.
+    /// </summary>
+    public class ServiceParametersDb
+    {
+        private readonly DbConnection mConnection;
+
+        //---------------------------------------------------------------------------------------------
+        public ServiceParametersDb(DbConnection connection)
+        {
+            mConnection = connection;
+        }
+
+        //---------------------------------------------------------------------------------------------
+        /// <summary>The stored service parameters; all members null when the service has sent none.</summary>
+        public WcfServiceParameters GetServiceParameters()
+        {
+            using (DbCommand command = DeviceDbSql.Command(
+                "SELECT DeviceBanner, CardScannerConfig, IssuedToolsPastDueTimeLength, DeviceBatteryControlShutdownDelaySeconds " +
+                "FROM ServiceParameters ORDER BY Id LIMIT 1", mConnection))
+            using (DbDataReader reader = command.ExecuteReader())
+            {
+                if (!reader.Read())
+                    return new WcfServiceParameters();
+
+                int? cardScannerConfig = DeviceDbSql.GetInt(reader, "CardScannerConfig");
+                return new WcfServiceParameters
+                {
+                    DeviceBanner = DeviceDbSql.GetString(reader, "DeviceBanner"),
+                    CardScannerConfig = cardScannerConfig.HasValue ? (CardScannerConfig)cardScannerConfig.Value : (CardScannerConfig?)null,
+                    IssuedToolsPastDueTimeLength = DeviceDbSql.GetInt(reader, "IssuedToolsPastDueTimeLength"),
+                    DeviceBatteryControlShutdownDelaySeconds = DeviceDbSql.GetInt(reader, "DeviceBatteryControlShutdownDelaySeconds")
+                };
+            }
+        }
+
+        //---------------------------------------------------------------------------------------------
+        /// <summary>Minutes after which an issued tool is past due; 0 (flagging off) when not set.</summary>
+        public int GetIssuedToolPastDueMinutes()
+        {
+            return GetServiceParameters().IssuedToolsPastDueTimeLength ?? 0;
+        }
+    }
+}

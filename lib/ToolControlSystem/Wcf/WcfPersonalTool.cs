@@ -1,0 +1,12 @@
+using System.Runtime.Serialization;
+
+namespace ToolControlSystem.Wcf
+{
+    /// <summary>A tool an employee owns personally, handled by the kiosk like a tool.</summary>
+    [DataContract]
+    public class WcfPersonalTool
+    {
+        [DataMember] public string PartNumber { get; set; }
+        [DataMember] public string Description { get; set; }
+    }
+}
