@@ -7,7 +7,6 @@ using System.Threading;
 using ToolControlDatabase;
 using ToolControlDatabase.Getters;
 using ToolControlDatabase.Update;
-using ToolControlDevice.Models;
 using ToolControlGUI;
 using ToolControlOperations.FileTransfer;
 using ToolControlSystem;

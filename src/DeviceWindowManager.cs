@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Threading;
 using Common;
 using Microsoft.Practices.Composite.Presentation.Events;
-using ToolControlDevice.Models;
 using ToolControlGUI;
 using ToolControlGUI.Shared;
 using ToolControlGUI.Shared.SelectorButtons;
