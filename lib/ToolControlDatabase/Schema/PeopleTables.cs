@@ -40,6 +40,8 @@ namespace ToolControlDatabase
 
             new TableDefinition("Shifts", "ID INTEGER PRIMARY KEY"),
             new TableDefinition("Units", "ID INTEGER PRIMARY KEY"),
+            new TableDefinition("Certifications", "ID INTEGER PRIMARY KEY"),
+            new TableDefinition("CustomText", "ID INTEGER PRIMARY KEY"),
             new TableDefinition("Notifications", "ID INTEGER PRIMARY KEY"),
             new TableDefinition("Reports", "ID INTEGER PRIMARY KEY"),
             new TableDefinition("ScheduledReports", "ID INTEGER PRIMARY KEY", "ReportID INTEGER"),
