@@ -48,12 +48,21 @@ namespace ToolControlOperations.FileTransfer
         }
 
         //---------------------------------------------------------------------------------------------
-        /// <summary>The request's own file name wins over the kind's fixed name; a local file server path replaces the program data folder.</summary>
+        /// <summary>
+        /// The request's own file name wins over the kind's fixed name; a kind of file kept once per
+        /// device and index (drawer, camera, …) is named "serial_index" with the kind's extension.
+        /// A local file server path replaces the program data folder.
+        /// </summary>
         public FileTypesLocator(WcfFileTransferRequest request, string localFileServerPath = null, bool doesNotReplicateUsingKeepouts = true)
         {
-            (string folder, string fileName) = Locate(request.Type);
+            (string folder, string fileName, string extension) = Locate(request.Type);
             Directory = Path.Combine(localFileServerPath ?? ProgramDataFolder, folder);
-            FileName = string.IsNullOrEmpty(request.FileName) ? fileName : request.FileName;
+            if (!string.IsNullOrEmpty(request.FileName))
+                FileName = request.FileName;
+            else if (fileName != null)
+                FileName = fileName;
+            else if (!string.IsNullOrEmpty(request.SerialNumber))
+                FileName = $"{request.SerialNumber}_{request.TypeIndex}{extension}";
         }
 
         //---------------------------------------------------------------------------------------------
@@ -67,19 +76,37 @@ namespace ToolControlOperations.FileTransfer
             ProgramDataFolderOverride ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), PROGRAM_DATA_FOLDER);
 
         //---------------------------------------------------------------------------------------------
-        /// <summary>The folder of a kind of file, and its name where the kind is one file.</summary>
-        private static (string folder, string fileName) Locate(FileTypes type)
+        /// <summary>
+        /// The folder of a kind of file, its name where the kind is one file, and the extension of
+        /// the files kept per device and index.
+        /// </summary>
+        private static (string folder, string fileName, string extension) Locate(FileTypes type)
         {
             switch (type)
             {
-                case FileTypes.Log: return ("Logs", null);
-                case FileTypes.SQLite: return ("Database", null);
-                case FileTypes.DeviceConfigOverride: return ("Config", "DeviceConfigOverride.xml");
-                case FileTypes.FirmwareVersionsFile: return ("Firmware", "FirmwareVersions.xml");
-                case FileTypes.FileType_LockBoardApplication: return ("Firmware", "LockBoard.s19");
-                case FileTypes.CameraFirmware: return ("Firmware", "Camera.s19");
-                case FileTypes.BatteryControlBootloader: return ("Firmware", "BatteryControl.s19");
-                default: return (type.ToString(), null);
+                case FileTypes.Log: return ("Logs", null, ".log");
+                case FileTypes.SQLite: return ("Database", null, null);
+                case FileTypes.DeviceConfigOverride: return ("Config", "DeviceConfigOverride.xml", null);
+                case FileTypes.ToolKioskHwPreferences: return ("Config", null, ".json");
+                case FileTypes.FirmwareVersionsFile: return ("Firmware", "FirmwareVersions.xml", null);
+                case FileTypes.FileType_LockBoardApplication: return ("Firmware", "LockBoard.s19", null);
+                case FileTypes.CameraFirmware: return ("Firmware", "Camera.s19", null);
+                case FileTypes.BatteryControlBootloader: return ("Firmware", "BatteryControl.s19", null);
+                case FileTypes.CameraCalibration: return ("Calibration", null, ".xml");
+                case FileTypes.DrawerImage:
+                case FileTypes.WrongToolImage:
+                case FileTypes.ToolboxTrainingImage:
+                case FileTypes.ArchiveImages:
+                    return (type.ToString(), null, ".jpg");
+                case FileTypes.ftFoam:
+                case FileTypes.ftFoamNew:
+                case FileTypes.ftFoamOriginal:
+                case FileTypes.FoamFile:
+                case FileTypes.DrawerFoam:
+                case FileTypes.AlignedFoamFile:
+                case FileTypes.UnalignedFoamFile:
+                    return (type.ToString(), null, ".foam");
+                default: return (type.ToString(), null, null);
             }
         }
     }
