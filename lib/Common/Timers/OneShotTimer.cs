@@ -6,15 +6,15 @@ namespace Common.Timers
     public class OneShotTimer : AbstractTimer
     {
         //---------------------------------------------------------------------------------------------
-        public OneShotTimer(Action callback, int intervalMillisecs)
-            : base(timer => callback?.Invoke(), intervalMillisecs)
+        public OneShotTimer(Action callback, int timeoutMs)
+            : base(timer => callback?.Invoke(), timeoutMs)
         {
         }
 
         //---------------------------------------------------------------------------------------------
         /// <summary>The callback is handed the timer, e.g. to dispose it.</summary>
-        public OneShotTimer(Action<AbstractTimer> callback, int intervalMillisecs)
-            : base(callback, intervalMillisecs)
+        public OneShotTimer(Action<AbstractTimer> callback, int timeoutMs)
+            : base(callback, timeoutMs)
         {
         }
 
