@@ -90,6 +90,8 @@ namespace ToolControlSystem.Enums
         WebLogFile = 83,
         WindowsEventLogBackup = 84,
         WrongToolImage = 85,
+        // An employee's signature at the end of a tool crib session (EmployeeSignatureMaker).
+        EmployeeSignature = 86,
 
         // The log folder.
         Logs = Log,
