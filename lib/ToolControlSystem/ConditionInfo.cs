@@ -10,7 +10,7 @@ namespace ToolControlSystem
     {
         public ConditionCodes Condition { get; }
         public ConditionLocations Location { get; }
-        public string Details { get; }
+        public string Details { get; set; }
 
         //---------------------------------------------------------------------------------------------
         public ConditionInfo(ConditionCodes condition, ConditionLocations location, string details = null)
@@ -24,6 +24,19 @@ namespace ToolControlSystem
         public string LogInfo()
         {
             return string.IsNullOrEmpty(Details) ? $"{Condition} at {Location}" : $"{Condition} at {Location}: {Details}";
+        }
+
+        //---------------------------------------------------------------------------------------------
+        /// <summary>The condition as shown to a technician (in dialogs and the log): code, location and details.</summary>
+        public string DevInfo() => LogInfo();
+
+        //---------------------------------------------------------------------------------------------
+        /// <summary>The condition as shown to the user: code and details, then where it happened.</summary>
+        public string DisplayString()
+        {
+            return string.IsNullOrEmpty(Details)
+                ? $"{Condition}\n({Location})"
+                : $"{Condition}: {Details}\n({Location})";
         }
 
         //---------------------------------------------------------------------------------------------

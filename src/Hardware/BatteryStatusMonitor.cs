@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using Common;
-using Common.Interfaces;
 using Common.Timers;
 using MigrationLegacy;
 using ToolControlDatabase;

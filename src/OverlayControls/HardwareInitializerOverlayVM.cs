@@ -2,7 +2,6 @@ using System;
 using ToolControlSystem;
 using ToolControlDevice.Hardware.Interfaces;
 using ToolControlGUI;
-using ToolControlGUI.IO;
 using ToolControlSystem.LocalizedText;
 using ToolControlGUI.Shared;
 using ToolControlSystem.Enums;

@@ -4,7 +4,6 @@ using Common;
 using ToolControlSystem;
 using ToolControlGUI;
 using ToolControlGUI.Diagnostics;
-using ToolControlGUI.IO;
 using Events;
 using ToolControlDevice.ITNetworking;
 using ToolControlDevice.Login;

@@ -13,8 +13,6 @@ using ToolControlDatabase.ChangeLogging;
 using ToolControlDatabase.Getters;
 using ToolControlDatabase.UpdateManagers;
 using ToolControlDevice.FileManagement;
-using ToolControlDevice.GUI;
-using ToolControlDevice.GUI.EmITs;
 using ToolControlDevice.GUI.Events;
 using ToolControlGUI;
 using ToolControlGUI.Diagnostics;
@@ -31,7 +29,6 @@ using ToolControlSystem.Enums;
 using ToolControlSystem.Interfaces;
 using ToolControlSystem.LocalizedText;
 using ToolControlSystem.Wcf;
-using ToolControlDevice.Drawers;
 using ToolControlGUI.Shared.Devices;
 
 namespace ToolControlDevice.ServiceInterface

@@ -16,7 +16,6 @@ using ToolControlGUI.Employees;
 using ToolControlGUI.Printer;
 using ToolControlGUI.Shared;
 using ToolControlGUI.Shared.ErrorHandlers;
-using ToolControlGUI.Shared.Importers;
 using ToolControlGUI.Tools;
 using ToolControlGUI.Tools.Importer;
 using ToolControlGUI.Tools.ParentChild;
@@ -27,7 +26,6 @@ using ToolControlSystem.Enums;
 using ToolControlSystem.Interfaces;
 using ToolControlSystem.LocalizedText;
 using ToolControlSystem.Wcf;
-using ToolControlSystem.Wcf.Service;
 
 namespace ToolControlDevice.ServiceInterface
 {

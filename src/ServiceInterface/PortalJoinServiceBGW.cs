@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Net.NetworkInformation;
-using AndonLights;
 
 namespace ToolControlDevice.ServiceInterface {
 	/// <summary>

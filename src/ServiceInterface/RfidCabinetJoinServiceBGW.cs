@@ -1,5 +1,4 @@
 using System.Windows;
-using AndonLights;
 
 namespace ToolControlDevice.ServiceInterface {
 	/// <summary>

@@ -5,7 +5,6 @@ using ToolControlGUI;
 using ToolControlGUI.ServiceInterface;
 using ToolControlGUI.Shared;
 using ToolControlSystem;
-using ToolControlSystem.DbInterface;
 using ToolControlSystem.Enums;
 
 

@@ -4,18 +4,11 @@ using ToolControlDevice.Hardware.Toolbox.DrawerTraining;
 using ToolControlGUI;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
-using ToolControlSystem.Logs;
 using ToolControlSystem.Wcf;
 using System.Linq;
-using ToolControlSystem.Helpers;
-using ToolControlSystem.Tools;
-using ToolControlGUI.Overlays;
 using ToolControlDevice.Login;
-using ToolControlSystem.ReportsManager;
 using ToolControlDevice.Hardware.Toolbox.Camera_Calibration;
-using ToolControlSystem.Drawers;
 using ToolControlGUI.Localization;
-using ToolControlSystem.LocationsAndTools;
 
 namespace ToolControlDevice.StateManagers
 {

@@ -3,13 +3,10 @@ using ToolControlDevice.Hardware;
 using ToolControlGUI;
 using ToolControlGUI.Tools;
 using ToolControlSystem.Enums;
-using ToolControlSystem.ReportsManager;
-using ToolControlSystem.Helpers;
 using ToolControlDevice.Login;
 using ToolControlDevice.Localization;
 using ToolControlSystem;
 using ToolControlDevice.Hardware.Interfaces;
-using ToolControlSystem.Drawers;
 using System;
 
 namespace ToolControlDevice.StateManagers

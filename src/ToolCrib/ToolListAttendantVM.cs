@@ -6,9 +6,7 @@ using ToolControlGUI;
 using ToolControlGUI.Tools;
 using ToolControlGUI.Tools.Filters;
 using ToolControlSystem;
-using ToolControlSystem.Analytics;
 using ToolControlSystem.Enums;
-using ToolControlSystem.Messaging.Devices;
 
 namespace ToolControlDevice.ToolCrib
 {

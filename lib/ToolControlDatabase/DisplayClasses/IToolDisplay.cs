@@ -5,6 +5,9 @@ namespace ToolControlDatabase.DisplayClasses
     /// <summary>Something shown as a tool line on the screens and receipts: what it is and who holds it.</summary>
     public interface IToolDisplay
     {
+        /// <summary>The line's first column: what tells the item apart (e.g. customer ID and serial number; a door number).</summary>
+        string PrimaryGridData { get; }
+
         /// <summary>What the tool is (part number and description).</summary>
         string ToolDescriptionString { get; }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using ToolControlOperations.EventLog.Events.Device;
 using ToolControlSystem;
 using ToolControlSystem.DisplayClasses;
 using ToolControlSystem.Enums;
@@ -89,6 +90,27 @@ namespace ToolControlDatabase.DisplayClasses
                     return string.Empty;
                 }
                 return $"{GUIStrings.Issued}: {issue.Employee?.DisplayName ?? issue.IssuedTool.EmployeeId.ToString()}";
+            }
+        }
+
+        /// <summary>
+        /// The tool's first column: its customer ID and serial number, one a line; its tool ID when
+        /// it has neither.
+        /// </summary>
+        public virtual string PrimaryGridData
+        {
+            get
+            {
+                var lines = new List<string>();
+                if (!string.IsNullOrWhiteSpace(ToolInfo.CustomerID))
+                {
+                    lines.Add($"{GUIStrings.CustomerIdAbbreviation}: {ToolInfo.CustomerID}");
+                }
+                if (!string.IsNullOrWhiteSpace(ToolInfo.SerialNumber))
+                {
+                    lines.Add($"{GUIStrings.SerialNumberAbbreviation}: {ToolInfo.SerialNumber}");
+                }
+                return lines.Count > 0 ? string.Join(Environment.NewLine, lines) : $"{GUIStrings.ToolID}: {Id}";
             }
         }
 
@@ -331,6 +353,65 @@ namespace ToolControlDatabase.DisplayClasses
         }
 
         //---------------------------------------------------------------------------------------------
+        /// <summary>
+        /// The user answered a verification of the tool shown on the screen: a yes ends the
+        /// verification; a no leaves (or puts) the tool waiting for it, set by the employee.
+        /// </summary>
+        public void UpdateVerificationAfterResponse(bool? verified, WcfEmployee employee, int? verificationId)
+        {
+            if (verified == true)
+            {
+                VerificationCompleted(verificationId);
+            }
+            else if (verified == false && verificationId.HasValue)
+            {
+                ActivateStatus(ToolStatuses.NeedsVerified, employee, verificationId, StatusLogReasons.None);
+            }
+        }
+
+        //---------------------------------------------------------------------------------------------
+        /// <summary>Records that the user declined the tool's return verification; the log goes out with the tool's next update.</summary>
+        /// <param name="eventInfo">The device's event context.</param>
+        /// <param name="date">When; now when null.</param>
+        public void AddToolReturnVerificationDeclinedEventLog(EventLogInfo eventInfo, DateTime? date)
+        {
+            mExtraEventLogs.Add(ToolConfirmationLogBuilder.ReturnVerificationDeclined(eventInfo, date, IssuedTool?.IssuedTool.EmployeeId, Id,
+                ToolInfo.HomeLocationID, Drawer));
+            NotifyChanged();
+        }
+
+        //---------------------------------------------------------------------------------------------
+        /// <summary>
+        /// Undoes the status changes of this session: statuses set are taken off again and statuses
+        /// cleared are shown again, so the next update carries no status change.
+        /// </summary>
+        public void UndoStatusChanges()
+        {
+            if (mStatusChanges.Count == 0)
+            {
+                return;
+            }
+            foreach (WcfToolStatusUpdate change in mStatusChanges.ToList())
+            {
+                if (change.ForceHistoryRecord)
+                {
+                    WcfToolStatus status = change.ToolStatus;
+                    mStatuses.Add(new ToolStatusDisplay(status, mCache.GetStatusType(status.StatusID), mCache.GetEmployee(status.EmployeeID), OnStatusCleared));
+                }
+                else
+                {
+                    ToolStatusDisplay added = mStatuses.FirstOrDefault(s => s.ToolStatus == change.ToolStatus);
+                    if (added != null)
+                    {
+                        mStatuses.Remove(added);
+                    }
+                }
+            }
+            mStatusChanges.Clear();
+            NotifyChanged();
+        }
+
+        //---------------------------------------------------------------------------------------------
         /// <summary>The event logs gathered on the tool that go out with its next update.</summary>
         public List<WcfEventLog> GetExtraEventLogs()
         {
@@ -411,7 +492,7 @@ namespace ToolControlDatabase.DisplayClasses
                 returned -= taken;
                 if (held > taken)
                 {
-                    issues.Add(new IssuedToolDisplay(issue, mCache.GetEmployee(issue.EmployeeId)));
+                    issues.Add(new IssuedToolDisplay(issue, mCache.GetEmployee(issue.EmployeeId), IssueLocation(issue.LocationId), IssueGeneric(issue.GenericId)));
                 }
             }
             foreach (var (employee, locationId, time) in mPendingIssues)
@@ -425,9 +506,27 @@ namespace ToolControlDatabase.DisplayClasses
                     Quantity = 1m,
                     DateIssued = time,
                 };
-                issues.Add(new IssuedToolDisplay(issue, employee));
+                issues.Add(new IssuedToolDisplay(issue, employee, IssueLocation(locationId), null));
             }
             return issues;
+        }
+
+        //---------------------------------------------------------------------------------------------
+        /// <summary>The location an issue names, as read; one with only its ID when not read; null for none.</summary>
+        private WcfLocation IssueLocation(int? locationId)
+        {
+            if (!locationId.HasValue)
+            {
+                return null;
+            }
+            return mCache.GetLocation(locationId.Value) ?? new WcfLocation(LocationTypes.Undetermined) { Id = locationId.Value };
+        }
+
+        //---------------------------------------------------------------------------------------------
+        /// <summary>The generic location an issue names (with only its ID); null for none.</summary>
+        private static WcfLocationGeneric IssueGeneric(int? genericId)
+        {
+            return genericId.HasValue ? new WcfLocationGeneric { Id = genericId.Value } : null;
         }
 
         //---------------------------------------------------------------------------------------------

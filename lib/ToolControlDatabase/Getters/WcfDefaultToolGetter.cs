@@ -46,6 +46,13 @@ namespace ToolControlDatabase.Getters
         }
 
         //---------------------------------------------------------------------------------------------
+        /// <summary>The default tools the device made itself (local IDs, below 100000), by ID.</summary>
+        public List<WcfDefaultTool> FilterByLocalIds()
+        {
+            return Query("WHERE d.ID < @serviceIdStart ORDER BY d.ID", ("@serviceIdStart", SqlDbType.Int, ToolDbValues.ServiceIdStart));
+        }
+
+        //---------------------------------------------------------------------------------------------
         /// <summary>A free local ID (below 100000): each call gives another one, even before the first is used.</summary>
         public int GetNextAvailableLocalId()
         {

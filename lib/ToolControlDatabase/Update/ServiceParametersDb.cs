@@ -1,3 +1,4 @@
+using System.Data;
 using System.Data.Common;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
@@ -38,6 +39,26 @@ namespace ToolControlDatabase.Update
                     IssuedToolsPastDueTimeLength = DeviceDbSql.GetInt(reader, "IssuedToolsPastDueTimeLength"),
                     DeviceBatteryControlShutdownDelaySeconds = DeviceDbSql.GetInt(reader, "DeviceBatteryControlShutdownDelaySeconds")
                 };
+            }
+        }
+
+        //---------------------------------------------------------------------------------------------
+        /// <summary>Stores the parameters the service sent, replacing the stored row.</summary>
+        public void Update(WcfServiceParameters serviceParameters)
+        {
+            using (DbCommand command = DeviceDbSql.Command("DELETE FROM ServiceParameters", mConnection))
+            {
+                command.ExecuteNonQuery();
+            }
+            using (DbCommand command = DeviceDbSql.Command(
+                "INSERT INTO ServiceParameters (Id, DeviceBanner, CardScannerConfig, IssuedToolsPastDueTimeLength, DeviceBatteryControlShutdownDelaySeconds) " +
+                "VALUES (1, @banner, @cardScannerConfig, @pastDue, @shutdownDelay)", mConnection))
+            {
+                DeviceDbSql.Add(command, "@banner", SqlDbType.NVarChar, serviceParameters.DeviceBanner);
+                DeviceDbSql.Add(command, "@cardScannerConfig", SqlDbType.Int, (int?)serviceParameters.CardScannerConfig);
+                DeviceDbSql.Add(command, "@pastDue", SqlDbType.Int, serviceParameters.IssuedToolsPastDueTimeLength);
+                DeviceDbSql.Add(command, "@shutdownDelay", SqlDbType.Int, serviceParameters.DeviceBatteryControlShutdownDelaySeconds);
+                command.ExecuteNonQuery();
             }
         }
 

@@ -93,6 +93,8 @@ namespace ToolControlOperations.FileTransfer
                 case FileTypes.CameraFirmware: return ("Firmware", "Camera.s19", null);
                 case FileTypes.BatteryControlBootloader: return ("Firmware", "BatteryControl.s19", null);
                 case FileTypes.CameraCalibration: return ("Calibration", null, ".xml");
+                case FileTypes.TcmsLicense: return ("License", "TcmsLicense.lic", null);
+                case FileTypes.DeviceKey: return ("DeviceKey", "DeviceKey.key", null);
                 case FileTypes.DrawerImage:
                 case FileTypes.WrongToolImage:
                 case FileTypes.ToolboxTrainingImage:

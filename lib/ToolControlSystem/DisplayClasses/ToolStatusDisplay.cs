@@ -4,7 +4,7 @@ using ToolControlSystem.Wcf;
 namespace ToolControlSystem.DisplayClasses
 {
     /// <summary>A status a tool shows: the status record, its type and who set it.</summary>
-    public class ToolStatusDisplay
+    public class ToolStatusDisplay : IToolStatusDisplay
     {
         private readonly Action<ToolStatusDisplay> mChangedCallback;
 

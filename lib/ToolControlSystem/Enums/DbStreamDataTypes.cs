@@ -23,5 +23,11 @@ namespace ToolControlSystem.Enums
         ToolParentChilds_AtLocation = 16,
         ToolStatus_AtLocation = 17,
         Tools_AtLocation = 18,
+        // Tool displays of the tools issued to the employee (DataKey) that lock the employee out.
+        ToolDisplays_IssuedToolLockOut = 19,
+        // Tool displays of the tools the employee (DataKey) may drop off, as the employee DataKey2 sees them.
+        ToolDisplays_DropOffCandidates = 20,
+        // The process history of a tool in process (DataKey).
+        ToolProcessHistory = 21,
     }
 }

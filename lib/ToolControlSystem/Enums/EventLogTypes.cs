@@ -84,6 +84,7 @@ namespace ToolControlSystem.Enums
         // Tool confirmation (9xx)
         ToolConfirmationToolInfoConfirmAccepted = 901,
         ToolConfirmationReturnOthersToolConfirmed = 902,
+        ToolConfirmationReturnVerificationDeclined = 903,
 
         // Parameter (10xx)
         ParameterRfidDiagnosticTagChanged = 1001,
@@ -97,6 +98,8 @@ namespace ToolControlSystem.Enums
 
         // Tool sync (12xx)
         ToolSyncInfoClearedDueToConflict = 1201,
+        // A tool the service handed to the device (tool responsibility update).
+        ToolSyncRestocked = 1202,
 
         // Tool status (13xx)
         ToolStatusAdded = 1301

@@ -109,8 +109,10 @@ namespace ToolControlSystem.LocalizedText
         public static string Decreasing => "Decreasing";
         public static string Default => "Default";
         public static string DelayRestart => "Delay restart";
+        public static string Deleted => "Deleted";
         public static string Deleting => "Deleting";
         public static string Deliver => "Deliver";
+        public static string Delivered => "Delivered";
         public static string DeliverToolSelectForEmployee => "Select the tools to deliver to {0}";
         public static string DeliveryCompartment => "Delivery compartment";
         public static string DeliveryPending => "Delivery pending";
@@ -135,6 +137,7 @@ namespace ToolControlSystem.LocalizedText
         public static string DropChute => "Drop chute";
         public static string DropChuteRetrieve => "Drop chute retrieve";
         public static string DropOffCompartment => "Drop off compartment";
+        public static string DroppedOff => "Dropped off";
         public static string DualBadgeScannersRequired => "Dual badge scanners required";
         public static string Editing => "Editing";
         public static string Elevated => "Elevated";
@@ -273,6 +276,7 @@ namespace ToolControlSystem.LocalizedText
         public static string Pending => "Pending";
         public static string PermissionError => "Permission error";
         public static string PersonalTool => "Personal tool";
+        public static string PickedUp => "Picked up";
         public static string PleaseWait => "Please wait";
         public static string Pockets => "Pockets";
         public static string PollingHardware => "Polling hardware";
@@ -312,6 +316,7 @@ namespace ToolControlSystem.LocalizedText
         public static string PreviousFoamFileDoesNotMatchDatabase => "Previous foam file does not match database";
         public static string PreviousFoamFileMissing => "Previous foam file missing";
         public static string PrimaryAuditor => "Primary auditor";
+        public static string Print => "Print";
         public static string Printers => "Printers";
         public static string Programming => "Programming";
         public static string ProgramValidated => "Program validated";

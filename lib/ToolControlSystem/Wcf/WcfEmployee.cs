@@ -1,11 +1,15 @@
 using System.Runtime.Serialization;
 using ToolControlSystem.Enums;
+using ToolControlSystem.Interfaces;
 
 namespace ToolControlSystem.Wcf
 {
-    /// <summary>An employee: who logs in with a badge, and whose name the device shows and speaks.</summary>
+    /// <summary>
+    /// An employee: who logs in with a badge, and whose name the device shows and speaks. Employees
+    /// are offered for choosing on the screens as themselves (id and display name).
+    /// </summary>
     [DataContract]
-    public class WcfEmployee
+    public class WcfEmployee : IScreenObject
     {
         [DataMember] public int Id { get; set; }
         [DataMember] public string FirstName { get; set; }

@@ -6,6 +6,7 @@ namespace ToolControlSystem.Wcf
     [DataContract]
     public class WcfPersonalTool
     {
+        [DataMember] public int Id { get; set; }
         [DataMember] public string PartNumber { get; set; }
         [DataMember] public string Description { get; set; }
     }

@@ -17,5 +17,9 @@ namespace ToolControlSystem.Wcf
         /// <summary>The employee the tool is delivered to; null when it waits for pick-up.</summary>
         [DataMember] public int? DestEmpId { get; set; }
         [DataMember] public string DestEmpDisplayName { get; set; }
+        /// <summary>The location the tool is delivered to; null when it waits for pick-up.</summary>
+        [DataMember] public int? DestLocationId { get; set; }
+        /// <summary>The employee responsible for the tool while it is in process (e.g. the courier).</summary>
+        [DataMember] public int? RespEmpId { get; set; }
     }
 }

@@ -8,7 +8,6 @@ using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
 using ToolControlHardware.Communication.Commands;
-using ToolControlHardware.Extensions;
 using ToolControlDevice.Hardware.Boot;
 
 namespace ToolControlDevice.Hardware.BatteryControlBoard

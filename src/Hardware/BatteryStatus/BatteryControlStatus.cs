@@ -7,7 +7,6 @@ using ToolControlDevice.Hardware.Utilities;
 using Common;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
-using ToolControlHardware.Extensions;
 
 namespace ToolControlDevice.Hardware.BatteryStatus
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Input;
 using ToolControlGUI;
-using ToolControlGUI.Helpers;
 using ToolControlGUI.Shared;
 using ToolControlSystem;
 using ToolControlSystem.Enums;

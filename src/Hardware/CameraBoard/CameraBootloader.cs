@@ -7,7 +7,6 @@ using ToolControlSystem.Wcf;
 using ToolControlOperations.FileTransfer;
 using ToolControlHardware.Communication.Commands;
 using ToolControlDevice.Hardware.Boot;
-using ToolControlHardware.Utilities;
 
 namespace ToolControlDevice.Hardware.CameraBoard
 {

@@ -4,7 +4,6 @@ using Common;
 using ToolControlSystem.Enums;
 using ToolControlSystem;
 using ToolControlHardware.Communication.Commands;
-using ToolControlHardware.Utilities;
 using ToolControlDevice.Hardware.Commands;
 using ToolControlDevice.Hardware.Interfaces;
 

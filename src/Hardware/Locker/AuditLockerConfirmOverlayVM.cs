@@ -11,7 +11,6 @@ using ToolControlDatabase.Getters;
 using ToolControlDatabase.Update;
 using ToolControlDevice.StateManagers;
 using ToolControlGUI;
-using ToolControlGUI.Interfaces;
 using ToolControlGUI.Shared;
 using ToolControlGUI.Tools;
 using ToolControlOperations.EventLog.Events.Device;

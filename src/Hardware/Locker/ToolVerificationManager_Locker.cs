@@ -8,7 +8,6 @@ using ToolControlDevice.Hardware.Locker.UserControls;
 using ToolControlGUI;
 using ToolControlGUI.Shared;
 using ToolControlGUI.Shared.SelectorButtons;
-using ToolControlGUI.Support;
 using ToolControlGUI.Tools;
 using ToolControlGUI.Tools.Verifications;
 using ToolControlSystem;

@@ -6,7 +6,6 @@ using ToolControlDevice.Order;
 using ToolControlGUI;
 using ToolControlGUI.Employees;
 using ToolControlGUI.Tools;
-using ToolControlSystem.Hardware;
 using ToolControlSystem.Wcf;
 
 namespace ToolControlDevice.Hardware.Portal

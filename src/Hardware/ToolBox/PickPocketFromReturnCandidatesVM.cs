@@ -3,7 +3,6 @@ using System.Threading;
 using System.Windows.Media;
 using Common;
 using ToolControlDatabase.DisplayClasses;
-using ToolControlDevice.Device.EventLog.EventLogBuilder;
 using ToolControlGUI;
 using ToolControlGUI.Shared;
 using ToolControlSystem.Enums;

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
 using Common;
-using Common.EventManager;
 using ToolControlDatabase.DisplayClasses;
-using ToolControlDevice.Device.EventLog;
 using ToolControlDevice.Hardware.DrawerState;
 using ToolControlDevice.StateManagers;
 using ToolControlGUI;
@@ -17,7 +15,6 @@ using ToolControlSystem.LocalizedEnums;
 using ToolControlSystem.LocalizedText;
 using ToolControlSystem.Wcf;
 using ToolDetectionMonitor;
-using static ToolControlDevice.Device.EventLog.EventLogBuilder.ToolboxAuditResultEventLogBuilder;
 
 namespace ToolControlDevice.Hardware.Toolbox
 {

@@ -26,7 +26,6 @@ using ToolControlGUI.Shared;
 using ToolControlGUI.Shared.FileManagement;
 using ToolControlGUI.Tools;
 using ToolControlHardware.Communication.Commands;
-using ToolControlOperations.PocketSync;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Interfaces;

@@ -2,7 +2,6 @@ using System;
 using ToolControlDevice.Hardware.Commands;
 using ToolControlDevice.Hardware.Toolbox.Events;
 using ToolControlGUI;
-using ToolControlGUI.Overlays;
 using ToolControlGUI.Shared;
 using ToolControlHardware.Communication.Commands;
 using ToolControlSystem.Enums;

@@ -11,7 +11,6 @@ namespace ToolControlDevice.Hardware.ToolKiosk
     using ToolControlDevice.Hardware.ToolKiosk.FxLocker;
 
     using ToolControlGUI;
-    using ToolControlGUI.Tools.NicNames;
     using ToolControlGUI.Tools.ToolStatus;
 
     using ToolControlSystem;

@@ -4,8 +4,6 @@ namespace ToolControlDevice.Hardware.ToolKiosk
 
     using ToolControlGUI.Shared;
     using ToolControlGUI.Shared.SelectorButtons;
-    using ToolControlGUI.Shared.SelectorButtons.MessageBox;
-    using ToolControlGUI.Wpf.Controls.Constants;
     
     using ToolControlSystem.Enums;
     using ToolControlSystem.LocalizedText;

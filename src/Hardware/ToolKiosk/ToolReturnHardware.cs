@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Common;
 using System.Windows;
-using Common.Devices.RFID;
 using ToolBoxLift;
 using ToolControlDevice.Hardware.Commands;
 using ToolControlDevice.Hardware.Interfaces;

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using Common;
-using Common.Permissions;
-using Common.Permissions.Event;
 using ToolControlDatabase;
 using ToolControlDatabase.Query;
 using ToolControlDatabase.Update;

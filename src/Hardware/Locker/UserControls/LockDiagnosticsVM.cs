@@ -1,13 +1,10 @@
 using Common;
-using Common.Permissions;
-using Common.Permissions.Event;
 using System;
 using ToolControlDevice.OverlayControls;
 using ToolControlGUI;
 using ToolControlGUI.Shared;
 using ToolControlGUI.Diagnostics;
 using System.Windows.Input;
-using Common.Permissions.Enums;
 using ToolControlDatabase.Query;
 using ToolControlDevice.Events;
 using ToolControlDevice.Hardware.Commands;

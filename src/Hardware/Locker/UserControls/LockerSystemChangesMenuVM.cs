@@ -1,4 +1,3 @@
-using Common.Permissions.Enums;
 using ToolControlDevice.OverlayControls;
 using ToolControlGUI.Shared;
 using ToolControlSystem.Enums;

@@ -1,7 +1,6 @@
 using Common;
 using ToolControlGUI.Shared;
 using ToolControlSystem.Enums;
-using Common.Permissions.Enums;
 using ToolControlDevice.OverlayControls;
 using ToolControlSystem.LocalizedText;
 

@@ -11,7 +11,6 @@ using ToolControlSystem.Enums;
 using ToolControlSystem.LocalizedText;
 using ToolControlDevice.Properties;
 using ToolControlGUI;
-using ToolControlSystem.Exceptions;
 using ToolControlDevice.Hardware.CameraBoard;
 using Common;
 

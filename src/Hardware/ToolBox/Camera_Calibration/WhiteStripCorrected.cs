@@ -1,9 +1,7 @@
-using ImageIoFormats;
 using ToolControlDevice.Hardware.CameraBoard;
 using ToolControlDevice.Hardware.Commands;
 using ToolControlGUI;
 using ToolControlGUI.Shared.Images;
-using ToolControlGUI.Shared.OverlayShapes;
 using ToolControlSystem;
 using ToolControlSystem.LocalizedText;
 

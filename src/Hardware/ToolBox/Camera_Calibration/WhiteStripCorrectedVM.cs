@@ -1,10 +1,8 @@
-using ImageIoFormats;
 using System.Drawing;
 using System.Linq;
 using ToolControlDevice.Hardware.Commands;
 using ToolControlGUI;
 using ToolControlGUI.Shared.Images;
-using ToolControlGUI.Shared.OverlayShapes;
 using ToolControlSystem;
 using ToolControlSystem.LocalizedText;
 

@@ -1,11 +1,9 @@
-using ImageIoFormats;
 using System.Collections.Generic;
 using System.Linq;
 using ToolControlDevice.Hardware.CameraBoard;
 using ToolControlDevice.Hardware.Commands;
 using ToolControlDevice.Hardware.Interfaces;
 using ToolControlGUI;
-using ToolControlGUI.Shared.OverlayShapes;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.LocalizedEnums;

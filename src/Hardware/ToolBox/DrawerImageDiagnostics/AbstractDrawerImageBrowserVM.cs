@@ -10,7 +10,6 @@ using ToolControlSystem;
 using System.Data.Common;
 using ToolControlDatabase;
 using ToolControlSystem.LocalizedText;
-using ToolControlGUI.Shared.Misc;
 
 namespace ToolControlDevice.Hardware.Toolbox.DrawerImageDiagnostics
 {

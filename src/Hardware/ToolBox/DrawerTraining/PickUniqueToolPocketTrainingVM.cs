@@ -13,7 +13,6 @@ using ToolControlDatabase.Getters;
 using ToolControlGUI;
 using ToolControlGUI.Tools;
 using ToolControlGUI.Tools.Pockets;
-using ToolControlSystem.LightControl;
 using ToolControlSystem.Wcf;
 using ToolControlDatabase.ChangeLogging;
 using ToolControlSystem.Interfaces;

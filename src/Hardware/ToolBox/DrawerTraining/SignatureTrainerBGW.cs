@@ -23,12 +23,9 @@ namespace ToolControlDevice.Hardware.Toolbox.DrawerTraining
     using ToolControlGUI.Sound;
     using ToolControlGUI.Tools;
     using ToolControlHardware.Communication.Commands;
-    using ToolControlHardware.DrawerState;
     using ToolControlOperations.FileTransfer;
     using ToolControlSystem;
     using ToolControlSystem.Enums;
-    using ToolControlSystem.Exceptions;
-    using ToolControlSystem.Helpers;
     using ToolControlSystem.Interfaces;
     using ToolControlSystem.LocalizedText;
     using ToolControlSystem.Wcf;

@@ -13,7 +13,6 @@ using ToolControlGUI;
 using ToolControlGUI.Shared;
 using ToolControlGUI.Shared.SelectorButtons;
 using ToolControlHardware.Communication.Commands;
-using ToolControlOperations.Settings;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.LocalizedText;

@@ -8,8 +8,6 @@ using ToolControlGUI;
 using ToolControlGUI.Shared;
 using ToolControlSystem.LocalizedText;
 using ToolControlSystem;
-using ToolControlSystem.ToolboxCommunications;
-using ToolControlOperations.StateMachines;
 using ToolControlDevice.Hardware.CameraBoard;
 using ToolControlDevice.OverlayControls.CameraCalTraining;
 using ToolControlDatabase.Update;

@@ -4,7 +4,6 @@ using ToolControlGUI;
 using ToolControlGUI.Shared;
 using ToolControlSystem.Enums;
 using ToolControlSystem.LocalizedText;
-using ToolControlSystem.ToolboxCommunications;
 using ToolControlSystem;
 
 namespace ToolControlDevice.Hardware.Toolbox.UserControls

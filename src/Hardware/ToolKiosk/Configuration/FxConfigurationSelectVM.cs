@@ -10,7 +10,6 @@ using ToolControlDevice.Hardware.ToolKiosk.FxLocker;
 using ToolControlGUI;
 using ToolControlGUI.Shared;
 using ToolControlGUI.Shared.FileManagement;
-using ToolControlGUI.Shared.Reports;
 using ToolControlGUI.Shared.SelectorButtons;
 using ToolControlGUI.Shared.SelectorLists;
 using ToolControlOperations.EventLog.Events.Device;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Windows.Media;
-using Common.HelperClasses.Logging;
 using Microsoft.Practices.Composite.Presentation.Events;
 using ToolControlDatabase.DisplayClasses;
 using ToolControlDevice.Hardware.CommandsDralaNix;

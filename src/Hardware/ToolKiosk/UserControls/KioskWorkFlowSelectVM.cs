@@ -16,7 +16,6 @@ using ToolControlDevice.Hardware.ToolKiosk.ToolReceive;
 using ToolControlDevice.StateManagers;
 using ToolControlGUI;
 using ToolControlGUI.HardwareInterfaces;
-using ToolControlGUI.Interfaces;
 using ToolControlGUI.ServiceInterface;
 using ToolControlGUI.Shared;
 using ToolControlGUI.Shared.SelectorLists;

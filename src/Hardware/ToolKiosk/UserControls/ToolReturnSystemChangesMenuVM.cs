@@ -1,4 +1,3 @@
-using MercuryAPI;
 using ToolControlDevice.Hardware.ToolKiosk.Configuration;
 using ToolControlDevice.OverlayControls;
 using ToolControlGUI;

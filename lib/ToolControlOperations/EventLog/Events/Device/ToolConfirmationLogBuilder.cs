@@ -41,6 +41,17 @@ namespace ToolControlOperations.EventLog.Events.Device
         }
 
         //---------------------------------------------------------------------------------------------
+        /// <summary>The user declined the verification a returned tool needs; the tool stays waiting for it.</summary>
+        /// <param name="date">When; now when null.</param>
+        /// <param name="issuedEmployeeId">Who the tool was issued to, if it was issued.</param>
+        public static WcfEventLog ReturnVerificationDeclined(EventLogInfo eventInfo, DateTime? date, int? issuedEmployeeId, int toolId,
+            int homeLocationId, int? drawer)
+        {
+            return ToolLog(EventLogTypes.ToolConfirmationReturnVerificationDeclined, eventInfo, date ?? DateTime.UtcNow,
+                $"Return verification of tool {toolId} declined", issuedEmployeeId, toolId, homeLocationId, drawer, null, null, null);
+        }
+
+        //---------------------------------------------------------------------------------------------
         private static WcfEventLog ToolLog(EventLogTypes type, EventLogInfo eventInfo, DateTime date, string description, int? issuedEmployeeId,
             int toolId, int homeLocationId, int? drawer, int? issuedLocationId, int? issuedGenericId, string workOrder)
         {

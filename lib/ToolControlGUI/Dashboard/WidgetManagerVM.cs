@@ -1,0 +1,81 @@
+using System;
+using Common;
+using ToolControlSystem.Enums;
+
+namespace ToolControlGUI.Dashboard
+{
+    /// <summary>
+    /// The dashboard of a display: whether it is the selected (shown) page, and which of its widgets
+    /// is brought to the front. A hot link to a dashboard widget selects the dashboard and focuses
+    /// that widget.
+    /// </summary>
+    public class WidgetManagerVM : NotifyPropertyChangedBase, IDisposable
+    {
+        private readonly IDisplayManagerInfo mInfo;
+        private bool mIsSelected;
+        private int? mFocusedWidgetId;
+        private bool mIsDisposed;
+
+        //---------------------------------------------------------------------------------------------
+        /// <param name="info">The display the dashboard is shown on.</param>
+        public WidgetManagerVM(IDisplayManagerInfo info)
+        {
+            mInfo = info;
+        }
+
+        /// <summary>Whether the dashboard is the page shown.</summary>
+        public bool IsSelected
+        {
+            get => mIsSelected;
+            set
+            {
+                if (mIsSelected != value)
+                {
+                    mIsSelected = value;
+                    OnPropertyChanged(nameof(IsSelected));
+                }
+            }
+        }
+
+        /// <summary>The id of the widget brought to the front by the last hot link; null when none.</summary>
+        public int? FocusedWidgetId
+        {
+            get => mFocusedWidgetId;
+            private set
+            {
+                mFocusedWidgetId = value;
+                OnPropertyChanged(nameof(FocusedWidgetId));
+            }
+        }
+
+        //---------------------------------------------------------------------------------------------
+        /// <summary>
+        /// Follows a hot link to a dashboard widget: the dashboard is selected and the widget with
+        /// the link's id is focused. Links of other kinds, and links after disposal, are ignored.
+        /// </summary>
+        public void ExecuteHotLink(HotLinkNavigationInfo target)
+        {
+            if (mIsDisposed || target == null)
+            {
+                return;
+            }
+            if (target.Type != HotLinkTargetTypes.DashboardWidget)
+            {
+                Log.Write($"Dashboard ignores {target.LogInfo()}");
+                return;
+            }
+            Log.Write($"Dashboard on {mInfo?.SystemIdentifier}: {target.LogInfo()}");
+            IsSelected = true;
+            FocusedWidgetId = target.Id;
+        }
+
+        //---------------------------------------------------------------------------------------------
+        /// <summary>Stops following hot links and clears the focused widget.</summary>
+        public void Dispose()
+        {
+            mIsDisposed = true;
+            IsSelected = false;
+            FocusedWidgetId = null;
+        }
+    }
+}
