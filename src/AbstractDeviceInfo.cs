@@ -14,7 +14,7 @@ using Microsoft.Win32;
 using ToolControlDatabase;
 using ToolControlDatabase.ChangeLogging;
 using ToolControlDatabase.Update;
-using ToolControlDevice.Events;
+using static ToolControlDevice.Events;
 using ToolControlDevice.Login;
 using ToolControlDevice.StateManagers;
 using ToolControlGUI;

@@ -14,7 +14,7 @@ using ToolControlDatabase.DisplayClasses;
 using ToolControlDatabase.Getters;
 using ToolControlDatabase.Interfaces;
 using ToolControlDatabase.Update;
-using ToolControlDevice.Events;
+using static ToolControlDevice.Events;
 using ToolControlDevice.HardwareManager;
 using ToolControlDevice.Hardware;
 using ToolControlDevice.Hardware.AlertManager;

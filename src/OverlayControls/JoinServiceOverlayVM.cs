@@ -4,7 +4,7 @@ using Common;
 using ToolControlSystem;
 using ToolControlGUI;
 using ToolControlGUI.Diagnostics;
-using Events;
+using static ToolControlDevice.Events;
 using ToolControlDevice.ITNetworking;
 using ToolControlDevice.Login;
 using ToolControlDevice.ServiceInterface;

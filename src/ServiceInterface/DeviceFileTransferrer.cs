@@ -24,7 +24,7 @@ namespace ToolControlDevice.ServiceInterface
         /// unknown ones NotImplementedException.
         /// </summary>
         public static Action<IEventAggregator> PerformFileTransferRequest(WcfFileTransferRequest request, 
-                                                    IFileStreamService proxy, string localFileServerPath)
+                                                    IFileStreamService proxy, string localFileServerPath = null)
         {
             // Validate runs before the type is looked at, so an invalid request fails before any
             // file or service work.

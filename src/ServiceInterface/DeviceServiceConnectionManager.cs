@@ -30,6 +30,7 @@ using ToolControlSystem.Interfaces;
 using ToolControlSystem.LocalizedText;
 using ToolControlSystem.Wcf;
 using ToolControlGUI.Shared.Devices;
+using Update = ToolControlDatabase.Update;
 
 namespace ToolControlDevice.ServiceInterface
 {
@@ -792,7 +793,7 @@ namespace ToolControlDevice.ServiceInterface
                                         transaction.Complete();
                                     }
 
-                                    mInfo.EventManager.GetEvent<ToolControlGUI.Events.InvalidateCachedPocketsForDrawerDataEvent>().Publish(drawerNumber);
+                                    mInfo.EventManager.GetEvent<Events.InvalidateCachedPocketsForDrawerDataEvent>().Publish(drawerNumber);
                                     Log.Write("Done syncing drawer to service");
                                 });
                             }

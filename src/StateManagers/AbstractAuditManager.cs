@@ -14,7 +14,7 @@ using ToolControlSystem.Enums;
 using ToolControlSystem.Interfaces;
 using ToolControlSystem.LocalizedText;
 using ToolControlDevice.Login;
-using ToolControlDevice.Events;
+using static ToolControlDevice.Events;
 
 using ToolControlDatabase;
 using ToolControlDatabase.Getters;

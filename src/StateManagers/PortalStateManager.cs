@@ -8,7 +8,7 @@ using Common.Timers;
 using Microsoft.Practices.Composite.Presentation.Events;
 using ToolControlDatabase;
 using ToolControlDatabase.Update;
-using ToolControlDevice.Events;
+using static ToolControlDevice.Events;
 using ToolControlDevice.Hardware;
 using ToolControlDevice.Hardware.Commands;
 using ToolControlDevice.Hardware.Interfaces;

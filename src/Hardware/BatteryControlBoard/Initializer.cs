@@ -7,6 +7,7 @@ using ToolControlHardware.Communication.Commands;
 using ToolControlDevice.Hardware.Interfaces;
 using ToolControlDevice.Hardware.DoorStatus;
 using ToolControlDevice.Hardware.BatteryStatus;
+using LocalizedText = ToolControlSystem.LocalizedText;
 
 namespace ToolControlDevice.Hardware.BatteryControlBoard
 {

@@ -7,6 +7,7 @@ using ToolControlSystem.Wcf;
 using ToolControlOperations.FileTransfer;
 using ToolControlHardware.Communication.Commands;
 using ToolControlDevice.Hardware.Boot;
+using LocalizedText = ToolControlSystem.LocalizedText;
 
 namespace ToolControlDevice.Hardware.CameraBoard
 {

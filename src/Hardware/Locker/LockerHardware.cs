@@ -10,7 +10,7 @@ using Common.Timers;
 using Microsoft.Practices.Composite.Presentation.Events;
 using ToolControlDatabase;
 using ToolControlDatabase.DisplayClasses;
-using ToolControlDevice.Events;
+using static ToolControlDevice.Events;
 using ToolControlDevice.Hardware.BatteryStatus;
 using ToolControlDevice.Hardware.Commands;
 using ToolControlDevice.Hardware.DoorStatus;
@@ -467,6 +467,7 @@ namespace ToolControlDevice.Hardware.Locker
             try
             {
                 using DbConnection dbcLocker = DalFactory.GetDbConnection(Info.DbConnectionString);
+                using Update = ToolControlDatabase.Update;
                 dbcLocker.Open();
                 Info.DeviceParameters.Locked = isLocked;
 

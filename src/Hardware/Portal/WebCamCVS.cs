@@ -12,6 +12,7 @@ using ToolControlDevice.Hardware.Interfaces;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.LocalizedText;
+using ToolControlGUI;
 
 namespace ToolControlDevice.Hardware.Portal
 {

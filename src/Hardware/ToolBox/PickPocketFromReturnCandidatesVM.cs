@@ -8,7 +8,7 @@ using ToolControlGUI.Shared;
 using ToolControlSystem.Enums;
 using ToolControlSystem.LocalizedText;
 using ToolControlSystem.Wcf;
-using ToolDetectionMonitor;
+using static ToolControlDevice.Hardware.Toolbox.ToolDetectionMonitor;
 
 namespace ToolControlDevice.Hardware.Toolbox
 {

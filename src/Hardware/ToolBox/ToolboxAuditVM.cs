@@ -14,7 +14,7 @@ using ToolControlSystem.Enums;
 using ToolControlSystem.LocalizedEnums;
 using ToolControlSystem.LocalizedText;
 using ToolControlSystem.Wcf;
-using ToolDetectionMonitor;
+using static ToolControlDevice.Hardware.Toolbox.ToolDetectionMonitor;
 
 namespace ToolControlDevice.Hardware.Toolbox
 {

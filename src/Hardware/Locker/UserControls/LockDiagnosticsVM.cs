@@ -6,7 +6,7 @@ using ToolControlGUI.Shared;
 using ToolControlGUI.Diagnostics;
 using System.Windows.Input;
 using ToolControlDatabase.Query;
-using ToolControlDevice.Events;
+using static ToolControlDevice.Events;
 using ToolControlDevice.Hardware.Commands;
 using ToolControlDevice.Hardware.DoorStatus;
 using ToolControlOperations;

@@ -3,6 +3,8 @@ using ToolControlGUI.Shared;
 using ToolControlDevice.Hardware.Interfaces;
 using System;
 using System.Windows.Input;
+using ToolControlGUI;
+using ToolControlSystem.Enums;
 
 namespace ToolControlDevice.Hardware.Portal.Diagnostics
 {

@@ -1,6 +1,6 @@
 using System;
 using Common;
-using Events;
+using static ToolControlDevice.Events;
 using ToolControlGUI.Shared;
 using ToolControlSystem.Enums;
 using EventLog = ToolControlOperations.EventLog;

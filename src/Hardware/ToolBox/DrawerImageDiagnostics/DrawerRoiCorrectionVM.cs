@@ -10,7 +10,7 @@ using ToolControlDatabase.ChangeLogging;
 using ToolControlDatabase.Getters;
 using ToolControlDatabase.Update;
 using ToolControlDatabase.UpdateManagers;
-using ToolControlDevice.Events;
+using static ToolControlDevice.Events;
 using ToolControlGUI;
 using ToolControlGUI.OpticalToolBox;
 using ToolControlGUI.Shared;

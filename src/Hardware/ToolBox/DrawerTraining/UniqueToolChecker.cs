@@ -8,7 +8,7 @@ using ToolControlDatabase.Getters;
 using System.Data.Common;
 using ToolControlDatabase.DisplayClasses;
 using ToolControlSystem.Interfaces;
-using FoamComparer;
+using static ToolControlDevice.Hardware.Toolbox.DrawerTraining.FoamComparer;
 using System.Windows;
 
 namespace ToolControlDevice.Hardware.Toolbox.DrawerTraining

@@ -6,7 +6,7 @@ using Common;
 using Common.Timers;
 using ToolControlDatabase;
 using ToolControlDatabase.Update;
-using ToolControlDevice.Events;
+using static ToolControlDevice.Events;
 using ToolControlDevice.Hardware.Commands;
 using ToolControlDevice.Hardware.Interfaces;
 using ToolControlGUI;

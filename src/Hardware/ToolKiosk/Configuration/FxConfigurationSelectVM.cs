@@ -5,7 +5,7 @@ using System.Windows.Input;
 using Common;
 using Newtonsoft.Json;
 using ToolControlDatabase.ChangeLogging;
-using ToolControlDevice.Events;
+using static ToolControlDevice.Events;
 using ToolControlDevice.Hardware.ToolKiosk.FxLocker;
 using ToolControlGUI;
 using ToolControlGUI.Shared;

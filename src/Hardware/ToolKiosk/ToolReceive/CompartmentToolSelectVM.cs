@@ -3,6 +3,7 @@ using ToolControlGUI.Tools.Selectors;
 using ToolControlDatabase.DisplayClasses;
 using ToolControlSystem;
 using ToolControlGUI.Shared;
+using LocalizedText = ToolControlSystem.LocalizedText;
 
 namespace ToolControlDevice.Hardware.ToolKiosk.ToolReceive
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Practices.Composite.Presentation.Events;
 using ToolControlDatabase.DisplayClasses;
-using ToolControlDevice.Events;
+using static ToolControlDevice.Events;
 using ToolControlGUI;
 using ToolControlSystem;
 using ToolControlSystem.Wcf;
