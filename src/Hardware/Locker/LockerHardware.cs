@@ -36,6 +36,7 @@ using ToolControlSystem.Interfaces;
 using ToolControlSystem.LocalizedText;
 using ToolControlSystem.Wcf;
 using ThingMagic;
+using Update = ToolControlDatabase.Update;
 
 #endregion
 
@@ -467,7 +468,6 @@ namespace ToolControlDevice.Hardware.Locker
             try
             {
                 using DbConnection dbcLocker = DalFactory.GetDbConnection(Info.DbConnectionString);
-                using Update = ToolControlDatabase.Update;
                 dbcLocker.Open();
                 Info.DeviceParameters.Locked = isLocked;
 
