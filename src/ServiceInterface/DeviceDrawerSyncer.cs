@@ -1,7 +1,6 @@
 using System.Transactions;
 using Common;
 using ToolControlDatabase;
-using ToolControlDatabase.Primary.Update;
 using ToolControlDatabase.Update;
 using ToolControlSystem.Interfaces;
 using ToolControlSystem.Wcf;

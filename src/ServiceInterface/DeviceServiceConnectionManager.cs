@@ -13,7 +13,6 @@ using ToolControlDatabase.ChangeLogging;
 using ToolControlDatabase.Getters;
 using ToolControlDatabase.UpdateManagers;
 using ToolControlDevice.FileManagement;
-using ToolControlDevice.GUI.Events;
 using ToolControlGUI;
 using ToolControlGUI.Diagnostics;
 using ToolControlGUI.Events;

@@ -10,7 +10,6 @@ using ToolControlDatabase.ChangeLogging;
 using ToolControlDatabase.DisplayClasses;
 using ToolControlDatabase.Getters;
 using ToolControlDatabase.UpdateManagers;
-using ToolControlDevice.Database;
 using ToolControlGUI;
 using ToolControlGUI.Employees;
 using ToolControlGUI.Printer;

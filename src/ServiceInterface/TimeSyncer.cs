@@ -1,7 +1,6 @@
 using Common;
 using System;
 using System.Diagnostics;
-using ToolControlDatabase.Primary.Select;
 using ToolControlGUI;
 using ToolControlGUI.Diagnostics;
 using ToolControlGUI.Shared;

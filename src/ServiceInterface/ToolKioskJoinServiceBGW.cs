@@ -7,10 +7,7 @@ using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
 using ToolControlDatabase;
 using ToolControlSystem.LocalizedText;
-using ToolControlDevice.Primary.WpfMessageBoxOverlay;
 using ToolControlDatabase.Update;
-using ToolControlDatabase.Primary.Update;
-using ToolControlDatabase.Audit;
 
 namespace ToolControlDevice.ServiceInterface
 {

@@ -8,7 +8,6 @@ using ToolControlSystem.Wcf;
 using System.Linq;
 using ToolControlDevice.Login;
 using ToolControlDevice.Hardware.Toolbox.Camera_Calibration;
-using ToolControlGUI.Localization;
 
 namespace ToolControlDevice.StateManagers
 {

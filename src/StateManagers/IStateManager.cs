@@ -1,10 +1,8 @@
-using ToolControlDevice.Client;
 using ToolControlDevice.Hardware;
 using ToolControlGUI;
 using ToolControlGUI.Tools;
 using ToolControlSystem.Enums;
 using ToolControlDevice.Login;
-using ToolControlDevice.Localization;
 using ToolControlSystem;
 using ToolControlDevice.Hardware.Interfaces;
 using System;

@@ -6,17 +6,10 @@ using ToolControlGUI.Tools;
 using ToolControlDevice.Hardware.Interfaces;
 using ToolControlDevice.Hardware.Toolbox.Configuration;
 using ToolControlDevice.Login;
-using ToolControlDevice.Localization;
 using ToolControlGUI.Reports;
-using ToolControlDevice.Client;
 using ToolControlDevice.Hardware.Toolbox;
 using System.Xml.Serialization;
-using ToolControlDevice.Hardware.Toolbox.Lockers;
-using ToolControlDevice.UIDemo;
 using ToolControlDevice.Hardware.Toolbox.Camera_Calibration;
-using ToolControlDevice.Client.Toolbox;
-using ToolControlDevice.StateManagers.Toolbox;
-using ToolControlDevice.Phidgets;
 
 namespace ToolControlDevice.ToolCrib
 {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using ToolControlDatabase.Auxiliary;
 using ToolControlDatabase.DisplayClasses;
 using ToolControlDevice.Hardware;
 using ToolControlGUI;

@@ -39,6 +39,13 @@ namespace ToolControlDatabase.ChangeLogging
         }
 
         //---------------------------------------------------------------------------------------------
+        /// <summary>Event logs reach the service only through the device's EventLog queue.</summary>
+        protected override void InternalUpdateToService(IDisplayManagerInfo info)
+        {
+            throw new NotSupportedException();
+        }
+
+        //---------------------------------------------------------------------------------------------
         protected override IDbUpdateManager GetUpdater()
         {
             return new EventLogUpdater(mEventLogs);

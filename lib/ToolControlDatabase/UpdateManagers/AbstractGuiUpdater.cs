@@ -3,6 +3,7 @@ using System.Data.Common;
 using Common;
 using Microsoft.Practices.Composite.Events;
 using ToolControlDatabase.ChangeLogging;
+using ToolControlGUI;
 using ToolControlSystem.Enums;
 
 namespace ToolControlDatabase.UpdateManagers
@@ -10,8 +11,8 @@ namespace ToolControlDatabase.UpdateManagers
     /// <summary>
     /// A change made on the device: <see cref="ManageUpdate"/> applies it to the database through
     /// the <see cref="IDbUpdateManager"/> the subclass gives, then tells the rest of the program
-    /// (screens, the service connection) through the event aggregator. Sending it straight to the
-    /// service is a separate step, <see cref="SendUpdateToService"/>.
+    /// (screens, the service connection) through the event aggregator; the service connection
+    /// sends it on from the pending-update queue.
     /// </summary>
     public abstract class AbstractGuiUpdater
     {
@@ -42,6 +43,10 @@ namespace ToolControlDatabase.UpdateManagers
                 Log.Write(ex);
             }
         }
+
+        //---------------------------------------------------------------------------------------------
+        /// <summary>Sends the change to the service directly, for the kinds of change that support it.</summary>
+        protected abstract void InternalUpdateToService(IDisplayManagerInfo info);
 
         //---------------------------------------------------------------------------------------------
         /// <summary>Tells the program about the change once it is in the database.</summary>

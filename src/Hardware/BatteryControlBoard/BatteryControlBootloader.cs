@@ -6,7 +6,6 @@ using ToolControlHardware.Communication.Commands;
 using ToolControlSystem.Enums;
 using ToolControlSystem;
 using ToolControlDevice.Hardware.Commands;
-using ToolControlDevice.Hardware.Utilities;
 using ToolControlOperations.FileTransfer;
 using ToolControlSystem.Wcf;
 

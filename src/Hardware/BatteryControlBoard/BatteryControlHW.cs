@@ -2,7 +2,6 @@ using System.Diagnostics.Eventing.Reader;
 
 using ToolControlDevice.Hardware.BatteryStatus;
 using ToolControlDevice.Hardware.Commands;
-using ToolControlDevice.Hardware.Utilities;
 using Common;
 using ToolControlSystem;
 using ToolControlSystem.Enums;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using ToolControlHardware.Communication.Commands;
-using ToolControlDevice.Hardware.Utilities;
 using Common;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;

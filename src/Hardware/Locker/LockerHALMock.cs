@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using ThingMagic.Gen2;
 using Common;
-using ToolControlDevice.Enums;
 using ToolControlDevice.Hardware.BatteryControlBoard;
 using ToolControlDevice.Hardware.BatteryStatus;
 using ToolControlDevice.Hardware.Commands;

@@ -21,7 +21,6 @@ using ToolControlDevice.Hardware.Toolbox.ToolDetectionMonitor;
 using ToolControlDevice.Login;
 using ToolControlDevice.OverlayControls;
 using ToolControlDevice.StateManagers;
-using ToolControlDevice.StateManagers.NetworkConnectionManager;
 using ToolControlGUI;
 using ToolControlGUI.Shared;
 using ToolControlGUI.Shared.Devices;

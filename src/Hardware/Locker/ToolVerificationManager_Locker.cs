@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using ToolControlDatabase.DisplayClasses;
 using ToolControlDatabase.Getters;
-using ToolControlDevice.Hardware.Locker.ToolInventory;
 using ToolControlDevice.Hardware.Locker.UserControls;
 using ToolControlGUI;
 using ToolControlGUI.Shared;
@@ -13,7 +12,6 @@ using ToolControlGUI.Tools.Verifications;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
-using Error = ToolControlDevice.Errors.Error;
 using LocalizedText = ToolControlSystem.LocalizedText;
 
 namespace ToolControlDevice.Hardware.Locker

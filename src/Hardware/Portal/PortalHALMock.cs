@@ -14,7 +14,6 @@ using System.Windows.Media.Imaging;
 using ToolControlDatabase;
 using ToolControlDatabase.DisplayClasses;
 using ToolControlDatabase.Getters;
-using ToolControlDevice.Hardware.Auth;
 using ToolControlDevice.Hardware.Commands;
 using ToolControlDevice.Hardware.Interfaces;
 using ToolControlDevice.Hardware.PortalControlBoard;

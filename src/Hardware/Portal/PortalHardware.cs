@@ -14,7 +14,6 @@ using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.LocalizedText;
 using ToolControlSystem.Wcf;
-using IDeviceInfo = ToolControlSystem.IDeviceInfo;
 
 namespace ToolControlDevice.Hardware.Portal
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using ToolControlDatabase.DisplayClasses;
-using ToolControlDevice.Order;
 using ToolControlGUI;
 using ToolControlGUI.Employees;
 using ToolControlGUI.Tools;

@@ -5,7 +5,6 @@ using ToolControlDevice.Hardware.BatteryControlBoard;
 using ToolControlDevice.Hardware.BatteryStatus;
 using ToolControlDevice.Hardware.CameraBoard;
 using ToolControlDevice.Hardware.Commands;
-using ToolControlDevice.Hardware.Communication;
 using ToolControlDevice.Hardware.DrawerState;
 using ToolControlDevice.Hardware.Interfaces;
 using ToolControlDevice.Hardware.LockBoard;

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Common;
 using ToolControlGUI;
 using ToolControlOperations;
-using ToolControlDevice.Hardware.BatteryClient;
 using ToolControlDevice.Hardware.BatteryControlBoard;
 using ToolControlDevice.Hardware.BatteryStatus;
 using ToolControlDevice.Hardware.CameraBoard;

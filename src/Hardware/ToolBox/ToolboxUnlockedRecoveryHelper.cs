@@ -1,6 +1,5 @@
 using System;
 using ToolControlDevice.Hardware.Commands;
-using ToolControlDevice.Hardware.Toolbox.Events;
 using ToolControlGUI;
 using ToolControlGUI.Shared;
 using ToolControlHardware.Communication.Commands;

@@ -5,7 +5,6 @@ using System.Windows;
 using ToolBoxLift;
 using ToolControlDevice.Hardware.Commands;
 using ToolControlDevice.Hardware.Interfaces;
-using ToolControlDevice.Hardware.Scale;
 using ToolControlDevice.Hardware.ToolKiosk.UserControls;
 using ToolControlDevice.OverlayControls;
 using ToolControlGUI;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.Common;
 using Common;
 using ToolControlDatabase;
-using ToolControlDatabase.Query;
 using ToolControlDatabase.Update;
 using ToolControlDevice.OverlayControls;
 using ToolControlGUI.Shared;

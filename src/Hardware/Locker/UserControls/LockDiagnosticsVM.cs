@@ -5,7 +5,6 @@ using ToolControlGUI;
 using ToolControlGUI.Shared;
 using ToolControlGUI.Diagnostics;
 using System.Windows.Input;
-using ToolControlDatabase.Query;
 using static ToolControlDevice.Events;
 using ToolControlDevice.Hardware.Commands;
 using ToolControlDevice.Hardware.DoorStatus;

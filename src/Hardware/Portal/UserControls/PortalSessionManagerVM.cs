@@ -19,7 +19,6 @@ using ToolControlGUI.ToolCrib;
 using ToolControlDevice.StateManagers;
 using System.Xml.Linq;
 using ToolControlGUI.Printer;
-using ToolControlDevice.ErrorHandlers;
 
 namespace ToolControlDevice.Hardware.Portal.UserControls
 {

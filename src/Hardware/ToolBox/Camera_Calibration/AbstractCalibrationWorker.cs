@@ -8,7 +8,6 @@ using ToolControlDevice.Hardware.Commands;
 using ToolControlDevice.Hardware.Interfaces;
 using ToolControlDevice.Hardware.Toolbox.Camera_Calibration;
 using ToolControlDevice;
-using ToolControlDevice.Operations;
 using ToolControlGUI;
 using ToolControlGUI.Shared;
 using ToolControlDatabase;

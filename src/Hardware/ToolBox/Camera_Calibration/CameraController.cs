@@ -5,7 +5,6 @@ using System.Windows.Input;
 
 using Common;
 
-using ToolControlDevice.Hardware.CameraBoard.CameraCalibrationData;
 using ToolControlDevice.Hardware.Commands;
 
 using ToolControlGUI;

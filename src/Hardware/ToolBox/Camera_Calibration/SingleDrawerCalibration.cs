@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using ToolControlDevice.Hardware.Toolbox.Camera_Calibration;
-using ToolControlGUI.ScreenManagement;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.LocalizedText;

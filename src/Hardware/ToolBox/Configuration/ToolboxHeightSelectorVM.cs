@@ -6,7 +6,6 @@ using ToolControlSystem;
 
 using ToolControlSystem.Enums;
 using ToolControlSystem.LocalizedText;
-using EThreadContext = ToolControlSystem.Enums.ThreadContext;
 namespace ToolControlDevice.Hardware.Toolbox.Configuration
 {
     /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ToolControlDevice.Hardware.Interfaces;
-using ToolControlDevice.Hardware.Peripherals.Camera;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 

@@ -5,7 +5,6 @@ using Common;
 using ToolControlDevice.Hardware;
 using ToolControlDevice.Hardware.Commands;
 using ToolControlDevice.Hardware.Interfaces;
-using ToolControlDevice.Hardware.Peripherals.Camera;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ToolControlDevice.Hardware.Toolbox.PickTool;
 using ToolControlSystem.Wcf;
 using ToolControlOperations.FoamFiles;
 using ToolControlDatabase.Getters;

@@ -5,7 +5,6 @@ using ToolControlGUI;
 using ToolControlGUI.Shared;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
-using ThreadContext = ToolControlSystem.Enums.ThreadContext;
 using ToolControlHardware.Communication.Commands;
 using System.Linq;
 using ToolControlDevice.Hardware.CameraBoard;

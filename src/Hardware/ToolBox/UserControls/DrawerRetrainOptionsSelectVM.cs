@@ -9,7 +9,6 @@ using ToolControlGUI.Shared;
 using ToolControlSystem.LocalizedText;
 using ToolControlSystem;
 using ToolControlDevice.Hardware.CameraBoard;
-using ToolControlDevice.OverlayControls.CameraCalTraining;
 using ToolControlDatabase.Update;
 using static ToolControlDevice.Hardware.Toolbox.UserControls.DrawerRetrainSelectorMenuVM;
 

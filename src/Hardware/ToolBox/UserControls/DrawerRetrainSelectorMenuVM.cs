@@ -11,7 +11,6 @@ using ToolControlGUI;
 using ToolControlGUI.Shared;
 using static ToolControlDevice.Hardware.Toolbox.UserControls.DrawerSetupMenuVM;
 using static ToolControlDevice.Hardware.Toolbox.UserControls.DrawerSetupMenuVM.DrawerSetup;
-using ToolControlDevice.OverlayControls.CameraCalTraining;
 
 namespace ToolControlDevice.Hardware.Toolbox.UserControls
 {

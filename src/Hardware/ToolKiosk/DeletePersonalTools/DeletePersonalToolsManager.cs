@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Common;
 using ToolControlDatabase.DisplayClasses;
-using ToolControlDevice.Hardware.WorkFlow;
 using ToolControlGUI;
 using ToolControlGUI.PersonalTools;
 using ToolControlGUI.ServiceInterface;

@@ -12,8 +12,6 @@ using ToolControlSystem.LocalizedText;
 using ToolControlSystem.Wcf;
 using System.Threading.Tasks;
 using ToolControlDevice.Hardware.ToolKiosk.FxLocker;
-using ToolControlDevice.Hardware.ToolKiosk.Pickup.Threads;
-using ToolControlDevice.Hardware.ToolKiosk.ToolReturn;
 using ToolControlGUI.Printer;
 using ToolControlGUI.ServiceInterface;
 using ToolControlDatabase.DisplayClasses;

@@ -20,8 +20,6 @@ using ToolControlGUI.ServiceInterface;
 using ToolControlGUI.Shared;
 using ToolControlGUI.Shared.SelectorLists;
 using ToolControlGUI.Tools.InProcess;
-using ToolControlGUI.TrackingBags;
-using ToolControlGUI.Utilities;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Interfaces;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using Common;
-using ToolControlDevice.Hardware.CameraBoard.CameraCalibrationData;
 using ToolControlDevice.Hardware.Commands;
 using ToolControlDevice.Hardware.Interfaces;
 using ToolControlGUI;
