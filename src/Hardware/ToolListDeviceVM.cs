@@ -17,7 +17,7 @@ using ToolControlDatabase.DisplayClasses;
 
 using ToolControlDevice.Login;
 using ToolControlDevice.Hardware.Locker;
-using ToolControlDevice.Hardware.Toolbox.ToolDetectionMonitor;
+using static ToolControlDevice.Hardware.Toolbox.ToolDetectionMonitor;
 
 namespace ToolControlDevice.Hardware
 {

@@ -14,7 +14,7 @@ namespace ToolControlDevice.OverlayControls
     using System.Data.Common;
     using System.Transactions;
     using Common;
-    using Events;
+    using static ToolControlDevice.Events;
     using ToolControlDatabase;
     using ToolControlDatabase.ChangeLogging;
     using ToolControlDatabase.Getters;

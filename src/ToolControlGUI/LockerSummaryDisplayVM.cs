@@ -14,6 +14,8 @@ using Common.Timers;
 using ToolControlDatabase;
 using ToolControlDatabase.DisplayClasses;
 using ToolControlDatabase.Getters;
+using ToolControlDevice;
+using ToolControlDevice.Hardware.Locker;
 using ToolControlGUI.Shared;
 using ToolControlGUI.Tools;
 using ToolControlSystem;

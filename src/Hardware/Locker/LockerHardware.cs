@@ -17,7 +17,7 @@ using ToolControlDevice.Hardware.DoorStatus;
 using ToolControlDevice.Hardware.Interfaces;
 using ToolControlDevice.Hardware.Locker.UserControls;
 using ToolControlDevice.Hardware.RfidReaders;
-using ToolControlDevice.Hardware.Toolbox.ToolDetectionMonitor;
+using static ToolControlDevice.Hardware.Toolbox.ToolDetectionMonitor;
 using ToolControlDevice.Login;
 using ToolControlDevice.OverlayControls;
 using ToolControlDevice.StateManagers;

@@ -1,7 +1,7 @@
 namespace ToolControlDevice.Hardware.ToolKiosk
 {
     using Common;
-    using Events;
+    using static ToolControlDevice.Events;
     using Microsoft.Practices.Composite.Presentation.Events;
     using Commands;
     using CommandsDralaNix;

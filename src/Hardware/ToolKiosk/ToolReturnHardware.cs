@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Common;
 using System.Windows;
-using ToolBoxLift;
 using ToolControlDevice.Hardware.Commands;
 using ToolControlDevice.Hardware.Interfaces;
 using ToolControlDevice.Hardware.ToolKiosk.UserControls;

@@ -15,7 +15,7 @@ namespace ToolControlDevice.Hardware.Toolbox.DrawerTraining
     using ToolControlDatabase.Update;
     using ToolControlDevice.Hardware.CameraBoard;
     using ToolControlDevice.Hardware.DrawerState;
-    using ToolControlDevice.Events;
+    using static ToolControlDevice.Events;
     using ToolControlGUI;
     using ToolControlGUI.OpticalToolBox;
     using ToolControlGUI.Shared;
@@ -29,7 +29,7 @@ namespace ToolControlDevice.Hardware.Toolbox.DrawerTraining
     using ToolControlSystem.Interfaces;
     using ToolControlSystem.LocalizedText;
     using ToolControlSystem.Wcf;
-    using UserDefinedFields;
+    using ToolControlDatabase.UserDefinedFields;
 
     [System.ComponentModel.DesignerCategory("Code")]
     public class SignatureTrainerBGW : BackgroundWorker
