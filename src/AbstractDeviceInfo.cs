@@ -355,7 +355,7 @@ namespace ToolControlDevice
          if(mCurrentShutdownHandler == null)
          {
             // LogShutdown with no active handler does nothing.
-            if (requestInfo.ShutdownMode == ShutdownTypes.LogShutdown) return;
+            if (requestInfo.ShutdownMode == ShutdownTypes.LogShutdown || requestInfo.ShutdownMode == ShutdownTypes.BatteryCanceled) return;
 
             if (requestInfo.ShutdownMode == ShutdownTypes.SoftwareUpdate && Debugger.IsAttached)
             {

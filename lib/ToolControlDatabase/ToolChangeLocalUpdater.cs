@@ -142,9 +142,11 @@ namespace ToolControlDatabase
                     }
                 }
 
-                if (update.IssuedToolChange != null && ApplyIssue(connection, toolId, update.IssuedToolChange, time))
+                // The service connection sends the issued tool for ToolMaintenanceUpdate and the
+                // maintenance rows for ToolNonMaintenanceUpdate (as DbSyncerRestore queues them).
+                if (update.IssuedToolChange != null && ApplyIssue(connection, toolId, update.IssuedToolChange, employeeId, time))
                 {
-                    changes.Add(PendingUpdateTypes.ToolNonMaintenanceUpdate);
+                    changes.Add(PendingUpdateTypes.ToolMaintenanceUpdate);
                 }
 
                 if (ApplyStatuses(connection, toolId, employeeId, update.ToolStatusChanges, time))
@@ -160,7 +162,7 @@ namespace ToolControlDatabase
                         maintenance.ToolId = toolId;
                         maintenanceDb.Add(maintenance);
                     }
-                    changes.Add(PendingUpdateTypes.ToolMaintenanceUpdate);
+                    changes.Add(PendingUpdateTypes.ToolNonMaintenanceUpdate);
                     mMaintenanceChangedToolIds.Add(toolId);
                 }
 
@@ -316,7 +318,7 @@ namespace ToolControlDatabase
 
         //---------------------------------------------------------------------------------------------
         /// <summary>Returns, then issues, the quantities of the change; false when nothing changed.</summary>
-        private static bool ApplyIssue(DbConnection connection, int toolId, WcfIssuedToolChange change, DateTime time)
+        private static bool ApplyIssue(DbConnection connection, int toolId, WcfIssuedToolChange change, int employeeId, DateTime time)
         {
             var issuedDb = new IssuedToolDb(connection);
             bool changed = false;
@@ -329,7 +331,8 @@ namespace ToolControlDatabase
                 issuedDb.Add(new WcfIssuedTool
                 {
                     ToolId = toolId,
-                    EmployeeId = change.EmployeeId,
+                    // An issue that names no employee (an RFID scan) goes to the one the change is made by.
+                    EmployeeId = change.EmployeeId > 0 ? change.EmployeeId : employeeId,
                     LocationId = change.LocationId,
                     LoggingToolId = toolId,
                     Quantity = change.QuantityToIssue,

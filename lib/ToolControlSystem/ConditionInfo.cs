@@ -40,6 +40,10 @@ namespace ToolControlSystem
         }
 
         //---------------------------------------------------------------------------------------------
+        /// <summary>The condition in one line for a message on the screen: the details when there are some, else the code.</summary>
+        public string ShortDisplay => string.IsNullOrEmpty(Details) ? Condition.ToString() : Details;
+
+        //---------------------------------------------------------------------------------------------
         public override string ToString() => LogInfo();
     }
 }

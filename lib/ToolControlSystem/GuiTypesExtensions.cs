@@ -78,5 +78,15 @@ namespace ToolControlSystem
 
             return FileTypes.DeviceClientLoadFile;
         }
+
+        //---------------------------------------------------------------------------------------------
+        /// <summary>
+        /// True for the GUI types that run on the appliance's own panel PC, whose touch screen is an
+        /// eGalax one (calibrated with eGalaxTouch's xAuto4PtsCal.exe); a customer's PC has its own.
+        /// </summary>
+        public static bool Has_eGalaxTouchscreen(this GuiTypes guiType)
+        {
+            return guiType.DoesGuiTypeSoftwareControlOS();
+        }
     }
 }

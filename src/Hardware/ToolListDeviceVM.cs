@@ -64,10 +64,10 @@ namespace ToolControlDevice.Hardware
             // The command can only run while an employee is logged in; the base class checks the
             // admin-only rule stated in the summary.
             EditInstanceStatusCommand = new AdvancedCommand(
-                bailSource : mInfo.ErrorHandlerFactory,
-                location : ConditionLocations.ToolListVM_EditInstanceStatusCommandExecute,
+                errorHandlerFactory : mInfo.ErrorHandlerFactory,
+                condition : ConditionLocations.ToolListVM_EditInstanceStatusCommandExecute,
                 handlerType: HandlerType.Default,
-                exceptionExpected : true)
+                updateDeviceOperatingMode : true)
             {
                 CanExecuteDelegate =
                 (object x) =>

@@ -28,8 +28,8 @@ namespace ToolControlDevice.Hardware
 
         protected override void LaunchEditInstanceOverlay()
         {
-            new CommitToolOverlayVM(mDeviceInfo, SessionEmployee, FilteredView, showTurnOffCheckout: false, adminMode: false,
-                toolChangeManager: new DeviceToolChangeVM(mDeviceInfo, true)).Launch();
+            new CommitToolOverlayVM(mDeviceInfo, SessionEmployee, FilteredView, specialUserCommandsExpected: false, deviceStatusOnly: false,
+                toolChangeVM: new DeviceToolChangeVM(mDeviceInfo, true)).Launch();
         }
 
         protected override void EditInstanceStatusCommandExecute(object selectedItem)

@@ -12,6 +12,7 @@ using ToolControlOperations.FileTransfer;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.LocalizedText;
+using SecurityRoles = ToolControlSystem.Enums.Permissions;
 
 namespace ToolControlDevice.ITNetworking
 {
@@ -38,7 +39,7 @@ namespace ToolControlDevice.ITNetworking
             {
                 mMenuOptionsCollection.Add(new MainMenuItem(GUIStrings.NetworkSetup, SecurityRoles.SystemAdmin, () => { new NetworkSetupMenuVM(info).Launch(); }, ConditionLocations.___0332_CouldntOpenSubMenu));
                 mMenuOptionsCollection.Add(new MainMenuItem(GUIStrings.HardDriveCacheSettings,
-                    SecurityRoles.SystemAdmin, () => { HardDriveCacheDiagnostics.CheckAndRepairCache(info, allowToolToCantinue: true, allowToolToRepair: true); }, ConditionLocations.___1546_DisplayHardDriveCacheSettingDiagnostics));
+                    SecurityRoles.SystemAdmin, () => { HardDriveCacheDiagnostics.CheckAndRepairCache(info, showMessageForNoAction: true, suppressSimulatorRepair: false); }, ConditionLocations.___1546_DisplayHardDriveCacheSettingDiagnostics));
             }
 
             mMenuOptionsCollection.Add(OverlayControls.MainMenuItemFactory.CreateDateTimeItem());

@@ -43,7 +43,7 @@ namespace ToolControlDevice.Login
                 }
                 // Permissions are combined for this employee at this device's location, and only
                 // UnlockDevice decides the outcome.
-                if (!new ProfileDb(dbConn).GetEmployeeCombinedPermissions(employee.Id, mInfo.DeviceLocation.Id)[PermissionName.UnlockDevice])
+                if (!new ProfileDb(dbConn).GetEmployeeCombinedPermissions(employee.Id, mInfo.DeviceLocation.Id)[(int)Permissions.UnlockDevice])
                 {
                     Log.Write(string.Format("Employee {0} ({1}) did not have permission to access the device",
                         employee.Id, employee.DisplayName));

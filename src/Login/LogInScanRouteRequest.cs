@@ -23,7 +23,7 @@ namespace ToolControlDevice.Login
         /// <param name="id">An id associated with the instigator of the scan route request</param>
         /// <param name="description">Description for this request, should be unique for a given id</param>
         /// <param name="callback">The callback to execute when the next scan received is received.  Should be null for cancel requests</param>
-        public LogInScanRouteRequest(bool isSubscribing, string id, string description, Action<UserScanData> callback)
+        public LogInScanRouteRequest(bool isSubscribing, string id, string description, Action<UserScanData> callback = null)
         {
             IsSubscribing = isSubscribing;
             SubscriberId = id;

@@ -33,7 +33,7 @@ namespace ToolControlDevice.Login
         {
             // The lockout check is skipped, and the step passes, when the device is not in a tool
             // crib, the lockout mode is Off, or the employee holds the delegation privilege.
-            if (mInfo.DeviceLocation.LocationType != LocationTypes.ToolCrib || mInfo.DeviceConfig.IssuedToolLockOut == IssuedToolLockOutMode.Off || mLoginPermissions[Privilege.O_IssuedToolLockOutDelegation])
+            if (mInfo.DeviceLocation.LocationType != LocationTypes.ToolCrib || mInfo.DeviceConfig.IssuedToolLockOut == IssuedToolLockOutMode.Off || mLoginPermissions[(int)Permissions.O_IssuedToolLockOutDelegation])
                {
 				AdvanceLogInProcess(ConditionCodes.Success);
 				return;
@@ -135,7 +135,7 @@ namespace ToolControlDevice.Login
 		//***  Example code for access level authentication after issued tool lockout check has passed.
 		protected override void BiometricCheck()
 		{
-		    if (! mLoginPermissions[Privilege.O_BiometricAccess])
+		    if (! mLoginPermissions[(int)Permissions.O_BiometricAccess])
             {
                 mInfo.EventManager.GetEvent<SoundRequestEvent>().Publish(new SoundInfo(SoundFiles.Warning, "Biometrics is not implemented"));
                 AdvanceLogInProcess(ConditionCodes.Cancelled);
@@ -158,7 +158,7 @@ namespace ToolControlDevice.Login
 		protected override string GetBannerText()
 		{
 			//Get Banner Text from server
-			ServiceParameters serviceParameters;
+			WcfServiceParameters serviceParameters;
 			using (DbConnection connection = DalFactory.GetDbConnection(mInfo.DbConnectionString))
 			{
 				connection.Open();

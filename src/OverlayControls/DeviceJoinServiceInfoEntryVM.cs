@@ -53,14 +53,14 @@ public class DeviceJoinServiceInfoEntryVM : AbstractOverlayVM
     {
         if (useBadge)
         {
-            mJoinServiceInfo.CredentialType = CredentialAuthenticationType.Badge;
+            mJoinServiceInfo.CredentialType = (int)CredentialAuthenticationType.Badge;
             mJoinServiceInfo.UserNameCredential = null;
             mJoinServiceInfo.HashedUserLogin = null;
             PromptUserForBadgeScan();
         }
         else
         {
-            mJoinServiceInfo.CredentialType = CredentialAuthenticationType.UserLogin;
+            mJoinServiceInfo.CredentialType = (int)CredentialAuthenticationType.UserLogin;
             mJoinServiceInfo.BadgeCredential = null;
             PromptUserForUserName();
         }

@@ -112,7 +112,7 @@ namespace ToolControlDevice.OverlayControls
         protected override bool SettingsCommandCanExecute()
         {
             return !ProcessActive && !Successful &&
-                (mLaunchedAtStartup || mDeviceInfo.CurrentEmployeePermissionsAtDevice[RoleCapabilitiesTypes.NetworkAdministration]);
+                (mLaunchedAtStartup || mDeviceInfo.CurrentEmployeePermissionsAtDevice[(int)Permissions.NetworkAdministration]);
         }
 
         protected override void SettingsCommandExecute()

@@ -66,6 +66,14 @@ namespace ToolControlDevice.ServiceInterface
                 case FileTypes.ToolControlServiceHttpsServerLogFile:
                 case FileTypes.ToolControlServicePowerSourceLogFile:
                 case FileTypes.ToolControlServiceCathodeFile:
+                case FileTypes.DeviceKey:
+                case FileTypes.DrawerFoam:
+                case FileTypes.ftFoam:
+                case FileTypes.ftFoamOriginal:
+                case FileTypes.AlignedFoamFile:
+                case FileTypes.DrawerImage:
+                case FileTypes.ToolboxTrainingImage:
+                case FileTypes.ToolKioskHwPreferences:
                 {
                     string destPath = new FileTypesLocator(request).FullPath;
                     PullFromService(request, proxy, destPath);
@@ -122,6 +130,13 @@ namespace ToolControlDevice.ServiceInterface
                 case FileTypes.ServiceInformationLogFile:
                 case FileTypes.ToolControlServicePowerSourceLogFile:
                 case FileTypes.DeviceConfigLogFile:
+                case FileTypes.DrawerFoam:
+                case FileTypes.ftFoam:
+                case FileTypes.ftFoamOriginal:
+                case FileTypes.AlignedFoamFile:
+                case FileTypes.DrawerImage:
+                case FileTypes.ToolboxTrainingImage:
+                case FileTypes.ToolKioskHwPreferences:
                     // These log files are sent uncompressed from their standard location.
                     SendUnzippedToStreamService(request, proxy);
                     return null;
@@ -222,6 +237,9 @@ namespace ToolControlDevice.ServiceInterface
                     return null;
                 }
                 case FileTypes.DeviceProductsFileUpload:
+                case FileTypes.ArchiveImages:
+                case FileTypes.View:
+                case FileTypes.EmployeeSignature:
                 {
                     var locator = new FileTypesLocator(request);
                     SendUnzippedToStreamService(request, locator.FullPath, proxy);

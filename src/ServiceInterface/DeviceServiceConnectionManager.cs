@@ -30,6 +30,7 @@ using ToolControlSystem.LocalizedText;
 using ToolControlSystem.Wcf;
 using ToolControlGUI.Shared.Devices;
 using Update = ToolControlDatabase.Update;
+using static ToolControlDevice.Events;
 
 namespace ToolControlDevice.ServiceInterface
 {
@@ -803,7 +804,7 @@ namespace ToolControlDevice.ServiceInterface
                             var parameterDb = new Update.DeviceParametersDb(dbConnection);
                             // Only parameters marked as backed up are sent, as a single list.
                             var backedUpParameters =
-                                ((ParameterNamesDevice[])Enum.GetValues(typeof(ParameterNamesDevice))).Where(pn => pn.IsBackedUp())
+                                ((ParameterNamesDevice[])Enum.GetValues(typeof(ParameterNamesDevice))).Distinct().Where(pn => pn.IsBackedUp())
                                                                                                       .Select(pn =>
                                                                                                        parameterDb.Get(pn))
                                                                                                       .ToList();

@@ -397,7 +397,7 @@ namespace ToolControlDevice.StateManagers
             {
                 // The restart is requested for the stored pending version, which may be newer than
                 // the one first shown in the prompt.
-                mMediator.EventManager.GetEvent<ShutdownRequestEvent>().Publish(new ShutdownRequestInfo(ShutdownTypes.Restart, "Device software update", mSoftwareUpdatePending, false, null));
+                mMediator.EventManager.GetEvent<ShutdownRequestEvent>().Publish(new ShutdownRequestInfo(ShutdownTypes.SoftwareUpdate, "Device software update", mSoftwareUpdatePending, false, null));
             }
         }
 
@@ -447,7 +447,7 @@ namespace ToolControlDevice.StateManagers
                 {
                     conn.Open();
                     permissions = new ProfileDb(conn)
-                        .GetEmployeeCombinedPermissions(logInData.Employee?.Id ?? -1, mMediator.Device.DeviceLocationId /*effectively nothing if employee == null*/);
+                        .GetEmployeeCombinedPermissions(logInData.Employee?.Id ?? -1, mMediator.Device.InventoryLocationId /*effectively nothing if employee == null*/);
                     if (!logInData.HardwareBypassed)
                     {
                         //Reset the device Lock setting in the Device and in the DB (closing the drawer with a new checkout should re-Lock automatically)

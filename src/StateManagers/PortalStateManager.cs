@@ -58,7 +58,7 @@ namespace ToolControlDevice.StateManagers
 				LightBeamSwitchIsBroken = false
 			};
 
-			DeviceStatus = new DeviceStatusVM( mediator, expression: () => true, heading: Enums.ConditionLocations.Device );
+			DeviceStatus = new DeviceStatusVM( mediator, commandCanExecuteDelegate: () => true, conditionLocation: Enums.ConditionLocations.Device );
 			mCameraTriggerEvents = Enums.PortalImageTriggerEvents.FrontDoorOpened |
 				Enums.PortalImageTriggerEvents.FrontDoorClosed |
 				Enums.PortalImageTriggerEvents.RfidBurstScan |
@@ -85,7 +85,7 @@ namespace ToolControlDevice.StateManagers
 			if ( mDbAvailable )
 			{
 				mLoginChecker = new LogInPermissionCheckerPortal( mMediator );
-				ToolListManager = new ToolListDeviceVM( mediator: mMediator );
+				ToolListManager = new ToolListDeviceVM( info: mMediator );
 			}
 		}
 
@@ -447,7 +447,7 @@ namespace ToolControlDevice.StateManagers
 							if ( mPreviousPortalSwitchStates!.FrontDoorSwitchIsOpen )
 							{
 								Log.Write( "Front door is still open, not starting terminal session" );
-								mMediator.EventManager.GetEvent<SoundRequestEvent>().Publish( new SoundInfo( customMessage: GUIStrings.CloseDoor ) );
+								mMediator.EventManager.GetEvent<SoundRequestEvent>().Publish( new SoundInfo( Enums.SoundFiles.NoFile, GUIStrings.CloseDoor ) );
 							}
 							else if ( mCurrentState == PortalStates.Idle || mCurrentState == PortalStates.FrontDoorUnlocked )
 							{
@@ -725,7 +725,7 @@ namespace ToolControlDevice.StateManagers
 					// The same second-trimmed time names the saved image and goes into the log
 					// entry, so the two can be matched.
 					DateTime occurredAt = DateTimeTrimmer.TrimToSeconds( DateTime.UtcNow );
-					PortalImageSaver.SaveImage( img, mMediator, occurredAt, jpgQuality: 75, title: imageTitle );
+					PortalImageSaver.SaveImage( img, mMediator, occurredAt, imageQuality: 75, title: imageTitle );
 					mMediator.SaveEventLogToDatabase( AccessLogBuilder.SecurityImageTaken( mMediator.EventInfo, occurredAt, triggerEvent, imageTitle! ) );
 				} );
 			}

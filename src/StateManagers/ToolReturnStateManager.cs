@@ -86,7 +86,7 @@ namespace ToolControlDevice.StateManagers
         private Action<ConditionCodes> mStartDiagnosticsCallback;
 
         public ToolReturnStateManager(IMediator mediator, WcfDeviceParameters deviceParameters) :
-            base(mediator, deviceParameters, initHardwareImmediately: true)
+            base(mediator, deviceParameters, dbAvailable: true)
         {
             mDeviceParameters = deviceParameters;
             mWaitingForCourierColorBrush = (SolidColorBrush)
@@ -120,7 +120,7 @@ namespace ToolControlDevice.StateManagers
         private void OnTipProcessTransition(bool isComplete)
         {
             Log.Write("Tip process " + (isComplete ? "COMPLETE" : "STARTED"));
-            mAutoLogoutMonitor.DrawerStateChanged(new DrawerState.DrawerStateChangeData(
+            mAutoLogoutMonitor.DrawerStateChanged(new Hardware.DrawerState.DrawerStateChangeData(
                 1,
                 !isComplete,
                 true));
@@ -212,7 +212,7 @@ namespace ToolControlDevice.StateManagers
             FxLocContentVM = new FxLockerVM(
                 mMediator,
                 mDeviceParameters?.ToolReturnSetup?.ModuleItems,
-                optLegendItems: new List<LegendItem>
+                legendItems: new List<LegendItem>
                 {
                     mWaitingForCourierLegendItem,
                     mWaitingForEmployeeLegendItem
@@ -309,9 +309,9 @@ namespace ToolControlDevice.StateManagers
                                 // another login while this one runs.
                                 mMediator.EventManager.GetEvent<Events.LogInScanRouteRequestEvent>()
                                     .Publish(new LogInScanRouteRequest(
-                                        disableScanner: true,
-                                        logInType: "logged in",
-                                        calledFrom: "ToolReturnStateManager"));
+                                        isSubscribing: true,
+                                        id: "logged in",
+                                        description: "ToolReturnStateManager"));
 
                                 CurrentState = ToolReturnStates.LoggingIn;
                                 new LogInStateManagerDb(mMediator, HardwareInterface)
@@ -387,9 +387,9 @@ namespace ToolControlDevice.StateManagers
                             {
                                 mMediator.EventManager.GetEvent<Events.LogInScanRouteRequestEvent>()
                                     .Publish(new LogInScanRouteRequest(
-                                        disableScanner: false,
-                                        logInType: "logged in",
-                                        calledFrom: "ToolReturnStateManager"));
+                                        isSubscribing: false,
+                                        id: "logged in",
+                                        description: "ToolReturnStateManager"));
 
                                 CurrentState = ToolReturnStates.Idle;
                                 UserInstructions = GUIStrings.LoginScanEmployeeBadge;
@@ -490,7 +490,7 @@ namespace ToolControlDevice.StateManagers
                 Log.Write(e);
             }
 
-            CompleteSession(DateTime.UtcNow);
+            CompleteSession(DateTime.UtcNow, true);
             StateChangeRequest(ToolReturnStates.Idle);
         }
 

@@ -99,9 +99,9 @@ namespace ToolControlDevice.StateManagers
         {
             mMediator.EventManager.GetEvent<Events.LogInStartEvent>().Unsubscribe(OnLogInRequested);
             // The cast assumes the hardware is a ToolboxHardware; any other type throws here.
-            if (((ToolboxHardware)(((IMediatorStateManager)this).HardwareInterface)).HardwareLayer.DrawerStateChangeProvider != null)
+            if (((ToolboxHardware)(((IStateManager)this).HardwareInterface)).HardwareLayer.DrawerStateChangeProvider != null)
             {
-                ((ToolboxHardware)(((IMediatorStateManager)this).HardwareInterface)).HardwareLayer.DrawerStateChangeProvider.DrawerStateChangedEvent -= mAutoLogoutMonitor.DrawerStateChanged;
+                ((ToolboxHardware)(((IStateManager)this).HardwareInterface)).HardwareLayer.DrawerStateChangeProvider.DrawerStateChangedEvent -= mAutoLogoutMonitor.DrawerStateChanged;
             }
             mMediator.EventManager.GetEvent<Events.SpontaneousUnlockedEvent>().Unsubscribe(OnSpontaneousUnlockedEvent);
             (HardwareMonitor as DrawerStateMonitor)?.Dispose();

@@ -82,7 +82,7 @@ namespace ToolControlDevice.ToolCrib
             }
 
             var permissions = new ProfileDb(dbConnection).GetEmployeeCombinedPermissions(employee.Id, info.DeviceLocation.Id);
-            if (permissions[(int)SecurityProfilePermissions.ToolCrib_ValidCredential_Hardcoded])
+            if (permissions[(int)Permissions.ToolCrib_ValidCredential_Hardcoded])
             {
                 Log.Write($"Valid user badge scan ... logout current user and login the new user");
                 // Stored before logging out so ExitCallbackInvoke can pass it on. It stays null

@@ -2,6 +2,8 @@
 // reader library, which no package registry serves. Written only from how this program calls them:
 // LockerHALMock.cs imports `ThingMagic.Gen2` as a namespace and names Session.S1, Tari.TARI_25US,
 // LinkFrequency.LINK250KHZ, TagEncoding.M4 and Target.A unqualified, so here Gen2 is a namespace.
+// The Q algorithms (DynamicQ, StaticQ) are what the locker's reader wrapper
+// (src/Hardware/RfidReaders/ThingMagicReader/ThingMagicTagReader.cs) sets.
 // Where a name states a number, the value is that number.
 
 namespace ThingMagic.Gen2
@@ -49,5 +51,37 @@ namespace ThingMagic.Gen2
     {
         /// <summary>Tags whose inventoried flag is A.</summary>
         A = 0,
+    }
+
+    /// <summary>
+    /// The Gen2 Q algorithm: how the reader sizes the tags' reply slots.
+    /// </summary>
+    public abstract class Q
+    {
+    }
+
+    /// <summary>
+    /// The reader adapts Q to the number of tags answering.
+    /// </summary>
+    public class DynamicQ : Q
+    {
+        public override string ToString() => "DynamicQ";
+    }
+
+    /// <summary>
+    /// A fixed Q: 2^Q reply slots per round.
+    /// </summary>
+    public class StaticQ : Q
+    {
+        /// <summary>Makes the fixed Q (0 to 15).</summary>
+        public StaticQ(byte initialQ)
+        {
+            InitialQ = initialQ;
+        }
+
+        /// <summary>The Q value.</summary>
+        public byte InitialQ { get; }
+
+        public override string ToString() => "StaticQ(" + InitialQ + ")";
     }
 }

@@ -42,8 +42,13 @@ namespace ToolControlDatabase.DisplayClasses
         /// <param name="udfCache">The user-defined fields, for the tool field titles.</param>
         public ToolDisplayCache(DbConnection connection, IUserDefinedFieldCacheProvider udfCache)
         {
-            List<WcfStatusType> statusTypes = ToolDbValues.Query(connection, "SELECT ID, Name FROM StatusTypes ORDER BY ID",
-                reader => new WcfStatusType { Id = ToolDbValues.GetInt(reader, "ID"), Name = ToolDbValues.GetString(reader, "Name") });
+            List<WcfStatusType> statusTypes = ToolDbValues.Query(connection, "SELECT ID, Name, ReturnClearPrompt FROM StatusTypes ORDER BY ID",
+                reader => new WcfStatusType
+                {
+                    Id = ToolDbValues.GetInt(reader, "ID"),
+                    Name = ToolDbValues.GetString(reader, "Name"),
+                    ReturnClearPrompt = ToolDbValues.GetBool(reader, "ReturnClearPrompt"),
+                });
             mStatusTypes = statusTypes.ToDictionary(s => s.Id);
             StatusTypes = statusTypes;
 

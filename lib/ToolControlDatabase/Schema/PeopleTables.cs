@@ -35,7 +35,7 @@ namespace ToolControlDatabase
             new TableDefinition("AuditTypes_Locations", "AuditTypeID INTEGER", "LocationID INTEGER"),
             new TableDefinition("AuditTypes_MaintenanceTypes", "AuditTypeID INTEGER", "MaintenanceTypeID INTEGER"),
             new TableDefinition("AuditTypes_StatusTypes", "AuditTypeID INTEGER", "StatusTypeID INTEGER"),
-            new TableDefinition("StatusTypes", "ID INTEGER PRIMARY KEY", "Name TEXT"),
+            new TableDefinition("StatusTypes", "ID INTEGER PRIMARY KEY", "Name TEXT", "ReturnClearPrompt INTEGER NOT NULL DEFAULT 0"),
             new TableDefinition("MaintenanceTypes", "ID INTEGER PRIMARY KEY", "Name TEXT"),
 
             new TableDefinition("Shifts", "ID INTEGER PRIMARY KEY"),

@@ -2,10 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ToolControlDatabase.DisplayClasses;
+using ToolControlGUI.Printer;
 using ToolControlSystem.LocalizedText;
 using ToolControlSystem.Wcf;
 
-namespace ToolControlGUI.Printer
+namespace ToolControlGUI
 {
     /// <summary>Makes the summaries shown at the end of the device sessions (see <see cref="SessionSummaryVM"/>).</summary>
     public static class SessionSummaryFactory

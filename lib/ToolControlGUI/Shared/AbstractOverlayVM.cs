@@ -21,8 +21,6 @@ namespace ToolControlGUI.Shared
     {
         private readonly int mClosingSeconds;
         private readonly Action mCancelAction;
-        private readonly Dictionary<INotifyPropertyChanged, PropertyChangedEventHandler> mPropertyChangeHandlers =
-            new Dictionary<INotifyPropertyChanged, PropertyChangedEventHandler>();
         private OneShotTimer mClosingTimer;
         private int mIsFinished;
         private bool mIsChanged;
@@ -145,51 +143,10 @@ namespace ToolControlGUI.Shared
             FinishType = FinishType ?? OverlayFinishTypes.OperationCompleted;
             mClosingTimer?.Dispose();
             mClosingTimer = null;
-            lock (mPropertyChangeHandlers)
-            {
-                foreach (var pair in mPropertyChangeHandlers)
-                {
-                    pair.Key.PropertyChanged -= pair.Value;
-                }
-                mPropertyChangeHandlers.Clear();
-            }
+            RemoveAllPropertyChangeHandlers();
             OverlayManager.For(Info)?.Remove(this);
             ThreadHelper.RefreshCommandCanExecute();
             Interlocked.Exchange(ref Finished, null)?.Invoke(this, EventArgs.Empty);
-        }
-
-        //---------------------------------------------------------------------------------------------
-        /// <summary>Subscribes the handler to the source's property changes until removed or the overlay finishes.</summary>
-        protected void AddPropertyChangeHandler(INotifyPropertyChanged source, PropertyChangedEventHandler handler)
-        {
-            if (source == null || handler == null)
-            {
-                return;
-            }
-            lock (mPropertyChangeHandlers)
-            {
-                RemovePropertyChangeHandler(source);
-                source.PropertyChanged += handler;
-                mPropertyChangeHandlers[source] = handler;
-            }
-        }
-
-        //---------------------------------------------------------------------------------------------
-        /// <summary>Unsubscribes the handler added for the source.</summary>
-        protected void RemovePropertyChangeHandler(INotifyPropertyChanged source)
-        {
-            if (source == null)
-            {
-                return;
-            }
-            lock (mPropertyChangeHandlers)
-            {
-                if (mPropertyChangeHandlers.TryGetValue(source, out PropertyChangedEventHandler handler))
-                {
-                    source.PropertyChanged -= handler;
-                    mPropertyChangeHandlers.Remove(source);
-                }
-            }
         }
 
         //---------------------------------------------------------------------------------------------

@@ -50,7 +50,8 @@ namespace ToolControlOperations.FileTransfer
         //---------------------------------------------------------------------------------------------
         /// <summary>
         /// The request's own file name wins over the kind's fixed name; a kind of file kept once per
-        /// device and index (drawer, camera, …) is named "serial_index" with the kind's extension.
+        /// device and index (drawer, camera, …) is named "serial_index" with the kind's extension
+        /// (a Windows event log export "serial_log", e.g. "T16HA042_System.evtx").
         /// A local file server path replaces the program data folder.
         /// </summary>
         public FileTypesLocator(WcfFileTransferRequest request, string localFileServerPath = null, bool doesNotReplicateUsingKeepouts = true)
@@ -62,7 +63,7 @@ namespace ToolControlOperations.FileTransfer
             else if (fileName != null)
                 FileName = fileName;
             else if (!string.IsNullOrEmpty(request.SerialNumber))
-                FileName = $"{request.SerialNumber}_{request.TypeIndex}{extension}";
+                FileName = $"{request.SerialNumber}_{IndexName(request)}{extension}";
         }
 
         //---------------------------------------------------------------------------------------------
@@ -72,8 +73,34 @@ namespace ToolControlOperations.FileTransfer
         }
 
         //---------------------------------------------------------------------------------------------
+        /// <summary>
+        /// Deletes the files of the folder whose names match <paramref name="searchPattern"/> (e.g.
+        /// "*.xml"), not those of its subfolders; a folder that does not exist holds nothing to delete.
+        /// </summary>
+        public void DeleteFilesInDirectory(string searchPattern)
+        {
+            if (!System.IO.Directory.Exists(Directory))
+            {
+                return;
+            }
+            foreach (string file in System.IO.Directory.GetFiles(Directory, searchPattern, SearchOption.TopDirectoryOnly))
+            {
+                File.Delete(file);
+            }
+        }
+
+        //---------------------------------------------------------------------------------------------
         private static string ProgramDataFolder =>
             ProgramDataFolderOverride ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), PROGRAM_DATA_FOLDER);
+
+        //---------------------------------------------------------------------------------------------
+        /// <summary>The index part of a per-device file name: the log's name for a Windows event log export, else the number.</summary>
+        private static string IndexName(WcfFileTransferRequest request)
+        {
+            return request.Type == FileTypes.DeviceTransactionBackup || request.Type == FileTypes.WindowsEventLogBackup
+                ? ((WindowsEventLogTypes)request.TypeIndex).ToString()
+                : request.TypeIndex.ToString();
+        }
 
         //---------------------------------------------------------------------------------------------
         /// <summary>
@@ -95,6 +122,10 @@ namespace ToolControlOperations.FileTransfer
                 case FileTypes.CameraCalibration: return ("Calibration", null, ".xml");
                 case FileTypes.TcmsLicense: return ("License", "TcmsLicense.lic", null);
                 case FileTypes.DeviceKey: return ("DeviceKey", "DeviceKey.key", null);
+                case FileTypes.DeviceTransactionBackup:
+                case FileTypes.WindowsEventLogBackup:
+                    // The device's transaction backup is its Windows event log export (WindowsEventLogExport).
+                    return (nameof(FileTypes.WindowsEventLogBackup), null, ".evtx");
                 case FileTypes.DrawerImage:
                 case FileTypes.WrongToolImage:
                 case FileTypes.ToolboxTrainingImage:

@@ -506,6 +506,11 @@ namespace ToolControlSystem.Enums
         WhiteStripCamCalDataFailure = 499,
         WhiteStripFinder = 500,
 
+        // Start area: new device setup and the main menu.
+        NewDeviceSetupSerialNumber = 501,
+        MainMenuAudit = 502,
+        MainMenuShutdown = 503,
+
         // Underscore variant of ToolListEditInstance.
         ToolList_EditInstance = ToolListEditInstance
     }

@@ -51,6 +51,10 @@ namespace ToolControlSystem.Enums
         TimedOutWaitingForUserToCloseDoor = 30,
         Timeout_Door_Closed = 31,
         Timeout_No_Door_Open = 32,
-        WrongDoorOpened = 33
+        WrongDoorOpened = 33,
+        // Another operation holds the door.
+        DoorConflicted = 34,
+        // The door was opened with nobody at the kiosk to use it.
+        DoorOpenedWithoutUser = 35
     }
 }

@@ -28,8 +28,24 @@ namespace ToolControlSystem.Enums
         ToolControlChangeFoam = 20,
         ToolCourier = 21,
         ToolDropOff = 22,
+        O_IssuedToolLockOutDelegation = 23,
+        O_BiometricAccess = 24,
+        UnlockDevice = 25,
+        ClearNeedsConfirm = 26,
+        ToolToolStatusClear = 27,
+        NetworkAdministration = 28,
+        ToolCrib_ValidCredential_Hardcoded = 29,
+        SystemTech = 30,
+
+        // Train a single tool into its pocket, and replace the tool in a pocket (DeviceToolChangeVM
+        // checks them by number).
+        SingleToolTraining = 4010,
+        ReplaceToolInPocket = 4990,
 
         // Change the service connection.
-        ServiceConnect = ServiceConnection
+        ServiceConnect = ServiceConnection,
+
+        // The administrator role of the IT menu.
+        SystemAdmin = Administrator
     }
 }

@@ -77,5 +77,10 @@ namespace ToolControlSystem.Interfaces
         [OperationContract]
         [FaultContract(typeof(CustomFault))]
         void ToolsWaitingToBeReceived(int compartment, int employeeId, List<int> toolInProcessIds);
+
+        /// <summary>Ends the calling device's session of the employee that IAdminClientService.LogIn opened.</summary>
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void LogOut();
     }
 }

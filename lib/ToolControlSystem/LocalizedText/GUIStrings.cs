@@ -30,6 +30,7 @@ namespace ToolControlSystem.LocalizedText
         public static string Badge => "Badge";
         public static string BadgeScanner => "Badge scanner";
         public static string BadScan => "Bad scan";
+        public static string BagsToPickUp => "Bags to pick up";
         public static string BarCodeScanner => "Bar code scanner";
         public static string Batteries => "Batteries";
         public static string BatteryControlBoard => "Battery control board";
@@ -109,6 +110,7 @@ namespace ToolControlSystem.LocalizedText
         public static string Decreasing => "Decreasing";
         public static string Default => "Default";
         public static string DelayRestart => "Delay restart";
+        public static string Delete => "Delete";
         public static string Deleted => "Deleted";
         public static string Deleting => "Deleting";
         public static string Deliver => "Deliver";
@@ -136,7 +138,9 @@ namespace ToolControlSystem.LocalizedText
         public static string DrawerHeights => "Drawer heights";
         public static string DropChute => "Drop chute";
         public static string DropChuteRetrieve => "Drop chute retrieve";
+        public static string DropOff => "Drop off";
         public static string DropOffCompartment => "Drop off compartment";
+        public static string DropOffToolSelectForEmployee => "Select the tools {0} is dropping off";
         public static string DroppedOff => "Dropped off";
         public static string DualBadgeScannersRequired => "Dual badge scanners required";
         public static string Editing => "Editing";
@@ -276,7 +280,10 @@ namespace ToolControlSystem.LocalizedText
         public static string Pending => "Pending";
         public static string PermissionError => "Permission error";
         public static string PersonalTool => "Personal tool";
+        public static string PersonalTools => "Personal tools";
         public static string PickedUp => "Picked up";
+        public static string PickUp => "Pick up";
+        public static string PickupPending => "Pickup pending";
         public static string PleaseWait => "Please wait";
         public static string Pockets => "Pockets";
         public static string PollingHardware => "Polling hardware";
@@ -321,7 +328,9 @@ namespace ToolControlSystem.LocalizedText
         public static string Programming => "Programming";
         public static string ProgramValidated => "Program validated";
         public static string ReceiptGenericHeader => "Receipt generic header";
+        public static string Receive => "Receive";
         public static string Received => "Received";
+        public static string ReceivePending => "Waiting to be received";
         public static string ReleaseDoorReminder => "Release door reminder";
         public static string ReloadBagsInBagDrawer => "Reload bags in bag drawer";
         public static string RemoveInaccessableItemsFromPickupList => "Remove inaccessible items from the pickup list";
@@ -365,7 +374,9 @@ namespace ToolControlSystem.LocalizedText
         public static string SecureToolInDropChute => "Secure tool in drop chute";
         public static string SecureToolToDeliver => "Secure tool to deliver";
         public static string Select => "Select";
+        public static string SelectBagsToPickUp => "Select the bags to pick up";
         public static string SelectCorrectToolInformation => "Select correct tool information";
+        public static string SelectDoorsToReceive => "Select the doors to receive tools from";
         public static string SelectDrawerTrainingOptions => "Select drawer training options";
         public static string SelectedItems => "Selected items";
         public static string SelectEmployeeForToolDelivery => "Select employee for tool delivery";
@@ -377,6 +388,7 @@ namespace ToolControlSystem.LocalizedText
         public static string SelectMissingItems => "Select missing items";
         public static string SelectNewBagTag => "Select new bag tag";
         public static string SelectOptionPrompt => "Select option";
+        public static string SelectPersonalToolsToDelete => "Select the personal tools to delete";
         public static string SelectStatusToApplyToMissingTools => "Select status to apply to missing tools";
         public static string SelectToolForDisplayedPocket => "Select tool for displayed pocket";
         public static string SelectWorkFlow => "Select work flow";
@@ -448,7 +460,10 @@ namespace ToolControlSystem.LocalizedText
         public static string ToolReturnDoorConfiguration => "Tool return door configuration";
         public static string Tools => "Tools";
         public static string ToolsIssued => "Tools issued";
+        public static string ToolsToDelete => "Tools to delete";
         public static string ToolsToDeliver => "Tools to deliver";
+        public static string ToolsToDropOff => "Tools to drop off";
+        public static string ToolsToReceive => "Tools to receive";
         public static string ToolSummary => "Tool summary";
         public static string ToolsUpdatingAfterTraining => "Tools updating after training";
         public static string TouchScreenCalibrate => "Touch screen calibrate";
@@ -498,5 +513,7 @@ namespace ToolControlSystem.LocalizedText
         public static string WirelessInfo => "Wireless info";
         public static string WirelessNetworkProfiles => "Wireless network profiles";
         public static string Yes => "Yes";
+        public static string MainMenu => "Menu";
+        public static string Search => "Search";
     }
 }

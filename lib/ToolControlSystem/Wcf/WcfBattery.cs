@@ -20,6 +20,11 @@ namespace ToolControlSystem.Wcf
         private const int FIRST_SLOT = 1;
         private const int LAST_EXTERNAL_SLOT = 6;
 
+        private int? mSafetyStatus;
+        private int? mChargingStatus;
+        private bool mSafetyStatusPending;
+        private bool mChargingStatusPending;
+
         [DataMember] public int LocationId { get; set; }
         [DataMember] public int Slot { get; set; }
         [DataMember] public bool UpsSlot { get; set; }
@@ -32,9 +37,25 @@ namespace ToolControlSystem.Wcf
         [DataMember] public DateTime ManufacturingDate { get; set; }
         [DataMember] public double TemperatureDegF { get; set; }
         /// <summary>SBS SafetyStatus register (0x51); null until read.</summary>
-        [DataMember] public int? SafetyStatus { get; set; }
+        [DataMember] public int? SafetyStatus
+        {
+            get => mSafetyStatus;
+            set
+            {
+                mSafetyStatus = value;
+                mSafetyStatusPending = false;
+            }
+        }
         /// <summary>SBS ChargingStatus register (0x55); null until read.</summary>
-        [DataMember] public int? ChargingStatus { get; set; }
+        [DataMember] public int? ChargingStatus
+        {
+            get => mChargingStatus;
+            set
+            {
+                mChargingStatus = value;
+                mChargingStatusPending = false;
+            }
+        }
         /// <summary>UTC time of the last report from the battery.</summary>
         [DataMember] public DateTime LastUpdatedTime { get; set; }
 
@@ -74,10 +95,31 @@ namespace ToolControlSystem.Wcf
         }
 
         //---------------------------------------------------------------------------------------------
-        /// <summary>A battery that is present has its SafetyStatus and ChargingStatus registers read after each health report.</summary>
+        /// <summary>
+        /// Marks the SafetyStatus and ChargingStatus registers of a battery that is present as due
+        /// for reading; each is no longer due once a value for it has been set.
+        /// </summary>
+        public void PendStatusUpdates()
+        {
+            mSafetyStatusPending = IsPresent;
+            mChargingStatusPending = IsPresent;
+        }
+
+        //---------------------------------------------------------------------------------------------
+        /// <summary>A battery that is present still has a status register due since <see cref="PendStatusUpdates"/>.</summary>
         public bool IsStatusUpdatePending()
         {
-            return IsPresent;
+            return IsPresent && (mSafetyStatusPending || mChargingStatusPending);
+        }
+
+        //---------------------------------------------------------------------------------------------
+        /// <summary>One line with the slot and everything the battery reported.</summary>
+        public string LogInfo()
+        {
+            return $"{(UpsSlot ? "UPS " : "")}slot {Slot}: {nameof(SerialNumber)}={SerialNumber}; {nameof(BatteryState)}={BatteryState}; " +
+                   $"{nameof(ChargeLevel)}={ChargeLevel}/{ChargeCapacity} ({ChargePercentage}%); {nameof(TemperatureDegF)}={TemperatureDegF:0.0}; " +
+                   $"{nameof(ManufacturingDate)}={ManufacturingDate:yyyy-MM-dd}; {nameof(SafetyStatus)}={SafetyStatus:X4}; " +
+                   $"{nameof(ChargingStatus)}={ChargingStatus:X4}; {nameof(LastUpdatedTime)}={LastUpdatedTime:u};";
         }
 
         //---------------------------------------------------------------------------------------------

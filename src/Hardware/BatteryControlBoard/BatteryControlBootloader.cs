@@ -6,6 +6,7 @@ using ToolControlHardware.Communication.Commands;
 using ToolControlSystem.Enums;
 using ToolControlSystem;
 using ToolControlDevice.Hardware.Commands;
+using Common;
 using ToolControlOperations.FileTransfer;
 using ToolControlSystem.Wcf;
 

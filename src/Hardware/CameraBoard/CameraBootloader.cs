@@ -79,7 +79,7 @@ namespace ToolControlDevice.Hardware.CameraBoard
         /// </summary>
         public override void Start(Action<ConditionInfo> callback)
         {
-            if (mCurrentState == BootLoaderStates.Invalid)
+            if (mCurrentState == BootLoaderStates.Idle)
             {
                 mResultsCallback = callback;
 
@@ -145,7 +145,7 @@ namespace ToolControlDevice.Hardware.CameraBoard
             mRetryMonitor.CommandWasSuccessful();
             mTimeoutTimer.StopTimer();
 
-            mResultsCallback?.Invoke(new ConditionInfo(result));
+            mResultsCallback?.Invoke(new ConditionInfo(result, ConditionLocations.Cameras));
         }
 
         protected override void OnHardwareResponse(HardwareCommands command, byte[] payload)

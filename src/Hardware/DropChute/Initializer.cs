@@ -37,7 +37,7 @@ namespace ToolControlDevice.Hardware.DropChute
         
         private void StartTimer(string message, ConditionLocations location)
         {
-            mTimeoutTimer.StartTimer(timeoutSec: 20, message, text => StatusUpdated?.Invoke(text),
+            mTimeoutTimer.StartTimer(numSeconds: 20, message, text => StatusUpdated?.Invoke(text),
                 () => FinishProcess(new ConditionInfo(ConditionCodes.TimeoutError, location)));
         }
 

@@ -394,7 +394,7 @@ namespace ToolControlDevice.Hardware.LockBoard_PI
                     Log.Write($"{mIdentifier}: Updating device");
 
                     //Send close connection and begin update command
-                    SendCommandToDevice(HardwareCommands.BEGIN_SELF_UPDATE, new byte[] { SELF_UPDATE_CONFIRM_BYTE });
+                    SendCommandToDevice(HardwareCommands.BEGIN_SELF_UPDATE, new byte[] { SELF_UPDATE_CONFIRM_BYTE }, 0);
 
                     // The board restarts itself to update; a longer 16 second window per attempt
                     // is used, and a reconnect triggers the final status query.
@@ -524,7 +524,7 @@ namespace ToolControlDevice.Hardware.LockBoard_PI
                     {
                         // ACK is combined with the command code to form the expected reply, here
                         // with addition and in the status check below with OR.
-                        if (command == HardwareCommands.ACK + HardwareCommands.EXECUTE_APP)
+                        if (command == (HardwareCommands.ACK | HardwareCommands.EXECUTE_APP))
                         {
                             mRetryMonitor.CommandWasSuccessful();
                         }
@@ -532,7 +532,7 @@ namespace ToolControlDevice.Hardware.LockBoard_PI
                     break;
                 case HardwareCommands.REQUEST_BOOT_STATUS:
                     {
-                        if (command == HardwareCommands.ACK + HardwareCommands.REQUEST_BOOT_STATUS)
+                        if (command == (HardwareCommands.ACK | HardwareCommands.REQUEST_BOOT_STATUS))
                         {
                             mRetryMonitor.CommandWasSuccessful();
                         }
@@ -540,7 +540,7 @@ namespace ToolControlDevice.Hardware.LockBoard_PI
                     break;
                 case HardwareCommands.DATA_TO_INITIATE_UPDATE:
                     {
-                        if (command == HardwareCommands.ACK + HardwareCommands.DATA_TO_INITIATE_UPDATE)
+                        if (command == (HardwareCommands.ACK | HardwareCommands.DATA_TO_INITIATE_UPDATE))
                         {
                             mRetryMonitor.CommandWasSuccessful();
                         }

@@ -206,7 +206,7 @@ namespace ToolControlDevice.Hardware.Locker
             {
                 // Only items that are AuditToolDisplay open the edit overlay. Any other selection
                 // does nothing.
-                new CommitToolOverlayVM(mDeviceInfo, mDeviceInfo.SessionEmployee, audit.Id, toolChangeViewModel: new DeviceToolChangeVM(mDeviceInfo, true)).Launch();
+                new CommitToolOverlayVM(mDeviceInfo, mDeviceInfo.SessionEmployee, audit.Id, toolChangeVM: new DeviceToolChangeVM(mDeviceInfo, true)).Launch();
             }
         }
 

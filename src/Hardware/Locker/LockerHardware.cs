@@ -218,12 +218,12 @@ namespace ToolControlDevice.Hardware.Locker
                 if(mCurrentOperatingMode.BlockLoginRequests())
                 {
                     if(!newMode.BlockLoginRequests())
-                        Info.EventManager.GetEvent<LogInScanRouteRequestEvent>().Publish(new LogInScanRouteRequest(false,"special mode block",nameof(LockerHardware)));
+                        Info.EventManager.GetEvent<LogInScanRouteRequestEvent>().Publish(new LogInScanRouteRequest(false,"special mode block",nameof(LockerHardware),null));
                 }
                 else
                 {
                     if(newMode.BlockLoginRequests())
-                        Info.EventManager.GetEvent<LogInScanRouteRequestEvent>().Publish(new LogInScanRouteRequest(true, "special mode block", nameof(LockerHardware)));
+                        Info.EventManager.GetEvent<LogInScanRouteRequestEvent>().Publish(new LogInScanRouteRequest(true, "special mode block", nameof(LockerHardware), null));
                 }
                 mCurrentOperatingMode = newMode;
             }
@@ -471,7 +471,7 @@ namespace ToolControlDevice.Hardware.Locker
                 Info.DeviceParameters.Locked = isLocked;
 
                 var updateDevParams = new Update.DeviceParametersDb(dbcLocker);
-                updateDevParams.UpdateSingleParameter(ParameterNamesDevice.ToolRoom_Boolean_IsLocked,lockedFlag:isLocked);
+                updateDevParams.UpdateSingleParameter(ParameterNamesDevice.ToolRoom_Boolean_IsLocked,secureCredentialsBoolean:isLocked);
             }
             catch(Exception ex)
             {

@@ -38,7 +38,7 @@ namespace ToolControlDevice.Hardware.Locker
 
             mToolDisplayGetter = new ToolDisplayGetter();
 
-            mOverlayEventWrapper = overlay => new LockerOverlayEventWrapper(overlay, mInfo, hardware.HardwareLayer.DoorStatusInterface);
+            mOverlayEventWrapper = overlay => new LockerOverlayEventWrapper(overlay, mInfo, hardware.HardwareLayer.DoorStatusInterface, null, true);
         }
 
         /// <summary>

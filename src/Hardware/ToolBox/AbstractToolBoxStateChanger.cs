@@ -70,7 +70,7 @@ namespace ToolControlDevice.Hardware.Toolbox
             StartProcess();
         }
 
-        public void Cancel(bool continueWithError)
+        public void Cancel(bool continueWithError = false)
         {
             if (mFailureDialogVM != null)
             {
@@ -102,7 +102,7 @@ namespace ToolControlDevice.Hardware.Toolbox
 
         protected void OnSendNewModeResult(CommandResults result)
         {
-            if (result == CommandResults.Passed)
+            if (result == CommandResults.Success)
             {
                 // Success closes the dialog and reports under a lock, so a concurrent success
                 // cannot close or report twice.

@@ -178,7 +178,7 @@ namespace ToolControlDevice.Hardware.Toolbox
                 mTimeoutTimer.StopTimer();
                 mInitializeInProgress = true;
                 mCurrentActiveHardwareInterface = sender as HardwareInterface;
-                var initializer = new Initializer(mFirmwareVersions, mCurrentActiveHardwareInterface, false, 20);
+                var initializer = new CameraInitializer(mFirmwareVersions, mCurrentActiveHardwareInterface, false, 20);
                 initializer.StatusUpdatedAlt += OnCameraInitializerStatusUpdated;
                 initializer.Start(OnCameraInitializationResult);
             }
@@ -189,7 +189,7 @@ namespace ToolControlDevice.Hardware.Toolbox
             StatusUpdated?.Invoke(status);
         }
 
-        private void OnCameraInitializationResult(ConditionInfo result, Initializer sender) 
+        private void OnCameraInitializationResult(ConditionInfo result, CameraInitializer sender) 
         {
             mInitializeInProgress = false;
             sender.StatusUpdatedAlt -= OnCameraInitializerStatusUpdated; 

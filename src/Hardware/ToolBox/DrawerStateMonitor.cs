@@ -10,6 +10,7 @@ using ToolControlDatabase.Update;
 using ToolControlDevice.Hardware.CameraBoard;
 using ToolControlDevice.Hardware.DrawerState;
 using ToolControlGUI;
+using ToolControlGUI.Shared.Devices;
 using ToolControlGUI.Tools.ToolStatus;
 using ToolControlOperations.EventLog.Events.Device;
 using ToolControlOperations.FoamFiles;
@@ -337,7 +338,7 @@ namespace ToolControlDevice.Hardware.Toolbox
 
             // Requests within the 500 ms throttle window are combined, so bursts of tool or
             // employee events cause fewer database refreshes.
-            mRefreshDrawerConditionsThrottler.RequestAction(false);
+            mRefreshDrawerConditionsThrottler.RequestAction();
         }
 
         /// <summary>

@@ -40,18 +40,18 @@ namespace ToolControlDevice.Hardware.Toolbox
 
             var workers = new List<AbstractCalibrationWorker>
             {
-                new WhiteStripWorker(modeTitle, mInfo, hal, fullCalibrationEquivalency: true),
+                new WhiteStripWorker(modeTitle, mInfo, hal, logStartingInfo: true),
                 new CalibrationStripWorker(modeTitle,1, mInfo, hal,fullCalibration: true, lastExposures: expoArray, logStartingInfo: false),
-                new PositionStripWorker(modeTitle, doDrawerSideClamping: true, drawerId: 1, info: mInfo, toolboxLayer: hal, lastLeftDrawerPositions: rightDrawersStripLastPossiblePosition,
-                    silent: false)
+                new PositionStripWorker(modeTitle, isFullCalibration: true, drawerId: 1, info: mInfo, hardware: hal, lastExposures: rightDrawersStripLastPossiblePosition,
+                    logStartingInfo: true)
             };
             // Drawers after the first get correction-only strip workers, since full calibration
             // and white balance are only allowed on drawer 1.
             for (int i = 2; i <= hal.CameraCalibrationDataSet[0].NumToolboxDrawers; i++)
             {
                 workers.Add(new CalibrationStripWorker(modeTitle, i, mInfo, hal, lastExposures: expoArray, logStartingInfo: false));
-                workers.Add(new PositionStripWorker(modeTitle, doDrawerSideClamping: true, drawerId: i, 
-                    info: mInfo, toolboxLayer: hal, lastLeftDrawerPositions: rightDrawersStripLastPossiblePosition, silent: false));
+                workers.Add(new PositionStripWorker(modeTitle, isFullCalibration: true, drawerId: i, 
+                    info: mInfo, hardware: hal, lastExposures: rightDrawersStripLastPossiblePosition, logStartingInfo: true));
             }
             return workers;
         }

@@ -533,7 +533,7 @@ namespace ToolControlDevice.Hardware.Toolbox
         /// </summary>
         private readonly int BATTERY_STATUS_TIMER_PERIOD_MSECS = 15 * 1000;
 
-        public IEnumerable<BatteryControlConfig> RechargeableHardwareConfigValues { get { return Enum.GetValues(typeof(BatteryControlConfig)).Cast<BatteryControlConfig>(); } }
+        public IEnumerable<BatteryControlConfig> RechargeableHardwareConfigValues { get { return Enum.GetValues(typeof(BatteryControlConfig)).Cast<BatteryControlConfig>().Distinct(); } }
 
         private BatteryControlConfig mRechargeableHardwareConfig;
         public BatteryControlConfig RechargeableHardwareConfig 

@@ -220,7 +220,7 @@ namespace ToolControlDevice.Hardware.Toolbox
                     new List<IHardwareCommandProvider>()
                     {
                         new SetAuditImageOptionsCommand(mDeviceConfig.GetImageStorageOptions(), false),
-                        new SetCameraOperationalOptionsCommand(mDeviceParameters.ZoomIDEnabled)
+                        new SetCameraOperationalOptionsCommand(mDeviceParameters.ZoomIDEnabled, null)
                     })).ToList(), OnSendCorrectCameraSettingsResult);
         }
 

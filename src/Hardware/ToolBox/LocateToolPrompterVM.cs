@@ -47,7 +47,7 @@ namespace ToolControlDevice.Hardware.Toolbox
                     userPrompt, true, true, toolDetails, userSelections);
 
             mOverlayWrapper = new ToolboxOverlayEventWrapper(locatorVM, info, drawerChangeEventProvider,
-                OnOverlayCancelledEvent, closeOnRemoved: true, cancelOnToolResults: cancelOnToolResults, invokeNeedsConfirmRemoveData: true);
+                OnOverlayCancelledEvent, publishOverlay: true, cancelOnToolDetectFinish: cancelOnToolResults);
             
             // Publishes a sound request with no sound file.
             info.EventManager.GetEvent<SoundRequestEvent>().Publish(new SoundInfo(SoundFiles.None));

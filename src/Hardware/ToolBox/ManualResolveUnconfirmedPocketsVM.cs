@@ -121,7 +121,7 @@ namespace ToolControlDevice.Hardware.Toolbox
                     if (!mIsCancelled && !data.IsOpen)
                     {
                         mIsCancelled = true;
-                        Write(Type.WARN, "Drawer closed during manual confirm, cancelling dialog");
+                        Write(Common.Log.Type.WARN, "Drawer closed during manual confirm, cancelling dialog");
                         
                         //should close the form, preventing the descendent code from running because of the flag
                         if (mUserPicker != null)
@@ -310,7 +310,7 @@ namespace ToolControlDevice.Hardware.Toolbox
 
 
                 //if your permission level is high enough to allow needs confirm, grab these as well
-                if (mInfo.CurrentEmployeePermissionsAtDevice[PermissionForDevice.ClearNeedsConfirm])
+                if (mInfo.CurrentEmployeePermissionsAtDevice[(int)Permissions.ClearNeedsConfirm])
                 {
                     if (mForceValidateIncludesAllUsers)
                     {
@@ -369,8 +369,8 @@ namespace ToolControlDevice.Hardware.Toolbox
 
                 needsConfirmForThisMaster.Insert(0,needsConfirmTool);
 
-                var serviceParams = mInfo.DeviceParameters.ServiceParameters;
-                confirmClearOptions = needsConfirmForThisMaster.Select(tdd=>new ToolDetectDataNeedsConfirmClear(tdd, false, serviceParams.UserDefinedFieldTitleTool01, serviceParams.UserDefinedFieldTitleTool02,c))
+                var serviceParams = new ToolControlDatabase.DisplayClasses.ToolDisplayCache(c, mInfo.UserDefinedFieldCache);
+                confirmClearOptions = needsConfirmForThisMaster.Select(tdd=>new ToolDetectDataNeedsConfirmClear(tdd, false, serviceParams.UserDefinedFieldTitle01, serviceParams.UserDefinedFieldTitle02,c))
                                                                .ToList();
             }
 
@@ -502,7 +502,7 @@ namespace ToolControlDevice.Hardware.Toolbox
             else
             {
                 //skip this one because we cant find the verification (it probably doesnt have any verifications)
-                Write(Type.WARN, "no verifications found for tool, skipping");
+                Write(Common.Log.Type.WARN, "no verifications found for tool, skipping");
                 // This is treated as a successful result with no verification id, so neither flag
                 // changes and the tool is dequeued.
                 OnVerifyResult(true, null,null);

@@ -67,7 +67,7 @@ namespace ToolControlDevice.Hardware.Toolbox
 
                 mOverlayWrapper = new ToolboxOverlayEventWrapper(locatorVM,
                     info, drawerChangeEventProvider,
-                    OnOverlayCancelled, closeOnRemoved: true, cancelOnToolResults: true, invokeNeedsConfirmRemoveData: true);
+                    OnOverlayCancelled, publishOverlay: true, cancelOnToolDetectFinish: true);
                 
                 // Sound and spoken message are published off the calling thread.
                 Task.Run(() => info.EventManager.GetEvent<SoundRequestEvent>().Publish(new SoundInfo(SoundFiles.None, locatorVM.UserMessage)));

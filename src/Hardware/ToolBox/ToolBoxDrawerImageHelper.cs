@@ -34,7 +34,7 @@ namespace ToolControlDevice.Hardware.Toolbox
         private readonly SoundFiles mUserPromptSound;
 
         public ToolBoxDrawerImageHelper(int targetDrawer, int requiredBackLineScan, IDisplayManagerInfo info, Action<ConditionCodes, Bitmap> callback, string userPromptText = null, SoundFiles? userSoundPrompt = null)
-            : base(SystemModes.AbpBoxLocker, info, closeLower: false, useAbpLocker: false, ignoreToolDetectData: true)
+            : base(SystemModes.AbpBoxLocker, info, false, false, true)
         {
             mCallback = callback;
             mTargetDrawer = targetDrawer;
@@ -116,7 +116,7 @@ namespace ToolControlDevice.Hardware.Toolbox
             mHal.DrawerStateChangeProvider.DrawerStateChangedEvent += OnWaitingForTargetDrawerStateChanged;
             StatusUpdated?.Invoke(mUserPromptText);
 
-            mInfo.EventManager.GetEvent<SoundRequestEvent>().Publish(new SoundInfo(mUserPromptSound, null, PlayOptions.None));
+            mInfo.EventManager.GetEvent<SoundRequestEvent>().Publish(new SoundInfo(mUserPromptSound, null, SoundInfo.PlayOptions.None));
         }
 
         /// <summary>

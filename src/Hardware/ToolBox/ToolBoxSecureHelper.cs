@@ -19,6 +19,12 @@ namespace ToolControlDevice.Hardware.Toolbox
 
         private MessageOverlayVM mUserMessageOverlay;
 
+        public ToolBoxSecureHelper(ToolControlGUI.IDisplayManagerInfo info, SystemModes secureMode, Action<ConditionCodes> callback, bool allowShutdown = false, bool allowContinueWithError = false)
+            : base(secureMode, info, allowShutdown, allowContinueWithError, true)
+        {
+            mCallback = callback;
+        }
+
         protected override void Setup()
         {
             //no pre-op needs

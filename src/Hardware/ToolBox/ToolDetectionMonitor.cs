@@ -12,6 +12,7 @@ using ToolControlDevice.Hardware.CameraBoard;
 using ToolControlDevice.Hardware.DrawerState;
 using ToolControlDevice.Hardware.Toolbox.UserControls;
 using ToolControlGUI;
+using ToolControlGUI.Printer;
 using ToolControlGUI.Shared;
 using ToolControlGUI.Shared.Devices;
 using ToolControlGUI.Tools;

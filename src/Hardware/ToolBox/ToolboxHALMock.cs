@@ -498,11 +498,11 @@ namespace ToolControlDevice.Hardware.ToolBox
                                      Bitmap drawerImage = null;
                                      var type = new WcfFileTransferRequest()
                                                 {
-                                                    Type = FileTypes.ApplicationIconImage, TypeIndex =
+                                                    Type = FileTypes.DrawerImage, TypeIndex =
                                                         drawerNumber, DownloadFromService = false,
                                                         SerialNumber = this.mSerialNumber
                                                 };
-                                     var loc = new FileTransfer.FileTypesLocator(type);
+                                     var loc = new ToolControlOperations.FileTransfer.FileTypesLocator(type);
                                      var filePath = loc.FullPath;
                                      // testing/archive client emulation requires this support - actual device we expect archive service to manage
                                      // this. - ie any camera frame sent from actual box will be filled in

@@ -119,7 +119,7 @@ namespace ToolControlDevice.Hardware.Toolbox
                     if(!newMode.BlockLoginRequests())
                     {
                         Info.EventManager.GetEvent<Events.LogInScanRouteRequestEvent>()
-                            .Publish(new LogInScanRouteRequest(false,"special mode block","ToolboxHardware"));
+                            .Publish(new LogInScanRouteRequest(false,"special mode block","ToolboxHardware",null));
                     }
                 }
                 else
@@ -127,7 +127,7 @@ namespace ToolControlDevice.Hardware.Toolbox
                     if(newMode.BlockLoginRequests())
                     {
                         Info.EventManager.GetEvent<Events.LogInScanRouteRequestEvent>()
-                            .Publish(new LogInScanRouteRequest(true,"special mode block","ToolboxHardware"));
+                            .Publish(new LogInScanRouteRequest(true,"special mode block","ToolboxHardware",null));
                     }
                 }
                 mCurrentOperatingMode=newMode;
@@ -484,7 +484,7 @@ namespace ToolControlDevice.Hardware.Toolbox
                     new ToolboxOverlayEventWrapper(new ToolLocatorVM(Info, issuedTools,
                         drawerChangeData.DrawerNumber, Info.Device.SerialNumber, string.Format("{0} {1}", GUIStrings.DrawerAbbrev, drawerChangeData.DrawerNumber),
                         false, true,null,buttons),
-                        Info, HardwareLayer.DrawerStateChangeProvider,null);
+                        Info, HardwareLayer.DrawerStateChangeProvider,null,true);
                 }
             }
         }
@@ -657,7 +657,7 @@ namespace ToolControlDevice.Hardware.Toolbox
                 {
                     // A cancelled logout still goes through finalization, so the caller receives
                     // Error with LogInOutCancelled and the pending flag is cleared.
-                    OnToolDetectorSessionFinalized(new ToolboxLogoutData(ConditionCodes.LogInOutCancelled), resultCallback);
+                    OnToolDetectorSessionFinalized(new ToolboxLogoutData(ConditionCodes.LogInOutCancelled, null), resultCallback);
                 }
                 else
                 {

@@ -20,7 +20,7 @@ namespace ToolControlDevice.Hardware.Toolbox
                                                   GUIStrings.CloseDrawersWarning + "\n" +
                                                   GUIStrings.CheckKeyWarning;
         public ToolboxUnlockedRecoveryHelper(IDisplayManagerInfo info, Action<ConditionCodes> callback) 
-            : base(SystemModes.Operations, info, true, false)
+            : base(SystemModes.Operations, info, true, false, false)
         {
             mCallback = callback;
         }

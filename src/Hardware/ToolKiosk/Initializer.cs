@@ -43,7 +43,7 @@ namespace ToolControlDevice.Hardware.ToolKiosk
             {
                 // The drop-chute motor is queued before the control board, so it is prepared
                 // first.
-                this.mInitializerQueue.Enqueue(() => new DropChute.Initializer(this.mHal));
+                this.mInitializerQueue.Enqueue(() => new Hardware.DropChute.Initializer(this.mHal));
             }
 
             this.mInitializerQueue.Enqueue(() => new CbiBoard.Initializer(this.mHal, this.mDeviceParameters));

@@ -72,7 +72,7 @@ namespace ToolControlDevice.Hardware.ToolKiosk
         {
             DisposeLatches();
 
-            LockerVM = new FxLockerVM(mDeviceInfo, mDeviceInfo.DeviceParameters.ToolReturnSetup.ModuleItems);
+            LockerVM = new FxLockerVM(mDeviceInfo, mDeviceInfo.DeviceParameters.ToolReturnSetup.ModuleItems, createTestMockObjects: true);
             OnPropertyChanged(nameof(LockerVM));
 
             Latches = (from i in LockerVM.Items
@@ -241,7 +241,7 @@ namespace ToolControlDevice.Hardware.ToolKiosk
             mDeviceParameters = deviceParameters;
             mFxSetup = mDeviceParameters.ToolReturnSetup;
 
-            LockerVM = new FxLockerVM(mDeviceInfo, mFxSetup?.ModuleItems);
+            LockerVM = new FxLockerVM(mDeviceInfo, mFxSetup?.ModuleItems, createTestMockObjects: true);
             OnPropertyChanged(nameof(LockerVM));
 
             // This runs before InitializeCompleted is cleared. If an earlier init already
@@ -263,9 +263,9 @@ namespace ToolControlDevice.Hardware.ToolKiosk
             OnPropertyChanged(nameof(InitializeCompleted));
 
             // The wait is 5 seconds when simulating a slow init, otherwise 0.
-            return new HardwareInitializerMock(simulatedSuccess: true,
-                                               waitSeconds: mSimulateInitWithWait ? 5 : 0,
-                                               initializeResult: InitializeResult);
+            return new HardwareInitializerMock(initWillSucceed: true,
+                                               initDelaySeconds: mSimulateInitWithWait ? 5 : 0,
+                                               resultGetter: InitializeResult);
         }
 
         /// <summary>

@@ -35,7 +35,7 @@ namespace ToolControlDevice.Hardware.ToolKiosk
         public IDeviceInfo Info { get; private set; }
 
         public bool SupportsLogin { get; private set; } = true;  // this is updated based on initialize result
-        public ConditionInfo InitializeResult { get; private set; } = new ConditionInfo(ConditionCodes.NotInitialized);
+        public ConditionInfo InitializeResult { get; private set; } = new ConditionInfo(ConditionCodes.NotInitialized, ConditionLocations.ToolReturnInitialization);
         public bool SupportsLogout { get; } = true;
 
         public ToolReturnHardware(IDeviceInfo info, WcfDeviceParameters deviceParameters, bool simulateHardware = false, bool isTestMode = false)
@@ -54,7 +54,7 @@ namespace ToolControlDevice.Hardware.ToolKiosk
         {
             mInitCallback = resultCallback;
             // Reset before starting so LogIn refuses while a re-initialize is still in progress.
-            InitializeResult = new ConditionInfo(ConditionCodes.NotInitialized);
+            InitializeResult = new ConditionInfo(ConditionCodes.NotInitialized, ConditionLocations.ToolReturnInitialization);
             // A second Initialize shuts the existing layer down first and only builds the new one
             // from the shutdown callback, so two layers never run at once.
             if (HardwareLayer != null)

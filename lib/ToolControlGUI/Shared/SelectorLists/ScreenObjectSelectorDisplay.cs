@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Windows.Input;
 using Common;
+using ToolControlSystem.DisplayClasses;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Interfaces;
 

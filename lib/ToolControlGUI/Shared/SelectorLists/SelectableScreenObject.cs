@@ -1,4 +1,5 @@
 using Common;
+using ToolControlSystem.DisplayClasses;
 using ToolControlSystem.Interfaces;
 
 namespace ToolControlGUI.Shared.SelectorLists

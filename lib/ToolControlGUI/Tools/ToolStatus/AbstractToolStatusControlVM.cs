@@ -7,6 +7,7 @@ using System.Windows.Data;
 using System.Windows.Input;
 using Common;
 using ToolControlGUI.Shared;
+using ToolControlGUI.Shared.SelectorLists;
 using ToolControlSystem.DisplayClasses;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Interfaces;

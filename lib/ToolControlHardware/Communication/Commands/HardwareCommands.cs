@@ -36,6 +36,11 @@ namespace ToolControlHardware.Communication.Commands
         lockBox = 0x0A,
         DoorStatus = 0x0B,
         DoorStatusAck = 0x0C,
+        POWER_OFF = 0x17,
+        SET_BATTERY_EJECT_MODE = 0x18,
+        GET_SMB_REGISTER = 0x19,
+        /// <summary>Battery control board: the locker's power relay, payload [0 = open (power off), 1 = closed].</summary>
+        SET_RELAY_STATE = 0x1A,
 
         // Camera boards
         SET_CAMERA_POWER_STATE = 0x20,
@@ -50,6 +55,16 @@ namespace ToolControlHardware.Communication.Commands
         CameraTagDetect = 0x29,
         CameraImageData = 0x2A,
         CameraImageComplete = 0x2B,
+        CameraTakeImage = 0x2C,
+        CameraCalData = 0x2D,
+        CameraReportCalData = 0x2E,
+        CameraReportDewarpAverages = 0x2F,
+        CameraDewarpAverages = 0x30,
+        CameraCanvasOffsets = 0x31,
+        CameraCutInValues = 0x32,
+        CameraAuditImageOptions = 0x33,
+        CameraDrawerTrainingState = 0x34,
+        CameraDrawerData = 0x35,
 
         // Bootloaders (legacy names and lock board PI names)
         BootloaderStatus = 0x40,

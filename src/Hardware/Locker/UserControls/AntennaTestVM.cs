@@ -242,7 +242,7 @@ namespace ToolControlDevice.Hardware.Locker.UserControls
                 conn.Open();
                 var updater = new DeviceParametersDb(conn);
                 Log.Write($"Saving {nameof(ParameterNamesDevice.RfidReadTimeMilliSecs)} of {mCurrentRfidReadSettings} to database");
-                updater.UpdateSingleParameter(ParameterNamesDevice.RfidReadTimeMilliSecs, int1: mCurrentRfidReadSettings);
+                updater.UpdateSingleParameter(ParameterNamesDevice.RfidReadTimeMilliSecs, servicePort: mCurrentRfidReadSettings);
                 mInitialRfidReadSettings = mCurrentRfidReadSettings;
             }
             // The logged old and new values are whole seconds, found by integer division. For
@@ -364,7 +364,7 @@ namespace ToolControlDevice.Hardware.Locker.UserControls
 
 		private void OnOpenPowerRelayResponse(CommandResults result)
 		{
-			mCurrentMonitor.Finish(result == CommandResults.SUCCESS ? ConditionCodes.NoErrors : ConditionCodes.CommandFailed, autoFinish: true);
+			mCurrentMonitor.Finish(result == CommandResults.Success ? ConditionCodes.NoErrors : ConditionCodes.CommandFailed, autoFinish: true);
 			ScanTagsAndAnalyzeWrapped();
 		}
 
@@ -520,7 +520,7 @@ namespace ToolControlDevice.Hardware.Locker.UserControls
 
 		private void OnClosePowerRelayResponse(CommandResults result)
 		{
-			mCurrentMonitor.Finish(result == CommandResults.SUCCESS ? ConditionCodes.NoErrors : ConditionCodes.CommandFailed, autoFinish: true);
+			mCurrentMonitor.Finish(result == CommandResults.Success ? ConditionCodes.NoErrors : ConditionCodes.CommandFailed, autoFinish: true);
 			CheckForDefineDiagnosticsTag();
 		}
 

@@ -12,7 +12,7 @@ namespace ToolControlDevice.Hardware.Locker.UserControls
             // Changing the service connection requires the HostCommandsChangeConfigTracking
             // permission.
             mMenuOptionsCollection.Add(new MenuItemWrappedAccess($"{GUIStrings.Change}: {GUIStrings.ServiceConnection}", info, Permissions.HostCommandsChangeConfigTracking, ConditionLocations.LockerSystemChangesMenuVM, cb =>
-                new JoinServiceOverlayVM(info, info.Device.SerialNumber, null, cb).Launch()));
+                new JoinServiceOverlayVM(info, info.Device.SerialNumber, null, cb, false).Launch()));
         }
     }
 }

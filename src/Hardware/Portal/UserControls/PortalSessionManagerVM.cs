@@ -408,7 +408,7 @@ namespace ToolControlDevice.Hardware.Portal.UserControls
                 mIsCommitting = false;
             }
 
-            if (result.Result.Condition == ConditionCodes.SuccessCodes.Success)
+            if (result.Result.Condition == ConditionCodes.Success)
             {
                 Log.Write("Tool issue completed");
                 DeviceInfo.EventManager.GetEvent<SoundRequestEvent>().Publish(new SoundInfo(SoundFiles.None, GUIStrings.PortalExitPrompt));
@@ -511,7 +511,7 @@ namespace ToolControlDevice.Hardware.Portal.UserControls
                 mIsCommitting = false;
             }
 
-            if (result.Result.Condition == ConditionCodes.SuccessCodes.Success)
+            if (result.Result.Condition == ConditionCodes.Success)
             {
                 Log.Write("Tool return completed");
                 DeviceInfo.EventManager.GetEvent<SoundRequestEvent>().Publish(new SoundInfo(SoundFiles.None, GUIStrings.ReturnToolsToCrib));

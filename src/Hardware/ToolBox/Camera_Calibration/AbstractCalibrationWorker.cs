@@ -260,7 +260,7 @@ namespace ToolControlDevice.Hardware.Toolbox.Camera_Calibration
                 // Starting entries are inserted at the front of the log in reverse order, so they
                 // read in camera order ahead of the task log. Each camera's label lands above its
                 // own data.
-                foreach (var cam in mStartingDewarpCorrected.Reverse())
+                foreach (var cam in mStartingDewarpCorrected.AsEnumerable().Reverse())
                 {
                     mLogInfo.Insert(0, cam.LogInfo().PrependAllLines("\t"));
                     mLogInfo.Insert(0, $"Starting Dewarp {cam.CameraId}:" + Environment.NewLine);

@@ -13,6 +13,7 @@ using ToolControlDevice.Properties;
 using ToolControlGUI;
 using ToolControlDevice.Hardware.CameraBoard;
 using Common;
+using LocalizedEnums = ToolControlSystem.LocalizedEnums;
 
 // ReSharper disable once CheckNamespace
 namespace ToolControlDevice.Hardware.Toolbox.Camera_Calibration

@@ -5,6 +5,7 @@ using System.Windows.Input;
 
 using Common;
 
+using static ToolControlDevice.Hardware.CameraBoard.CameraCalibrationData;
 using ToolControlDevice.Hardware.Commands;
 
 using ToolControlGUI;

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Common;
 using ToolControlDevice.Hardware.CameraBoard;
 using ToolControlDevice.Hardware.Interfaces;
 using ToolControlDevice.OverlayControls;
@@ -106,7 +107,7 @@ namespace ToolControlDevice.Hardware.Toolbox.Configuration
 
         private void StartConfigurationProcess()
         {
-            var deviceInfo = mInfo.Device.SerialNumber.GetDeviceInfoFromSerialNumber();
+            var deviceInfo = SerialNumberValidator.GetDeviceInfoFromSerialNumber(mInfo.Device.SerialNumber);
             int numCameras = deviceInfo.NumCameras;
             // Only 4 and 6 camera models have a configuration; any other count throws before the
             // hardware is touched.
@@ -119,7 +120,7 @@ namespace ToolControlDevice.Hardware.Toolbox.Configuration
                     {
                         // The simulator only pretends; the chosen layout is not applied to
                         // anything.
-                        configurator = new HardwareInitializerMock(true, 10, info: "Simulating hardware configuration.\nChanging underlying drawer configuration not currently supported.");
+                        configurator = new HardwareInitializerMock(true, 10, statusBaseMessage: "Simulating hardware configuration.\nChanging underlying drawer configuration not currently supported.");
                     }
                     else
                     {

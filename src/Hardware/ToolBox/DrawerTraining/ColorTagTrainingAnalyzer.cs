@@ -48,7 +48,7 @@ namespace ToolControlDevice.Hardware.Toolbox.DrawerTraining
                 // Pockets are reloaded from the database, and each passed-in pocket is matched to
                 // its reloaded one by camera IDs, not by object identity.
                 var freshDrawerSignature = (from ps in pocketSignatureDb.GetListForDrawer(drawerNumber)
-                                            select new PocketSignatureFull(ps)).ToList();
+                                            select new PocketSignatureFull(ps, false)).ToList();
                 foreach (var stalePocketSignature in trainedPocketSignatures)
                 {
                     try

@@ -347,7 +347,7 @@ namespace ToolControlDevice.Hardware.Toolbox.DrawerTraining
         {
             // The user must choose an option for the current item before moving forward.
             var curr = mChangeList[mCurrentItemNumber - 1];
-            return curr.UserSelectedOption != ColorTagChangeUserOptions.None;
+            return curr.UserSelectedOption != ColorTagChangeUserOptions.NotSelected;
         }
 
         void NavigateForwardCommandExecute()

@@ -8,6 +8,7 @@ namespace ToolControlDevice.Hardware.Toolbox.DrawerTraining
     using System.Text;
     using System.Threading;
     using System.Transactions;
+    using Common;
     using ToolControlDatabase;
     using ToolControlDatabase.ChangeLogging;
     using ToolControlDatabase.DisplayClasses;
@@ -493,7 +494,7 @@ namespace ToolControlDevice.Hardware.Toolbox.DrawerTraining
                             mTrainingRequest.DrawerNumber,
                             mInfo.DeviceLocation.Id,
                             mInfo.UserDefinedFieldCache,
-                            new UniqueToolChecker.UniqueToolCheckerOptions(scanAvailableOrInUseOrReturnLockedTools: true, scanServiceTools: true, ignoreRevivedToolsForPairingProblems: true, ignoreServiceToolsForPairingProblems: true)
+                            new UniqueToolChecker.UniqueToolCheckerOptions(true, true, true, true)
                         );
                     }
                     

@@ -395,10 +395,10 @@ namespace ToolControlDevice.Hardware.Toolbox.LockDiagnostics
                 DeviceParametersDb deviceParametersDb = new DeviceParametersDb(dbConnection);
                 Log.Write($"Saving {nameof(LockDelayTime)} of {LockDelayTime} to database");
                 deviceParametersDb.UpdateSingleParameter(ParameterNamesDevice.LockDelayCount,
-                                                         ifNotNull: LockDelayTime);
+                                                         servicePort: LockDelayTime);
                 Log.Write($"Saving {nameof(UnlockDelayTime)} of {UnlockDelayTime} to database");
                 deviceParametersDb.UpdateSingleParameter(ParameterNamesDevice.UnlockDelayCount,
-                                                         ifNotNull: UnlockDelayTime);
+                                                         servicePort: UnlockDelayTime);
             }
             
             mBoxHardware.DeviceParameters.LockDelayCount = LockDelayTime;

@@ -9,8 +9,6 @@ using ToolControlSystem.LocalizedText;
 using ToolControlSystem.Wcf;
 using ToolControlGUI;
 using ToolControlGUI.Shared;
-using static ToolControlDevice.Hardware.Toolbox.UserControls.DrawerSetupMenuVM;
-using static ToolControlDevice.Hardware.Toolbox.UserControls.DrawerSetupMenuVM.DrawerSetup;
 
 namespace ToolControlDevice.Hardware.Toolbox.UserControls
 {

@@ -89,7 +89,7 @@ namespace ToolControlDevice.Hardware.ToolKiosk.BagReload
 					var employeePerms = mInfo.CurrentEmployeePermissionsAtDevice;
 					
 					// Staff without the clear-status permission are never offered the dialog.
-					if (employeePerms[(int)Permission.ToolToolStatusClear])
+					if (employeePerms[(int)Permissions.ToolToolStatusClear])
 					{
 						var status = DeviceStatusHelper.HasStatus(mInfo, mInfo.Device.ToolId.Value, ToolStatuses.NeedsRestock);
 						

@@ -597,7 +597,7 @@ namespace ToolControlDevice.Hardware.ToolKiosk.Configuration
                     var takenAddresses = LockerVM.Items.Where(item => !item.ItemType.IsBagTagCandidate()).Select(item => item.Address).ToList();
 
                     var prompt = new FxDoorPickerVM(mDeviceInfo, AssignSelectedBagTagCompartment,
-                        GUIStrings.Select + ": " + GUIStrings.TrackingBags, showCancel: true, takenAddresses,
+                        GUIStrings.Select + ": " + GUIStrings.TrackingBags, speakUserInstructions: false, takenAddresses,
                         LockerVM.Items.Select(i => i.ModuleItem).ToList());
                     prompt.Launch();
                 });
@@ -685,7 +685,7 @@ namespace ToolControlDevice.Hardware.ToolKiosk.Configuration
             // assigner becomes the active overlay.
             OnFinished(); // need to close previous page for this to work..
 
-            new FxLatchAssignerVM(mDeviceInfo, LockerVM.Items.Select(vm => vm.ModuleItem).ToList(), mToolReturnHardware).Launch();
+            new FxLatchAssignerVM(mDeviceInfo, LockerVM.Items.Select(vm => vm.ModuleItem).ToList(), mToolReturnHardware, null).Launch();
         }
     }
 }

@@ -241,7 +241,7 @@ namespace ToolControlDevice.Hardware.ToolKiosk.Configuration
 
         private void OnGetCurrentLatchAddressesResult(CommandResults result, List<int> addresses)
         {
-            if (result != CommandResults.Complete)
+            if (result != CommandResults.Success)
             {
                 NextTask(new ConditionInfo(ConditionCodes.HardwareInitiatedCancel, ConditionLocations.FxLatchAssignerVM_GetInstalledLatchNumbersResponseCheck));
                 return;
@@ -440,10 +440,36 @@ namespace ToolControlDevice.Hardware.ToolKiosk.Configuration
                 NextTask(new ConditionInfo(ConditionCodes.UserCanceledOperation, location));
         }
 
+        /// <summary>
+        /// Moves the run on: a null or Okay result starts the next step, and after the last step
+        /// the run is logged as completed and the overlay finishes. Any other result ends the run
+        /// there, logged as canceled and shown to the user before the overlay finishes.
+        /// </summary>
+        private void NextTask(ConditionInfo result)
+        {
+            if (result != null && result.Condition != ConditionCodes.Okay)
+            {
+                Log.Write(Log.Type.Warning, result.DevInfo());
+                mDeviceInfo.SaveEventLogToDatabase(ConfigurationLogBuilder.Canceled(mDeviceInfo.EventInfo, $"{GUIStrings.FxLatchAddressAssignment}: {result.Condition}"));
+                WaitingForUserConfirm = false;
+                new MessageOverlayVM($"{GUIStrings.FxLatchAddressAssignment}\n{GUIStrings.Failed}: {result.Condition}", mDeviceInfo, OnFinished).Launch();
+                return;
+            }
+
+            if (mTaskList.Count > 0)
+            {
+                mTaskList.Dequeue()();
+                return;
+            }
+
+            mDeviceInfo.SaveEventLogToDatabase(ConfigurationLogBuilder.Completed(mDeviceInfo.EventInfo, GUIStrings.FxLatchAddressAssignment));
+            OnFinished();
+        }
+
         /* Common Helper Methods */
         private void OnCommandResult(CommandResults result, ConditionLocations location)
         {
-            NextTask(new ConditionInfo(result == CommandResults.Complete ? ConditionCodes.Okay : ConditionCodes.HardwareInitiatedCancel,
+            NextTask(new ConditionInfo(result == CommandResults.Success ? ConditionCodes.Okay : ConditionCodes.HardwareInitiatedCancel,
                 location));
         }
 

@@ -1,6 +1,9 @@
+using System;
+using System.Collections.Generic;
 using System.Windows.Input;
 using ToolControlGUI.PersonalTools;
 using ToolControlGUI.Tools.Selectors;
+using ToolControlSystem.LocalizedText;
 
 namespace ToolControlDevice.Hardware.ToolKiosk.DeletePersonalTools {
 	/// <summary>
@@ -8,6 +11,9 @@ namespace ToolControlDevice.Hardware.ToolKiosk.DeletePersonalTools {
 	/// toggles.
 	/// </summary>
 	public class DeletePersonalToolsSelectVM: ToolSelectVM<DropOffPersonalTool> {
+		//--------------------------------------
+		public DeletePersonalToolsSelectVM( List<DropOffPersonalTool> candidates, IDeviceInfo info, Action<List<DropOffPersonalTool>> callback )
+			: base( info, GUIStrings.SelectPersonalToolsToDelete, GUIStrings.PersonalTools, GUIStrings.ToolsToDelete, candidates, null, GUIStrings.Delete, callback ) { }
 		//--------------------------------------
 		public override ICommand                     EditNotSelectedInstanceCommand => SelectCommand;
 		public override ICommand                     EditSelectedInstanceCommand => ClearCommand;

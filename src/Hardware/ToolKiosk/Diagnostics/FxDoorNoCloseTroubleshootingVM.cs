@@ -26,7 +26,7 @@ namespace ToolControlDevice.Hardware.ToolKiosk.Diagnostics
    /// </summary>
    public class FxDoorNoCloseTroubleshootingVM : AbstractDiagnosticsVM
    {
-      readonly ToolControlDevice.ToolReturnHardware mToolReturnHardware;
+      readonly ToolControlDevice.Hardware.ToolKiosk.ToolReturnHardware mToolReturnHardware;
       readonly IDeviceInfo mDeviceInfo;
       /// <summary>
       /// Null means no door is chosen yet, so Activate launches the door picker. A restart clears
@@ -65,7 +65,7 @@ namespace ToolControlDevice.Hardware.ToolKiosk.Diagnostics
 
          // The device enters diagnostics mode as soon as this is built. OnFinished is the only
          // place shown that returns it to normal mode.
-         Info.EventManager.GetEvent<EventLog.Events.ChangeDeviceOperatingModeEvent>().Publish(DeviceOperatingModes.Diagnostics);
+         Info.EventManager.GetEvent<Events.ChangeDeviceOperatingModeEvent>().Publish(DeviceOperatingModes.Diagnostics);
       }
 
       /// <summary>
@@ -122,7 +122,7 @@ namespace ToolControlDevice.Hardware.ToolKiosk.Diagnostics
          // The log entry, the mode change and the base cleanup come before the callback. The
          // caller then sees the device already back in normal mode.
          mDeviceInfo.SaveEventLogToDatabase(DiagnosticsLogBuilder.DiagnosticsModeEnded(Info.EventInfo, "Door won't close Diagnostics"));
-         Info.EventManager.GetEvent<EventLog.Events.ChangeDeviceOperatingModeEvent>().Publish(DeviceOperatingModes.Normal);
+         Info.EventManager.GetEvent<Events.ChangeDeviceOperatingModeEvent>().Publish(DeviceOperatingModes.Normal);
          base.OnFinished();
          mCallback?.Invoke(null);
       }

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
 using ToolControlDatabase.DisplayClasses;
@@ -22,6 +24,20 @@ namespace ToolControlDevice.Hardware.ToolKiosk.DropOff
         private readonly ToolDisplayCache mToolDisplayCache;
         private readonly WcfDropOffDeviceLogInInfo mDropOffInfo;
         private readonly WcfEmployee mTargetEmployee;
+
+        public ToolDropOffSelectVM(List<IDropOffToolDisplay> candidates, WcfEmployee targetEmployee, ToolDisplayCache toolDisplayCache,
+            WcfDropOffDeviceLogInInfo dropOffInfo, IDeviceInfo info, Action<List<IDropOffToolDisplay>> callback, bool speakUserInstructions)
+            : base(info, string.Format(GUIStrings.DropOffToolSelectForEmployee, targetEmployee.DisplayName), GUIStrings.ToolsIssued,
+                GUIStrings.ToolsToDropOff, candidates, null, GUIStrings.DropOff, callback, speakUserInstructions: speakUserInstructions)
+        {
+            mDeviceInfo = info;
+            mToolDisplayCache = toolDisplayCache;
+            mDropOffInfo = dropOffInfo;
+            mTargetEmployee = targetEmployee;
+            // Personal tools are created only by the employee returning for themselves, as only
+            // they are offered their personal tools.
+            SpecialFunctionCommandCanExecute = dropOffInfo?.Employee?.Id == targetEmployee.Id;
+        }
 
         /// <summary>
         /// Tapping an unselected tool selects it and tapping a selected one clears it, so the

@@ -11,7 +11,7 @@ namespace ToolControlDevice.Hardware.ToolKiosk.FxLocker
     /// </summary>
     public class DoorMonitorUpdateInfo : ILoggable
     {
-        public DoorMonitorUpdateInfo(bool taskSuccessful, List<int> openDoors, FxDoorOperationCancelReasons userReportedError)
+        public DoorMonitorUpdateInfo(bool taskSuccessful, List<int> openDoors, FxDoorOperationCancelReasons userReportedError = FxDoorOperationCancelReasons.None)
         {
             TaskSuccessful = taskSuccessful;
             OpenDoors = openDoors;

@@ -124,7 +124,7 @@ namespace ToolControlDevice.Hardware.ToolKiosk.FxLocker
         /// command reported success.
         /// </summary>
         public static void OpenDoors(IDeviceInfo info, List<int> addressesToOpen, Action<DoorMonitorUpdateInfo> updateCallback,
-                                              string doorOpenGiveUpText)
+                                              string doorOpenGiveUpText = null)
         {
             // The head of the queue is the door currently being opened; it is dequeued only once
             // its success comes back.

@@ -1,10 +1,12 @@
 using System;
 using ToolControlGUI;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
 using ToolControlGUI.Tools.Selectors;
 using ToolControlGUI.Tools.InProcess;
 using ToolControlSystem.Enums;
+using ToolControlSystem.LocalizedText;
 using Microsoft.Practices.Composite.Presentation.Events;
 
 namespace ToolControlDevice.Hardware.ToolKiosk.Pickup
@@ -15,6 +17,12 @@ namespace ToolControlDevice.Hardware.ToolKiosk.Pickup
     /// </summary>
     public class ToolPickUpSelectVM : ToolSelectVM<ToolDisplayBag>
     {
+        public ToolPickUpSelectVM(List<ToolDisplayBag> bags, IDeviceInfo info, Action<List<ToolDisplayBag>> callback)
+            : base(info, GUIStrings.SelectBagsToPickUp, GUIStrings.PickupPending, GUIStrings.BagsToPickUp, bags, null, GUIStrings.PickUp, callback)
+        {
+            PrimaryHeader = GUIStrings.TrackingBags;
+        }
+
         public override string PrimaryHeader { get; }
 
         public override ICommand EditNotSelectedInstanceCommand => SelectCommand;

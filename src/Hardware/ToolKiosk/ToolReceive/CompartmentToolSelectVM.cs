@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Windows.Input;
 using ToolControlGUI.Tools.Selectors;
 using ToolControlDatabase.DisplayClasses;
@@ -13,6 +15,10 @@ namespace ToolControlDevice.Hardware.ToolKiosk.ToolReceive
 	/// </summary>
 	public class CompartmentToolSelectVM : ToolSelectVM<CompartmentToolDisplay>
 	{
+		public CompartmentToolSelectVM(List<CompartmentToolDisplay> candidates, IDeviceInfo info, Action<List<CompartmentToolDisplay>> callback, bool speakUserInstructions)
+			: base(info, LocalizedText.GUIStrings.SelectDoorsToReceive, LocalizedText.GUIStrings.ReceivePending, LocalizedText.GUIStrings.ToolsToReceive,
+				candidates, null, LocalizedText.GUIStrings.Receive, callback, speakUserInstructions: speakUserInstructions) { }
+
 		#region implemented abstract members of ToolSelectVM
 
 		/// <summary>

@@ -185,7 +185,7 @@ namespace ToolControlDevice.Hardware.ToolKiosk.ToolReceive
 						// called.
 						return true; // yup; monitor more doors
 					},
-					toCancelMonitoringStatus: new List<FxDoorOperationCancelReasons>
+					selectableErrors: new List<FxDoorOperationCancelReasons>
 						{ FxDoorOperationCancelReasons.UserCanceled, FxDoorOperationCancelReasons.Timeout }
 				);
 			}, LedStatesDralaNix.Off, LedStatesDralaNix.Off);

@@ -37,7 +37,7 @@ namespace ToolControlDevice.Hardware.ToolKiosk.UserControls
         /// <summary>
         /// Stowed tool lists for the tools to be picked up or delivered
         /// </summary>
-        public List<(WcfToolInProcess,IDropOffToolDisplay)> ToolsInProgress { get; private set; }
+        public List<(WcfToolInProcess toolInProcess, IDropOffToolDisplay displayTool)> ToolsInProgress { get; private set; }
 
         /// <summary>
         /// Built once in the constructor from a connection that is closed right after, so it must

@@ -23,7 +23,7 @@ namespace ToolControlDevice.Hardware.ToolKiosk.UserControls
             mToolReturnHardware = toolReturnHardware;
             // Service connection can be changed with SSH service, maintenance or service
             // permission. The serial number is passed so joining stays tied to this device.
-            mMenuOptionsCollection.Add(new MenuItemWrappedAccess(GUIStrings.Change + ": " + GUIStrings.ServiceConnection, info, Permissions.SshService | Permissions.Maintenance | Permissions.Service, ConditionLocations.MenuSystemSettingsKioskToolReturnServiceResetClicked, cb => new JoinServiceOverlayVM(info, info.Device.SerialNumber, null, cb).Launch()));
+            mMenuOptionsCollection.Add(new MenuItemWrappedAccess(GUIStrings.Change + ": " + GUIStrings.ServiceConnection, info, Permissions.SshService | Permissions.Maintenance | Permissions.Service, ConditionLocations.MenuSystemSettingsKioskToolReturnServiceResetClicked, cb => new JoinServiceOverlayVM(info, info.Device.SerialNumber, null, cb, false).Launch()));
             mMenuOptionsCollection.Add(GetDoorConfigurationButton(info, mToolReturnHardware));
         }
 

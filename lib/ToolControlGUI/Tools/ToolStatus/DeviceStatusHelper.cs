@@ -10,7 +10,7 @@ using ToolControlOperations.EventLog.DbChange;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
 
-namespace ToolControlGUI.Shared.Devices
+namespace ToolControlGUI.Tools.ToolStatus
 {
     /// <summary>
     /// The statuses of a device, held as statuses of the tool that stands for the device (its
@@ -28,9 +28,9 @@ namespace ToolControlGUI.Shared.Devices
         /// Gives the device's tool the status (<paramref name="isActive"/>) or ends it. Nothing
         /// happens when the tool is already in that state. A change is logged as an event log when
         /// <paramref name="addEventLog"/> (added statuses) and queued for the service when
-        /// <paramref name="updateServer"/>.
+        /// <paramref name="updateServer"/>. Returns whether the status changed.
         /// </summary>
-        public static void UpdateDeviceStatusState(bool isActive, ToolStatuses status, IDisplayManagerInfo info, int toolId,
+        public static bool UpdateDeviceStatusState(bool isActive, ToolStatuses status, IDisplayManagerInfo info, int toolId,
                                                    bool addEventLog = false, bool updateServer = false)
         {
             bool changed;
@@ -44,6 +44,7 @@ namespace ToolControlGUI.Shared.Devices
                 Log.Write($"Device status {status} {(isActive ? "set" : "cleared")} on tool {toolId}");
                 info.EventManager.GetEvent<ToolUpdateEvent>().Publish(new List<int> { toolId });
             }
+            return changed;
         }
 
         //---------------------------------------------------------------------------------------------
