@@ -231,15 +231,15 @@ namespace ToolControlDatabase
             defaultTool = defaultTool ?? defaultGetter.FilterByPartNumberAndIssueBehavior(info.PartNumber, info.IssueBehavior).FirstOrDefault();
 
             int masterToolId = info.MasterToolId;
-            bool masterExists = masterToolId > 0 && ToolDbValues.Scalar(connection, "SELECT 1 FROM MasterTools WHERE ID = @id", ("@id", SqlDbType.Int, masterToolId)) != null;
+            bool masterExists = masterToolId > 0 && DeviceDbSql.Scalar(connection, "SELECT 1 FROM MasterTools WHERE ID = @id", ("@id", SqlDbType.Int, masterToolId)) != null;
             if (!masterExists)
             {
                 if (defaultTool != null)
                 {
                     return (defaultTool.MasterIdDefault, defaultTool.Id);
                 }
-                masterToolId = ToolDbValues.NextLocalId(connection, "MasterTools");
-                ToolDbValues.Execute(connection,
+                masterToolId = DeviceDbSql.NextLocalId(connection, "MasterTools");
+                DeviceDbSql.Execute(connection,
                     "INSERT INTO MasterTools (ID, PartNumber, Description, IssueBehavior, IssueUnit) VALUES (@id, @partNumber, @description, @issueBehavior, @issueUnit)",
                     ("@id", SqlDbType.Int, masterToolId), ("@partNumber", SqlDbType.NVarChar, info.PartNumber),
                     ("@description", SqlDbType.NVarChar, info.Description), ("@issueBehavior", SqlDbType.Int, (int)info.IssueBehavior),
@@ -247,8 +247,8 @@ namespace ToolControlDatabase
             }
             if (defaultTool == null)
             {
-                int defaultToolId = ToolDbValues.NextLocalId(connection, "DefaultTools");
-                ToolDbValues.Execute(connection,
+                int defaultToolId = DeviceDbSql.NextLocalId(connection, "DefaultTools");
+                DeviceDbSql.Execute(connection,
                     "INSERT INTO DefaultTools (ID, PartNumber, Description, MasterIdDefault, IssueBehavior) VALUES (@id, @partNumber, @description, @masterId, @issueBehavior)",
                     ("@id", SqlDbType.Int, defaultToolId), ("@partNumber", SqlDbType.NVarChar, info.PartNumber),
                     ("@description", SqlDbType.NVarChar, info.Description), ("@masterId", SqlDbType.Int, masterToolId),
@@ -302,13 +302,13 @@ namespace ToolControlDatabase
         /// <summary>Moves the tool into the pocket (out of any for null); false when it is there already.</summary>
         private static bool SetPocket(DbConnection connection, ToolsDb tools, int toolId, int? pocketId)
         {
-            object current = ToolDbValues.Scalar(connection, "SELECT PocketID FROM Tools WHERE ID = @id", ("@id", SqlDbType.Int, toolId));
+            object current = DeviceDbSql.Scalar(connection, "SELECT PocketID FROM Tools WHERE ID = @id", ("@id", SqlDbType.Int, toolId));
             int? currentPocket = current == null ? (int?)null : Convert.ToInt32(current);
             if (currentPocket == pocketId)
             {
                 return false;
             }
-            ToolDbValues.Execute(connection, "UPDATE Tools SET PocketID = @pocketId WHERE ID = @id", ("@pocketId", SqlDbType.Int, pocketId), ("@id", SqlDbType.Int, toolId));
+            DeviceDbSql.Execute(connection, "UPDATE Tools SET PocketID = @pocketId WHERE ID = @id", ("@pocketId", SqlDbType.Int, pocketId), ("@id", SqlDbType.Int, toolId));
             if (pocketId.HasValue)
             {
                 tools.ClearPocketOfOtherTools(toolId, pocketId.Value);

@@ -42,25 +42,25 @@ namespace ToolControlDatabase.DisplayClasses
         /// <param name="udfCache">The user-defined fields, for the tool field titles.</param>
         public ToolDisplayCache(DbConnection connection, IUserDefinedFieldCacheProvider udfCache)
         {
-            List<WcfStatusType> statusTypes = ToolDbValues.Query(connection, "SELECT ID, Name, ReturnClearPrompt FROM StatusTypes ORDER BY ID",
+            List<WcfStatusType> statusTypes = DeviceDbSql.Query(connection, "SELECT ID, Name, ReturnClearPrompt FROM StatusTypes ORDER BY ID",
                 reader => new WcfStatusType
                 {
-                    Id = ToolDbValues.GetInt(reader, "ID"),
-                    Name = ToolDbValues.GetString(reader, "Name"),
-                    ReturnClearPrompt = ToolDbValues.GetBool(reader, "ReturnClearPrompt"),
+                    Id = DeviceDbSql.GetInt(reader, "ID"),
+                    Name = DeviceDbSql.GetString(reader, "Name"),
+                    ReturnClearPrompt = DeviceDbSql.GetBool(reader, "ReturnClearPrompt"),
                 });
             mStatusTypes = statusTypes.ToDictionary(s => s.Id);
             StatusTypes = statusTypes;
 
             mEmployees = new EmployeeDb(connection, false).GetListOfAll().GroupBy(e => e.Id).ToDictionary(g => g.Key, g => g.First());
 
-            mMasterMaintenances = ToolDbValues.Query(connection, "SELECT ID, MasterToolID, MaintenanceTypeID, WarningDays FROM MasterMaintenance",
+            mMasterMaintenances = DeviceDbSql.Query(connection, "SELECT ID, MasterToolID, MaintenanceTypeID, WarningDays FROM MasterMaintenance",
                                                      reader => new WcfMasterMaintenance
                                                      {
-                                                         Id = ToolDbValues.GetInt(reader, "ID"),
-                                                         MasterToolId = ToolDbValues.GetInt(reader, "MasterToolID"),
-                                                         MaintenanceTypeId = ToolDbValues.GetInt(reader, "MaintenanceTypeID"),
-                                                         WarningDays = ToolDbValues.GetInt(reader, "WarningDays"),
+                                                         Id = DeviceDbSql.GetInt(reader, "ID"),
+                                                         MasterToolId = DeviceDbSql.GetInt(reader, "MasterToolID"),
+                                                         MaintenanceTypeId = DeviceDbSql.GetInt(reader, "MaintenanceTypeID"),
+                                                         WarningDays = DeviceDbSql.GetInt(reader, "WarningDays"),
                                                      })
                                               .ToDictionary(m => m.Id);
 

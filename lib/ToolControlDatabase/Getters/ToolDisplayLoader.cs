@@ -24,14 +24,14 @@ namespace ToolControlDatabase.Getters
 
             // The related rows of all these tools are read once each, with the tools' filter as a sub-query.
             string toolIds = $"(SELECT t.ID FROM Tools t {StripOrderBy(toolFilter)})";
-            ILookup<int, WcfIssuedTool> issues = ToolDbValues.Query(connection,
+            ILookup<int, WcfIssuedTool> issues = DeviceDbSql.Query(connection,
                     "SELECT i.ID, i.ToolID, i.EmployeeID, i.LocationID, i.GenericID, i.WorkOrder, i.LoggingToolID, i.Quantity, i.DateIssued " +
                     $"FROM IssuedTools i WHERE i.ToolID IN {toolIds}", IssuedToolDb.Read, parameters)
                 .ToLookup(i => i.ToolId);
-            ILookup<int, WcfToolStatus> statuses = ToolDbValues.Query(connection,
+            ILookup<int, WcfToolStatus> statuses = DeviceDbSql.Query(connection,
                     $"{ToolStatusDb.SELECT_STATUS} WHERE s.ToolID IN {toolIds} ORDER BY s.ID", ToolStatusDb.Read, parameters)
                 .ToLookup(s => s.ToolID);
-            ILookup<int, WcfToolMaintenance> maintenances = ToolDbValues.Query(connection,
+            ILookup<int, WcfToolMaintenance> maintenances = DeviceDbSql.Query(connection,
                     $"{ToolMaintenanceDb.SELECT_MAINTENANCE} WHERE m.ToolID IN {toolIds} ORDER BY m.ID", ToolMaintenanceDb.Read, parameters)
                 .ToLookup(m => m.ToolId);
 
@@ -43,7 +43,7 @@ namespace ToolControlDatabase.Getters
             {
                 if (!masterTools.TryGetValue(tool.MasterToolID, out WcfMasterTool masterTool))
                 {
-                    masterTool = ToolDbValues.Query(connection, WcfMasterToolGetter.SELECT_MASTER_TOOL + " WHERE m.ID = @id", WcfMasterToolGetter.Read,
+                    masterTool = DeviceDbSql.Query(connection, WcfMasterToolGetter.SELECT_MASTER_TOOL + " WHERE m.ID = @id", WcfMasterToolGetter.Read,
                         ("@id", SqlDbType.Int, tool.MasterToolID)).FirstOrDefault();
                     masterTools[tool.MasterToolID] = masterTool;
                 }

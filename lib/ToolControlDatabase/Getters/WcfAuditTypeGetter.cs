@@ -30,7 +30,7 @@ namespace ToolControlDatabase.Getters
         public List<WcfAuditType> FilterByLocation(int locationId)
         {
             var auditTypes = new List<WcfAuditType>();
-            using (DbCommand command = PeopleSql.Command(mConnection,
+            using (DbCommand command = DeviceDbSql.Command(mConnection,
                 @"SELECT ID, Name, ToolType, ConfirmationType, AssumeConfirm, DualUser, CustomText FROM AuditTypes
                   WHERE ID IN (SELECT AuditTypeID FROM AuditTypes_Locations
                                WHERE LocationID = @locationId
@@ -44,12 +44,12 @@ namespace ToolControlDatabase.Getters
                     auditTypes.Add(new WcfAuditType
                     {
                         Id = Convert.ToInt32(reader.GetValue(0)),
-                        Name = PeopleSql.GetString(reader, 1),
-                        ToolType = (AuditToolTypes)(PeopleSql.GetInt(reader, 2) ?? 0),
-                        ConfirmationType = (AuditConfirmationTypes)(PeopleSql.GetInt(reader, 3) ?? 0),
-                        AssumeConfirm = PeopleSql.GetBool(reader, 4),
-                        DualUser = PeopleSql.GetBool(reader, 5),
-                        CustomText = PeopleSql.GetString(reader, 6) ?? string.Empty
+                        Name = DeviceDbSql.GetString(reader, 1),
+                        ToolType = (AuditToolTypes)(DeviceDbSql.GetNullableInt(reader, 2) ?? 0),
+                        ConfirmationType = (AuditConfirmationTypes)(DeviceDbSql.GetNullableInt(reader, 3) ?? 0),
+                        AssumeConfirm = DeviceDbSql.GetBool(reader, 4),
+                        DualUser = DeviceDbSql.GetBool(reader, 5),
+                        CustomText = DeviceDbSql.GetString(reader, 6) ?? string.Empty
                     });
                 }
             }

@@ -57,8 +57,9 @@ namespace ToolControlDatabase.Getters
         //---------------------------------------------------------------------------------------------
         private WcfConfig GetFirst(string sql, int locationId)
         {
-            using (DbCommand command = DeviceDbSql.Command(sql + " LIMIT 1", mConnection, mTransaction))
+            using (DbCommand command = DeviceDbSql.Command(mConnection, sql + " LIMIT 1"))
             {
+                command.Transaction = mTransaction;
                 if (mCommandTimeoutSeconds.HasValue)
                     command.CommandTimeout = mCommandTimeoutSeconds.Value;
                 DeviceDbSql.Add(command, "@locationId", SqlDbType.Int, locationId);
@@ -73,30 +74,30 @@ namespace ToolControlDatabase.Getters
         /// <summary>A stored config; a column left null keeps the default config's value.</summary>
         private static WcfConfig Read(DbDataReader reader)
         {
-            WcfConfig config = WcfConfig.GetDefault(DeviceDbSql.GetInt(reader, "LocationID").Value);
+            WcfConfig config = WcfConfig.GetDefault(DeviceDbSql.GetNullableInt(reader, "LocationID").Value);
 
-            int? language = DeviceDbSql.GetInt(reader, "Language");
+            int? language = DeviceDbSql.GetNullableInt(reader, "Language");
             if (language.HasValue)
                 config.Language = (Languages)language.Value;
-            int? audioAlertLevel = DeviceDbSql.GetInt(reader, "AudioAlertLevel");
+            int? audioAlertLevel = DeviceDbSql.GetNullableInt(reader, "AudioAlertLevel");
             if (audioAlertLevel.HasValue)
                 config.AudioAlertLevel = (AudioAlertLevel)audioAlertLevel.Value;
-            int? issuedToolLockOut = DeviceDbSql.GetInt(reader, "IssuedToolLockOut");
+            int? issuedToolLockOut = DeviceDbSql.GetNullableInt(reader, "IssuedToolLockOut");
             if (issuedToolLockOut.HasValue)
                 config.IssuedToolLockOut = (IssuedToolLockOutMode)issuedToolLockOut.Value;
-            int? imageStorageOptions = DeviceDbSql.GetInt(reader, "ImageStorageOptions");
+            int? imageStorageOptions = DeviceDbSql.GetNullableInt(reader, "ImageStorageOptions");
             if (imageStorageOptions.HasValue)
                 config.ImageStorage = (ImageStorageOptions)imageStorageOptions.Value;
-            int? logOutAlertWarning = DeviceDbSql.GetInt(reader, "LogOutAlertWarning");
+            int? logOutAlertWarning = DeviceDbSql.GetNullableInt(reader, "LogOutAlertWarning");
             if (logOutAlertWarning.HasValue)
                 config.LogOutAlertWarning = (ConditionState)logOutAlertWarning.Value;
 
-            config.ArchiveImageQuality = DeviceDbSql.GetInt(reader, "ArchiveImageQuality") ?? config.ArchiveImageQuality;
-            config.ReturnOthersToolPrompt = DeviceDbSql.GetBool(reader, "ReturnOthersToolPrompt") ?? config.ReturnOthersToolPrompt;
-            config.CompleteDrawerOpenForce = DeviceDbSql.GetBool(reader, "CompleteDrawerOpenForce") ?? config.CompleteDrawerOpenForce;
-            config.CompleteCribSessionOnBadgeScan = DeviceDbSql.GetBool(reader, "CompleteCribSessionOnBadgeScan") ?? config.CompleteCribSessionOnBadgeScan;
-            config.CribSessionTimeoutSeconds = DeviceDbSql.GetInt(reader, "CribSessionTimeoutSeconds") ?? config.CribSessionTimeoutSeconds;
-            config.PortalSessionTimeoutSeconds = DeviceDbSql.GetInt(reader, "PortalSessionTimeoutSeconds") ?? config.PortalSessionTimeoutSeconds;
+            config.ArchiveImageQuality = DeviceDbSql.GetNullableInt(reader, "ArchiveImageQuality") ?? config.ArchiveImageQuality;
+            config.ReturnOthersToolPrompt = DeviceDbSql.GetNullableBool(reader, "ReturnOthersToolPrompt") ?? config.ReturnOthersToolPrompt;
+            config.CompleteDrawerOpenForce = DeviceDbSql.GetNullableBool(reader, "CompleteDrawerOpenForce") ?? config.CompleteDrawerOpenForce;
+            config.CompleteCribSessionOnBadgeScan = DeviceDbSql.GetNullableBool(reader, "CompleteCribSessionOnBadgeScan") ?? config.CompleteCribSessionOnBadgeScan;
+            config.CribSessionTimeoutSeconds = DeviceDbSql.GetNullableInt(reader, "CribSessionTimeoutSeconds") ?? config.CribSessionTimeoutSeconds;
+            config.PortalSessionTimeoutSeconds = DeviceDbSql.GetNullableInt(reader, "PortalSessionTimeoutSeconds") ?? config.PortalSessionTimeoutSeconds;
             return config;
         }
     }

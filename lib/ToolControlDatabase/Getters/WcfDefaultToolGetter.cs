@@ -42,36 +42,36 @@ namespace ToolControlDatabase.Getters
         public List<WcfDefaultTool> FilterByNonLocalIdsAssignedToTools()
         {
             return Query("WHERE d.ID >= @serviceIdStart AND EXISTS (SELECT 1 FROM Tools t WHERE t.DefaultToolID = d.ID) ORDER BY d.ID",
-                ("@serviceIdStart", SqlDbType.Int, ToolDbValues.ServiceIdStart));
+                ("@serviceIdStart", SqlDbType.Int, DeviceDbSql.FIRST_SERVICE_ID));
         }
 
         //---------------------------------------------------------------------------------------------
         /// <summary>The default tools the device made itself (local IDs, below 100000), by ID.</summary>
         public List<WcfDefaultTool> FilterByLocalIds()
         {
-            return Query("WHERE d.ID < @serviceIdStart ORDER BY d.ID", ("@serviceIdStart", SqlDbType.Int, ToolDbValues.ServiceIdStart));
+            return Query("WHERE d.ID < @serviceIdStart ORDER BY d.ID", ("@serviceIdStart", SqlDbType.Int, DeviceDbSql.FIRST_SERVICE_ID));
         }
 
         //---------------------------------------------------------------------------------------------
         /// <summary>A free local ID (below 100000): each call gives another one, even before the first is used.</summary>
         public int GetNextAvailableLocalId()
         {
-            mLastLocalIdHandedOut = Math.Max(ToolDbValues.NextLocalId(mConnection, "DefaultTools"), mLastLocalIdHandedOut + 1);
+            mLastLocalIdHandedOut = Math.Max(DeviceDbSql.NextLocalId(mConnection, "DefaultTools"), mLastLocalIdHandedOut + 1);
             return mLastLocalIdHandedOut;
         }
 
         //---------------------------------------------------------------------------------------------
         private List<WcfDefaultTool> Query(string where, params (string Name, SqlDbType Type, object Value)[] parameters)
         {
-            return ToolDbValues.Query(mConnection, SELECT_DEFAULT_TOOL + " " + where, Read, parameters);
+            return DeviceDbSql.Query(mConnection, SELECT_DEFAULT_TOOL + " " + where, Read, parameters);
         }
 
         //---------------------------------------------------------------------------------------------
         internal static WcfDefaultTool Read(DbDataReader reader)
         {
-            return new WcfDefaultTool(ToolDbValues.GetInt(reader, "ID"), ToolDbValues.GetString(reader, "PartNumber"),
-                ToolDbValues.GetString(reader, "Description"), ToolDbValues.GetInt(reader, "MasterIdDefault"),
-                (IssueBehavior)ToolDbValues.GetInt(reader, "IssueBehavior"));
+            return new WcfDefaultTool(DeviceDbSql.GetInt(reader, "ID"), DeviceDbSql.GetString(reader, "PartNumber"),
+                DeviceDbSql.GetString(reader, "Description"), DeviceDbSql.GetInt(reader, "MasterIdDefault"),
+                (IssueBehavior)DeviceDbSql.GetInt(reader, "IssueBehavior"));
         }
     }
 }

@@ -45,8 +45,9 @@ namespace ToolControlDatabase.Getters
         //---------------------------------------------------------------------------------------------
         private WcfDevice GetFirst(string where, string parameterName, SqlDbType type, object value)
         {
-            using (DbCommand command = DeviceDbSql.Command(SELECT_COLUMNS + where + " LIMIT 1", mConnection, mTransaction))
+            using (DbCommand command = DeviceDbSql.Command(mConnection, SELECT_COLUMNS + where + " LIMIT 1"))
             {
+                command.Transaction = mTransaction;
                 if (mCommandTimeoutSeconds.HasValue)
                     command.CommandTimeout = mCommandTimeoutSeconds.Value;
                 DeviceDbSql.Add(command, parameterName, type, value);
@@ -63,11 +64,11 @@ namespace ToolControlDatabase.Getters
             return new WcfDevice
             {
                 SerialNumber = DeviceDbSql.GetString(reader, "SerialNumber"),
-                InventoryLocationId = DeviceDbSql.GetInt(reader, "InventoryLocationID") ?? -1,
-                ToolId = DeviceDbSql.GetInt(reader, "ToolID"),
-                Locked = DeviceDbSql.GetBool(reader, "Locked") ?? false,
-                LastConnect = DeviceDbSql.GetDate(reader, "LastConnect"),
-                DetectionTolerance = DeviceDbSql.GetInt(reader, "DetectionTolerance") ?? 0,
+                InventoryLocationId = DeviceDbSql.GetNullableInt(reader, "InventoryLocationID") ?? -1,
+                ToolId = DeviceDbSql.GetNullableInt(reader, "ToolID"),
+                Locked = DeviceDbSql.GetNullableBool(reader, "Locked") ?? false,
+                LastConnect = DeviceDbSql.GetDateAsStored(reader, "LastConnect"),
+                DetectionTolerance = DeviceDbSql.GetNullableInt(reader, "DetectionTolerance") ?? 0,
                 PcInformation = DeviceDbSql.GetString(reader, "PcInformation"),
                 OsInformation = DeviceDbSql.GetString(reader, "OsInformation"),
                 HwInformation = DeviceDbSql.GetString(reader, "HwInformation")

@@ -24,7 +24,7 @@ namespace ToolControlDatabase.Getters
         /// <summary>The generic work location with that id, or null.</summary>
         public WcfLocationGeneric GetByPrimaryKey(int id)
         {
-            using (DbCommand command = PeopleSql.Command(mConnection, "SELECT ID, Name FROM LocationGenerics WHERE ID = @id",
+            using (DbCommand command = DeviceDbSql.Command(mConnection, "SELECT ID, Name FROM LocationGenerics WHERE ID = @id",
                 ("@id", SqlDbType.Int, id)))
             using (DbDataReader reader = command.ExecuteReader())
             {
@@ -33,7 +33,7 @@ namespace ToolControlDatabase.Getters
                 return new WcfLocationGeneric
                 {
                     Id = Convert.ToInt32(reader.GetValue(0)),
-                    Name = PeopleSql.GetString(reader, 1)
+                    Name = DeviceDbSql.GetString(reader, 1)
                 };
             }
         }

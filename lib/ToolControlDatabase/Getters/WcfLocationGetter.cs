@@ -45,18 +45,18 @@ namespace ToolControlDatabase.Getters
         //---------------------------------------------------------------------------------------------
         private WcfLocation ReadLocation(string sql, int id)
         {
-            using (DbCommand command = PeopleSql.Command(mConnection, sql, ("@id", SqlDbType.Int, id)))
+            using (DbCommand command = DeviceDbSql.Command(mConnection, sql, ("@id", SqlDbType.Int, id)))
             using (DbDataReader reader = command.ExecuteReader())
             {
                 if (!reader.Read())
                     return null;
-                return new WcfLocation((LocationTypes)(PeopleSql.GetInt(reader, 2) ?? 0))
+                return new WcfLocation((LocationTypes)(DeviceDbSql.GetNullableInt(reader, 2) ?? 0))
                 {
                     Id = Convert.ToInt32(reader.GetValue(0)),
-                    Name = PeopleSql.GetString(reader, 1),
-                    CustomerId = PeopleSql.GetString(reader, 3),
-                    ContactId = PeopleSql.GetInt(reader, 4),
-                    Deactivated = PeopleSql.GetBool(reader, 5)
+                    Name = DeviceDbSql.GetString(reader, 1),
+                    CustomerId = DeviceDbSql.GetString(reader, 3),
+                    ContactId = DeviceDbSql.GetNullableInt(reader, 4),
+                    Deactivated = DeviceDbSql.GetBool(reader, 5)
                 };
             }
         }

@@ -30,23 +30,23 @@ namespace ToolControlDatabase.Getters
         /// <summary>The master tool of that ID, or null.</summary>
         public WcfMasterTool GetByPrimaryKey(int id)
         {
-            return ToolDbValues.Query(mConnection, SELECT_MASTER_TOOL + " WHERE m.ID = @id", Read, ("@id", SqlDbType.Int, id)).FirstOrDefault();
+            return DeviceDbSql.Query(mConnection, SELECT_MASTER_TOOL + " WHERE m.ID = @id", Read, ("@id", SqlDbType.Int, id)).FirstOrDefault();
         }
 
         //---------------------------------------------------------------------------------------------
         /// <summary>The master tools with a service ID (100000 and up) that tools use.</summary>
         public List<WcfMasterTool> FilterByNonLocalIdsAssignedToTools()
         {
-            return ToolDbValues.Query(mConnection,
+            return DeviceDbSql.Query(mConnection,
                 SELECT_MASTER_TOOL + " WHERE m.ID >= @serviceIdStart AND EXISTS (SELECT 1 FROM Tools t WHERE t.MasterToolID = m.ID) ORDER BY m.ID",
-                Read, ("@serviceIdStart", SqlDbType.Int, ToolDbValues.ServiceIdStart));
+                Read, ("@serviceIdStart", SqlDbType.Int, DeviceDbSql.FIRST_SERVICE_ID));
         }
 
         //---------------------------------------------------------------------------------------------
         /// <summary>A free local ID (below 100000): each call gives another one, even before the first is used.</summary>
         public int GetNextAvailableLocalId()
         {
-            mLastLocalIdHandedOut = Math.Max(ToolDbValues.NextLocalId(mConnection, "MasterTools"), mLastLocalIdHandedOut + 1);
+            mLastLocalIdHandedOut = Math.Max(DeviceDbSql.NextLocalId(mConnection, "MasterTools"), mLastLocalIdHandedOut + 1);
             return mLastLocalIdHandedOut;
         }
 
@@ -55,13 +55,13 @@ namespace ToolControlDatabase.Getters
         {
             return new WcfMasterTool
             {
-                Id = ToolDbValues.GetInt(reader, "ID"),
-                PartNumber = ToolDbValues.GetString(reader, "PartNumber"),
-                Description = ToolDbValues.GetString(reader, "Description"),
-                IssueBehavior = (IssueBehavior)ToolDbValues.GetInt(reader, "IssueBehavior"),
-                IssueUnit = ToolDbValues.GetNullableInt(reader, "IssueUnit"),
-                IssueVerify = ToolDbValues.GetNullableInt(reader, "IssueVerify"),
-                ReturnVerify = ToolDbValues.GetNullableInt(reader, "ReturnVerify"),
+                Id = DeviceDbSql.GetInt(reader, "ID"),
+                PartNumber = DeviceDbSql.GetString(reader, "PartNumber"),
+                Description = DeviceDbSql.GetString(reader, "Description"),
+                IssueBehavior = (IssueBehavior)DeviceDbSql.GetInt(reader, "IssueBehavior"),
+                IssueUnit = DeviceDbSql.GetNullableInt(reader, "IssueUnit"),
+                IssueVerify = DeviceDbSql.GetNullableInt(reader, "IssueVerify"),
+                ReturnVerify = DeviceDbSql.GetNullableInt(reader, "ReturnVerify"),
             };
         }
     }

@@ -26,18 +26,18 @@ namespace ToolControlDatabase.Getters
         /// <summary>The relations whose pallet pocket is in the drawer, by pallet pocket then tool pocket.</summary>
         public List<WcfPallet> FilterByDrawerNumber(int drawerNumber)
         {
-            return ToolboxSql.Read(mConnection, ReadPallet,
+            return DeviceDbSql.Query(mConnection,
                 SELECT_PALLET + " JOIN Pockets p ON p.ID = a.PalletPocketID WHERE p.Drawer = @drawer ORDER BY a.PalletPocketID, a.ToolPocketID",
-                ("@drawer", SqlDbType.Int, drawerNumber));
+                ReadPallet, ("@drawer", SqlDbType.Int, drawerNumber));
         }
 
         //---------------------------------------------------------------------------------------------
         /// <summary>The tools on the pallet in that pocket (its children), by tool pocket.</summary>
         public List<WcfPallet> FilterByPalletPocketId(int palletPocketId)
         {
-            return ToolboxSql.Read(mConnection, ReadPallet,
+            return DeviceDbSql.Query(mConnection,
                 SELECT_PALLET + " WHERE a.PalletPocketID = @palletPocketId ORDER BY a.ToolPocketID",
-                ("@palletPocketId", SqlDbType.Int, palletPocketId));
+                ReadPallet, ("@palletPocketId", SqlDbType.Int, palletPocketId));
         }
 
         //---------------------------------------------------------------------------------------------
@@ -45,9 +45,9 @@ namespace ToolControlDatabase.Getters
         {
             return new WcfPallet
             {
-                PalletPocketID = ToolboxSql.GetInt(reader, "PalletPocketID"),
-                ToolPocketID = ToolboxSql.GetInt(reader, "ToolPocketID"),
-                LocationID = ToolboxSql.GetNullableInt(reader, "LocationID"),
+                PalletPocketID = DeviceDbSql.GetInt(reader, "PalletPocketID"),
+                ToolPocketID = DeviceDbSql.GetInt(reader, "ToolPocketID"),
+                LocationID = DeviceDbSql.GetNullableInt(reader, "LocationID"),
             };
         }
     }

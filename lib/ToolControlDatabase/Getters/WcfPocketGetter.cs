@@ -73,7 +73,7 @@ namespace ToolControlDatabase.Getters
         public int GetNextAvailableLocalId()
         {
             using (DbCommand command = Command("SELECT MAX(ID) FROM Pockets WHERE ID < @firstServiceId",
-                ("@firstServiceId", SqlDbType.Int, ToolboxSql.FIRST_SERVICE_ID)))
+                ("@firstServiceId", SqlDbType.Int, DeviceDbSql.FIRST_SERVICE_ID)))
             {
                 object value = command.ExecuteScalar();
                 return (value == null || value is DBNull ? 0 : Convert.ToInt32(value)) + 1;
@@ -86,14 +86,14 @@ namespace ToolControlDatabase.Getters
         {
             return new WcfPocket
             {
-                ID = ToolboxSql.GetInt(reader, "ID"),
-                LocationID = ToolboxSql.GetNullableInt(reader, "LocationID"),
-                Drawer = ToolboxSql.GetInt(reader, "Drawer"),
-                ROIID = ToolboxSql.GetInt(reader, "ROIID"),
-                FoamFileSNumber = ToolboxSql.GetNullableInt(reader, "FoamFileSNumber"),
-                FoamFilePartNumber = ToolboxSql.GetString(reader, "FoamFilePartNumber"),
-                MasterToolID = ToolboxSql.GetInt(reader, "MasterToolID"),
-                Tolerance = ToolboxSql.GetNullableInt(reader, "Tolerance"),
+                ID = DeviceDbSql.GetInt(reader, "ID"),
+                LocationID = DeviceDbSql.GetNullableInt(reader, "LocationID"),
+                Drawer = DeviceDbSql.GetInt(reader, "Drawer"),
+                ROIID = DeviceDbSql.GetInt(reader, "ROIID"),
+                FoamFileSNumber = DeviceDbSql.GetNullableInt(reader, "FoamFileSNumber"),
+                FoamFilePartNumber = DeviceDbSql.GetString(reader, "FoamFilePartNumber"),
+                MasterToolID = DeviceDbSql.GetInt(reader, "MasterToolID"),
+                Tolerance = DeviceDbSql.GetNullableInt(reader, "Tolerance"),
             };
         }
 
@@ -115,7 +115,7 @@ namespace ToolControlDatabase.Getters
         //---------------------------------------------------------------------------------------------
         private DbCommand Command(string sql, params (string Name, SqlDbType Type, object Value)[] parameters)
         {
-            DbCommand command = ToolboxSql.Command(mConnection, sql, parameters);
+            DbCommand command = DeviceDbSql.Command(mConnection, sql, parameters);
             if (mTransaction != null)
             {
                 command.Transaction = mTransaction;

@@ -59,7 +59,7 @@ namespace ToolControlDatabase.Getters
         /// <summary>The next region id of the device's own range (below 100000).</summary>
         public int GetNextAvailableLocalId()
         {
-            return ToolboxSql.NextLocalId(mConnection, "ROIs");
+            return DeviceDbSql.NextLocalId(mConnection, "ROIs");
         }
 
         //---------------------------------------------------------------------------------------------
@@ -106,11 +106,11 @@ namespace ToolControlDatabase.Getters
         {
             return new WcfRoi
             {
-                ID = ToolboxSql.GetInt(reader, "ID"),
-                X = ToolboxSql.GetInt(reader, "X"),
-                Y = ToolboxSql.GetInt(reader, "Y"),
-                Width = ToolboxSql.GetInt(reader, "Width"),
-                Height = ToolboxSql.GetInt(reader, "Height"),
+                ID = DeviceDbSql.GetInt(reader, "ID"),
+                X = DeviceDbSql.GetInt(reader, "X"),
+                Y = DeviceDbSql.GetInt(reader, "Y"),
+                Width = DeviceDbSql.GetInt(reader, "Width"),
+                Height = DeviceDbSql.GetInt(reader, "Height"),
             };
         }
 
@@ -137,7 +137,7 @@ namespace ToolControlDatabase.Getters
         //---------------------------------------------------------------------------------------------
         private List<WcfRoi> Read(string sql, params (string Name, SqlDbType Type, object Value)[] parameters)
         {
-            return ToolboxSql.Read(mConnection, ReadRoi, sql, parameters);
+            return DeviceDbSql.Query(mConnection, sql, ReadRoi, parameters);
         }
     }
 }

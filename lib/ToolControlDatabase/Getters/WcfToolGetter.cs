@@ -32,21 +32,21 @@ namespace ToolControlDatabase.Getters
         /// <summary>The tool of that ID, or null.</summary>
         public WcfTool GetByPrimaryKey(int id)
         {
-            return ToolDbValues.Query(mConnection, SELECT_TOOL + " WHERE t.ID = @id", Read, ("@id", SqlDbType.Int, id)).FirstOrDefault();
+            return DeviceDbSql.Query(mConnection, SELECT_TOOL + " WHERE t.ID = @id", Read, ("@id", SqlDbType.Int, id)).FirstOrDefault();
         }
 
         //---------------------------------------------------------------------------------------------
         /// <summary>The active tool in that pocket, or null.</summary>
         public WcfTool GetByPocketId(int pocketId)
         {
-            return ToolDbValues.Query(mConnection, SELECT_TOOL + " WHERE t.PocketID = @pocketId AND t.Deactivated = 0 ORDER BY t.ID", Read,
+            return DeviceDbSql.Query(mConnection, SELECT_TOOL + " WHERE t.PocketID = @pocketId AND t.Deactivated = 0 ORDER BY t.ID", Read,
                 ("@pocketId", SqlDbType.Int, pocketId)).FirstOrDefault();
         }
 
         //---------------------------------------------------------------------------------------------
         internal static List<WcfTool> Query(DbConnection connection, string where, params (string Name, SqlDbType Type, object Value)[] parameters)
         {
-            return ToolDbValues.Query(connection, SELECT_TOOL + " " + where, Read, parameters);
+            return DeviceDbSql.Query(connection, SELECT_TOOL + " " + where, Read, parameters);
         }
 
         //---------------------------------------------------------------------------------------------
@@ -54,22 +54,22 @@ namespace ToolControlDatabase.Getters
         {
             return new WcfTool
             {
-                ID = ToolDbValues.GetInt(reader, "ID"),
-                MasterToolID = ToolDbValues.GetInt(reader, "MasterToolID"),
-                DefaultToolID = ToolDbValues.GetInt(reader, "DefaultToolID"),
-                HomeLocationID = ToolDbValues.GetInt(reader, "HomeLocationID"),
-                DeviceLocationID = ToolDbValues.GetInt(reader, "DeviceLocationID"),
-                PocketID = ToolDbValues.GetNullableInt(reader, "PocketID"),
-                SerialNumber = ToolDbValues.GetString(reader, "SerialNumber"),
-                CustomerID = ToolDbValues.GetString(reader, "CustomerID"),
-                User01 = ToolDbValues.GetString(reader, "User01"),
-                User02 = ToolDbValues.GetString(reader, "User02"),
-                Quantity = ToolDbValues.GetDecimal(reader, "Quantity"),
-                MinimumQuantity = ToolDbValues.GetNullableDecimal(reader, "MinimumQuantity"),
-                ColorTag = ToolDbValues.GetNullableInt(reader, "ColorTag"),
-                Deactivated = ToolDbValues.GetBool(reader, "Deactivated"),
-                Tag = ToolDbValues.GetString(reader, "Tag"),
-                ParentToolID = ToolDbValues.GetNullableInt(reader, "ParentToolID"),
+                ID = DeviceDbSql.GetInt(reader, "ID"),
+                MasterToolID = DeviceDbSql.GetInt(reader, "MasterToolID"),
+                DefaultToolID = DeviceDbSql.GetInt(reader, "DefaultToolID"),
+                HomeLocationID = DeviceDbSql.GetInt(reader, "HomeLocationID"),
+                DeviceLocationID = DeviceDbSql.GetInt(reader, "DeviceLocationID"),
+                PocketID = DeviceDbSql.GetNullableInt(reader, "PocketID"),
+                SerialNumber = DeviceDbSql.GetString(reader, "SerialNumber"),
+                CustomerID = DeviceDbSql.GetString(reader, "CustomerID"),
+                User01 = DeviceDbSql.GetString(reader, "User01"),
+                User02 = DeviceDbSql.GetString(reader, "User02"),
+                Quantity = DeviceDbSql.GetDecimal(reader, "Quantity"),
+                MinimumQuantity = DeviceDbSql.GetNullableDecimal(reader, "MinimumQuantity"),
+                ColorTag = DeviceDbSql.GetNullableInt(reader, "ColorTag"),
+                Deactivated = DeviceDbSql.GetBool(reader, "Deactivated"),
+                Tag = DeviceDbSql.GetString(reader, "Tag"),
+                ParentToolID = DeviceDbSql.GetNullableInt(reader, "ParentToolID"),
             };
         }
     }

@@ -28,7 +28,7 @@ namespace ToolControlDatabase.Getters
         /// <summary>The maintenance records of the tool.</summary>
         public List<WcfToolMaintenance> FilterByToolId(int toolId)
         {
-            return ToolDbValues.Query(mConnection, ToolMaintenanceDb.SELECT_MAINTENANCE + " WHERE m.ToolID = @toolId ORDER BY m.ID", ToolMaintenanceDb.Read,
+            return DeviceDbSql.Query(mConnection, ToolMaintenanceDb.SELECT_MAINTENANCE + " WHERE m.ToolID = @toolId ORDER BY m.ID", ToolMaintenanceDb.Read,
                 ("@toolId", SqlDbType.Int, toolId));
         }
 
@@ -36,7 +36,7 @@ namespace ToolControlDatabase.Getters
         /// <summary>The maintenances within their warning days at that time, not yet due.</summary>
         public List<WcfToolMaintenance> FilterByWarnedMaintenances(DateTime time)
         {
-            DateTime now = ToolDbValues.ToUtc(time);
+            DateTime now = DeviceDbSql.ToUtc(time);
             return GetScheduled().Where(s => s.Maintenance.NextDue.Value > now && s.Maintenance.NextDue.Value.AddDays(-s.WarningDays) <= now)
                                  .Select(s => s.Maintenance)
                                  .ToList();
@@ -46,7 +46,7 @@ namespace ToolControlDatabase.Getters
         /// <summary>The maintenances due at or before that time.</summary>
         public List<WcfToolMaintenance> FilterByOverdueMaintenances(DateTime time)
         {
-            DateTime now = ToolDbValues.ToUtc(time);
+            DateTime now = DeviceDbSql.ToUtc(time);
             return GetScheduled().Where(s => s.Maintenance.NextDue.Value <= now).Select(s => s.Maintenance).ToList();
         }
 
@@ -54,11 +54,11 @@ namespace ToolControlDatabase.Getters
         /// <summary>Every maintenance of an active tool that has a due time, with the warning days of its master maintenance.</summary>
         private List<(WcfToolMaintenance Maintenance, int WarningDays)> GetScheduled()
         {
-            return ToolDbValues.Query(mConnection,
+            return DeviceDbSql.Query(mConnection,
                 "SELECT m.ID, m.ToolID, m.MasterMaintenanceID, m.NextDue, IFNULL(mm.WarningDays, 0) AS WarningDays " +
                 "FROM ToolMaintenance m JOIN Tools t ON t.ID = m.ToolID LEFT JOIN MasterMaintenance mm ON mm.ID = m.MasterMaintenanceID " +
                 "WHERE t.Deactivated = 0 AND m.NextDue IS NOT NULL ORDER BY m.ToolID, m.ID",
-                reader => (ToolMaintenanceDb.Read(reader), Math.Max(0, ToolDbValues.GetInt(reader, "WarningDays"))));
+                reader => (ToolMaintenanceDb.Read(reader), Math.Max(0, DeviceDbSql.GetInt(reader, "WarningDays"))));
         }
     }
 }

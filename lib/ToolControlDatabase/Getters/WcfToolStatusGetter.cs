@@ -28,7 +28,7 @@ namespace ToolControlDatabase.Getters
         /// <summary>Reads every status now, for the filters that follow; returns this getter.</summary>
         public WcfToolStatusGetter Execute()
         {
-            mAllStatuses = ToolDbValues.Query(mConnection, ToolStatusDb.SELECT_STATUS + " ORDER BY s.ToolID, s.StatusID", ToolStatusDb.Read);
+            mAllStatuses = DeviceDbSql.Query(mConnection, ToolStatusDb.SELECT_STATUS + " ORDER BY s.ToolID, s.StatusID", ToolStatusDb.Read);
             return this;
         }
 
@@ -40,7 +40,7 @@ namespace ToolControlDatabase.Getters
             {
                 return mAllStatuses.Where(s => s.StatusID == (int)statusType).ToList();
             }
-            return ToolDbValues.Query(mConnection, ToolStatusDb.SELECT_STATUS + " WHERE s.StatusID = @statusId ORDER BY s.ToolID", ToolStatusDb.Read,
+            return DeviceDbSql.Query(mConnection, ToolStatusDb.SELECT_STATUS + " WHERE s.StatusID = @statusId ORDER BY s.ToolID", ToolStatusDb.Read,
                 ("@statusId", SqlDbType.Int, (int)statusType));
         }
 
@@ -52,7 +52,7 @@ namespace ToolControlDatabase.Getters
             {
                 return mAllStatuses.Where(s => s.ToolID == toolId).ToList();
             }
-            return ToolDbValues.Query(mConnection, ToolStatusDb.SELECT_STATUS + " WHERE s.ToolID = @toolId ORDER BY s.StatusID", ToolStatusDb.Read,
+            return DeviceDbSql.Query(mConnection, ToolStatusDb.SELECT_STATUS + " WHERE s.ToolID = @toolId ORDER BY s.StatusID", ToolStatusDb.Read,
                 ("@toolId", SqlDbType.Int, toolId));
         }
     }

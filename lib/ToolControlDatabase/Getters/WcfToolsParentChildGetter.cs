@@ -21,7 +21,7 @@ namespace ToolControlDatabase.Getters
         /// <summary>The members of the kit; a member's Id is its child tool's ID.</summary>
         public List<WcfToolsParentChild> FilterByParentId(int parentId)
         {
-            return ToolDbValues.Query(mConnection, ToolsParentChildDb.SELECT_PARENT_CHILD + " WHERE pc.ParentID = @parentId ORDER BY pc.ID",
+            return DeviceDbSql.Query(mConnection, ToolsParentChildDb.SELECT_PARENT_CHILD + " WHERE pc.ParentID = @parentId ORDER BY pc.ID",
                 ToolsParentChildDb.Read, ("@parentId", SqlDbType.Int, parentId));
         }
     }

@@ -24,7 +24,7 @@ namespace ToolControlDatabase.Update
         /// <summary>The ids of the maintenance types linked to the audit type, in id order; empty when none.</summary>
         public List<int> GetMaintenanceTypeIdsForAuditTypeId(int auditTypeId)
         {
-            return PeopleSql.ReadIds(mConnection,
+            return DeviceDbSql.ReadIds(mConnection,
                 "SELECT DISTINCT MaintenanceTypeID FROM AuditTypes_MaintenanceTypes WHERE AuditTypeID = @auditTypeId ORDER BY MaintenanceTypeID",
                 ("@auditTypeId", SqlDbType.Int, auditTypeId));
         }
@@ -33,7 +33,7 @@ namespace ToolControlDatabase.Update
         /// <summary>The ids of the status types linked to the audit type, in id order; empty when none.</summary>
         public List<int> GetStatusTypeIdsForAuditTypeId(int auditTypeId)
         {
-            return PeopleSql.ReadIds(mConnection,
+            return DeviceDbSql.ReadIds(mConnection,
                 "SELECT DISTINCT StatusTypeID FROM AuditTypes_StatusTypes WHERE AuditTypeID = @auditTypeId ORDER BY StatusTypeID",
                 ("@auditTypeId", SqlDbType.Int, auditTypeId));
         }

@@ -26,27 +26,27 @@ namespace ToolControlDatabase.Update
         public List<WcfBattery> GetListOfAll()
         {
             var batteries = new List<WcfBattery>();
-            using (DbCommand command = DeviceDbSql.Command(
+            using (DbCommand command = DeviceDbSql.Command(mConnection,
                 "SELECT LocationID, Slot, UpsSlot, SerialNumber, BatteryState, ChargeLevel, ChargeCapacity, ManufacturingDate, TemperatureDegF, " +
-                "SafetyStatus, ChargingStatus, LastUpdatedTime FROM Batteries ORDER BY LocationID, UpsSlot DESC, Slot", mConnection))
+                "SafetyStatus, ChargingStatus, LastUpdatedTime FROM Batteries ORDER BY LocationID, UpsSlot DESC, Slot"))
             using (DbDataReader reader = command.ExecuteReader())
             {
                 while (reader.Read())
                 {
                     batteries.Add(new WcfBattery
                     {
-                        LocationId = DeviceDbSql.GetInt(reader, "LocationID") ?? -1,
-                        Slot = DeviceDbSql.GetInt(reader, "Slot") ?? 0,
-                        UpsSlot = DeviceDbSql.GetBool(reader, "UpsSlot") ?? false,
+                        LocationId = DeviceDbSql.GetNullableInt(reader, "LocationID") ?? -1,
+                        Slot = DeviceDbSql.GetNullableInt(reader, "Slot") ?? 0,
+                        UpsSlot = DeviceDbSql.GetNullableBool(reader, "UpsSlot") ?? false,
                         SerialNumber = DeviceDbSql.GetString(reader, "SerialNumber"),
-                        BatteryState = (BatteryState)(DeviceDbSql.GetInt(reader, "BatteryState") ?? 0),
-                        ChargeLevel = DeviceDbSql.GetInt(reader, "ChargeLevel") ?? 0,
-                        ChargeCapacity = DeviceDbSql.GetInt(reader, "ChargeCapacity") ?? 0,
-                        ManufacturingDate = DeviceDbSql.GetDate(reader, "ManufacturingDate") ?? DateTime.MinValue,
-                        TemperatureDegF = DeviceDbSql.GetDouble(reader, "TemperatureDegF") ?? 0,
-                        SafetyStatus = DeviceDbSql.GetInt(reader, "SafetyStatus"),
-                        ChargingStatus = DeviceDbSql.GetInt(reader, "ChargingStatus"),
-                        LastUpdatedTime = DeviceDbSql.GetDate(reader, "LastUpdatedTime") ?? DateTime.MinValue
+                        BatteryState = (BatteryState)(DeviceDbSql.GetNullableInt(reader, "BatteryState") ?? 0),
+                        ChargeLevel = DeviceDbSql.GetNullableInt(reader, "ChargeLevel") ?? 0,
+                        ChargeCapacity = DeviceDbSql.GetNullableInt(reader, "ChargeCapacity") ?? 0,
+                        ManufacturingDate = DeviceDbSql.GetDateAsStored(reader, "ManufacturingDate") ?? DateTime.MinValue,
+                        TemperatureDegF = DeviceDbSql.GetNullableDouble(reader, "TemperatureDegF") ?? 0,
+                        SafetyStatus = DeviceDbSql.GetNullableInt(reader, "SafetyStatus"),
+                        ChargingStatus = DeviceDbSql.GetNullableInt(reader, "ChargingStatus"),
+                        LastUpdatedTime = DeviceDbSql.GetDateAsStored(reader, "LastUpdatedTime") ?? DateTime.MinValue
                     });
                 }
             }
@@ -57,8 +57,8 @@ namespace ToolControlDatabase.Update
         /// <summary>Stores the battery in its location and slot, replacing what was stored there.</summary>
         public void Add(WcfBattery battery)
         {
-            using (DbCommand delete = DeviceDbSql.Command(
-                "DELETE FROM Batteries WHERE LocationID = @locationId AND UpsSlot = @upsSlot AND Slot = @slot", mConnection))
+            using (DbCommand delete = DeviceDbSql.Command(mConnection,
+                "DELETE FROM Batteries WHERE LocationID = @locationId AND UpsSlot = @upsSlot AND Slot = @slot"))
             {
                 DeviceDbSql.Add(delete, "@locationId", SqlDbType.Int, battery.LocationId);
                 DeviceDbSql.Add(delete, "@upsSlot", SqlDbType.Bit, battery.UpsSlot);
@@ -66,10 +66,10 @@ namespace ToolControlDatabase.Update
                 delete.ExecuteNonQuery();
             }
 
-            using (DbCommand insert = DeviceDbSql.Command(
+            using (DbCommand insert = DeviceDbSql.Command(mConnection,
                 "INSERT INTO Batteries (LocationID, Slot, UpsSlot, SerialNumber, BatteryState, ChargeLevel, ChargeCapacity, ManufacturingDate, " +
                 "TemperatureDegF, SafetyStatus, ChargingStatus, LastUpdatedTime) VALUES (@locationId, @slot, @upsSlot, @serialNumber, @batteryState, " +
-                "@chargeLevel, @chargeCapacity, @manufacturingDate, @temperatureDegF, @safetyStatus, @chargingStatus, @lastUpdatedTime)", mConnection))
+                "@chargeLevel, @chargeCapacity, @manufacturingDate, @temperatureDegF, @safetyStatus, @chargingStatus, @lastUpdatedTime)"))
             {
                 DeviceDbSql.Add(insert, "@locationId", SqlDbType.Int, battery.LocationId);
                 DeviceDbSql.Add(insert, "@slot", SqlDbType.Int, battery.Slot);

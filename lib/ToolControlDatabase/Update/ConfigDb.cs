@@ -22,12 +22,11 @@ namespace ToolControlDatabase.Update
         /// <summary>Stores the config under its location id; a config already stored there is replaced.</summary>
         public void Add(WcfConfig config)
         {
-            using (DbCommand command = DeviceDbSql.Command(
+            using (DbCommand command = DeviceDbSql.Command(mConnection,
                 "INSERT OR REPLACE INTO Configs (LocationID, Language, AudioAlertLevel, IssuedToolLockOut, ArchiveImageQuality, ImageStorageOptions, " +
                 "ReturnOthersToolPrompt, CompleteDrawerOpenForce, CompleteCribSessionOnBadgeScan, CribSessionTimeoutSeconds, PortalSessionTimeoutSeconds, LogOutAlertWarning) " +
                 "VALUES (@locationId, @language, @audioAlertLevel, @issuedToolLockOut, @archiveImageQuality, @imageStorageOptions, " +
-                "@returnOthersToolPrompt, @completeDrawerOpenForce, @completeCribSessionOnBadgeScan, @cribSessionTimeoutSeconds, @portalSessionTimeoutSeconds, @logOutAlertWarning)",
-                mConnection))
+                "@returnOthersToolPrompt, @completeDrawerOpenForce, @completeCribSessionOnBadgeScan, @cribSessionTimeoutSeconds, @portalSessionTimeoutSeconds, @logOutAlertWarning)"))
             {
                 DeviceDbSql.Add(command, "@locationId", SqlDbType.Int, config.LocationId);
                 DeviceDbSql.Add(command, "@language", SqlDbType.Int, config.Language);
@@ -49,7 +48,7 @@ namespace ToolControlDatabase.Update
         /// <summary>Removes the config stored for that location, if any.</summary>
         public void Delete(int locationId)
         {
-            using (DbCommand command = DeviceDbSql.Command("DELETE FROM Configs WHERE LocationID = @locationId", mConnection))
+            using (DbCommand command = DeviceDbSql.Command(mConnection, "DELETE FROM Configs WHERE LocationID = @locationId"))
             {
                 DeviceDbSql.Add(command, "@locationId", SqlDbType.Int, locationId);
                 command.ExecuteNonQuery();

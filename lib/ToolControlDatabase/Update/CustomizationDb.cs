@@ -29,8 +29,8 @@ namespace ToolControlDatabase.Update
         /// <summary>Stores the customization under its id, replacing one stored there.</summary>
         public void Add(WcfCustomization customization)
         {
-            using (DbCommand command = DeviceDbSql.Command(
-                "INSERT OR REPLACE INTO Customizations (ID, Name, Data) VALUES (@id, @name, @data)", mConnection))
+            using (DbCommand command = DeviceDbSql.Command(mConnection,
+                "INSERT OR REPLACE INTO Customizations (ID, Name, Data) VALUES (@id, @name, @data)"))
             {
                 DeviceDbSql.Add(command, "@id", SqlDbType.Int, customization.Id);
                 DeviceDbSql.Add(command, "@name", SqlDbType.NVarChar, customization.Name);
@@ -63,15 +63,15 @@ namespace ToolControlDatabase.Update
 
             foreach (WcfCustomizationRelation relation in relations)
             {
-                using (DbCommand delete = DeviceDbSql.Command(
-                    $"DELETE FROM {table} WHERE {relatedColumn} = @relatedId AND CustomizationID = @customizationId", mConnection))
+                using (DbCommand delete = DeviceDbSql.Command(mConnection,
+                    $"DELETE FROM {table} WHERE {relatedColumn} = @relatedId AND CustomizationID = @customizationId"))
                 {
                     DeviceDbSql.Add(delete, "@relatedId", SqlDbType.Int, relation.RelatedId);
                     DeviceDbSql.Add(delete, "@customizationId", SqlDbType.Int, relation.CustomizationId);
                     delete.ExecuteNonQuery();
                 }
-                using (DbCommand insert = DeviceDbSql.Command(
-                    $"INSERT INTO {table} ({relatedColumn}, CustomizationID) VALUES (@relatedId, @customizationId)", mConnection))
+                using (DbCommand insert = DeviceDbSql.Command(mConnection,
+                    $"INSERT INTO {table} ({relatedColumn}, CustomizationID) VALUES (@relatedId, @customizationId)"))
                 {
                     DeviceDbSql.Add(insert, "@relatedId", SqlDbType.Int, relation.RelatedId);
                     DeviceDbSql.Add(insert, "@customizationId", SqlDbType.Int, relation.CustomizationId);

@@ -71,9 +71,8 @@ namespace ToolControlDatabase.Update
                 using (DbConnection connection = DalFactory.GetDbConnection(connectionString))
                 {
                     connection.Open();
-                    using (DbCommand command = DeviceDbSql.Command(
-                        "UPDATE Devices SET PcInformation = @pcInformation, OsInformation = @osInformation, HwInformation = @hwInformation WHERE SerialNumber = @serialNumber",
-                        connection))
+                    using (DbCommand command = DeviceDbSql.Command(connection,
+                        "UPDATE Devices SET PcInformation = @pcInformation, OsInformation = @osInformation, HwInformation = @hwInformation WHERE SerialNumber = @serialNumber"))
                     {
                         DeviceDbSql.Add(command, "@pcInformation", SqlDbType.NVarChar, pcInformation);
                         DeviceDbSql.Add(command, "@osInformation", SqlDbType.NVarChar, osInformation);
@@ -117,7 +116,7 @@ namespace ToolControlDatabase.Update
         //---------------------------------------------------------------------------------------------
         private void Write(string sql, WcfDevice device)
         {
-            using (DbCommand command = DeviceDbSql.Command(sql, mConnection))
+            using (DbCommand command = DeviceDbSql.Command(mConnection, sql))
             {
                 DeviceDbSql.Add(command, "@serialNumber", SqlDbType.NVarChar, device.SerialNumber);
                 DeviceDbSql.Add(command, "@inventoryLocationId", SqlDbType.Int, device.InventoryLocationId);

@@ -160,7 +160,7 @@ namespace ToolControlDatabase.Update
         /// <summary>One parameter with its slots; all slots null when it is not stored.</summary>
         public WcfParameter Get(ParameterNamesDevice parameterName)
         {
-            using (DbCommand command = DeviceDbSql.Command(SELECT_COLUMNS + " WHERE ParameterId = @parameterId", mConnection))
+            using (DbCommand command = DeviceDbSql.Command(mConnection, SELECT_COLUMNS + " WHERE ParameterId = @parameterId"))
             {
                 DeviceDbSql.Add(command, "@parameterId", SqlDbType.Int, (int)parameterName);
                 using (DbDataReader reader = command.ExecuteReader())
@@ -209,9 +209,9 @@ namespace ToolControlDatabase.Update
         //---------------------------------------------------------------------------------------------
         private void Write(WcfParameter parameter)
         {
-            using (DbCommand command = DeviceDbSql.Command(
+            using (DbCommand command = DeviceDbSql.Command(mConnection,
                 "INSERT OR REPLACE INTO DeviceParameters (ParameterId, StringValue, DateTimeValue, IntValue, DoubleValue, BoolValue) " +
-                "VALUES (@parameterId, @stringValue, @dateTimeValue, @intValue, @doubleValue, @boolValue)", mConnection))
+                "VALUES (@parameterId, @stringValue, @dateTimeValue, @intValue, @doubleValue, @boolValue)"))
             {
                 DeviceDbSql.Add(command, "@parameterId", SqlDbType.Int, (int)parameter.Name);
                 DeviceDbSql.Add(command, "@stringValue", SqlDbType.NVarChar, parameter.StringValue);
@@ -227,7 +227,7 @@ namespace ToolControlDatabase.Update
         private Dictionary<ParameterNamesDevice, WcfParameter> ReadAll()
         {
             var rows = new Dictionary<ParameterNamesDevice, WcfParameter>();
-            using (DbCommand command = DeviceDbSql.Command(SELECT_COLUMNS, mConnection))
+            using (DbCommand command = DeviceDbSql.Command(mConnection, SELECT_COLUMNS))
             using (DbDataReader reader = command.ExecuteReader())
             {
                 while (reader.Read())
@@ -244,12 +244,12 @@ namespace ToolControlDatabase.Update
         {
             return new WcfParameter
             {
-                Name = (ParameterNamesDevice)DeviceDbSql.GetInt(reader, "ParameterId").Value,
+                Name = (ParameterNamesDevice)DeviceDbSql.GetNullableInt(reader, "ParameterId").Value,
                 StringValue = DeviceDbSql.GetString(reader, "StringValue"),
-                DateTimeValue = DeviceDbSql.GetDate(reader, "DateTimeValue"),
-                IntValue = DeviceDbSql.GetInt(reader, "IntValue"),
-                DoubleValue = DeviceDbSql.GetDouble(reader, "DoubleValue"),
-                BoolValue = DeviceDbSql.GetBool(reader, "BoolValue")
+                DateTimeValue = DeviceDbSql.GetDateAsStored(reader, "DateTimeValue"),
+                IntValue = DeviceDbSql.GetNullableInt(reader, "IntValue"),
+                DoubleValue = DeviceDbSql.GetNullableDouble(reader, "DoubleValue"),
+                BoolValue = DeviceDbSql.GetNullableBool(reader, "BoolValue")
             };
         }
     }

@@ -91,9 +91,9 @@ namespace ToolControlDatabase.Update
                     Execute("UPDATE DefaultTools SET ID = @newId WHERE ID = @oldId", ("@newId", newId), ("@oldId", oldId));
             }
 
-            using (DbCommand command = DeviceDbSql.Command(
+            using (DbCommand command = DeviceDbSql.Command(mConnection,
                 "INSERT OR REPLACE INTO DefaultTools (ID, PartNumber, Description, MasterIdDefault, IssueBehavior) " +
-                "VALUES (@id, @partNumber, @description, @masterIdDefault, @issueBehavior)", mConnection))
+                "VALUES (@id, @partNumber, @description, @masterIdDefault, @issueBehavior)"))
             {
                 DeviceDbSql.Add(command, "@id", SqlDbType.Int, newId);
                 DeviceDbSql.Add(command, "@partNumber", SqlDbType.NVarChar, target.PartNumber);
@@ -107,7 +107,7 @@ namespace ToolControlDatabase.Update
         //---------------------------------------------------------------------------------------------
         private bool DefaultToolExists(int id)
         {
-            using (DbCommand command = DeviceDbSql.Command("SELECT COUNT(*) FROM DefaultTools WHERE ID = @id", mConnection))
+            using (DbCommand command = DeviceDbSql.Command(mConnection, "SELECT COUNT(*) FROM DefaultTools WHERE ID = @id"))
             {
                 DeviceDbSql.Add(command, "@id", SqlDbType.Int, id);
                 return Convert.ToInt32(command.ExecuteScalar()) > 0;
@@ -117,7 +117,7 @@ namespace ToolControlDatabase.Update
         //---------------------------------------------------------------------------------------------
         private void Execute(string sql, params (string Name, int Value)[] parameters)
         {
-            using (DbCommand command = DeviceDbSql.Command(sql, mConnection))
+            using (DbCommand command = DeviceDbSql.Command(mConnection, sql))
             {
                 foreach ((string name, int value) in parameters)
                     DeviceDbSql.Add(command, name, SqlDbType.Int, value);

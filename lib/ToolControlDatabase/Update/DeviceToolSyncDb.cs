@@ -216,7 +216,7 @@ namespace ToolControlDatabase.Update
         private List<int> GetToolIds(string where, params (string Name, int Value)[] parameters)
         {
             var ids = new List<int>();
-            using (DbCommand command = DeviceDbSql.Command($"SELECT ID FROM Tools WHERE {where} ORDER BY ID", mConnection))
+            using (DbCommand command = DeviceDbSql.Command(mConnection, $"SELECT ID FROM Tools WHERE {where} ORDER BY ID"))
             {
                 DeviceDbSql.Add(command, "@firstServiceId", SqlDbType.Int, FIRST_SERVICE_ID);
                 foreach ((string name, int value) in parameters)
@@ -233,7 +233,7 @@ namespace ToolControlDatabase.Update
         //---------------------------------------------------------------------------------------------
         private void Execute(string sql, params (string Name, int Value)[] parameters)
         {
-            using (DbCommand command = DeviceDbSql.Command(sql, mConnection))
+            using (DbCommand command = DeviceDbSql.Command(mConnection, sql))
             {
                 foreach ((string name, int value) in parameters)
                     DeviceDbSql.Add(command, name, SqlDbType.Int, value);

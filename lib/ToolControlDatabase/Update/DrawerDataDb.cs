@@ -44,7 +44,7 @@ namespace ToolControlDatabase.Update
         /// <summary>The drawer's row, or null when the drawer has none yet.</summary>
         public WcfDrawerData GetByDrawerNumber(int drawerNumber)
         {
-            return ToolboxSql.Read(mConnection, ReadDrawer, SELECT_DRAWER + " WHERE DrawerNumber = @drawer",
+            return DeviceDbSql.Query(mConnection, SELECT_DRAWER + " WHERE DrawerNumber = @drawer", ReadDrawer,
                 ("@drawer", SqlDbType.Int, drawerNumber)).FirstOrDefault();
         }
 
@@ -52,14 +52,14 @@ namespace ToolControlDatabase.Update
         /// <summary>Every drawer's row, by drawer number.</summary>
         public List<WcfDrawerData> GetListOfAll()
         {
-            return ToolboxSql.Read(mConnection, ReadDrawer, SELECT_DRAWER + " ORDER BY DrawerNumber");
+            return DeviceDbSql.Query(mConnection, SELECT_DRAWER + " ORDER BY DrawerNumber", ReadDrawer);
         }
 
         //---------------------------------------------------------------------------------------------
         /// <summary>Adds the drawer's row (a row the drawer had is replaced).</summary>
         public void Add(WcfDrawerData drawerData)
         {
-            ToolboxSql.Execute(mConnection,
+            DeviceDbSql.Execute(mConnection,
                 @"INSERT OR REPLACE INTO DrawerData (DrawerNumber, ValidCameraTraining, ValidSignatureTraining, BadScan, BadScanDateTime)
                   VALUES (@drawer, @validCamera, @validSignature, @badScan, @badScanDateTime)",
                 Parameters(drawerData));
@@ -69,7 +69,7 @@ namespace ToolControlDatabase.Update
         /// <summary>Overwrites the drawer's row.</summary>
         public void Update(WcfDrawerData drawerData)
         {
-            ToolboxSql.Execute(mConnection,
+            DeviceDbSql.Execute(mConnection,
                 @"UPDATE DrawerData SET ValidCameraTraining = @validCamera, ValidSignatureTraining = @validSignature,
                   BadScan = @badScan, BadScanDateTime = @badScanDateTime
                   WHERE DrawerNumber = @drawer",
@@ -81,7 +81,7 @@ namespace ToolControlDatabase.Update
         public void AddWithPendingUpdate(WcfDrawerData drawerData, int deviceLocationId)
         {
             Add(drawerData);
-            ToolboxSql.QueuePendingUpdate(mConnection, PendingUpdateTypes.DrawerUpdate, drawerData.DrawerNumber, deviceLocationId);
+            DeviceDbSql.QueuePendingUpdate(mConnection, PendingUpdateTypes.DrawerUpdate, drawerData.DrawerNumber, deviceLocationId);
         }
 
         //---------------------------------------------------------------------------------------------
@@ -89,7 +89,7 @@ namespace ToolControlDatabase.Update
         public void UpdateWithPendingUpdate(WcfDrawerData drawerData, int deviceLocationId)
         {
             Update(drawerData);
-            ToolboxSql.QueuePendingUpdate(mConnection, PendingUpdateTypes.DrawerUpdate, drawerData.DrawerNumber, deviceLocationId);
+            DeviceDbSql.QueuePendingUpdate(mConnection, PendingUpdateTypes.DrawerUpdate, drawerData.DrawerNumber, deviceLocationId);
         }
 
         //---------------------------------------------------------------------------------------------
@@ -130,7 +130,7 @@ namespace ToolControlDatabase.Update
         {
             string columns = string.Join(", ", TOOL_CONDITIONS.Select(c => $"MAX(CASE WHEN {c} THEN 1 ELSE 0 END)"));
             var result = new Dictionary<int, bool[]>();
-            using (DbCommand command = ToolboxSql.Command(mConnection,
+            using (DbCommand command = DeviceDbSql.Command(mConnection,
                 $"SELECT p.Drawer, {columns} FROM Pockets p JOIN Tools t ON t.PocketID = p.ID WHERE t.Deactivated = 0 GROUP BY p.Drawer",
                 ("@employeeId", SqlDbType.Int, employeeId),
                 ("@needsConfirm", SqlDbType.Int, (int)ToolStatuses.NeedsConfirm),
@@ -153,12 +153,12 @@ namespace ToolControlDatabase.Update
         //---------------------------------------------------------------------------------------------
         private static WcfDrawerData ReadDrawer(DbDataReader reader)
         {
-            return new WcfDrawerData(ToolboxSql.GetInt(reader, "DrawerNumber"))
+            return new WcfDrawerData(DeviceDbSql.GetInt(reader, "DrawerNumber"))
             {
-                ValidCameraTraining = ToolboxSql.GetBool(reader, "ValidCameraTraining"),
-                ValidSignatureTraining = ToolboxSql.GetBool(reader, "ValidSignatureTraining"),
-                BadScan = ToolboxSql.GetBool(reader, "BadScan"),
-                BadScanDateTime = ToolboxSql.GetDate(reader, "BadScanDateTime"),
+                ValidCameraTraining = DeviceDbSql.GetBool(reader, "ValidCameraTraining"),
+                ValidSignatureTraining = DeviceDbSql.GetBool(reader, "ValidSignatureTraining"),
+                BadScan = DeviceDbSql.GetBool(reader, "BadScan"),
+                BadScanDateTime = DeviceDbSql.GetUtcDate(reader, "BadScanDateTime"),
             };
         }
 
@@ -171,7 +171,7 @@ namespace ToolControlDatabase.Update
                 ("@validCamera", SqlDbType.Bit, drawerData.ValidCameraTraining ? 1 : 0),
                 ("@validSignature", SqlDbType.Bit, drawerData.ValidSignatureTraining ? 1 : 0),
                 ("@badScan", SqlDbType.Bit, drawerData.BadScan ? 1 : 0),
-                ("@badScanDateTime", SqlDbType.NVarChar, ToolboxSql.DateValue(drawerData.BadScanDateTime)),
+                ("@badScanDateTime", SqlDbType.NVarChar, DeviceDbSql.UniversalText(drawerData.BadScanDateTime)),
             };
         }
     }

@@ -62,18 +62,18 @@ namespace ToolControlDatabase.Update
             // the badge matches the logged-in employee afterwards.
             int employeeId;
             WcfBadge temporaryBadge;
-            using (DbCommand command = PeopleSql.Command(mConnection,
+            using (DbCommand command = DeviceDbSql.Command(mConnection,
                 @"SELECT EmployeeID, Badge, Expires FROM Badges
                   WHERE Badge = @badge COLLATE NOCASE AND (Expires IS NULL OR Expires > @now)
                   ORDER BY ID DESC LIMIT 1",
                 ("@badge", SqlDbType.NVarChar, badge),
-                ("@now", SqlDbType.NVarChar, PeopleSql.DateValue(DateTime.UtcNow))))
+                ("@now", SqlDbType.NVarChar, DeviceDbSql.UniversalText(DateTime.UtcNow))))
             using (DbDataReader reader = command.ExecuteReader())
             {
                 if (!reader.Read())
                     return null;
                 employeeId = Convert.ToInt32(reader.GetValue(0));
-                temporaryBadge = new WcfBadge { Badge = reader.GetString(1), Expires = PeopleSql.GetDate(reader, 2) };
+                temporaryBadge = new WcfBadge { Badge = reader.GetString(1), Expires = DeviceDbSql.GetUtcDate(reader, 2) };
             }
 
             employee = ReadEmployees(SELECT_EMPLOYEE + " WHERE ID = @id", ("@id", SqlDbType.Int, employeeId)).FirstOrDefault();
@@ -96,7 +96,7 @@ namespace ToolControlDatabase.Update
         /// <summary>Adds the employee under its own id, with its temporary badge if it has one.</summary>
         public void Add(WcfEmployee employee)
         {
-            PeopleSql.Execute(mConnection,
+            DeviceDbSql.Execute(mConnection,
                 @"INSERT INTO Employees (ID, FirstName, LastName, DisplayName, Badge, HomeLocationID, Language)
                   VALUES (@id, @firstName, @lastName, @displayName, @badge, @homeLocationId, @language)",
                 Parameters(employee));
@@ -109,7 +109,7 @@ namespace ToolControlDatabase.Update
         /// <summary>Overwrites the employee of that id; its temporary badge is replaced by the given one (or removed).</summary>
         public void Update(WcfEmployee employee)
         {
-            PeopleSql.Execute(mConnection,
+            DeviceDbSql.Execute(mConnection,
                 @"UPDATE Employees SET FirstName = @firstName, LastName = @lastName, DisplayName = @displayName,
                   Badge = @badge, HomeLocationID = @homeLocationId, Language = @language
                   WHERE ID = @id",
@@ -137,29 +137,29 @@ namespace ToolControlDatabase.Update
         //---------------------------------------------------------------------------------------------
         private void WriteTemporaryBadge(WcfEmployee employee)
         {
-            PeopleSql.Execute(mConnection, "DELETE FROM Badges WHERE EmployeeID = @id", ("@id", SqlDbType.Int, employee.Id));
+            DeviceDbSql.Execute(mConnection, "DELETE FROM Badges WHERE EmployeeID = @id", ("@id", SqlDbType.Int, employee.Id));
             if (employee.TemporaryBadge?.Badge == null)
                 return;
-            PeopleSql.Execute(mConnection,
+            DeviceDbSql.Execute(mConnection,
                 "INSERT INTO Badges (EmployeeID, Badge, Expires) VALUES (@id, @badge, @expires)",
                 ("@id", SqlDbType.Int, employee.Id),
                 ("@badge", SqlDbType.NVarChar, employee.TemporaryBadge.Badge),
-                ("@expires", SqlDbType.NVarChar, PeopleSql.DateValue(employee.TemporaryBadge.Expires)));
+                ("@expires", SqlDbType.NVarChar, DeviceDbSql.UniversalText(employee.TemporaryBadge.Expires)));
         }
 
         //---------------------------------------------------------------------------------------------
         /// <summary>The newest temporary badge of the employee that has not expired, or null.</summary>
         private WcfBadge GetTemporaryBadge(int employeeId)
         {
-            using (DbCommand command = PeopleSql.Command(mConnection,
+            using (DbCommand command = DeviceDbSql.Command(mConnection,
                 @"SELECT Badge, Expires FROM Badges
                   WHERE EmployeeID = @id AND (Expires IS NULL OR Expires > @now)
                   ORDER BY ID DESC LIMIT 1",
                 ("@id", SqlDbType.Int, employeeId),
-                ("@now", SqlDbType.NVarChar, PeopleSql.DateValue(DateTime.UtcNow))))
+                ("@now", SqlDbType.NVarChar, DeviceDbSql.UniversalText(DateTime.UtcNow))))
             using (DbDataReader reader = command.ExecuteReader())
             {
-                return reader.Read() ? new WcfBadge { Badge = reader.GetString(0), Expires = PeopleSql.GetDate(reader, 1) } : null;
+                return reader.Read() ? new WcfBadge { Badge = reader.GetString(0), Expires = DeviceDbSql.GetUtcDate(reader, 1) } : null;
             }
         }
 
@@ -167,20 +167,20 @@ namespace ToolControlDatabase.Update
         private List<WcfEmployee> ReadEmployees(string sql, params (string, SqlDbType, object)[] parameters)
         {
             var employees = new List<WcfEmployee>();
-            using (DbCommand command = PeopleSql.Command(mConnection, sql, parameters))
+            using (DbCommand command = DeviceDbSql.Command(mConnection, sql, parameters))
             using (DbDataReader reader = command.ExecuteReader())
             {
                 while (reader.Read())
                 {
-                    int? language = PeopleSql.GetInt(reader, 6);
+                    int? language = DeviceDbSql.GetNullableInt(reader, 6);
                     employees.Add(new WcfEmployee
                     {
                         Id = Convert.ToInt32(reader.GetValue(0)),
-                        FirstName = PeopleSql.GetString(reader, 1),
-                        LastName = PeopleSql.GetString(reader, 2),
-                        DisplayName = PeopleSql.GetString(reader, 3),
-                        Badge = PeopleSql.GetString(reader, 4),
-                        HomeLocationId = PeopleSql.GetInt(reader, 5),
+                        FirstName = DeviceDbSql.GetString(reader, 1),
+                        LastName = DeviceDbSql.GetString(reader, 2),
+                        DisplayName = DeviceDbSql.GetString(reader, 3),
+                        Badge = DeviceDbSql.GetString(reader, 4),
+                        HomeLocationId = DeviceDbSql.GetNullableInt(reader, 5),
                         Language = language.HasValue ? (Languages?)language.Value : null
                     });
                 }

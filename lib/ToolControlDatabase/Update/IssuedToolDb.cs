@@ -29,7 +29,7 @@ namespace ToolControlDatabase.Update
         /// <summary>Adds the issue record, or replaces the record of the same ID; one without an ID (0 or less) gets a new one, set on it.</summary>
         public void Add(WcfIssuedTool issuedTool)
         {
-            ToolDbValues.Execute(mConnection,
+            DeviceDbSql.Execute(mConnection,
                 @"INSERT OR REPLACE INTO IssuedTools (ID, ToolID, EmployeeID, LocationID, GenericID, WorkOrder, LoggingToolID, Quantity, DateIssued)
                   VALUES (@id, @toolId, @employeeId, @locationId, @genericId, @workOrder, @loggingToolId, @quantity, @dateIssued)",
                 ("@id", SqlDbType.Int, issuedTool.Id > 0 ? (object)issuedTool.Id : null),
@@ -40,10 +40,10 @@ namespace ToolControlDatabase.Update
                 ("@workOrder", SqlDbType.NVarChar, issuedTool.WorkOrder),
                 ("@loggingToolId", SqlDbType.Int, issuedTool.LoggingToolId > 0 ? issuedTool.LoggingToolId : issuedTool.ToolId),
                 ("@quantity", SqlDbType.Decimal, issuedTool.Quantity > 0 ? issuedTool.Quantity : 1m),
-                ("@dateIssued", SqlDbType.NVarChar, ToolDbValues.ToDb(issuedTool.DateIssued)));
+                ("@dateIssued", SqlDbType.NVarChar, DeviceDbSql.UtcText(issuedTool.DateIssued)));
             if (issuedTool.Id <= 0)
             {
-                issuedTool.Id = ToolDbValues.LastInsertId(mConnection);
+                issuedTool.Id = DeviceDbSql.LastInsertId(mConnection);
             }
         }
 
@@ -74,7 +74,7 @@ namespace ToolControlDatabase.Update
                     AND i.ID = (SELECT i2.ID FROM IssuedTools i2 WHERE i2.ToolID = i.ToolID ORDER BY i2.DateIssued, i2.ID LIMIT 1)
                     AND NOT EXISTS (SELECT 1 FROM ToolStatus s WHERE s.ToolID = i.ToolID AND s.StatusID = @pastDue)
                   ORDER BY i.ToolID",
-                ("@cutoff", SqlDbType.NVarChar, ToolDbValues.ToDb(earlierThan)),
+                ("@cutoff", SqlDbType.NVarChar, DeviceDbSql.UtcText(earlierThan)),
                 ("@pastDue", SqlDbType.Int, (int)ToolStatuses.IssuedPassedDueTime));
         }
 
@@ -86,14 +86,14 @@ namespace ToolControlDatabase.Update
         /// </summary>
         public List<int> GetToolIdsNeedingPastDueStatusCleared(DateTime earlierThan)
         {
-            return ToolDbValues.Query(mConnection,
+            return DeviceDbSql.Query(mConnection,
                 @"SELECT DISTINCT s.ToolID FROM ToolStatus s
                   WHERE s.StatusID = @pastDue
                     AND NOT EXISTS (SELECT 1 FROM IssuedTools i JOIN Tools t ON t.ID = i.ToolID
                                     WHERE i.ToolID = s.ToolID AND t.Deactivated = 0 AND i.DateIssued IS NOT NULL AND i.DateIssued < @cutoff)
                   ORDER BY s.ToolID",
                 reader => reader.GetInt32(0),
-                ("@cutoff", SqlDbType.NVarChar, ToolDbValues.ToDb(earlierThan)),
+                ("@cutoff", SqlDbType.NVarChar, DeviceDbSql.UtcText(earlierThan)),
                 ("@pastDue", SqlDbType.Int, (int)ToolStatuses.IssuedPassedDueTime));
         }
 
@@ -101,7 +101,7 @@ namespace ToolControlDatabase.Update
         /// <summary>Removes the issue records of deactivated tools.</summary>
         public void DeleteAllAssignedToDeactivatedTools()
         {
-            ToolDbValues.Execute(mConnection, "DELETE FROM IssuedTools WHERE ToolID IN (SELECT ID FROM Tools WHERE Deactivated = 1)");
+            DeviceDbSql.Execute(mConnection, "DELETE FROM IssuedTools WHERE ToolID IN (SELECT ID FROM Tools WHERE Deactivated = 1)");
         }
 
         //---------------------------------------------------------------------------------------------
@@ -115,7 +115,7 @@ namespace ToolControlDatabase.Update
         /// <summary>Replaces every issue record of the tool with the given one (none when null).</summary>
         internal void ReplaceForTool(int toolId, WcfIssuedTool issuedTool)
         {
-            ToolDbValues.Execute(mConnection, "DELETE FROM IssuedTools WHERE ToolID = @toolId", ("@toolId", SqlDbType.Int, toolId));
+            DeviceDbSql.Execute(mConnection, "DELETE FROM IssuedTools WHERE ToolID = @toolId", ("@toolId", SqlDbType.Int, toolId));
             if (issuedTool != null)
             {
                 issuedTool.ToolId = toolId;
@@ -141,12 +141,12 @@ namespace ToolControlDatabase.Update
                 decimal held = issue.Quantity > 0 ? issue.Quantity : 1m;
                 if (held <= left)
                 {
-                    ToolDbValues.Execute(mConnection, "DELETE FROM IssuedTools WHERE ID = @id", ("@id", SqlDbType.Int, issue.Id));
+                    DeviceDbSql.Execute(mConnection, "DELETE FROM IssuedTools WHERE ID = @id", ("@id", SqlDbType.Int, issue.Id));
                     left -= held;
                 }
                 else
                 {
-                    ToolDbValues.Execute(mConnection, "UPDATE IssuedTools SET Quantity = @quantity WHERE ID = @id",
+                    DeviceDbSql.Execute(mConnection, "UPDATE IssuedTools SET Quantity = @quantity WHERE ID = @id",
                         ("@quantity", SqlDbType.Decimal, held - left), ("@id", SqlDbType.Int, issue.Id));
                     left = 0;
                 }
@@ -157,7 +157,7 @@ namespace ToolControlDatabase.Update
         //---------------------------------------------------------------------------------------------
         private List<WcfIssuedTool> Query(string where, params (string Name, SqlDbType Type, object Value)[] parameters)
         {
-            return ToolDbValues.Query(mConnection, SELECT_ISSUED + " " + where, Read, parameters);
+            return DeviceDbSql.Query(mConnection, SELECT_ISSUED + " " + where, Read, parameters);
         }
 
         //---------------------------------------------------------------------------------------------
@@ -165,15 +165,15 @@ namespace ToolControlDatabase.Update
         {
             return new WcfIssuedTool
             {
-                Id = ToolDbValues.GetInt(reader, "ID"),
-                ToolId = ToolDbValues.GetInt(reader, "ToolID"),
-                EmployeeId = ToolDbValues.GetInt(reader, "EmployeeID"),
-                LocationId = ToolDbValues.GetNullableInt(reader, "LocationID"),
-                GenericId = ToolDbValues.GetNullableInt(reader, "GenericID"),
-                WorkOrder = ToolDbValues.GetString(reader, "WorkOrder"),
-                LoggingToolId = ToolDbValues.GetInt(reader, "LoggingToolID"),
-                Quantity = ToolDbValues.GetDecimal(reader, "Quantity"),
-                DateIssued = ToolDbValues.GetDate(reader, "DateIssued") ?? DateTime.MinValue,
+                Id = DeviceDbSql.GetInt(reader, "ID"),
+                ToolId = DeviceDbSql.GetInt(reader, "ToolID"),
+                EmployeeId = DeviceDbSql.GetInt(reader, "EmployeeID"),
+                LocationId = DeviceDbSql.GetNullableInt(reader, "LocationID"),
+                GenericId = DeviceDbSql.GetNullableInt(reader, "GenericID"),
+                WorkOrder = DeviceDbSql.GetString(reader, "WorkOrder"),
+                LoggingToolId = DeviceDbSql.GetInt(reader, "LoggingToolID"),
+                Quantity = DeviceDbSql.GetDecimal(reader, "Quantity"),
+                DateIssued = DeviceDbSql.GetUtcDate(reader, "DateIssued") ?? DateTime.MinValue,
             };
         }
     }

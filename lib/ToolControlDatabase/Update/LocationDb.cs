@@ -31,7 +31,7 @@ namespace ToolControlDatabase.Update
         /// <summary>Adds the location under its own id.</summary>
         public void Add(WcfLocation location)
         {
-            PeopleSql.Execute(mConnection,
+            DeviceDbSql.Execute(mConnection,
                 @"INSERT INTO Locations (ID, Name, LocationType, CustomerID, ContactID, Deactivated)
                   VALUES (@id, @name, @locationType, @customerId, @contactId, @deactivated)",
                 Parameters(location));
@@ -43,7 +43,7 @@ namespace ToolControlDatabase.Update
         /// <summary>Overwrites the location of that id.</summary>
         public void Update(WcfLocation location)
         {
-            PeopleSql.Execute(mConnection,
+            DeviceDbSql.Execute(mConnection,
                 @"UPDATE Locations SET Name = @name, LocationType = @locationType, CustomerID = @customerId,
                   ContactID = @contactId, Deactivated = @deactivated
                   WHERE ID = @id",
@@ -56,7 +56,7 @@ namespace ToolControlDatabase.Update
         /// <summary>The id after the highest local location id (below the service range); 1 when there is none.</summary>
         public int GetNextAvailableId()
         {
-            int? highest = PeopleSql.ReadScalarInt(mConnection, "SELECT MAX(ID) FROM Locations WHERE ID < @serviceRangeStart",
+            int? highest = DeviceDbSql.ReadScalarInt(mConnection, "SELECT MAX(ID) FROM Locations WHERE ID < @serviceRangeStart",
                 ("@serviceRangeStart", SqlDbType.Int, SERVICE_ID_RANGE_START));
             return (highest ?? 0) + 1;
         }

@@ -27,7 +27,7 @@ namespace ToolControlDatabase.Update
         /// <summary>The ids of every location under the location, at any depth, parents before their children.</summary>
         public List<int> GetListOfChildrenIds(int locationId)
         {
-            return PeopleSql.ReadIds(mConnection,
+            return DeviceDbSql.ReadIds(mConnection,
                 "SELECT Descendant FROM LocationsClosure WHERE Ancestor = @locationId AND Depth > 0 GROUP BY Descendant ORDER BY MIN(Depth), Descendant",
                 ("@locationId", SqlDbType.Int, locationId));
         }
@@ -40,7 +40,7 @@ namespace ToolControlDatabase.Update
         /// </summary>
         public int GetAdminAncestorId(int locationId)
         {
-            int? adminId = PeopleSql.ReadScalarInt(mConnection,
+            int? adminId = DeviceDbSql.ReadScalarInt(mConnection,
                 @"SELECT c.Ancestor FROM LocationsClosure c
                   INNER JOIN Locations l ON l.ID = c.Ancestor
                   WHERE c.Descendant = @locationId AND c.Depth > 0 AND l.LocationType = @admin
@@ -50,7 +50,7 @@ namespace ToolControlDatabase.Update
             if (adminId.HasValue)
                 return adminId.Value;
 
-            int? parentId = PeopleSql.ReadScalarInt(mConnection,
+            int? parentId = DeviceDbSql.ReadScalarInt(mConnection,
                 "SELECT Ancestor FROM LocationsClosure WHERE Descendant = @locationId AND Depth = 1 LIMIT 1",
                 ("@locationId", SqlDbType.Int, locationId));
             return parentId ?? locationId;
@@ -62,7 +62,7 @@ namespace ToolControlDatabase.Update
         {
             if (relation.Id1 == relation.Id2)
                 return true;
-            return PeopleSql.ReadScalarInt(mConnection,
+            return DeviceDbSql.ReadScalarInt(mConnection,
                 "SELECT 1 FROM LocationsClosure WHERE Ancestor = @ancestor AND Descendant = @descendant LIMIT 1",
                 ("@ancestor", SqlDbType.Int, relation.Id1),
                 ("@descendant", SqlDbType.Int, relation.Id2)).HasValue;
@@ -89,10 +89,10 @@ namespace ToolControlDatabase.Update
         /// </summary>
         public void RemapSubTree(int oldLocationId, int newLocationId)
         {
-            PeopleSql.Execute(mConnection, "UPDATE LocationsClosure SET Ancestor = @newLocationId WHERE Ancestor = @oldLocationId",
+            DeviceDbSql.Execute(mConnection, "UPDATE LocationsClosure SET Ancestor = @newLocationId WHERE Ancestor = @oldLocationId",
                 ("@newLocationId", SqlDbType.Int, newLocationId),
                 ("@oldLocationId", SqlDbType.Int, oldLocationId));
-            PeopleSql.Execute(mConnection, "UPDATE LocationsClosure SET Descendant = @newLocationId WHERE Descendant = @oldLocationId",
+            DeviceDbSql.Execute(mConnection, "UPDATE LocationsClosure SET Descendant = @newLocationId WHERE Descendant = @oldLocationId",
                 ("@newLocationId", SqlDbType.Int, newLocationId),
                 ("@oldLocationId", SqlDbType.Int, oldLocationId));
         }

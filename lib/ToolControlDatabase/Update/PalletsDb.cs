@@ -29,8 +29,8 @@ namespace ToolControlDatabase.Update
                 ("@toolPocketId", SqlDbType.Int, pallet.ToolPocketID),
                 ("@locationId", SqlDbType.Int, pallet.LocationID),
             };
-            ToolboxSql.Execute(mConnection, "DELETE FROM Pallets WHERE PalletPocketID = @palletPocketId AND ToolPocketID = @toolPocketId", parameters);
-            ToolboxSql.Execute(mConnection, "INSERT INTO Pallets (PalletPocketID, ToolPocketID, LocationID) VALUES (@palletPocketId, @toolPocketId, @locationId)", parameters);
+            DeviceDbSql.Execute(mConnection, "DELETE FROM Pallets WHERE PalletPocketID = @palletPocketId AND ToolPocketID = @toolPocketId", parameters);
+            DeviceDbSql.Execute(mConnection, "INSERT INTO Pallets (PalletPocketID, ToolPocketID, LocationID) VALUES (@palletPocketId, @toolPocketId, @locationId)", parameters);
         }
     }
 }

@@ -32,7 +32,7 @@ namespace ToolControlDatabase.Update
         /// <summary>The signature of the pocket, or null.</summary>
         public WcfPocketSignature GetByPocketId(int pocketId)
         {
-            return ToolboxSql.Read(mConnection, ReadSignature, SELECT_SIGNATURE + " WHERE s.PocketID = @pocketId",
+            return DeviceDbSql.Query(mConnection, SELECT_SIGNATURE + " WHERE s.PocketID = @pocketId", ReadSignature,
                 ("@pocketId", SqlDbType.Int, pocketId)).FirstOrDefault();
         }
 
@@ -40,16 +40,16 @@ namespace ToolControlDatabase.Update
         /// <summary>The signatures of the pockets of the drawer of the device, by pocket id.</summary>
         public List<WcfPocketSignature> GetListForDrawer(int drawerNumber)
         {
-            return ToolboxSql.Read(mConnection, ReadSignature,
+            return DeviceDbSql.Query(mConnection,
                 SELECT_SIGNATURE + " JOIN Pockets p ON p.ID = s.PocketID WHERE p.Drawer = @drawer AND p.LocationID = @locationId ORDER BY p.ID",
-                ("@drawer", SqlDbType.Int, drawerNumber), ("@locationId", SqlDbType.Int, mDeviceLocationId));
+                ReadSignature, ("@drawer", SqlDbType.Int, drawerNumber), ("@locationId", SqlDbType.Int, mDeviceLocationId));
         }
 
         //---------------------------------------------------------------------------------------------
         /// <summary>Adds the signature of its pocket (a signature the pocket had is replaced).</summary>
         public void Add(WcfPocketSignature signature)
         {
-            ToolboxSql.Execute(mConnection,
+            DeviceDbSql.Execute(mConnection,
                 "INSERT OR REPLACE INTO PocketSignatures (PocketID, TrainingType, Signature, TimeUpdated) VALUES (@pocketId, @trainingType, @signature, @timeUpdated)",
                 Parameters(signature));
         }
@@ -61,10 +61,10 @@ namespace ToolControlDatabase.Update
         /// </summary>
         public void Update(WcfPocketSignature signature)
         {
-            ToolboxSql.Execute(mConnection,
+            DeviceDbSql.Execute(mConnection,
                 "UPDATE PocketSignatures SET TrainingType = @trainingType, Signature = @signature, TimeUpdated = @timeUpdated WHERE PocketID = @pocketId",
                 Parameters(signature));
-            ToolboxSql.QueuePendingUpdate(mConnection, PendingUpdateTypes.PocketSignaturesUpdate, signature.PocketID, mDeviceLocationId);
+            DeviceDbSql.QueuePendingUpdate(mConnection, PendingUpdateTypes.PocketSignaturesUpdate, signature.PocketID, mDeviceLocationId);
         }
 
         //---------------------------------------------------------------------------------------------
@@ -74,14 +74,14 @@ namespace ToolControlDatabase.Update
         /// </summary>
         public void RefreshCache(PocketDetectionCache cache, int toolDetectionTolerance)
         {
-            using (DbCommand command = ToolboxSql.Command(mConnection, "SELECT FoamFilePartNumber, Tolerance FROM Pockets WHERE ID = @id",
+            using (DbCommand command = DeviceDbSql.Command(mConnection, "SELECT FoamFilePartNumber, Tolerance FROM Pockets WHERE ID = @id",
                 ("@id", SqlDbType.Int, cache.PocketID)))
             using (DbDataReader reader = command.ExecuteReader())
             {
                 if (reader.Read())
                 {
-                    cache.PartNumber = ToolboxSql.GetString(reader, "FoamFilePartNumber");
-                    cache.Tolerance = ToolboxSql.GetNullableInt(reader, "Tolerance") ?? toolDetectionTolerance;
+                    cache.PartNumber = DeviceDbSql.GetString(reader, "FoamFilePartNumber");
+                    cache.Tolerance = DeviceDbSql.GetNullableInt(reader, "Tolerance") ?? toolDetectionTolerance;
                 }
                 else
                 {
@@ -96,10 +96,10 @@ namespace ToolControlDatabase.Update
         {
             return new WcfPocketSignature
             {
-                PocketID = ToolboxSql.GetInt(reader, "PocketID"),
-                TrainingType = (PocketTrainingTypes)ToolboxSql.GetInt(reader, "TrainingType"),
-                Signature = ToolboxSql.GetString(reader, "Signature"),
-                TimeUpdated = ToolboxSql.GetDate(reader, "TimeUpdated") ?? default,
+                PocketID = DeviceDbSql.GetInt(reader, "PocketID"),
+                TrainingType = (PocketTrainingTypes)DeviceDbSql.GetInt(reader, "TrainingType"),
+                Signature = DeviceDbSql.GetString(reader, "Signature"),
+                TimeUpdated = DeviceDbSql.GetUtcDate(reader, "TimeUpdated") ?? default,
             };
         }
 
@@ -111,7 +111,7 @@ namespace ToolControlDatabase.Update
                 ("@pocketId", SqlDbType.Int, signature.PocketID),
                 ("@trainingType", SqlDbType.Int, (int)signature.TrainingType),
                 ("@signature", SqlDbType.NVarChar, signature.Signature),
-                ("@timeUpdated", SqlDbType.NVarChar, ToolboxSql.DateValue(signature.TimeUpdated)),
+                ("@timeUpdated", SqlDbType.NVarChar, DeviceDbSql.UniversalText(signature.TimeUpdated)),
             };
         }
     }

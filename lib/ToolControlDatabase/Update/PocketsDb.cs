@@ -27,7 +27,7 @@ namespace ToolControlDatabase.Update
         /// <summary>Adds the pocket under its own id (a row of that id is replaced).</summary>
         public void Add(WcfPocket pocket)
         {
-            ToolboxSql.Execute(mConnection,
+            DeviceDbSql.Execute(mConnection,
                 @"INSERT OR REPLACE INTO Pockets (ID, LocationID, Drawer, ROIID, FoamFileSNumber, FoamFilePartNumber, MasterToolID, Tolerance)
                   VALUES (@id, @locationId, @drawer, @roiId, @sNumber, @partNumber, @masterToolId, @tolerance)",
                 Parameters(pocket));
@@ -41,7 +41,7 @@ namespace ToolControlDatabase.Update
         /// <summary>Overwrites the pocket of that id; false when there is none.</summary>
         internal bool Update(WcfPocket pocket)
         {
-            int rows = ToolboxSql.Execute(mConnection,
+            int rows = DeviceDbSql.Execute(mConnection,
                 @"UPDATE Pockets SET LocationID = @locationId, Drawer = @drawer, ROIID = @roiId, FoamFileSNumber = @sNumber,
                   FoamFilePartNumber = @partNumber, MasterToolID = @masterToolId, Tolerance = @tolerance
                   WHERE ID = @id",
@@ -60,10 +60,10 @@ namespace ToolControlDatabase.Update
         /// </summary>
         internal void Delete(WcfPocket pocket)
         {
-            ToolboxSql.Execute(mConnection, "DELETE FROM PocketSignatures WHERE PocketID = @id", ("@id", SqlDbType.Int, pocket.ID));
-            ToolboxSql.Execute(mConnection, "DELETE FROM Pallets WHERE PalletPocketID = @id OR ToolPocketID = @id", ("@id", SqlDbType.Int, pocket.ID));
-            ToolboxSql.Execute(mConnection, "DELETE FROM Pockets WHERE ID = @id", ("@id", SqlDbType.Int, pocket.ID));
-            ToolboxSql.Execute(mConnection, "DELETE FROM ROIs WHERE ID = @roiId AND NOT EXISTS (SELECT 1 FROM Pockets WHERE ROIID = @roiId)",
+            DeviceDbSql.Execute(mConnection, "DELETE FROM PocketSignatures WHERE PocketID = @id", ("@id", SqlDbType.Int, pocket.ID));
+            DeviceDbSql.Execute(mConnection, "DELETE FROM Pallets WHERE PalletPocketID = @id OR ToolPocketID = @id", ("@id", SqlDbType.Int, pocket.ID));
+            DeviceDbSql.Execute(mConnection, "DELETE FROM Pockets WHERE ID = @id", ("@id", SqlDbType.Int, pocket.ID));
+            DeviceDbSql.Execute(mConnection, "DELETE FROM ROIs WHERE ID = @roiId AND NOT EXISTS (SELECT 1 FROM Pockets WHERE ROIID = @roiId)",
                 ("@roiId", SqlDbType.Int, pocket.ROIID));
             if (mLogChanges)
             {

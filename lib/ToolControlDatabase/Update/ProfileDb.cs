@@ -68,14 +68,14 @@ namespace ToolControlDatabase.Update
                       WHERE g.EmployeeID = @employeeId" + atLocation + ")";
 
             bool[] permissions = GetDefaultPermissionsArray();
-            using (DbCommand command = PeopleSql.Command(connection, sql,
+            using (DbCommand command = DeviceDbSql.Command(connection, sql,
                 ("@employeeId", SqlDbType.Int, employeeId),
                 ("@locationId", SqlDbType.Int, locationId)))
             using (DbDataReader reader = command.ExecuteReader())
             {
                 while (reader.Read())
                 {
-                    string granted = PeopleSql.GetString(reader, 0);
+                    string granted = DeviceDbSql.GetString(reader, 0);
                     if (granted == null)
                         continue;
                     foreach (string item in granted.Split(new[] { ',', ' ', ';' }, StringSplitOptions.RemoveEmptyEntries))

@@ -57,7 +57,7 @@ namespace ToolControlDatabase.Update
         public List<(int, WcfRoi)> GetListMaintenancedForDrawer(int drawerNumber, int[] maintenanceTypeIds)
         {
             var parameters = new List<(string, SqlDbType, object)>();
-            string ofType = maintenanceTypeIds.Length == 0 ? "" : " AND mm.MaintenanceTypeID IN " + ToolboxSql.InList(maintenanceTypeIds, "type", parameters);
+            string ofType = maintenanceTypeIds.Length == 0 ? "" : " AND mm.MaintenanceTypeID IN " + DeviceDbSql.InList(maintenanceTypeIds, "type", parameters);
             return ReadTools("EXISTS (SELECT 1 FROM ToolMaintenance m JOIN MasterMaintenance mm ON mm.ID = m.MasterMaintenanceID WHERE m.ToolID = t.ID" + ofType + ")",
                 parameters, drawerNumber);
         }
@@ -86,7 +86,7 @@ namespace ToolControlDatabase.Update
         public List<(int, WcfRoi)> GetListStatusedForDrawer(int drawerNumber, int[] statusTypeIds)
         {
             var parameters = new List<(string, SqlDbType, object)>();
-            string ofType = statusTypeIds.Length == 0 ? "" : " AND s.StatusID IN " + ToolboxSql.InList(statusTypeIds, "type", parameters);
+            string ofType = statusTypeIds.Length == 0 ? "" : " AND s.StatusID IN " + DeviceDbSql.InList(statusTypeIds, "type", parameters);
             return ReadTools("EXISTS (SELECT 1 FROM ToolStatus s WHERE s.ToolID = t.ID" + ofType + ")", parameters, drawerNumber);
         }
 
@@ -94,7 +94,7 @@ namespace ToolControlDatabase.Update
         /// <summary>Adds the region under its own id (a region of that id is replaced).</summary>
         public void Add(WcfRoi roi)
         {
-            ToolboxSql.Execute(mConnection, "INSERT OR REPLACE INTO ROIs (ID, X, Y, Width, Height) VALUES (@id, @x, @y, @width, @height)", Parameters(roi));
+            DeviceDbSql.Execute(mConnection, "INSERT OR REPLACE INTO ROIs (ID, X, Y, Width, Height) VALUES (@id, @x, @y, @width, @height)", Parameters(roi));
             if (mLogChanges)
             {
                 Log.Write($"ROI added: {roi.ID} ({roi.X}, {roi.Y}) {roi.Width}x{roi.Height}");
@@ -105,7 +105,7 @@ namespace ToolControlDatabase.Update
         /// <summary>Moves and sizes the region of that id to the rectangle given; false when there is none.</summary>
         internal bool UpdateRectangle(WcfRoi roi)
         {
-            int rows = ToolboxSql.Execute(mConnection, "UPDATE ROIs SET X = @x, Y = @y, Width = @width, Height = @height WHERE ID = @id", Parameters(roi));
+            int rows = DeviceDbSql.Execute(mConnection, "UPDATE ROIs SET X = @x, Y = @y, Width = @width, Height = @height WHERE ID = @id", Parameters(roi));
             if (mLogChanges)
             {
                 Log.Write($"ROI changed: {roi.ID} ({roi.X}, {roi.Y}) {roi.Width}x{roi.Height}");
@@ -117,8 +117,8 @@ namespace ToolControlDatabase.Update
         private List<(int, WcfRoi)> ReadTools(string filter, List<(string, SqlDbType, object)> parameters, int drawerNumber)
         {
             parameters.Add(("@drawer", SqlDbType.Int, drawerNumber));
-            return ToolboxSql.Read(mConnection, reader => (ToolboxSql.GetInt(reader, "ToolID"), WcfRoiGetter.ReadRoi(reader)),
-                SELECT_DRAWER_TOOLS + filter + ORDER_BY_POCKET, parameters.ToArray());
+            return DeviceDbSql.Query(mConnection, SELECT_DRAWER_TOOLS + filter + ORDER_BY_POCKET,
+                reader => (DeviceDbSql.GetInt(reader, "ToolID"), WcfRoiGetter.ReadRoi(reader)), parameters.ToArray());
         }
 
         //---------------------------------------------------------------------------------------------

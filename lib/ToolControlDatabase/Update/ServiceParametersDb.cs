@@ -23,21 +23,21 @@ namespace ToolControlDatabase.Update
         /// <summary>The stored service parameters; all members null when the service has sent none.</summary>
         public WcfServiceParameters GetServiceParameters()
         {
-            using (DbCommand command = DeviceDbSql.Command(
+            using (DbCommand command = DeviceDbSql.Command(mConnection,
                 "SELECT DeviceBanner, CardScannerConfig, IssuedToolsPastDueTimeLength, DeviceBatteryControlShutdownDelaySeconds " +
-                "FROM ServiceParameters ORDER BY Id LIMIT 1", mConnection))
+                "FROM ServiceParameters ORDER BY Id LIMIT 1"))
             using (DbDataReader reader = command.ExecuteReader())
             {
                 if (!reader.Read())
                     return new WcfServiceParameters();
 
-                int? cardScannerConfig = DeviceDbSql.GetInt(reader, "CardScannerConfig");
+                int? cardScannerConfig = DeviceDbSql.GetNullableInt(reader, "CardScannerConfig");
                 return new WcfServiceParameters
                 {
                     DeviceBanner = DeviceDbSql.GetString(reader, "DeviceBanner"),
                     CardScannerConfig = cardScannerConfig.HasValue ? (CardScannerConfig)cardScannerConfig.Value : (CardScannerConfig?)null,
-                    IssuedToolsPastDueTimeLength = DeviceDbSql.GetInt(reader, "IssuedToolsPastDueTimeLength"),
-                    DeviceBatteryControlShutdownDelaySeconds = DeviceDbSql.GetInt(reader, "DeviceBatteryControlShutdownDelaySeconds")
+                    IssuedToolsPastDueTimeLength = DeviceDbSql.GetNullableInt(reader, "IssuedToolsPastDueTimeLength"),
+                    DeviceBatteryControlShutdownDelaySeconds = DeviceDbSql.GetNullableInt(reader, "DeviceBatteryControlShutdownDelaySeconds")
                 };
             }
         }
@@ -46,13 +46,13 @@ namespace ToolControlDatabase.Update
         /// <summary>Stores the parameters the service sent, replacing the stored row.</summary>
         public void Update(WcfServiceParameters serviceParameters)
         {
-            using (DbCommand command = DeviceDbSql.Command("DELETE FROM ServiceParameters", mConnection))
+            using (DbCommand command = DeviceDbSql.Command(mConnection, "DELETE FROM ServiceParameters"))
             {
                 command.ExecuteNonQuery();
             }
-            using (DbCommand command = DeviceDbSql.Command(
+            using (DbCommand command = DeviceDbSql.Command(mConnection,
                 "INSERT INTO ServiceParameters (Id, DeviceBanner, CardScannerConfig, IssuedToolsPastDueTimeLength, DeviceBatteryControlShutdownDelaySeconds) " +
-                "VALUES (1, @banner, @cardScannerConfig, @pastDue, @shutdownDelay)", mConnection))
+                "VALUES (1, @banner, @cardScannerConfig, @pastDue, @shutdownDelay)"))
             {
                 DeviceDbSql.Add(command, "@banner", SqlDbType.NVarChar, serviceParameters.DeviceBanner);
                 DeviceDbSql.Add(command, "@cardScannerConfig", SqlDbType.Int, (int?)serviceParameters.CardScannerConfig);

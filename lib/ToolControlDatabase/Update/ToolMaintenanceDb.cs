@@ -24,29 +24,29 @@ namespace ToolControlDatabase.Update
         {
             if (maintenance.Id <= 0)
             {
-                maintenance.Id = ToolDbValues.NextLocalId(mConnection, "ToolMaintenance");
+                maintenance.Id = DeviceDbSql.NextLocalId(mConnection, "ToolMaintenance");
             }
-            ToolDbValues.Execute(mConnection,
+            DeviceDbSql.Execute(mConnection,
                 @"INSERT OR REPLACE INTO ToolMaintenance (ID, ToolID, MasterMaintenanceID, NextDue)
                   VALUES (@id, @toolId, @masterMaintenanceId, @nextDue)",
                 ("@id", SqlDbType.Int, maintenance.Id),
                 ("@toolId", SqlDbType.Int, maintenance.ToolId),
                 ("@masterMaintenanceId", SqlDbType.Int, maintenance.MasterMaintenanceId),
-                ("@nextDue", SqlDbType.NVarChar, ToolDbValues.ToDb(maintenance.NextDue)));
+                ("@nextDue", SqlDbType.NVarChar, DeviceDbSql.UtcText(maintenance.NextDue)));
         }
 
         //---------------------------------------------------------------------------------------------
         /// <summary>Removes the maintenance records of deactivated tools.</summary>
         public void DeleteAllAssignedToDeactivatedTools()
         {
-            ToolDbValues.Execute(mConnection, "DELETE FROM ToolMaintenance WHERE ToolID IN (SELECT ID FROM Tools WHERE Deactivated = 1)");
+            DeviceDbSql.Execute(mConnection, "DELETE FROM ToolMaintenance WHERE ToolID IN (SELECT ID FROM Tools WHERE Deactivated = 1)");
         }
 
         //---------------------------------------------------------------------------------------------
         /// <summary>Replaces every maintenance record of the tool with the given ones.</summary>
         internal void ReplaceForTool(int toolId, WcfToolMaintenance[] maintenances)
         {
-            ToolDbValues.Execute(mConnection, "DELETE FROM ToolMaintenance WHERE ToolID = @toolId", ("@toolId", SqlDbType.Int, toolId));
+            DeviceDbSql.Execute(mConnection, "DELETE FROM ToolMaintenance WHERE ToolID = @toolId", ("@toolId", SqlDbType.Int, toolId));
             foreach (WcfToolMaintenance maintenance in maintenances)
             {
                 maintenance.ToolId = toolId;
@@ -59,10 +59,10 @@ namespace ToolControlDatabase.Update
         {
             return new WcfToolMaintenance
             {
-                Id = ToolDbValues.GetInt(reader, "ID"),
-                ToolId = ToolDbValues.GetInt(reader, "ToolID"),
-                MasterMaintenanceId = ToolDbValues.GetInt(reader, "MasterMaintenanceID"),
-                NextDue = ToolDbValues.GetDate(reader, "NextDue"),
+                Id = DeviceDbSql.GetInt(reader, "ID"),
+                ToolId = DeviceDbSql.GetInt(reader, "ToolID"),
+                MasterMaintenanceId = DeviceDbSql.GetInt(reader, "MasterMaintenanceID"),
+                NextDue = DeviceDbSql.GetUtcDate(reader, "NextDue"),
             };
         }
     }

@@ -27,7 +27,7 @@ namespace ToolControlDatabase.Update
         {
             if (Set(status) == false)
             {
-                ToolDbValues.Execute(mConnection,
+                DeviceDbSql.Execute(mConnection,
                     "UPDATE ToolStatus SET EmployeeID = @employeeId, DateApplied = @dateApplied, Info = @info WHERE ToolID = @toolId AND StatusID = @statusId",
                     Parameters(status));
             }
@@ -37,7 +37,7 @@ namespace ToolControlDatabase.Update
         /// <summary>Removes the statuses of deactivated tools.</summary>
         public void DeleteAllAssignedToDeactivatedTools()
         {
-            ToolDbValues.Execute(mConnection, "DELETE FROM ToolStatus WHERE ToolID IN (SELECT ID FROM Tools WHERE Deactivated = 1)");
+            DeviceDbSql.Execute(mConnection, "DELETE FROM ToolStatus WHERE ToolID IN (SELECT ID FROM Tools WHERE Deactivated = 1)");
         }
 
         //---------------------------------------------------------------------------------------------
@@ -48,7 +48,7 @@ namespace ToolControlDatabase.Update
             {
                 return false;
             }
-            ToolDbValues.Execute(mConnection,
+            DeviceDbSql.Execute(mConnection,
                 "INSERT INTO ToolStatus (ToolID, StatusID, EmployeeID, DateApplied, Info) VALUES (@toolId, @statusId, @employeeId, @dateApplied, @info)",
                 Parameters(status));
             return true;
@@ -58,7 +58,7 @@ namespace ToolControlDatabase.Update
         /// <summary>Ends the status of the tool; true when the tool held it.</summary>
         internal bool Clear(int toolId, int statusId)
         {
-            return ToolDbValues.Execute(mConnection, "DELETE FROM ToolStatus WHERE ToolID = @toolId AND StatusID = @statusId",
+            return DeviceDbSql.Execute(mConnection, "DELETE FROM ToolStatus WHERE ToolID = @toolId AND StatusID = @statusId",
                 ("@toolId", SqlDbType.Int, toolId), ("@statusId", SqlDbType.Int, statusId)) > 0;
         }
 
@@ -66,7 +66,7 @@ namespace ToolControlDatabase.Update
         /// <summary>Replaces every status of the tool with the given ones.</summary>
         internal void ReplaceForTool(int toolId, IEnumerable<WcfToolStatus> statuses)
         {
-            ToolDbValues.Execute(mConnection, "DELETE FROM ToolStatus WHERE ToolID = @toolId", ("@toolId", SqlDbType.Int, toolId));
+            DeviceDbSql.Execute(mConnection, "DELETE FROM ToolStatus WHERE ToolID = @toolId", ("@toolId", SqlDbType.Int, toolId));
             foreach (WcfToolStatus status in statuses)
             {
                 status.ToolID = toolId;
@@ -77,7 +77,7 @@ namespace ToolControlDatabase.Update
         //---------------------------------------------------------------------------------------------
         private bool Holds(int toolId, int statusId)
         {
-            return ToolDbValues.Scalar(mConnection, "SELECT 1 FROM ToolStatus WHERE ToolID = @toolId AND StatusID = @statusId",
+            return DeviceDbSql.Scalar(mConnection, "SELECT 1 FROM ToolStatus WHERE ToolID = @toolId AND StatusID = @statusId",
                 ("@toolId", SqlDbType.Int, toolId), ("@statusId", SqlDbType.Int, statusId)) != null;
         }
 
@@ -89,7 +89,7 @@ namespace ToolControlDatabase.Update
                 ("@toolId", SqlDbType.Int, status.ToolID),
                 ("@statusId", SqlDbType.Int, status.StatusID),
                 ("@employeeId", SqlDbType.Int, status.EmployeeID),
-                ("@dateApplied", SqlDbType.NVarChar, ToolDbValues.ToDb(status.DateApplied)),
+                ("@dateApplied", SqlDbType.NVarChar, DeviceDbSql.UtcText(status.DateApplied)),
                 ("@info", SqlDbType.Int, status.Info),
             };
         }
@@ -99,11 +99,11 @@ namespace ToolControlDatabase.Update
         {
             return new WcfToolStatus
             {
-                ToolID = ToolDbValues.GetInt(reader, "ToolID"),
-                StatusID = ToolDbValues.GetInt(reader, "StatusID"),
-                EmployeeID = ToolDbValues.GetNullableInt(reader, "EmployeeID"),
-                DateApplied = ToolDbValues.GetDate(reader, "DateApplied") ?? System.DateTime.MinValue,
-                Info = ToolDbValues.GetNullableInt(reader, "Info"),
+                ToolID = DeviceDbSql.GetInt(reader, "ToolID"),
+                StatusID = DeviceDbSql.GetInt(reader, "StatusID"),
+                EmployeeID = DeviceDbSql.GetNullableInt(reader, "EmployeeID"),
+                DateApplied = DeviceDbSql.GetUtcDate(reader, "DateApplied") ?? System.DateTime.MinValue,
+                Info = DeviceDbSql.GetNullableInt(reader, "Info"),
             };
         }
     }

@@ -36,9 +36,9 @@ namespace ToolControlDatabase.Update
         {
             if (tool.ID <= 0)
             {
-                tool.ID = ToolDbValues.NextLocalId(mConnection, "Tools");
+                tool.ID = DeviceDbSql.NextLocalId(mConnection, "Tools");
             }
-            ToolDbValues.Execute(mConnection,
+            DeviceDbSql.Execute(mConnection,
                 @"INSERT OR REPLACE INTO Tools (ID, MasterToolID, DefaultToolID, HomeLocationID, DeviceLocationID, PocketID, SerialNumber, CustomerID,
                     User01, User02, Quantity, MinimumQuantity, ColorTag, Deactivated)
                   VALUES (@id, @masterToolId, @defaultToolId, @homeLocationId, @deviceLocationId, @pocketId, @serialNumber, @customerId,
@@ -55,7 +55,7 @@ namespace ToolControlDatabase.Update
         /// <summary>Writes the tool over the stored tool of its ID (the kit parent is not written here).</summary>
         public void Update(WcfTool tool)
         {
-            ToolDbValues.Execute(mConnection,
+            DeviceDbSql.Execute(mConnection,
                 @"UPDATE Tools SET MasterToolID = @masterToolId, DefaultToolID = @defaultToolId, HomeLocationID = @homeLocationId,
                     DeviceLocationID = @deviceLocationId, PocketID = @pocketId, SerialNumber = @serialNumber, CustomerID = @customerId,
                     User01 = @user01, User02 = @user02, Quantity = @quantity, MinimumQuantity = @minimumQuantity, ColorTag = @colorTag,
@@ -73,7 +73,7 @@ namespace ToolControlDatabase.Update
         /// <summary>The active tool carrying that colour ID tag, or null.</summary>
         public int? GetToolIdFromColorTag(int colorTag)
         {
-            object id = ToolDbValues.Scalar(mConnection, "SELECT ID FROM Tools WHERE ColorTag = @colorTag AND Deactivated = 0 ORDER BY ID LIMIT 1",
+            object id = DeviceDbSql.Scalar(mConnection, "SELECT ID FROM Tools WHERE ColorTag = @colorTag AND Deactivated = 0 ORDER BY ID LIMIT 1",
                 ("@colorTag", SqlDbType.Int, colorTag));
             return id == null ? (int?)null : System.Convert.ToInt32(id);
         }
@@ -82,15 +82,15 @@ namespace ToolControlDatabase.Update
         /// <summary>Every active tool that has an RFID tag, with whether and to whom it is issued.</summary>
         public List<ToolTagStateData> GetToolTagStateData()
         {
-            return ToolDbValues.Query(mConnection,
+            return DeviceDbSql.Query(mConnection,
                 @"SELECT t.ID, g.Tag,
                     (SELECT i.EmployeeID FROM IssuedTools i WHERE i.ToolID = t.ID ORDER BY i.DateIssued, i.ID LIMIT 1) AS IssuedEmployeeID,
                     EXISTS (SELECT 1 FROM IssuedTools i WHERE i.ToolID = t.ID) AS IsIssued
                   FROM Tools t JOIN Tags g ON g.ToolID = t.ID
                   WHERE t.Deactivated = 0
                   ORDER BY t.ID",
-                reader => new ToolTagStateData(ToolDbValues.GetInt(reader, "ID"), ToolDbValues.GetString(reader, "Tag"),
-                    ToolDbValues.GetBool(reader, "IsIssued"), ToolDbValues.GetNullableInt(reader, "IssuedEmployeeID")));
+                reader => new ToolTagStateData(DeviceDbSql.GetInt(reader, "ID"), DeviceDbSql.GetString(reader, "Tag"),
+                    DeviceDbSql.GetBool(reader, "IsIssued"), DeviceDbSql.GetNullableInt(reader, "IssuedEmployeeID")));
         }
 
         //---------------------------------------------------------------------------------------------
@@ -102,16 +102,16 @@ namespace ToolControlDatabase.Update
         {
             if (string.IsNullOrWhiteSpace(tag))
             {
-                ToolDbValues.Execute(mConnection, "UPDATE Tags SET ToolID = NULL WHERE ToolID = @toolId", ("@toolId", SqlDbType.Int, toolId));
+                DeviceDbSql.Execute(mConnection, "UPDATE Tags SET ToolID = NULL WHERE ToolID = @toolId", ("@toolId", SqlDbType.Int, toolId));
                 return;
             }
-            ToolDbValues.Execute(mConnection, "UPDATE Tags SET ToolID = NULL WHERE ToolID = @toolId AND Tag <> @tag",
+            DeviceDbSql.Execute(mConnection, "UPDATE Tags SET ToolID = NULL WHERE ToolID = @toolId AND Tag <> @tag",
                 ("@toolId", SqlDbType.Int, toolId), ("@tag", SqlDbType.NVarChar, tag));
-            int updated = ToolDbValues.Execute(mConnection, "UPDATE Tags SET ToolID = @toolId WHERE Tag = @tag",
+            int updated = DeviceDbSql.Execute(mConnection, "UPDATE Tags SET ToolID = @toolId WHERE Tag = @tag",
                 ("@toolId", SqlDbType.Int, toolId), ("@tag", SqlDbType.NVarChar, tag));
             if (updated == 0)
             {
-                ToolDbValues.Execute(mConnection, "INSERT INTO Tags (Tag, ToolID) VALUES (@tag, @toolId)",
+                DeviceDbSql.Execute(mConnection, "INSERT INTO Tags (Tag, ToolID) VALUES (@tag, @toolId)",
                     ("@toolId", SqlDbType.Int, toolId), ("@tag", SqlDbType.NVarChar, tag));
             }
         }
@@ -120,7 +120,7 @@ namespace ToolControlDatabase.Update
         /// <summary>Takes the pocket from every other active tool in it, so only that tool is in the pocket.</summary>
         internal void ClearPocketOfOtherTools(int toolId, int pocketId)
         {
-            int cleared = ToolDbValues.Execute(mConnection, "UPDATE Tools SET PocketID = NULL WHERE PocketID = @pocketId AND ID <> @toolId AND Deactivated = 0",
+            int cleared = DeviceDbSql.Execute(mConnection, "UPDATE Tools SET PocketID = NULL WHERE PocketID = @pocketId AND ID <> @toolId AND Deactivated = 0",
                 ("@pocketId", SqlDbType.Int, pocketId), ("@toolId", SqlDbType.Int, toolId));
             if (cleared > 0 && mLogChanges)
             {
@@ -132,7 +132,7 @@ namespace ToolControlDatabase.Update
         /// <summary>Whether a tool of that ID is stored.</summary>
         internal bool Exists(int toolId)
         {
-            return ToolDbValues.Scalar(mConnection, "SELECT 1 FROM Tools WHERE ID = @id", ("@id", SqlDbType.Int, toolId)) != null;
+            return DeviceDbSql.Scalar(mConnection, "SELECT 1 FROM Tools WHERE ID = @id", ("@id", SqlDbType.Int, toolId)) != null;
         }
 
         //---------------------------------------------------------------------------------------------

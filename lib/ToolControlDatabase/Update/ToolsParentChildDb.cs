@@ -31,7 +31,7 @@ namespace ToolControlDatabase.Update
             int childId = parentChild.ChildId ?? parentChild.Id;
             parentChild.Id = childId;
             parentChild.ChildId = childId;
-            ToolDbValues.Execute(mConnection,
+            DeviceDbSql.Execute(mConnection,
                 @"INSERT OR REPLACE INTO ToolsParentChild (ID, ParentID, ChildID, TopParentID, LocationGenericsID)
                   VALUES (@id, @parentId, @childId, @topParentId, @locationGenericsId)",
                 ("@id", SqlDbType.Int, childId),
@@ -45,14 +45,14 @@ namespace ToolControlDatabase.Update
         /// <summary>Removes the members of kits that are deactivated tools.</summary>
         public void DeleteAllWithParentsAssignedToDeactivatedTools()
         {
-            ToolDbValues.Execute(mConnection, "DELETE FROM ToolsParentChild WHERE ParentID IN (SELECT ID FROM Tools WHERE Deactivated = 1)");
+            DeviceDbSql.Execute(mConnection, "DELETE FROM ToolsParentChild WHERE ParentID IN (SELECT ID FROM Tools WHERE Deactivated = 1)");
         }
 
         //---------------------------------------------------------------------------------------------
         /// <summary>Sets the top parent of every member to the outermost kit of its chain (a loop stops at the member's own parent).</summary>
         public void RefreshAllTopParentIds()
         {
-            List<WcfToolsParentChild> rows = ToolDbValues.Query(mConnection, SELECT_PARENT_CHILD, Read);
+            List<WcfToolsParentChild> rows = DeviceDbSql.Query(mConnection, SELECT_PARENT_CHILD, Read);
             Dictionary<int, int> parentOfChild = rows.Where(r => r.ChildId.HasValue)
                                                      .GroupBy(r => r.ChildId.Value)
                                                      .ToDictionary(g => g.Key, g => g.First().ParentId);
@@ -66,7 +66,7 @@ namespace ToolControlDatabase.Update
                 }
                 if (row.TopParentId != top)
                 {
-                    ToolDbValues.Execute(mConnection, "UPDATE ToolsParentChild SET TopParentID = @top WHERE ID = @id",
+                    DeviceDbSql.Execute(mConnection, "UPDATE ToolsParentChild SET TopParentID = @top WHERE ID = @id",
                         ("@top", SqlDbType.Int, top), ("@id", SqlDbType.Int, row.Id));
                 }
             }
@@ -76,7 +76,7 @@ namespace ToolControlDatabase.Update
         /// <summary>Replaces the members of the kit with the given ones.</summary>
         internal void ReplaceForParent(int parentId, IEnumerable<WcfToolsParentChild> members)
         {
-            ToolDbValues.Execute(mConnection, "DELETE FROM ToolsParentChild WHERE ParentID = @parentId", ("@parentId", SqlDbType.Int, parentId));
+            DeviceDbSql.Execute(mConnection, "DELETE FROM ToolsParentChild WHERE ParentID = @parentId", ("@parentId", SqlDbType.Int, parentId));
             foreach (WcfToolsParentChild member in members.Where(m => (m.ChildId ?? m.Id) > 0))
             {
                 member.ParentId = parentId;
@@ -89,11 +89,11 @@ namespace ToolControlDatabase.Update
         {
             return new WcfToolsParentChild
             {
-                Id = ToolDbValues.GetInt(reader, "ID"),
-                ParentId = ToolDbValues.GetInt(reader, "ParentID"),
-                ChildId = ToolDbValues.GetNullableInt(reader, "ChildID"),
-                TopParentId = ToolDbValues.GetNullableInt(reader, "TopParentID"),
-                LocationGenericsId = ToolDbValues.GetNullableInt(reader, "LocationGenericsID"),
+                Id = DeviceDbSql.GetInt(reader, "ID"),
+                ParentId = DeviceDbSql.GetInt(reader, "ParentID"),
+                ChildId = DeviceDbSql.GetNullableInt(reader, "ChildID"),
+                TopParentId = DeviceDbSql.GetNullableInt(reader, "TopParentID"),
+                LocationGenericsId = DeviceDbSql.GetNullableInt(reader, "LocationGenericsID"),
             };
         }
     }

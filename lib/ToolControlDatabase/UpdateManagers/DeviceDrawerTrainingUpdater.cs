@@ -146,7 +146,7 @@ namespace ToolControlDatabase.UpdateManagers
                 ToolUpdatesNeeded.Add(new WcfToolChangeUpdate(orphan.ToolInfo.ID, orphan.ToolInfo));
             }
 
-            ToolboxSql.QueuePendingUpdate(connection, PendingUpdateTypes.DeviceDrawer, mDrawerNumber, mDeviceLocationId, logInfo.EmployeeId);
+            DeviceDbSql.QueuePendingUpdate(connection, PendingUpdateTypes.DeviceDrawer, mDrawerNumber, mDeviceLocationId, logInfo.EmployeeId);
             Log.Write($"Drawer {mDrawerNumber} training: {keptPocketIds.Count} pockets, {ToolUpdatesNeeded.Count} tool changes, {OrphanedTools.Count} orphaned tools");
         }
 
@@ -161,14 +161,14 @@ namespace ToolControlDatabase.UpdateManagers
         {
             int defaultToolId = -1;
             int masterToolId = -1;
-            using (DbCommand command = ToolboxSql.Command(connection, "SELECT ID, MasterIdDefault FROM DefaultTools WHERE PartNumber = @partNumber ORDER BY ID LIMIT 1",
+            using (DbCommand command = DeviceDbSql.Command(connection, "SELECT ID, MasterIdDefault FROM DefaultTools WHERE PartNumber = @partNumber ORDER BY ID LIMIT 1",
                 ("@partNumber", SqlDbType.NVarChar, foamItem.PartNumber)))
             using (DbDataReader reader = command.ExecuteReader())
             {
                 if (reader.Read())
                 {
-                    defaultToolId = ToolboxSql.GetInt(reader, "ID");
-                    masterToolId = ToolboxSql.GetNullableInt(reader, "MasterIdDefault") ?? -1;
+                    defaultToolId = DeviceDbSql.GetInt(reader, "ID");
+                    masterToolId = DeviceDbSql.GetNullableInt(reader, "MasterIdDefault") ?? -1;
                 }
             }
             pocket.MasterToolID = masterToolId;

@@ -34,11 +34,11 @@ namespace ToolControlDatabase.UpdateManagers
             new RoiDb(logInfo.DbConnection, true).UpdateRectangle(mRoi);
             if (mAddPendingUpdate)
             {
-                int? drawer = ToolboxSql.ReadScalarInt(logInfo.DbConnection, "SELECT MIN(Drawer) FROM Pockets WHERE ROIID = @roiId",
+                int? drawer = DeviceDbSql.ReadScalarInt(logInfo.DbConnection, "SELECT MIN(Drawer) FROM Pockets WHERE ROIID = @roiId",
                     ("@roiId", SqlDbType.Int, mRoi.ID));
                 if (drawer.HasValue)
                 {
-                    ToolboxSql.QueuePendingUpdate(logInfo.DbConnection, PendingUpdateTypes.DrawerRoisUpdate, drawer.Value, mDeviceLocationId);
+                    DeviceDbSql.QueuePendingUpdate(logInfo.DbConnection, PendingUpdateTypes.DrawerRoisUpdate, drawer.Value, mDeviceLocationId);
                 }
             }
         }

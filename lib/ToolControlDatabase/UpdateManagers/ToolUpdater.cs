@@ -66,12 +66,12 @@ namespace ToolControlDatabase.UpdateManagers
                 if (update.PocketIdUpdate.HasValue)
                 {
                     int? pocketId = update.PocketIdUpdate.Value < 0 ? (int?)null : update.PocketIdUpdate.Value;
-                    ToolDbValues.Execute(connection, "UPDATE Tools SET PocketID = @pocketId WHERE ID = @id",
+                    DeviceDbSql.Execute(connection, "UPDATE Tools SET PocketID = @pocketId WHERE ID = @id",
                         ("@pocketId", SqlDbType.Int, pocketId), ("@id", SqlDbType.Int, toolId));
                 }
                 if (update.QuantityUpdate.HasValue)
                 {
-                    ToolDbValues.Execute(connection, "UPDATE Tools SET Quantity = @quantity WHERE ID = @id",
+                    DeviceDbSql.Execute(connection, "UPDATE Tools SET Quantity = @quantity WHERE ID = @id",
                         ("@quantity", SqlDbType.Decimal, update.QuantityUpdate.Value), ("@id", SqlDbType.Int, toolId));
                 }
                 if (mFixLinking)

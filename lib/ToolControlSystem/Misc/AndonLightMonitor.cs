@@ -144,7 +144,7 @@ namespace ToolControlSystem.Misc
         //---------------------------------------------------------------------------------------------
         private static int Count(DbConnection connection, string sql, params (string Name, SqlDbType Type, object Value)[] parameters)
         {
-            object count = ToolDbValues.Scalar(connection, sql, parameters);
+            object count = DeviceDbSql.Scalar(connection, sql, parameters);
             return count == null ? 0 : Convert.ToInt32(count);
         }
     }

@@ -30,7 +30,7 @@ namespace ToolControlGUI.Tools.Pockets
         public void Execute(LogInfo logInfo)
         {
             new PocketsDb(logInfo.DbConnection, true).Update(Update);
-            ToolboxSql.QueuePendingUpdate(logInfo.DbConnection, PendingUpdateTypes.PocketUpdate, Update.ID, Update.LocationID ?? 0);
+            DeviceDbSql.QueuePendingUpdate(logInfo.DbConnection, PendingUpdateTypes.PocketUpdate, Update.ID, Update.LocationID ?? 0);
         }
 
         //---------------------------------------------------------------------------------------------
