@@ -1,10 +1,8 @@
 using System;
 using System.Data.Common;
 using System.IO;
-using System.Threading;
 using ToolControlDatabase;
 using ToolControlDatabase.Update;
-using ToolControlOperations.FileTransfer;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
@@ -17,41 +15,12 @@ namespace ToolControlDevice.Tests
     /// file, brings its schema up to date, validates and loads the device parameters and finds the
     /// config applied to the device's location.
     /// </summary>
-    public class StartupDatabaseTests : IDisposable
+    public class StartupDatabaseTests : DeviceDatabaseTest
     {
-        private readonly string mFolder = Path.Combine(Path.GetTempPath(), "tcd-db-" + Guid.NewGuid().ToString("N"));
-        private readonly string mDeviceFile;
-
-        /// <summary>The program's initializer, started as a reinitialize with the program's mutex handed in.</summary>
-        private class DeviceInitializer : AbstractDeviceInitializer
-        {
-            public InitializeResults Run(DeviceHardwareTypes expected) => Initialize(expected, true, new Mutex());
-        }
-
-        public StartupDatabaseTests()
-        {
-            FileTypesLocator.ProgramDataFolderOverride = mFolder;
-            var database = new FileTypesLocator(new WcfFileTransferRequest { Type = FileTypes.SQLite, FileName = "Device" }, null, false);
-            database.CreateDirectoryIfDoesNotExist();
-            mDeviceFile = database.FullPath;
-        }
-
-        public void Dispose()
-        {
-            FileTypesLocator.ProgramDataFolderOverride = null;
-            Directory.Delete(mFolder, true);
-        }
-
-        private static void Execute(DbConnection connection, string sql)
-        {
-            using (DbCommand command = DalFactory.GetDbCommand(sql, connection))
-                command.ExecuteNonQuery();
-        }
-
         [Fact]
         public void MissingDeviceFileIsAnInitializationErrorAndDefaultsAreUsed()
         {
-            InitializeResults results = new DeviceInitializer().Run(DeviceHardwareTypes.ToolLockerSim);
+            InitializeResults results = Start(DeviceHardwareTypes.ToolLockerSim);
 
             Assert.Equal(ConditionCodes.DbFileDoesNotExist, results.InitializationError.Condition.Condition);
             Assert.Null(results.DbConnectionString);
@@ -64,7 +33,7 @@ namespace ToolControlDevice.Tests
         {
             File.WriteAllBytes(mDeviceFile, new byte[0]);
 
-            InitializeResults results = new DeviceInitializer().Run(DeviceHardwareTypes.ToolChestSim);
+            InitializeResults results = Start(DeviceHardwareTypes.ToolChestSim);
 
             Assert.Null(results.InitializationError);
             Assert.NotNull(results.DbConnectionString);
@@ -101,7 +70,7 @@ namespace ToolControlDevice.Tests
                 new ConfigDb(connection).Add(WcfConfig.GetDefault(1));
             }
 
-            InitializeResults results = new DeviceInitializer().Run(DeviceHardwareTypes.ToolChestSim);
+            InitializeResults results = Start(DeviceHardwareTypes.ToolChestSim);
 
             Assert.Null(results.InitializationError);
             Assert.Equal("L12AA007", results.Parameters.SerialNumber);

@@ -36,7 +36,8 @@ namespace ToolControlGUI
         protected SoundManager mSoundManager;
 
         private Languages mSelectedLanguage;
-        private WcfEmployee mCurrentEmployee;
+        // Nobody is logged in at first: the locked employee, whose badge the login checks compare scans with.
+        private WcfEmployee mCurrentEmployee = EmployeeDefaults.EmployeeLocked;
         private WcfLocation mCurrentLocation;
         private EventLogInfo mEventInfo;
         private bool mCustomerApiEnabled;
@@ -124,7 +125,7 @@ namespace ToolControlGUI
         }
 
         //---------------------------------------------------------------------------------------------
-        /// <summary>The employee using the display; null or the locked employee when nobody is logged in.</summary>
+        /// <summary>The employee using the display; the locked employee when nobody is logged in.</summary>
         public WcfEmployee CurrentEmployee => mCurrentEmployee;
 
         /// <summary>Whether an employee (not the locked placeholder) is logged in.</summary>

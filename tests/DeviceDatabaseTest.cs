@@ -1,0 +1,81 @@
+using System;
+using System.Data.Common;
+using System.IO;
+using System.Threading;
+using ToolControlDatabase;
+using ToolControlGUI.Shared.Devices;
+using ToolControlOperations.FileTransfer;
+using ToolControlSystem;
+using ToolControlSystem.Enums;
+using ToolControlSystem.Wcf;
+
+namespace ToolControlDevice.Tests
+{
+    /// <summary>
+    /// A device's "Device" database in a folder of the test's own (the program-data folder is
+    /// pointed there), brought up the way the program starts: by AbstractDeviceInitializer.
+    /// </summary>
+    public abstract class DeviceDatabaseTest : IDisposable
+    {
+        private readonly string mFolder = Path.Combine(Path.GetTempPath(), "tcd-db-" + Guid.NewGuid().ToString("N"));
+        protected readonly string mDeviceFile;
+
+        /// <summary>The program's initializer, started as a reinitialize with the program's mutex handed in.</summary>
+        private class DeviceInitializer : AbstractDeviceInitializer
+        {
+            public InitializeResults Run(DeviceHardwareTypes expected) => Initialize(expected, true, new Mutex());
+        }
+
+        protected DeviceDatabaseTest()
+        {
+            FileTypesLocator.ProgramDataFolderOverride = mFolder;
+            var database = new FileTypesLocator(new WcfFileTransferRequest { Type = FileTypes.SQLite, FileName = "Device" }, null, false);
+            database.CreateDirectoryIfDoesNotExist();
+            mDeviceFile = database.FullPath;
+        }
+
+        public void Dispose()
+        {
+            FileTypesLocator.ProgramDataFolderOverride = null;
+            Directory.Delete(mFolder, true);
+        }
+
+        protected static InitializeResults Start(DeviceHardwareTypes expected) => new DeviceInitializer().Run(expected);
+
+        protected static void Execute(DbConnection connection, string sql)
+        {
+            using (DbCommand command = DalFactory.GetDbCommand(sql, connection))
+                command.ExecuteNonQuery();
+        }
+    }
+
+    /// <summary>
+    /// The device's display manager as start-up leaves it, made with AbstractDeviceInfo's own test
+    /// constructor (the program's Mediator needs WPF, which Mono lacks); it places the device at
+    /// location <see cref="LOCATION_ID"/> under <see cref="PARENT_LOCATION_ID"/>.
+    /// </summary>
+    public class TestDeviceInfo : AbstractDeviceInfo
+    {
+        public const int LOCATION_ID = 30;
+        public const int PARENT_LOCATION_ID = 20;
+
+        public TestDeviceInfo(GuiTypes guiType, InitializeResults results)
+            : base(guiType, results.Parameters.HardwareConfig, results.DbConnectionString, results.Config, results.Parameters)
+        {
+        }
+
+        protected override AbstractNewDeviceSetup GetNewDeviceSetupManager() => throw new NotSupportedException();
+
+        protected override void InitializeSubClass()
+        {
+        }
+
+        protected override AbstractShutdownHandler GetShutdownHandler(ShutdownRequestInfo shutdownRequest) => throw new NotSupportedException();
+
+        protected override void InitializeDeviceLocationAndEventInfo()
+        {
+            DeviceLocation = new WcfLocation(LocationTypes.Toolbox) { Id = LOCATION_ID };
+            EventInfo = new EventLogInfo { DeviceLocationId = LOCATION_ID, DeviceParentLocationId = PARENT_LOCATION_ID };
+        }
+    }
+}

@@ -1,0 +1,113 @@
+using System;
+using System.Collections.Concurrent;
+using System.Data.Common;
+using System.IO;
+using System.Threading;
+using ToolControlDatabase;
+using ToolControlDatabase.Update;
+using ToolControlDevice.Hardware.Portal;
+using ToolControlDevice.Login;
+using ToolControlGUI;
+using ToolControlGUI.HardwareInterfaces;
+using ToolControlSystem;
+using ToolControlSystem.Enums;
+using ToolControlSystem.Wcf;
+using Xunit;
+
+namespace ToolControlDevice.Tests.Login
+{
+    /// <summary>
+    /// Job D7: a badge scan on the event manager reaches the device's permission checker, which
+    /// starts the login of an employee allowed to unlock the device here and logs a refused
+    /// attempt otherwise; a session ends by itself after the configured time without activity.
+    /// </summary>
+    public class LogInTests : DeviceDatabaseTest
+    {
+        private static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
+
+        private TestDeviceInfo StartPortal()
+        {
+            File.WriteAllBytes(mDeviceFile, new byte[0]);
+            var info = new TestDeviceInfo(GuiTypes.Portal, Start(DeviceHardwareTypes.WallScannerSim));
+            info.PostSerialNumberValidateInitLoad();
+            return info;
+        }
+
+        [Fact]
+        public void BadgeScanStartsTheLogInOfAnAllowedEmployeeAndLogsRefusedOnes()
+        {
+            TestDeviceInfo info = StartPortal();
+            using (DbConnection connection = DalFactory.GetDbConnection(info.DbConnectionString))
+            {
+                connection.Open();
+                // Employee 1 may unlock devices under location 20 (the device's parent), employee 2 holds nothing.
+                Execute(connection, "INSERT INTO Employees (ID, FirstName, LastName, DisplayName, Badge) VALUES (1, 'Ann', 'Lee', 'Ann Lee', 'AB12'), (2, 'Bo', 'Ng', 'Bo Ng', 'CD34')");
+                Execute(connection, $"INSERT INTO Profiles (ID, Permissions) VALUES (5, '{(int)Permissions.UnlockDevice}')");
+                Execute(connection, "INSERT INTO Employees_Locations_Profiles (EmployeeID, LocationID, ProfileID) VALUES (1, 20, 5)");
+                Execute(connection, "INSERT INTO LocationsClosure (Ancestor, Descendant, Depth) VALUES (20, 30, 1)");
+                new EventLogDb(connection, false).DeleteIdAndBelow(int.MaxValue);
+            }
+            var started = new BlockingCollection<WcfEmployee>();
+            var sounds = new BlockingCollection<SoundFiles>();
+            info.EventManager.GetEvent<Events.LogInStartEvent>().Subscribe(started.Add, true);
+            info.EventManager.GetEvent<SoundRequestEvent>().Subscribe(sound => sounds.Add(sound.Sound), true);
+            var checker = new LogInPermissionCheckerPortal(info);
+
+            info.EventManager.GetEvent<UserScanReceivedEvent>().Publish(new UserScanData("ab12", UserScanSources.ComputerBadgeReader));
+            Assert.True(started.TryTake(out WcfEmployee employee, Wait));
+            Assert.Equal(1, employee.Id);
+
+            info.EventManager.GetEvent<UserScanReceivedEvent>().Publish(new UserScanData("CD34", UserScanSources.ComputerBadgeReader));
+            Assert.True(sounds.TryTake(out SoundFiles sound, Wait));
+            Assert.Equal(SoundFiles.BadBuzz, sound);
+            info.EventManager.GetEvent<UserScanReceivedEvent>().Publish(new UserScanData("ZZ99", UserScanSources.DoorBadgeReader));
+            Assert.True(sounds.TryTake(out sound, Wait));
+
+            // While a screen routes scans to itself, no login starts.
+            var routed = new BlockingCollection<string>();
+            info.EventManager.GetEvent<Events.LogInScanRouteRequestEvent>().Publish(new LogInScanRouteRequest(true, "test", "test", scan => routed.Add(scan.ScanValue)));
+            info.EventManager.GetEvent<UserScanReceivedEvent>().Publish(new UserScanData("AB12", UserScanSources.ComputerBadgeReader));
+            Assert.True(routed.TryTake(out string routedBadge, Wait));
+            Assert.Equal("AB12", routedBadge);
+            Assert.Empty(started);
+            checker.Dispose();
+
+            using (DbConnection connection = DalFactory.GetDbConnection(info.DbConnectionString))
+            {
+                connection.Open();
+                var refused = new EventLogDb(connection, false).GetNextBatch();
+                Assert.Equal(2, refused.Count);
+                Assert.All(refused, log => Assert.Equal(EventLogTypes.AccessUnlockedFailedUnauthorizedUser, log.Type));
+                Assert.Equal(2, refused[0].EmployeeId);
+                Assert.Null(refused[1].EmployeeId);
+                Assert.Equal("ZZ99", refused[1].DataValue);
+            }
+            info.Dispose();
+        }
+
+        [Fact]
+        public void SessionEndsAfterTheTimeoutUnlessAnOperatingModeSuspendsIt()
+        {
+            TestDeviceInfo info = StartPortal();
+            info.DeviceConfig.PortalSessionTimeoutSeconds = 1;
+            var timedOut = new SemaphoreSlim(0);
+            var monitor = new PortalLogoutMonitor(info);
+            monitor.InactivityTimeoutEvent += () => timedOut.Release();
+
+            info.SetLoggedInEmployee(new WcfEmployee { Id = 1, Badge = "AB12" }, new bool[0]);
+            Assert.True(timedOut.Wait(Wait));
+
+            info.SetLoggedInEmployee(new WcfEmployee { Id = 1, Badge = "AB12" }, new bool[0]);
+            info.EventManager.GetEvent<Events.ChangeDeviceOperatingModeEvent>().Publish(DeviceOperatingModes.Diagnostics);
+            Assert.False(timedOut.Wait(TimeSpan.FromSeconds(2)));
+            info.EventManager.GetEvent<Events.ChangeDeviceOperatingModeEvent>().Publish(DeviceOperatingModes.Normal);
+            Assert.True(timedOut.Wait(Wait));
+
+            info.SetLoggedInEmployee(new WcfEmployee { Id = 1, Badge = "AB12" }, new bool[0]);
+            info.SetLoggedOutEmployee();
+            Assert.False(timedOut.Wait(TimeSpan.FromSeconds(2)));
+            monitor.Dispose();
+            info.Dispose();
+        }
+    }
+}
