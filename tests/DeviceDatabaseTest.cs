@@ -52,7 +52,7 @@ namespace ToolControlDevice.Tests
     /// <summary>
     /// The device's display manager as start-up leaves it, made with AbstractDeviceInfo's own test
     /// constructor (the program's Mediator needs WPF, which Mono lacks); it places the device at
-    /// location <see cref="LOCATION_ID"/> under <see cref="PARENT_LOCATION_ID"/>.
+    /// its inventory location <see cref="LOCATION_ID"/> under <see cref="PARENT_LOCATION_ID"/>.
     /// </summary>
     public class TestDeviceInfo : AbstractDeviceInfo
     {
@@ -74,6 +74,7 @@ namespace ToolControlDevice.Tests
 
         protected override void InitializeDeviceLocationAndEventInfo()
         {
+            Device = new WcfDevice { SerialNumber = DeviceParameters.SerialNumber, InventoryLocationId = LOCATION_ID };
             DeviceLocation = new WcfLocation(LocationTypes.Toolbox) { Id = LOCATION_ID };
             EventInfo = new EventLogInfo { DeviceLocationId = LOCATION_ID, DeviceParentLocationId = PARENT_LOCATION_ID };
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Data.Common;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using ToolControlDatabase;
 using ToolControlDatabase.Update;
@@ -19,7 +20,8 @@ namespace ToolControlDevice.Tests.Login
     /// <summary>
     /// Job D7: a badge scan on the event manager reaches the device's permission checker, which
     /// starts the login of an employee allowed to unlock the device here and logs a refused
-    /// attempt otherwise; a session ends by itself after the configured time without activity.
+    /// attempt otherwise; a session is logged and its end queued for the service; it ends by itself
+    /// after the configured time without activity.
     /// </summary>
     public class LogInTests : DeviceDatabaseTest
     {
@@ -83,6 +85,35 @@ namespace ToolControlDevice.Tests.Login
                 Assert.Equal("ZZ99", refused[1].DataValue);
             }
             info.Dispose();
+        }
+
+        [Fact]
+        public void SessionIsLoggedAndItsEndQueuesThePendingUpdateForTheService()
+        {
+            TestDeviceInfo info = StartPortal();
+            var loggedOut = new ManualResetEventSlim();
+            info.EventManager.GetEvent<Events.LogOutCompleteEvent>().Subscribe(_ => loggedOut.Set(), true);
+
+            info.StartSession(new LogInCompleteData { Employee = new WcfEmployee { Id = 1, FirstName = "Ann", LastName = "Lee", DisplayName = "Ann Lee" } });
+            Assert.Equal(1, info.SessionEmployee.Id);
+            int session = info.EventInfo.SessionID.Value;
+            info.EndSession(DateTime.UtcNow);
+
+            Assert.True(loggedOut.IsSet);
+            Assert.Equal(-1, info.SessionEmployee.Id);
+            info.Dispose();
+            using (DbConnection connection = DalFactory.GetDbConnection(info.DbConnectionString))
+            {
+                connection.Open();
+                var logs = new EventLogDb(connection, false).GetNextBatch().Skip(1).ToList(); // after the start's power log
+                Assert.Equal(new[] { EventLogTypes.AccessSessionStarted, EventLogTypes.AccessSessionCompleted }, logs.Select(log => log.Type).ToArray());
+                Assert.All(logs, log => Assert.Equal(session, log.SessionId));
+                WcfPendingUpdate update = new PendingUpdateDb(connection).GetTopPriority();
+                Assert.Equal(session, update.UpdateId);
+                Assert.Equal(TestDeviceInfo.LOCATION_ID, update.LocationId);
+                Assert.True(update.UpdateType.HasFlag(PendingUpdateTypes.History_Insert | PendingUpdateTypes.EventLog));
+            }
+            Assert.Equal("Ann Lee", Start(DeviceHardwareTypes.WallScannerSim).Parameters.LastEmployeeAccessName);
         }
 
         [Fact]
