@@ -58,6 +58,7 @@ namespace ToolControlDevice.Tests
     {
         public const int LOCATION_ID = 30;
         public const int PARENT_LOCATION_ID = 20;
+        public const int DEVICE_TOOL_ID = 40;
 
         public TestDeviceInfo(GuiTypes guiType, InitializeResults results)
             : base(guiType, results.Parameters.HardwareConfig, results.DbConnectionString, results.Config, results.Parameters)
@@ -74,7 +75,7 @@ namespace ToolControlDevice.Tests
 
         protected override void InitializeDeviceLocationAndEventInfo()
         {
-            Device = new WcfDevice { SerialNumber = DeviceParameters.SerialNumber, InventoryLocationId = LOCATION_ID };
+            Device = new WcfDevice { SerialNumber = DeviceParameters.SerialNumber, InventoryLocationId = LOCATION_ID, ToolId = DEVICE_TOOL_ID };
             DeviceLocation = new WcfLocation(LocationTypes.Toolbox) { Id = LOCATION_ID };
             EventInfo = new EventLogInfo { DeviceLocationId = LOCATION_ID, DeviceParentLocationId = PARENT_LOCATION_ID };
         }

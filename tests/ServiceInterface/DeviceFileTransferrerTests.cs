@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Text;
 using ToolControlDevice.ServiceInterface;
 using ToolControlOperations.FileTransfer;
 using ToolControlSystem;
@@ -12,21 +11,22 @@ using Xunit;
 namespace ToolControlDevice.Tests.ServiceInterface
 {
     /// <summary>
-    /// Job S3: a queued file-transfer request is carried out against the service's file channel;
-    /// a drawer's foam file comes down to the place the drawer's training reads it from.
+    /// Job S3, the file-transfer rules: requests the device cannot take (an unknown kind, a name
+    /// that leaves its folder, no file channel) fail before the service is asked. A transfer
+    /// carried out is in ServiceConnectionTests.
     /// </summary>
     public class DeviceFileTransferrerTests : IDisposable
     {
         private readonly string mFolder = Path.Combine(Path.GetTempPath(), "tcd-xfer-" + Guid.NewGuid().ToString("N"));
 
-        /// <summary>The service's file channel, answering each pull with the text it holds for the request.</summary>
+        /// <summary>The service's file channel, noting what it is asked.</summary>
         private class ServiceFiles : IFileStreamService
         {
             public WcfFileTransferRequest Pulled;
             public Stream PullFile(WcfFileTransferRequest request)
             {
                 Pulled = request;
-                return new MemoryStream(Encoding.UTF8.GetBytes($"foam of {request.SerialNumber} drawer {request.TypeIndex}"));
+                return new MemoryStream();
             }
             public void PushFile(Stream fileStream) => throw new InvalidOperationException("not expected");
             public Stream PullDbStream(WcfDbStreamRequest request) => throw new InvalidOperationException("not expected");
@@ -39,19 +39,6 @@ namespace ToolControlDevice.Tests.ServiceInterface
             FileTypesLocator.ProgramDataFolderOverride = null;
             if (Directory.Exists(mFolder))
                 Directory.Delete(mFolder, true);
-        }
-
-        [Fact]
-        public void DrawerFoamDownloadLandsWhereTheDrawerReadsIt()
-        {
-            var service = new ServiceFiles();
-            var request = new WcfFileTransferRequest { Type = FileTypes.DrawerFoam, SerialNumber = "T14AA001", TypeIndex = 3, DownloadFromService = true };
-
-            DeviceFileTransferrer.PerformFileTransferRequest(request, service);
-
-            Assert.Same(request, service.Pulled);
-            string path = new FileTypesLocator(request).FullPath;
-            Assert.Equal("foam of T14AA001 drawer 3", File.ReadAllText(path));
         }
 
         [Fact]

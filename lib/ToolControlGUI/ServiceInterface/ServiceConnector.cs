@@ -97,7 +97,7 @@ namespace ToolControlGUI.ServiceInterface
             };
             tcp.ReaderQuotas.MaxArrayLength = MAX_MESSAGE_BYTES;
             tcp.ReaderQuotas.MaxStringContentLength = MAX_MESSAGE_BYTES;
-            return tcp;
+            return WithoutTransactionFlow(tcp);
         }
 
         //---------------------------------------------------------------------------------------------
@@ -114,14 +114,27 @@ namespace ToolControlGUI.ServiceInterface
                     ReceiveTimeout = StreamTimeout
                 };
             }
-            return new NetTcpBinding(SecurityMode.None)
+            return WithoutTransactionFlow(new NetTcpBinding(SecurityMode.None)
             {
                 TransferMode = TransferMode.Streamed,
                 MaxReceivedMessageSize = long.MaxValue,
                 OpenTimeout = OpenTimeout,
                 SendTimeout = StreamTimeout,
                 ReceiveTimeout = StreamTimeout
-            };
+            });
+        }
+
+        //---------------------------------------------------------------------------------------------
+        /// <summary>
+        /// The TCP binding without its transaction-flow element: the device flows no transactions to
+        /// the service, and under Mono the element opens a transaction scope on the thread that
+        /// opens the channel, which the device's database connections on that thread would join.
+        /// </summary>
+        public static Binding WithoutTransactionFlow(NetTcpBinding binding)
+        {
+            var custom = new CustomBinding(binding);
+            custom.Elements.Remove(custom.Elements.Find<TransactionFlowBindingElement>());
+            return custom;
         }
     }
 }
