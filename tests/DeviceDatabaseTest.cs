@@ -71,7 +71,10 @@ namespace ToolControlDevice.Tests
         {
         }
 
-        protected override AbstractShutdownHandler GetShutdownHandler(ShutdownRequestInfo shutdownRequest) => throw new NotSupportedException();
+        protected override AbstractShutdownHandler GetShutdownHandler(ShutdownRequestInfo shutdownRequest) => new ShutdownHandlerDb(this, shutdownRequest);
+
+        /// <summary>What a published ShutdownRequestEvent does in the program.</summary>
+        public void RequestShutdown(ShutdownRequestInfo request) => OnShutdownRequest(request);
 
         protected override void InitializeDeviceLocationAndEventInfo()
         {

@@ -1,8 +1,11 @@
+using System;
 using System.Data.Common;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using ToolControlDatabase;
 using ToolControlDatabase.Update;
+using ToolControlGUI.Shared.Devices;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using Xunit;
@@ -12,7 +15,8 @@ namespace ToolControlDevice.Tests
     /// <summary>
     /// Jobs D6 and S3: each start writes a power log, a start after a crash (the heartbeat left the
     /// device marked running) an improper-shutdown log too; the logs queue in the device database
-    /// as the batch the service upload sends.
+    /// as the batch the service upload sends. A window reinitialize (D4, D5) ends the device's run
+    /// properly, with no power log, before the window starts it anew.
     /// </summary>
     public class PowerEventLogTests : DeviceDatabaseTest
     {
@@ -44,6 +48,25 @@ namespace ToolControlDevice.Tests
 
                 eventLogDb.DeleteIdAndBelow(batch.Max(log => log.ID));
                 Assert.Empty(eventLogDb.GetNextBatch());
+            }
+        }
+
+        [Fact]
+        public void WindowReinitializeShutsTheDeviceDownProperlyAndThenReinitializes()
+        {
+            File.WriteAllBytes(mDeviceFile, new byte[0]);
+            TestDeviceInfo info = StartDevice();
+            var reinitialized = new ManualResetEventSlim();
+
+            info.RequestShutdown(new ShutdownRequestInfo(ShutdownTypes.LogShutdown, "test")); // no shutdown under way: nothing happens
+            info.RequestShutdown(new ShutdownRequestInfo(ShutdownTypes.DeviceWindowReinitialize, "MainWindow", null, false, reinitialized.Set));
+
+            Assert.True(reinitialized.Wait(TimeSpan.FromSeconds(5)));
+            Assert.True(Start(DeviceHardwareTypes.ToolLockerSim).Parameters.ProperShutdown);
+            using (DbConnection connection = DalFactory.GetDbConnection(info.DbConnectionString))
+            {
+                connection.Open();
+                Assert.Equal(EventLogTypes.PowerStarted, new EventLogDb(connection, false).GetNextBatch().Single().Type);
             }
         }
     }
