@@ -72,12 +72,7 @@ namespace ToolControlDatabase.Getters
         /// <summary>The next pocket id of the device's own range (below 100000).</summary>
         public int GetNextAvailableLocalId()
         {
-            using (DbCommand command = Command("SELECT MAX(ID) FROM Pockets WHERE ID < @firstServiceId",
-                ("@firstServiceId", SqlDbType.Int, DeviceDbSql.FIRST_SERVICE_ID)))
-            {
-                object value = command.ExecuteScalar();
-                return (value == null || value is DBNull ? 0 : Convert.ToInt32(value)) + 1;
-            }
+            return DeviceDbSql.NextLocalId(mConnection, "Pockets");
         }
 
         //---------------------------------------------------------------------------------------------

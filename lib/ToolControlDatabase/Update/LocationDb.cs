@@ -12,9 +12,6 @@ namespace ToolControlDatabase.Update
     /// </summary>
     public class LocationDb
     {
-        /// <summary>Ids from here up are handed out by the service; the device numbers its own below.</summary>
-        private const int SERVICE_ID_RANGE_START = 100000;
-
         private readonly DbConnection mConnection;
         private readonly bool mLogChanges;
 
@@ -56,9 +53,7 @@ namespace ToolControlDatabase.Update
         /// <summary>The id after the highest local location id (below the service range); 1 when there is none.</summary>
         public int GetNextAvailableId()
         {
-            int? highest = DeviceDbSql.ReadScalarInt(mConnection, "SELECT MAX(ID) FROM Locations WHERE ID < @serviceRangeStart",
-                ("@serviceRangeStart", SqlDbType.Int, SERVICE_ID_RANGE_START));
-            return (highest ?? 0) + 1;
+            return DeviceDbSql.NextLocalId(mConnection, "Locations");
         }
 
         //---------------------------------------------------------------------------------------------
