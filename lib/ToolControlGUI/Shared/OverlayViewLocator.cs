@@ -7,7 +7,7 @@ namespace ToolControlGUI.Shared
 {
     /// <summary>
     /// Finds the view of an overlay by name: the view of <c>SomethingVM</c> is the class
-    /// <c>SomethingView</c> (in any namespace of the program); an overlay without one of its own is
+    /// <c>SomethingView</c> (in any namespace of the program, its own first); an overlay without one of its own is
     /// shown with the view of its nearest base class that has one.
     /// </summary>
     public static class OverlayViewLocator
@@ -45,7 +45,9 @@ namespace ToolControlGUI.Shared
             for (Type type = viewModelType; type != null && type != typeof(object); type = type.BaseType)
             {
                 string viewName = GetViewName(type);
-                Type view = types.FirstOrDefault(t => t.Name == viewName && !t.IsAbstract)
+                // Of several views with the name, the one in the view model's namespace (or its Views) comes first.
+                Type view = types.Where(t => t.Name == viewName && !t.IsAbstract)
+                    .OrderBy(t => t.Namespace != type.Namespace && t.Namespace != type.Namespace + ".Views").FirstOrDefault()
                     ?? GetLoadableTypes(type.Assembly).FirstOrDefault(t => t.Name == viewName && !t.IsAbstract);
                 if (view != null)
                 {
