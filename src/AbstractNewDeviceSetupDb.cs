@@ -15,7 +15,7 @@ namespace ToolControlDevice
     /// into the device parameters, and the device gets the records the rest of the program reads
     /// from the start on — its location (named by its serial number, of the kind the serial number
     /// gives) under a local administrative location, its own tool (homed at that parent, as the
-    /// service join expects) and its Devices row. All are numbered locally (below the service's id
+    /// service join expects), its Devices row and a generic employee. All are numbered locally (below the service's id
     /// range); joining the service renumbers them (DevicePreServiceJoinPrepper.DeviceRemap). A device
     /// row already stored under the serial number (an earlier setup that stopped short) is kept.
     /// </summary>
@@ -89,6 +89,10 @@ namespace ToolControlDevice
                 ToolId = deviceTool.ID,
                 Locked = true
             });
+
+            // The generic employee, the device's first: the legacy import (NewDeviceSetupToolboxLocker)
+            // works as it until the service join brings the real ones.
+            new EmployeeDb(connection, false).Add(new WcfEmployee { Id = DeviceDbSql.NextLocalId(connection, "Employees"), LastName = "Generic", DisplayName = "Generic", HomeLocationId = deviceLocationId });
 
             Log.Write($"Device {serialNumber} stored at location {deviceLocationId} under {parentId}, device tool {deviceTool.ID}");
         }

@@ -125,8 +125,8 @@ namespace ToolControlDevice.Hardware
             {
                 con.Open();
                 var empDb = new EmployeeDb(con, false);
-                // First() throws when the employee table is empty. The first listed employee
-                // becomes the current employee for the import.
+                // The first listed employee, the generic one the setup stored with the device's
+                // records, becomes the current employee for the import.
                 var generic = empDb.GetListOfAll().First();
                 mMediator.SetCurrentEmployee(generic);
             }
