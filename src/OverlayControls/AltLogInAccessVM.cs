@@ -32,7 +32,7 @@ namespace ToolControlDevice.OverlayControls
         /// </summary>
         private readonly object mLockObject = new object();
         private readonly IDeviceInfo mInfo;
-        private readonly Permissions mRequiredPermission;
+        private readonly Permissions[] mRequiredPermissions;
         private readonly Action<Action<object>> mAccessActionWithCallback;
         private readonly Func<ConditionInfo> mPreCheckCall;
         /// <summary>
@@ -48,11 +48,11 @@ namespace ToolControlDevice.OverlayControls
 
         #region constructor
 
-        public AltLogInAccessVM(string title, IDeviceInfo info, Permissions requiredPermission, Action<Action<object>> accessActionWithCallback, Func<ConditionInfo> preCheckCall)
+        public AltLogInAccessVM(string title, IDeviceInfo info, Permissions[] requiredPermissions, Action<Action<object>> accessActionWithCallback, Func<ConditionInfo> preCheckCall)
             : base(title, info)
         {
             mInfo = info;
-            mRequiredPermission = requiredPermission;
+            mRequiredPermissions = requiredPermissions;
             mAccessActionWithCallback = accessActionWithCallback;
             mPreCheckCall = preCheckCall;
         }
@@ -240,15 +240,15 @@ namespace ToolControlDevice.OverlayControls
                         var profileDb = new ProfileDb(dbConnection, false);
                         permissions = profileDb.GetEmployeeCombinedPermissions(emp.Id, mInfo.DeviceLocation.Id);
                         // Permissions are the combined set for this employee at this device's
-                        // location, indexed by the Permissions enum value.
-                        hasPermission = permissions[(int)mRequiredPermission];
+                        // location, indexed by the Permissions enum value; any one required suffices.
+                        hasPermission = mRequiredPermissions.Any(p => permissions[(int)p]);
                         if (!hasPermission)
                         {
-                            Log.Write($"Employee {emp.Id} ({emp.DisplayName}) did not have required permission {mRequiredPermission}");
+                            Log.Write($"Employee {emp.Id} ({emp.DisplayName}) did not have any required permission {string.Join(", ", mRequiredPermissions)}");
                         }
                         else
                         {
-                            Log.Write($"Employee {emp.Id} ({emp.DisplayName}) has permission {mRequiredPermission}, launching alt log in access");
+                            Log.Write($"Employee {emp.Id} ({emp.DisplayName}) has a permission of {string.Join(", ", mRequiredPermissions)}, launching alt log in access");
                         }
                     }
                 }

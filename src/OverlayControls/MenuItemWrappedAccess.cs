@@ -9,7 +9,13 @@ namespace ToolControlDevice.OverlayControls
     public class MenuItemWrappedAccess : ToolControlGUI.Shared.MainMenuItem
     {
         public MenuItemWrappedAccess(string title, IDeviceInfo info, ToolControlSystem.Enums.Permissions requiredPermission, ToolControlSystem.Enums.ConditionLocations location, Action<Action<object>> accessActionWithCallback, Func<ToolControlSystem.ConditionInfo> precheckCall = null)
-            : base(title, () => new AltLogInAccessVM(title, info, requiredPermission, cb => accessActionWithCallback(cb), precheckCall).Launch(), location)
+            : this(title, info, new[] { requiredPermission }, location, accessActionWithCallback, precheckCall)
+        {
+        }
+
+        /// <summary>An entry that any one of <paramref name="anyOfPermissions"/> opens.</summary>
+        public MenuItemWrappedAccess(string title, IDeviceInfo info, ToolControlSystem.Enums.Permissions[] anyOfPermissions, ToolControlSystem.Enums.ConditionLocations location, Action<Action<object>> accessActionWithCallback, Func<ToolControlSystem.ConditionInfo> precheckCall = null)
+            : base(title, () => new AltLogInAccessVM(title, info, anyOfPermissions, cb => accessActionWithCallback(cb), precheckCall).Launch(), location)
         {
         }
     }

@@ -23,7 +23,7 @@ namespace ToolControlDevice.Hardware.ToolKiosk.UserControls
             mToolReturnHardware = toolReturnHardware;
             // Service connection can be changed with SSH service, maintenance or service
             // permission. The serial number is passed so joining stays tied to this device.
-            mMenuOptionsCollection.Add(new MenuItemWrappedAccess(GUIStrings.Change + ": " + GUIStrings.ServiceConnection, info, Permissions.SshService | Permissions.Maintenance | Permissions.Service, ConditionLocations.MenuSystemSettingsKioskToolReturnServiceResetClicked, cb => new JoinServiceOverlayVM(info, info.Device.SerialNumber, null, cb, false).Launch()));
+            mMenuOptionsCollection.Add(new MenuItemWrappedAccess(GUIStrings.Change + ": " + GUIStrings.ServiceConnection, info, new[] { Permissions.SshService, Permissions.Maintenance, Permissions.Service }, ConditionLocations.MenuSystemSettingsKioskToolReturnServiceResetClicked, cb => new JoinServiceOverlayVM(info, info.Device.SerialNumber, null, cb, false).Launch()));
             mMenuOptionsCollection.Add(GetDoorConfigurationButton(info, mToolReturnHardware));
         }
 
@@ -38,7 +38,7 @@ namespace ToolControlDevice.Hardware.ToolKiosk.UserControls
             // Null label text is turned into an empty string. The precondition check on the
             // hardware decides whether the door configuration option can be opened. The button is
             // shared, which is why this is a static method.
-            return new MenuItemWrappedAccess(GUIStrings.ToolReturnDoorConfiguration ?? "", info, Permissions.Administrator | Permissions.Maintenance | Permissions.Service, ConditionLocations.MenuSystemSettingsKioskToolReturnDoorConfiguration, cb => new FxConfigurationSelectVM(info, toolReturnHardware, cb).Launch(), () => FxConfigurationSelectVM.PreConditionCheck(toolReturnHardware));
+            return new MenuItemWrappedAccess(GUIStrings.ToolReturnDoorConfiguration ?? "", info, new[] { Permissions.Administrator, Permissions.Maintenance, Permissions.Service }, ConditionLocations.MenuSystemSettingsKioskToolReturnDoorConfiguration, cb => new FxConfigurationSelectVM(info, toolReturnHardware, cb).Launch(), () => FxConfigurationSelectVM.PreConditionCheck(toolReturnHardware));
         }
     }
 

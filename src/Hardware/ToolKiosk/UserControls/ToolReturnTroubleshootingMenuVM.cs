@@ -27,15 +27,15 @@ namespace ToolControlDevice.Hardware.ToolKiosk.UserControls
 
             // Each wizard has its own precondition check against the HAL instance, which runs
             // before the overlay launches.
-            mMenuOptionsCollection.Add(new MenuItemWrappedAccess(GUIStrings.Diagnostics, info, Permissions.Diagnostics | Permissions.Service, ConditionLocations.ServiceMenuToolKioskDiagnosticsButtonClicked, cb => new KioskDiagnosticsVM(info, mToolReturnHardware, cb).Launch(), () => KioskDiagnosticsVM.PreConditionCheck(mToolReturnHardware)));
+            mMenuOptionsCollection.Add(new MenuItemWrappedAccess(GUIStrings.Diagnostics, info, new[] { Permissions.Diagnostics, Permissions.Service }, ConditionLocations.ServiceMenuToolKioskDiagnosticsButtonClicked, cb => new KioskDiagnosticsVM(info, mToolReturnHardware, cb).Launch(), () => KioskDiagnosticsVM.PreConditionCheck(mToolReturnHardware)));
 
             // The Original TR FX door!  Allow access to FX Door Won't Close Troubleshooting Wizard
-            mMenuOptionsCollection.Add(new MenuItemWrappedAccess(GUIStrings.FxDoorWontCloseDiagnosticsTitle, info, Permissions.Diagnostics | Permissions.Service, ConditionLocations.MenuSystemKioskToolReturnFlexDoorWontCloseDiagnostics, cb => new FxDoorNoCloseTroubleshootingVM(info, mToolReturnHardware, cb).Launch(), () => FxDoorNoCloseTroubleshootingVM.PreConditionCheck(mToolReturnHardware)));
+            mMenuOptionsCollection.Add(new MenuItemWrappedAccess(GUIStrings.FxDoorWontCloseDiagnosticsTitle, info, new[] { Permissions.Diagnostics, Permissions.Service }, ConditionLocations.MenuSystemKioskToolReturnFlexDoorWontCloseDiagnostics, cb => new FxDoorNoCloseTroubleshootingVM(info, mToolReturnHardware, cb).Launch(), () => FxDoorNoCloseTroubleshootingVM.PreConditionCheck(mToolReturnHardware)));
 
             mMenuOptionsCollection.Add(MainMenuItemFactory.CreateServiceDiagnosticsWrappedAccessMenuItem(info));
             // The module items may be null when ToolReturn setup is absent. The same possibly-null
             // list goes to both the precondition check and the wizard.
-            mMenuOptionsCollection.Add(new MenuItemWrappedAccess(GUIStrings.FxLatchAddressAssignment, info, Permissions.Administrator | Permissions.Maintenance | Permissions.Service, ConditionLocations.ToolReturnLatchAddressAssignmentWizard, cb => new FxLatchAssignerVM(info, info.DeviceParameters.ToolReturnSetup?.ModuleItems, mToolReturnHardware, cb).Launch(), () => FxLatchAssignerVM.PreConditionCheck(mToolReturnHardware, info.DeviceParameters.ToolReturnSetup?.ModuleItems)));
+            mMenuOptionsCollection.Add(new MenuItemWrappedAccess(GUIStrings.FxLatchAddressAssignment, info, new[] { Permissions.Administrator, Permissions.Maintenance, Permissions.Service }, ConditionLocations.ToolReturnLatchAddressAssignmentWizard, cb => new FxLatchAssignerVM(info, info.DeviceParameters.ToolReturnSetup?.ModuleItems, mToolReturnHardware, cb).Launch(), () => FxLatchAssignerVM.PreConditionCheck(mToolReturnHardware, info.DeviceParameters.ToolReturnSetup?.ModuleItems)));
 
 
 
