@@ -372,7 +372,7 @@ namespace ToolControlDevice.StateManagers
                         mSoftwareUpdateDelayed = true;
                         mMediator.EventManager.GetEvent<Events.LogInScanRouteRequestEvent>().Publish(new LogInScanRouteRequest(true, "software update prompt", "AbstractDeviceStateManager"));
                         mMediator.EventManager.GetEvent<SoundRequestEvent>().Publish(new SoundInfo(SoundFiles.SoftwareUpdatePending)); //Single repetition
-                        new DialogOverlayVM(GUIStrings.SoftwareUpdatePending + "\n" + $"(9.6.6.0508 🡆 {newSoftwareVersion})", mMediator, OnSoftwareUpdateResponse, GUIStrings.DelayRestart, GUIStrings.Update, 10/*min*/).Launch();
+                        new DialogOverlayVM(GUIStrings.SoftwareUpdatePending + "\n" + $"(9.6.6.0508 🡆 {newSoftwareVersion})", mMediator, OnSoftwareUpdateResponse, GUIStrings.DelayRestart, GUIStrings.Update, 10/*min*/ * 60/*s*/).Launch();
                     }
                 }
             }
