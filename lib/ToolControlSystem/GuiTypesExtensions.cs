@@ -36,13 +36,16 @@ namespace ToolControlSystem
 
         //---------------------------------------------------------------------------------------------
         /// <summary>
-        /// True for the GUI types that have a printer configuration screen (the ToolControl family);
-        /// ITControlsMenuVM.GetPrinterConfigVmForGuiType builds it for exactly these.
+        /// True for the GUI types that have a printer configuration screen (the kiosk and the portal,
+        /// which print, and the ToolControl family); ITControlsMenuVM.GetPrinterConfigVmForGuiType
+        /// builds it for exactly these.
         /// </summary>
         public static bool SupportsPrinterConfig(this GuiTypes guiType)
         {
             switch (guiType)
             {
+                case GuiTypes.Kiosk:
+                case GuiTypes.Portal:
                 case GuiTypes.ToolControl:
                 case GuiTypes.ToolboxBL:
                 case GuiTypes.ToolboxSS:

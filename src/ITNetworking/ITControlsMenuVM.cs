@@ -181,6 +181,8 @@ namespace ToolControlDevice.ITNetworking
                 case GuiTypes.CheckOutDevice:
                     throw new System.NotSupportedException(guiType.ToString());
 
+                case GuiTypes.Kiosk:
+                case GuiTypes.Portal:
                 case GuiTypes.ToolControl:
                 case GuiTypes.ToolboxBL:
                 case GuiTypes.ToolboxSS:
