@@ -5,6 +5,7 @@ using System.IO;
 using Common;
 using ToolControlDevice.OverlayControls;
 using ToolControlDevice.Printer;
+using ToolControlDevice.SetupWizard;
 using ToolControlGUI;
 using ToolControlGUI.Shared;
 using ToolControlGUI.Shared.SelectorButtons;
@@ -43,6 +44,12 @@ namespace ToolControlDevice.ITNetworking
             }
 
             mMenuOptionsCollection.Add(OverlayControls.MainMenuItemFactory.CreateDateTimeItem());
+
+            mMenuOptionsCollection.Add(new MainMenuItem(GUIStrings.LanguageSelectPrompt, SecurityRoles.SystemAdmin,
+                () => { new LanguageSelectVM(mDeviceInfo.SelectedLanguage, info).Launch(); }, ConditionLocations.___0332_CouldntOpenSubMenu));
+
+            mMenuOptionsCollection.Add(new MainMenuItem(GUIStrings.RegionalSettings, SecurityRoles.SystemAdmin,
+                () => { new EmbeddedProcessVM(); }, ConditionLocations.___0332_CouldntOpenSubMenu));
 
             mMenuOptionsCollection.Add(new MainMenuItem(GUIStrings.SystemProperties, SecurityRoles.SystemAdmin,
                 () => { OperatingSystemProcessHelper.LaunchProcessInBringToTopMode(new ProcessStartInfo("sysdm.cpl"), ConditionLocations.___0488_CouldntLaunchSystemProperties); }, ConditionLocations.___0488_CouldntLaunchSystemProperties));

@@ -331,6 +331,7 @@ namespace ToolControlSystem.LocalizedText
         public static string Receive => "Receive";
         public static string Received => "Received";
         public static string ReceivePending => "Waiting to be received";
+        public static string RegionalSettings => "Regional settings";
         public static string ReleaseDoorReminder => "Release door reminder";
         public static string ReloadBagsInBagDrawer => "Reload bags in bag drawer";
         public static string RemoveInaccessableItemsFromPickupList => "Remove inaccessible items from the pickup list";
