@@ -66,9 +66,9 @@ namespace ToolControlDevice.Login
 
         protected override void BroadcastLogInEvent(UserScanData request, WcfEmployee employee)
         {
-            // On this variant a scan from Rfid1 opens the front door instead of logging in; every
-            // other source logs in as usual.
-            if (request.ScanSource == UserScanSources.Rfid1)
+            // On this variant a scan from the door's badge reader opens the front door instead of
+            // logging in; every other source logs in as usual.
+            if (request.ScanSource == UserScanSources.DoorBadgeReader)
                 mInfo.EventManager.GetEvent<Events.FrontDoorUnlockRequestEvent>().Publish(employee);
             else base.BroadcastLogInEvent(request, employee);
         }

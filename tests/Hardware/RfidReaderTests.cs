@@ -126,6 +126,12 @@ namespace ToolControlDevice.Tests.Hardware
                 Assert.Equal(ConditionCodes.Success, result.Condition);
                 Assert.Equal(config, hal.TagReaderInterface.GetConfigurationString());
                 Assert.All(device.CurrentSettings.Antennas.AntennaConfigs, a => Assert.Equal(31.0, a.TxPowerInDbm));
+                // A power changed on the reader (as the diagnostics screen does) is what a save stores.
+                var reader = ((ImpinjTagReader)hal.TagReaderInterface).GetReader();
+                var changed = reader.QuerySettings();
+                changed.Antennas.GetAntenna(2).TxPowerInDbm = 30.0;
+                reader.ApplySettings(changed);
+                Assert.Equal(30.0, ImpinjReaderSettingsSerializer.DeserializeFromString(hal.TagReaderInterface.GetConfigurationString()).AntennaSettings[1].TxDbm);
 
                 hal.AndonInterface.SetAndonLightState(true, false);
                 Assert.True(device.GetGpo(ImpinjAndonController.GREEN_LIGHT_GPO_PORT));

@@ -65,6 +65,13 @@ namespace ToolControlDevice.Tests.Login
             info.EventManager.GetEvent<UserScanReceivedEvent>().Publish(new UserScanData("ZZ99", UserScanSources.DoorBadgeReader));
             Assert.True(sounds.TryTake(out sound, Wait));
 
+            // An allowed badge at the door's reader asks for the front door instead of a session.
+            var doorRequests = new BlockingCollection<WcfEmployee>();
+            info.EventManager.GetEvent<Events.FrontDoorUnlockRequestEvent>().Subscribe(doorRequests.Add, true);
+            info.EventManager.GetEvent<UserScanReceivedEvent>().Publish(new UserScanData("AB12", UserScanSources.DoorBadgeReader));
+            Assert.True(doorRequests.TryTake(out WcfEmployee atDoor, Wait));
+            Assert.Equal(1, atDoor.Id);
+
             // While a screen routes scans to itself, no login starts.
             var routed = new BlockingCollection<string>();
             info.EventManager.GetEvent<Events.LogInScanRouteRequestEvent>().Publish(new LogInScanRouteRequest(true, "test", "test", scan => routed.Add(scan.ScanValue)));
@@ -122,10 +129,11 @@ namespace ToolControlDevice.Tests.Login
             TestDeviceInfo info = StartPortal();
             info.DeviceConfig.PortalSessionTimeoutSeconds = 1;
             var timedOut = new SemaphoreSlim(0);
+
+            // The session screen builds its monitor after the login, as here.
+            info.SetLoggedInEmployee(new WcfEmployee { Id = 1, Badge = "AB12" }, new bool[0]);
             var monitor = new PortalLogoutMonitor(info);
             monitor.InactivityTimeoutEvent += () => timedOut.Release();
-
-            info.SetLoggedInEmployee(new WcfEmployee { Id = 1, Badge = "AB12" }, new bool[0]);
             Assert.True(timedOut.Wait(Wait));
 
             info.SetLoggedInEmployee(new WcfEmployee { Id = 1, Badge = "AB12" }, new bool[0]);

@@ -87,21 +87,24 @@ namespace ToolControlGUI.Shared
         {
             lock (mLockObject)
             {
-                LoginUpdated(mInfo.IsEmployeeLoggedIn);
+                LoginUpdated(false);
             }
         }
 
         //---------------------------------------------------------------------------------------------
-        /// <summary>Starts the countdown for a logged-in employee, stops it when nobody is.</summary>
-        protected void LoginUpdated(bool isLoggedIn)
+        /// <summary>
+        /// Starts the countdown while an employee is logged in (a monitor built during a session
+        /// starts at once), stops it when nobody is.
+        /// </summary>
+        protected void LoginUpdated(bool logChange)
         {
-            if (isLoggedIn)
+            if (mInfo.IsEmployeeLoggedIn)
             {
-                Reset_NonStatic(true);
+                Reset_NonStatic(true, logChange);
             }
             else
             {
-                Stop(false);
+                Stop(logChange);
             }
         }
 

@@ -240,7 +240,7 @@ namespace ToolControlDevice.Hardware.Portal
             // this step.
             if (rfideasInterface.NumScannersAvailable < 2)
             {
-                testMonitor.Finish(ConditionCodes.InvalidParameterValue, null, true);
+                testMonitor.Finish(ConditionCodes.BadgeScannerIdSingleFoundError, null, true);
                 return;
             }
             if (!rfideasInterface.SecondaryScannerIdentified)

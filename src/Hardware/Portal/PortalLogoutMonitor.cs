@@ -7,7 +7,7 @@ namespace ToolControlDevice.Hardware.Portal
         public PortalLogoutMonitor(IDeviceInfo info) : base(info)
         {
             mInfo.EventManager.GetEvent<UserScanReceivedEvent>().Subscribe(OnUserScanReceivedEvent);
-            // Starts from a logged-out state until a login is reported.
+            // Built after the login: the countdown starts here.
             LoginUpdated(false);
         }
 

@@ -77,12 +77,12 @@ namespace ToolControlHardware.Communication.Commands
         BEGIN_SELF_UPDATE = 0x45,
 
         // Portal control board
-        CtrlBoardStatusQuery = 0x60,
-        CtrlBoardAlarmQuery = 0x61,
-        CtrlBoardCommandQuery = 0x62,
         HARDWARE_COMMAND_CBI_POLL_REQUEST = 0x63,
+        CtrlBoardStatusQuery = HARDWARE_COMMAND_CBI_POLL_REQUEST,
         HARDWARE_COMMAND_CBI_SEND_REQUEST = 0x64,
+        CtrlBoardAlarmQuery = HARDWARE_COMMAND_CBI_SEND_REQUEST,
         HARDWARE_COMMAND_CBI_SEND_COMMAND = 0x65,
+        CtrlBoardCommandQuery = HARDWARE_COMMAND_CBI_SEND_COMMAND,
         HARDWARE_COMMAND_CBI_SEND_ACK = 0x66,
 
         // DralaNix CBI latch board (ASCII lines)

@@ -16,7 +16,6 @@ namespace ToolControlDevice.Hardware.RfidReaders.ImpinjRfidReader
     public class ImpinjTagReader : ITagReader
     {
         private readonly ImpinjReader mReader;
-        private string mSerializedConfigString;
 
         public string Model { get; } = "Impinj";
         public int MilliSecsToScan { get; set; } = 2000;
@@ -268,9 +267,15 @@ namespace ToolControlDevice.Hardware.RfidReaders.ImpinjRfidReader
 
         public void ConfigureRegion() { }
 
+        /// <summary>
+        /// The reader's current antenna powers, in the form <see cref="SetConfiguration"/> takes.
+        /// </summary>
         public string GetConfigurationString()
         {
-            return mSerializedConfigString;
+            var config = new ImpinjReaderSettings();
+            config.AntennaSettings.AddRange(mReader.QuerySettings().Antennas.AntennaConfigs.Select(ac =>
+                new ImpinjAntennaSettings { Port = ac.PortNumber, TxDbm = ac.TxPowerInDbm, RxDbm = ac.RxSensitivityInDbm }));
+            return ImpinjReaderSettingsSerializer.SerializeToString(config);
         }
 
         public void SetConfiguration(string serializedConfigString)
@@ -290,9 +295,6 @@ namespace ToolControlDevice.Hardware.RfidReaders.ImpinjRfidReader
                 try
                 {
                     config = ImpinjReaderSettingsSerializer.DeserializeFromString(serializedConfigString);
-                    // Stored only after it deserializes, so GetConfigurationString keeps the last
-                    // string that parsed.
-                    mSerializedConfigString = serializedConfigString; // Save for GetConfigurationString
                     Common.Log.Write(config.LogInfo());
                 }
                 catch (Exception ex)
