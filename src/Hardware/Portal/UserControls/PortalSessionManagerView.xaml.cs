@@ -9,7 +9,7 @@ namespace ToolControlDevice.Hardware.Portal.UserControls
     public partial class PortalSessionManagerView : UserControl
     {
         /// <summary>
-        /// Code-behind only. The view defines no content.
+        /// Code-behind only loads the XAML; behaviour lives in PortalSessionManagerVM.
         /// </summary>
         public PortalSessionManagerView()
         {
