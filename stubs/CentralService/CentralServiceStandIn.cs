@@ -5,7 +5,8 @@
 // their connections, keeps what they report (event logs, sessions, batteries, parameters, device
 // records, finished transfers), keeps the files they push and hands them the files in its folder,
 // and calls them back (file transfer requests, service parameters). Joining, logging in and the
-// tool, drawer and kiosk work of the real service are not played: those operations fault.
+// tool and drawer work of the real service are not played: those operations fault. The kiosk
+// work is in CentralServiceStandIn.Kiosk.cs.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -21,7 +22,7 @@ using ToolControlSystem.Wcf;
 namespace CentralService
 {
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
-    public class CentralServiceStandIn : IDeviceService, IFileStreamService, IDisposable
+    public partial class CentralServiceStandIn : IDeviceService, IFileStreamService, IDisposable
     {
         private readonly string mSoftwareVersion;
         private readonly int mStreamingPort;
@@ -165,7 +166,7 @@ namespace CentralService
                 fileStream.CopyTo(file);
         }
 
-        public Stream PullDbStream(WcfDbStreamRequest request) => throw NotPlayed();
+        public Stream PullDbStream(WcfDbStreamRequest request) => PullKioskDbStream(request);
 
         //---------------------------------------------------------------------------------------------
         public WcfDeviceJoinServiceInfo JoinServiceStart(string serialNumber, string softwareVersion, int credentialType, string credential, string hashedPassword) => throw NotPlayed();
@@ -182,17 +183,6 @@ namespace CentralService
         public void UpdateDrawerData(WcfDrawerData drawerData) => throw NotPlayed();
         public void UpdatePocketSignatures(List<WcfPocketSignature> pocketSignatures) => throw NotPlayed();
         public WcfDropOffDeviceLogInInfo LogIn(int credentialType, string credential, string hashedPassword) => throw NotPlayed();
-        public List<WcfToolInProcess> ToolsInProcessFilterByLocationIdOrDestLocationId(int locationId) => throw NotPlayed();
-        public List<(WcfToolInProcess inProcess, WcfToolDisplay displayTool, WcfPersonalTool personalTool)> ToolsInProcessFilterByDestLocationId(int locationId) => throw NotPlayed();
-        public List<Tuple<WcfToolInProcess, WcfToolDisplay, WcfPersonalTool>> ToolsInProcessWithToolFilterByLocationId(int locationId) => throw NotPlayed();
-        public void ValidateAvailableTag(string trackingTag) => throw NotPlayed();
-        public List<WcfToolInProcess> DropOffTools(List<int> toolIds, List<int> personalToolIds, int compartment, List<WcfToolStatusUpdate> statusUpdates, string trackingTag) => throw NotPlayed();
-        public List<WcfPersonalTool> GetPersonalToolDropOffCandidatesList(int employeeId) => throw NotPlayed();
-        public List<WcfEmployee> GetEmployeesWithIssuedTools() => throw NotPlayed();
-        public List<WcfTrackingBag> TrackingBagPickupListGet() => throw NotPlayed();
-        public void PickUpTools(List<int> toolInProcessIds, List<WcfToolStatusUpdate> statusUpdates) => throw NotPlayed();
-        public void ReceiveTools(List<int> toolIds, List<int> personalToolIds) => throw NotPlayed();
-        public void ToolsWaitingToBeReceived(int compartment, int employeeId, List<int> toolInProcessIds) => throw NotPlayed();
         public void LogOut() => throw NotPlayed();
     }
 }

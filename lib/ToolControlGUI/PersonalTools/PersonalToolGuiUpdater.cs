@@ -3,6 +3,7 @@ using System.Linq;
 using Common;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
+using ToolControlSystem.Interfaces;
 using ToolControlSystem.Wcf;
 
 namespace ToolControlGUI.PersonalTools
@@ -26,7 +27,7 @@ namespace ToolControlGUI.PersonalTools
             {
                 return;
             }
-            if (!(info?.ServiceInterface is IPersonalToolService service))
+            if (!(info?.ServiceInterface is IDropOffDeviceService service))
             {
                 throw new ToolControlException(new ConditionInfo(ConditionCodes.ServiceUnavailable, ConditionLocations.DeletePersonalTools_DeleteTools,
                     "No service to delete personal tools"));

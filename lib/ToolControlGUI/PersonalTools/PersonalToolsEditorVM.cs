@@ -8,6 +8,7 @@ using ToolControlDatabase.DisplayClasses;
 using ToolControlGUI.Shared;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
+using ToolControlSystem.Interfaces;
 using ToolControlSystem.LocalizedText;
 using ToolControlSystem.Wcf;
 
@@ -109,7 +110,7 @@ namespace ToolControlGUI.PersonalTools
         /// </summary>
         public static PersonalToolsEditorVM LoadDataFromService(IDisplayManagerInfo info, int employeeId)
         {
-            if (!(info?.ServiceInterface is IPersonalToolService service))
+            if (!(info?.ServiceInterface is IDropOffDeviceService service))
             {
                 Log.Write(Log.Type.Warning, "No service for personal tools");
                 return null;

@@ -53,6 +53,11 @@ namespace ToolControlSystem.Interfaces
         [FaultContract(typeof(CustomFault))]
         List<WcfPersonalTool> GetPersonalToolDropOffCandidatesList(int employeeId);
 
+        /// <summary>Deletes the personal tools.</summary>
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void DeletePersonalTools(List<WcfPersonalTool> personalTools);
+
         /// <summary>The employees who hold issued tools, for dropping off on someone's behalf.</summary>
         [OperationContract]
         [FaultContract(typeof(CustomFault))]

@@ -1,0 +1,175 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Common;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using CentralService;
+using ToolControlDatabase;
+using ToolControlDatabase.DisplayClasses;
+using ToolControlDevice.Hardware.ToolKiosk;
+using ToolControlDevice.Hardware.ToolKiosk.DeletePersonalTools;
+using ToolControlDevice.Hardware.ToolKiosk.Delivery;
+using ToolControlDevice.Hardware.ToolKiosk.DropOff;
+using ToolControlDevice.Hardware.ToolKiosk.Pickup;
+using ToolControlDevice.Hardware.ToolKiosk.ToolReceive;
+using ToolControlDevice.ServiceInterface;
+using ToolControlGUI.PersonalTools;
+using ToolControlGUI.ServiceInterface;
+using ToolControlGUI.Shared;
+using ToolControlGUI.Tools.InProcess;
+using ToolControlSystem;
+using ToolControlSystem.Enums;
+using ToolControlSystem.Interfaces;
+using ToolControlSystem.Wcf;
+using Xunit;
+
+namespace ToolControlDevice.Tests.ServiceInterface
+{
+    /// <summary>
+    /// Kiosk jobs K3–K8 against the service stand-in on this machine, through the kiosk's own
+    /// workflows on a kiosk connected as the program connects it. Under Mono each workflow runs its
+    /// service step and stops at its selection screen (the screens bind their lists through
+    /// PresentationFramework); the test then makes the service call the workflow's later step makes.
+    /// </summary>
+    public class KioskServiceTests : DeviceDatabaseTest
+    {
+        private const string SERIAL = "T12AA001";
+        private static readonly WcfEmployee Ann = new WcfEmployee { Id = 1, DisplayName = "Ann Lee" };
+        private static readonly WcfEmployee Bob = new WcfEmployee { Id = 2, DisplayName = "Bob Ng" };
+
+        /// <summary>The kiosk's display, with the service channels as the program's Mediator hands them out.</summary>
+        private class KioskDeviceInfo : TestDeviceInfo
+        {
+            public DeviceServiceConnectionManager Connection;
+
+            public KioskDeviceInfo(InitializeResults results) : base(GuiTypes.Kiosk, results)
+            {
+            }
+
+            public override IAdminClientService ServiceInterface => Connection?.IsConnected == true ? Connection.DeviceService : null;
+            public override IFileStreamService StreamInterface => Connection?.IsConnected == true ? Connection.StreamService : null;
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private void WithConnectedKiosk(Action<KioskDeviceInfo, CentralServiceStandIn> test)
+        {
+            File.WriteAllBytes(mDeviceFile, new byte[0]);
+            var info = new KioskDeviceInfo(Start(DeviceHardwareTypes.ToolReturnSlotSim));
+            info.PostSerialNumberValidateInitLoad(); // places the kiosk at its location
+            int port = FreePort();
+            using (var service = new CentralServiceStandIn("127.0.0.1", port, FreePort(), AppInfo.AppVersion, Path.GetTempPath()))
+            {
+                service.PlaceKiosk(SERIAL, TestDeviceInfo.LOCATION_ID);
+                service.AddPersonalTool(Ann, new WcfPersonalTool { Id = 7, PartNumber = "P7", Description = "Own wrench" });
+                info.Connection = new DeviceServiceConnectionManager(SERIAL, "127.0.0.1", port, false, info);
+                for (int i = 0; i < 100 && !info.Connection.IsConnected; i++)
+                    Thread.Sleep(100);
+                Assert.True(info.Connection.IsConnected);
+                test(info, service);
+                info.Connection.Dispose();
+            }
+            info.Dispose();
+        }
+
+        private static ToolDisplayCache Cache(KioskDeviceInfo info)
+        {
+            using (DbConnection connection = DalFactory.GetDbConnection(info.DbConnectionString))
+            {
+                connection.Open();
+                return new ToolDisplayCache(connection, info.UserDefinedFieldCache);
+            }
+        }
+
+        /// <summary>
+        /// Starts the workflow, waits for where WPF stops it (the error shown at its selection step,
+        /// after its service step) and returns what it got from the service for that screen.
+        /// </summary>
+        private static T RunToSelection<T>(KioskDeviceInfo info, AbstractToolReturnWorkFlow workflow, ConditionLocations selectStep, string candidatesField)
+        {
+            workflow.Start();
+            ErrorMessageOverlayVM stop = null;
+            for (int i = 0; i < 100 && (stop = info.Overlay.CurrentOverlay as ErrorMessageOverlayVM) == null; i++)
+                Thread.Sleep(100);
+            Assert.True(selectStep == stop.Condition.Location, stop.Condition.LogInfo());
+            Assert.Contains("PresentationFramework", stop.Condition.Details);
+            stop.HardCancel();
+            return (T)workflow.GetType().GetField(candidatesField, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(workflow);
+        }
+
+        [Fact]
+        public void ToolsDroppedOffArePickedUpDeliveredAndReceived()
+        {
+            WithConnectedKiosk((info, service) =>
+            {
+                service.IssueTool(Ann, new WcfToolDisplay { Tool = new WcfTool(100001), MasterTool = new WcfMasterTool { PartNumber = "TW", Description = "Torque wrench" } });
+                service.AddTrackingBags("BAG1");
+                IAdminClientService kiosk = info.ServiceInterface;
+
+                // K3: Ann drops off her issued tool and her own wrench in compartment 3, in bag BAG1.
+                info.SetLoggedInEmployee(Ann, null);
+                var dropOff = RunToSelection<List<IDropOffToolDisplay>>(info, new DropOffStateManager(info, Cache(info), new WcfDropOffDeviceLogInInfo { Employee = Ann }, Ann),
+                    ConditionLocations.Drop_Off_State_Manager_Select_Drop_Off_Tools, "mDropOffToolCandidates");
+                Assert.Equal(new[] { (false, 100001), (true, 7) }, dropOff.Select(t => (t.IsPersonalTool, t.ItemId)));
+                kiosk.ValidateAvailableTag("BAG1");
+                List<WcfToolInProcess> dropped = kiosk.DropOffTools(new List<int> { 100001 }, new List<int> { 7 }, 3, new List<WcfToolStatusUpdate>(), "BAG1");
+                Assert.Equal(2, dropped.Select(tip => tip.Id).Distinct().Count());
+
+                // K4: courier Bob takes the bag.
+                info.SetLoggedInEmployee(Bob, null);
+                service.SetEmployeeAtDevice(SERIAL, Bob.Id);
+                var bags = RunToSelection<List<ToolDisplayBag>>(info, new PickupStateManager(info, Cache(info), new WcfDropOffDeviceLogInInfo { Employee = Bob }),
+                    ConditionLocations.TOOLPICKUP_OVERLAYCREATION, "mBags");
+                ToolDisplayBag bag = Assert.Single(bags);
+                Assert.Equal("BAG1", bag.BagTag);
+                Assert.Equal(dropped.Select(tip => tip.Id), bag.ToolsInProcess.Select(tip => tip.Id));
+                kiosk.PickUpTools(bag.ToolsInProcess.Select(tip => tip.Id).ToList(), null);
+
+                // K6: Bob brings them back for Ann, to compartment 5.
+                var deliveries = RunToSelection<List<(WcfToolInProcess inProcess, IDropOffToolDisplay displayTool)>>(info, new DeliveryStateManager(info, Cache(info)),
+                    ConditionLocations.Delivery_PromptEmp, "mDeliveryCandidates");
+                Assert.Equal(new[] { (Ann.Id, "Ann Lee", 100001), (Ann.Id, "Ann Lee", 7) },
+                             deliveries.Select(d => (d.inProcess.DestEmpId.Value, d.inProcess.DestEmpDisplayName, d.displayTool.ItemId)));
+                kiosk.ToolsWaitingToBeReceived(5, Ann.Id, deliveries.Select(d => d.inProcess.Id).ToList());
+
+                // K7: Ann finds both in compartment 5 and takes them; the tool is hers again.
+                info.SetLoggedInEmployee(Ann, null);
+                var compartments = RunToSelection<List<CompartmentToolDisplay>>(info, new ToolReceiveStateManager(info, Cache(info)),
+                    ConditionLocations.ToolSelect, "mToolReceiveCandidates");
+                CompartmentToolDisplay compartment = Assert.Single(compartments);
+                Assert.Equal(5, compartment.Compartment);
+                kiosk.ReceiveTools(compartment.GetTools().Select(t => t.Tool.ID).ToList(), compartment.GetPersonalTools().Select(t => t.Id).ToList());
+                dropOff = RunToSelection<List<IDropOffToolDisplay>>(info, new DropOffStateManager(info, Cache(info), new WcfDropOffDeviceLogInInfo { Employee = Ann }, Ann),
+                    ConditionLocations.Drop_Off_State_Manager_Select_Drop_Off_Tools, "mDropOffToolCandidates");
+                Assert.Equal(new[] { 100001, 7 }, dropOff.Select(t => t.ItemId));
+            });
+        }
+
+        [Fact]
+        public void PersonalToolsAreDeletedThroughTheDeviceServiceChannel()
+        {
+            WithConnectedKiosk((info, service) =>
+            {
+                info.SetLoggedInEmployee(Ann, null);
+                var candidates = RunToSelection<List<DropOffPersonalTool>>(info, new DeletePersonalToolsManager(info, Cache(info)),
+                    ConditionLocations.DeletePersonalTools_Select, "mDeleteCandidates");
+                Assert.Equal(7, Assert.Single(candidates).ItemId);
+
+                new PersonalToolGuiUpdater(candidates.Select(c => c.PersonalTool).ToList()).SendUpdateToService(info);
+
+                Assert.Null(PersonalToolsEditorVM.LoadDataFromService(info, Ann.Id));
+            });
+        }
+    }
+}
