@@ -9,10 +9,10 @@ namespace ToolControlSystem.Enums
         None = 0,
         NoReason = None,
 
-        // The user cancelled.
+        // The user cancelled; delivery and receive test UserCanceled apart from Cancel.
         Cancel = 1,
-        UserCanceled = Cancel,
         User_Cancel = Cancel,
+        UserCanceled = 36,
 
         // The prompt timed out waiting for the user.
         Timeout = 2,

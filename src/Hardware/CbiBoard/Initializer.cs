@@ -145,14 +145,24 @@ namespace ToolControlDevice.Hardware.CbiBoard
                         mTimeoutTimer = null;
                     }
 
-                    // The door interfaces are handed over even when the layout is undefined, so
-                    // latches can still be driven to set it up. After a timeout the executor may
-                    // still be null.
+                    // The door interfaces are handed over even when the layout is undefined or
+                    // does not match the latches, so latches can still be driven to set it up.
+                    // Otherwise the connection is closed, so it does not keep reconnecting; after
+                    // a timeout the executor may still be null.
                     if (result.Condition == ConditionCodes.Success || 
-                        result.Condition == ConditionCodes.FxErrorHardwareLayoutUndefined)
+                        result.Condition == ConditionCodes.FxErrorHardwareLayoutUndefined ||
+                        result.Condition == ConditionCodes.FxErrorHardwareMismatch)
                     {
                         mHal.DoorControlInterface = mInitializedInterface;
                         mHal.DoorStateChangeInterface = mInitializedInterface?.DoorStateChangeEventProvider;
+                    }
+                    else if (mInitializedInterface != null)
+                    {
+                        mInitializedInterface.Dispose();
+                    }
+                    else
+                    {
+                        mHardwareInterface.Dispose();
                     }
 
                     mCallback?.Invoke(result);

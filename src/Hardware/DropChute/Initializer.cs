@@ -28,7 +28,17 @@ namespace ToolControlDevice.Hardware.DropChute
             
             mDropChuteDoorInterface = new DropChuteDoorController();
             mDropChuteScannerInterface = new DropChuteScannerController();
-            mDropChuteScannerInterface.Init();
+            try
+            {
+                mDropChuteScannerInterface.Init();
+            }
+            catch (Exception ex)
+            {
+                // Without its scanner the chute cannot start: the connection error is the result.
+                Log.Write(ex);
+                FinishProcess(new ConditionInfo(ConditionCodes.DeviceConnectionError, ConditionLocations.DropChuteController, ex.Message));
+                return;
+            }
             
             mTimeoutTimer = new TimerWithStatusUpdate();
             

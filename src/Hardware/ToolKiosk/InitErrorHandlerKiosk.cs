@@ -30,6 +30,9 @@ namespace ToolControlDevice.Hardware.ToolKiosk
                     return false;
 
                 case ConditionCodes.Ser_ToolReturn_FailToolReturnDoorsInit:
+                case ConditionCodes.FxErrorHardwareLayoutUndefined:
+                case ConditionCodes.FxErrorHardwareMismatch:
+                case ConditionCodes.ToolKioskMissingSetupInfo:
 
                     new DiagnosticsButtonDialogVM(
                        toolReturnHardware.Info,

@@ -980,17 +980,58 @@ namespace ToolControlDevice.Hardware.ToolKiosk
                                                             SendFinish();
                                                         });
                                                     }
+                                                    else if (provider is GetDoorLockEnergizedStatusCommand || provider is GetExternalSwitchStatusCommand)
+                                                    {
+                                                        // RLS reads each latch's solenoid (OP energized), RES its
+                                                        // key switch (LO when unlocked): combined ("RLS"), one
+                                                        // address ("RLS n") or every address ("RLS ALL").
+                                                        bool isLockRead = provider is GetDoorLockEnergizedStatusCommand;
+                                                        Func<LatchMock, bool> isActive = l => isLockRead ? l.IsSolenoidEnergized : l.IsKeyUnlocked;
+                                                        string StateText(bool active) => isLockRead ? (active ? "OP" : "CL") : (active ? "LO" : "HI");
+                                                        string target = ((AbstractDralaNixCommandProvider)provider).Payload.Split(' ').ElementAtOrDefault(1);
+                                                        Task.Run(() =>
+                                                        {
+                                                            if (target == "ALL")
+                                                            {
+                                                                foreach (var address in Latches.Select(l => l.Address).Where(a => a != 127).Distinct().OrderBy(a => a).ToList())
+                                                                {
+                                                                    SendResponse(provider, $"RES {address} {StateText(Latches.Any(l => l.Address == address && isActive(l)))}");
+                                                                }
+                                                            }
+                                                            else
+                                                            {
+                                                                var matching = target == null ? Latches : Latches.Where(l => l.Address.ToString() == target).ToList();
+                                                                SendResponse(provider, matching.Count == 0 ? "e" : StateText(matching.Any(isActive)));
+                                                            }
+                                                            SendFinish();
+                                                        });
+                                                    }
+                                                    else if (provider is GetCanBusPowerStatusCommand canBusStatus)
+                                                    {
+                                                        // The simulated bus has no power fault; RBS ALL adds its status line.
+                                                        Task.Run(() =>
+                                                        {
+                                                            SendResponse(provider, "RBS OK");
+                                                            if (canBusStatus.Payload == "RBS ALL")
+                                                            {
+                                                                SendResponse(provider, "<CAN Bus Power OK>");
+                                                            }
+                                                            SendFinish();
+                                                        });
+                                                    }
+                                                    else if (provider is GetTcpParametersCommand)
+                                                    {
+                                                        // The board's address is the one the kiosk setup points at.
+                                                        SendResponse(provider, $"<IP Address {mFxSetup?.CbiIpAddress ?? "192.168.255.3"}>");
+                                                        SendOK();
+                                                    }
                                                     else
                                                     {
                                                         // These commands finish first and then throw. Any
                                                         // other unknown provider type gets no reply and
                                                         // never reaches SendFinish.
-                                                        if (provider is GetExternalSwitchStatusCommand ||
-                                                            provider is ChangeLatchAddressCommand ||
+                                                        if (provider is ChangeLatchAddressCommand ||
                                                             provider is GetButtonBarStatusCommand ||
-                                                            provider is GetCanBusPowerStatusCommand ||
-                                                            provider is GetDoorLockEnergizedStatusCommand ||
-                                                            provider is GetTcpParametersCommand ||
                                                             provider is ResetTcpToDefaultCommand ||
                                                             provider is SetDhcpHostNameCommand ||
                                                             provider is SetDhcpModeCommand ||
@@ -1126,12 +1167,12 @@ namespace ToolControlDevice.Hardware.ToolKiosk
         }
 
         /// <summary>
-        /// Only LED 1 and LED 2 are handled. An Off state or any other LED number leaves the latch
-        /// unchanged.
+        /// Only LED 1 and LED 2 are handled. A NoChange state or any other LED number leaves the
+        /// latch unchanged.
         /// </summary>
         private static void SetLedState(LatchMock latch, int ledNumber, LedStatesDralaNix ledState)
         {
-            if (ledState != LedStatesDralaNix.Off)
+            if (ledState != LedStatesDralaNix.NoChange)
             {
                 if (ledNumber == 1)
                 {

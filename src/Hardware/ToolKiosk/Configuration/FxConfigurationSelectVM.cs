@@ -657,7 +657,7 @@ namespace ToolControlDevice.Hardware.ToolKiosk.Configuration
                 new FxSetupInfo
                 {
                     ModuleItems = LockerVM.Items.Select(vm => vm.ModuleItem).ToList(),
-                    CbiIpAddress = "192.168.255.3"
+                    CbiIpAddress = mDeviceInfo.DeviceParameters.ToolReturnSetup.CbiIpAddress
                 });
 
             preferences.WriteToFile();

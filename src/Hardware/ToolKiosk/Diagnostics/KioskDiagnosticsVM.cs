@@ -241,12 +241,12 @@ namespace ToolControlDevice.Hardware.ToolKiosk.Diagnostics
       private void ReadCanBusPower()
       {
          StartRow("CAN bus power");
-         Send(new GetCanBusPowerStatusCommand((CommandResults result, bool powerOk) =>
+         Send(new GetCanBusPowerStatusCommand((CommandResults result, bool anyFault) =>
          {
             var condition = ToCondition(result);
-            if (condition == ConditionCodes.Success && !powerOk)
+            if (condition == ConditionCodes.Success && anyFault)
                condition = ConditionCodes.CommandFailed;
-            FinishRow(condition, result == CommandResults.Success ? (powerOk ? "OK" : LocalizedText.Failed) : null);
+            FinishRow(condition, result == CommandResults.Success ? (anyFault ? LocalizedText.Failed : "OK") : null);
             NextStep();
          }));
       }

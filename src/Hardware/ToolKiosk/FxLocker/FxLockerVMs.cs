@@ -84,6 +84,7 @@ namespace ToolControlDevice.Hardware.ToolKiosk.FxLocker
             switch (reason)
             {
                 case FxDoorOperationCancelReasons.None:
+                case FxDoorOperationCancelReasons.AllDoorsClosed:
                 case FxDoorOperationCancelReasons.OperatorError:
                 case FxDoorOperationCancelReasons.EquipmentTimeout:
                 case FxDoorOperationCancelReasons.TcmError:
@@ -91,12 +92,26 @@ namespace ToolControlDevice.Hardware.ToolKiosk.FxLocker
                 case FxDoorOperationCancelReasons.Limits:           return ConditionCodes.None;
                 case FxDoorOperationCancelReasons.Equipment:        return ConditionCodes.ToolControlSwallowedTool;
                 case FxDoorOperationCancelReasons.Button1:          return ConditionCodes.ErrorButton1;
-                case FxDoorOperationCancelReasons.Cancel:           return ConditionCodes.ButtonKeyCancel;
+                case FxDoorOperationCancelReasons.Cancel:           return ConditionCodes.Cancel;
+                case FxDoorOperationCancelReasons.UserCanceled:     return ConditionCodes.UserCanceled;
                 case FxDoorOperationCancelReasons.Button2:          return ConditionCodes.ErrorButton2;
                 case FxDoorOperationCancelReasons.Button3:          return ConditionCodes.ErrorButton3;
                 case FxDoorOperationCancelReasons.Button4:          return ConditionCodes.ErrorButton4;
                 case FxDoorOperationCancelReasons.DoorFail:         return ConditionCodes.ToolControlDoorNotOpening;
                 case FxDoorOperationCancelReasons.MaintenanceError: return ConditionCodes.MaintenanceRequired;
+                case FxDoorOperationCancelReasons.DoorClosedTooQuickly: return ConditionCodes.DoorClosedTooQuickly;
+                case FxDoorOperationCancelReasons.Door_Open_User_Cancel: return ConditionCodes.Drawer_Request;
+                case FxDoorOperationCancelReasons.Timeout_No_Door_Open: return ConditionCodes.Tool_Not_Dropped;
+                case FxDoorOperationCancelReasons.Timeout_Door_Closed: return ConditionCodes.Tags_Not_Scanned;
+                case FxDoorOperationCancelReasons.ClosingDoorTimeout:
+                case FxDoorOperationCancelReasons.TimedOutWaitingForUserToCloseDoor: return ConditionCodes.ErrorDoorOpenTimeout;
+                case FxDoorOperationCancelReasons.OpeningDoorTimeout: return ConditionCodes.DidNotOpenInTime;
+                case FxDoorOperationCancelReasons.Timeout:          return ConditionCodes.TimedOut;
+                case FxDoorOperationCancelReasons.WrongDoorOpened:
+                case FxDoorOperationCancelReasons.DoorOpenedWithoutUser: return ConditionCodes.UnexpectedDoorOpen;
+                case FxDoorOperationCancelReasons.DoorConflicted:   return ConditionCodes.ErrorHardwareLocationBusy;
+                case FxDoorOperationCancelReasons.Faulted_Door:
+                case FxDoorOperationCancelReasons.Latch_Failure:    return ConditionCodes.HardwareFailure;
                 default: throw new NotImplementedException(reason.ToString());
             }
         }

@@ -134,10 +134,11 @@ namespace ToolControlDevice.Hardware.ToolKiosk.Pickup
                             //User aborted - tell them they aborted - no biggie
                             errorCanidate = condition;
                             break;
-                        // With nothing left selected, a badge or removal condition ends the pickup
+                        // With nothing left selected, a door or tag condition ends the pickup
                         // now with the error sounds.
-                        case ConditionCodes.UserNeedsToScanBadge when mSelectedTools.Count == 0:
-                        case ConditionCodes.NoToolRemoved when mSelectedTools.Count == 0:
+                        case ConditionCodes.UnableToCloseDoorsForAllTools when mSelectedTools.Count == 0:
+                        case ConditionCodes.UnableToDetectDoorsClosed when mSelectedTools.Count == 0:
+                        case ConditionCodes.ToolTagUnreadableForAllTools when mSelectedTools.Count == 0:
                             mInfo.EventManager.GetEvent<SoundRequestEvent>().Publish(new SoundInfo(SoundFiles.BeginError));
                             mInfo.EventManager.GetEvent<SoundRequestEvent>().Publish(new SoundInfo(SoundFiles.Abort));
                             errorCanidate = condition;
@@ -145,8 +146,9 @@ namespace ToolControlDevice.Hardware.ToolKiosk.Pickup
                         // With tools still selected, the door condition is held back so the pickup
                         // is still reported, and it is raised later by
                         // ReportPendingHardwareErrors.
-                        case ConditionCodes.UserNeedsToScanBadge:
-                        case ConditionCodes.NoToolRemoved:
+                        case ConditionCodes.UnableToCloseDoorsForAllTools:
+                        case ConditionCodes.UnableToDetectDoorsClosed:
+                        case ConditionCodes.ToolTagUnreadableForAllTools:
                             mDoorError = (condition);
                             break;
                         default:

@@ -37,7 +37,7 @@ namespace ToolControlDevice.Hardware.ToolKiosk.UserControls
         /// <summary>
         /// Stowed tool lists for the tools to be picked up or delivered
         /// </summary>
-        public List<(WcfToolInProcess toolInProcess, IDropOffToolDisplay displayTool)> ToolsInProgress { get; private set; }
+        public List<(WcfToolInProcess toolInProcess, IDropOffToolDisplay displayTool)> ToolsInProgress { get; private set; } = new List<(WcfToolInProcess toolInProcess, IDropOffToolDisplay displayTool)>();
 
         /// <summary>
         /// Built once in the constructor from a connection that is closed right after, so it must
@@ -132,8 +132,8 @@ namespace ToolControlDevice.Hardware.ToolKiosk.UserControls
         ///<inheritdoc/>
         protected override void RefreshSpecialHandler(bool listRebuilt)
         {
-            // Uses "== false" and "== 0" so a null DeviceStatus or a list not yet built makes
-            // IsAllGood false rather than throwing. All clear needs no alert and no items waiting.
+            // Uses "== false" so a null DeviceStatus makes IsAllGood false rather than throwing.
+            // All clear needs no alert and no items waiting.
             IsAllGood = DeviceStatus?.IsDeviceStatusAlerted == false && ToolsInProgress?.Count == 0;
             if (listRebuilt)
             {
