@@ -236,6 +236,15 @@ namespace ToolControlDevice
             // Subclass init runs last so it can rely on the hardware layer and property listeners
             // already being set.
             InitializeSubClass();
+
+            // A join that stored its credentials before a restart (software update, leaving the
+            // old service) resumes now; a joined device starts anew with what the join stored.
+            if (DeviceParameters.ResumeJoinServiceCredentialType.HasValue)
+            {
+               Log.Write(Log.Type.IMPORTANT, "Resuming the service join stored before the restart");
+               new OverlayControls.JoinServiceOverlayVM(this, Device.SerialNumber, new ServiceInterface.JoinServiceInfo(DeviceParameters),
+                  joined => { if ((bool)joined) EventManager.GetEvent<WindowReinitializeRequestEvent>().Publish(new object()); }, true).Launch();
+            }
          }
       }
 

@@ -95,7 +95,7 @@ namespace ToolControlDevice
 
         //---------------------------------------------------------------------------------------------
         /// <summary>The kind of location a device of that hardware type is.</summary>
-        private static LocationTypes GetLocationType(DeviceHardwareTypes type)
+        public static LocationTypes GetLocationType(DeviceHardwareTypes type)
         {
             switch (type.GetDeviceHardwareType(false))
             {

@@ -7,6 +7,7 @@ using ToolControlGUI.Shared.Devices;
 using ToolControlOperations.FileTransfer;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
+using ToolControlSystem.Interfaces;
 using ToolControlSystem.Wcf;
 
 namespace ToolControlDevice.Tests
@@ -64,6 +65,11 @@ namespace ToolControlDevice.Tests
             : base(guiType, results.Parameters.HardwareConfig, results.DbConnectionString, results.Config, results.Parameters)
         {
         }
+
+        /// <summary>The device's service connection, whose channels the device's screens use while it is connected (as Mediator's).</summary>
+        public ToolControlDevice.ServiceInterface.DeviceServiceConnectionManager Connection { get; set; }
+
+        public override IFileStreamService StreamInterface => Connection?.IsConnected == true ? Connection.StreamService : null;
 
         protected override AbstractNewDeviceSetup GetNewDeviceSetupManager() => throw new NotSupportedException();
 

@@ -109,7 +109,7 @@ public class DeviceJoinServiceInfoEntryVM : AbstractOverlayVM
         
     private void PromptUserForPassword()
     {
-        new TouchScreenKeyboardOverlayVM(Info, TouchScreenKeyboardKeySets.WithUnderscore, GUIStrings.PasswordEnter,mJoinServiceInfo.ServiceURL,256, OnPasswordResponse, isPassword:true).Launch();
+        new TouchScreenKeyboardOverlayVM(Info, TouchScreenKeyboardKeySets.WithUnderscore, GUIStrings.PasswordEnter,null,256, OnPasswordResponse, isPassword:true).Launch();
     }
 
     private void OnPasswordResponse(string pass)

@@ -82,6 +82,14 @@ namespace ToolControlDevice.ServiceInterface
                 DoWorkErrorHandler(result);
         }
 
+        /// <summary>The join's connection manager goes with the worker (its subscriptions would outlive it).</summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                mConnectionManager.Dispose();
+            base.Dispose(disposing);
+        }
+
         /// <summary>
         /// By default this rethrows so RunWorkerCompleted sees e.Error. Derived classes can
         /// override it to handle the condition instead.

@@ -67,6 +67,7 @@ namespace ToolControlDevice.ServiceInterface
                 case FileTypes.ToolControlServicePowerSourceLogFile:
                 case FileTypes.ToolControlServiceCathodeFile:
                 case FileTypes.DeviceKey:
+                case FileTypes.ExportData:
                 case FileTypes.DrawerFoam:
                 case FileTypes.ftFoam:
                 case FileTypes.ftFoamOriginal:

@@ -9,6 +9,7 @@ using System.Net.Sockets;
 using System.Threading;
 using CentralService;
 using ToolControlDatabase;
+using ToolControlDatabase.Getters;
 using ToolControlDatabase.Update;
 using ToolControlDevice.ServiceInterface;
 using ToolControlGUI.ServiceInterface;
@@ -22,13 +23,15 @@ using Xunit;
 namespace ToolControlDevice.Tests.ServiceInterface
 {
     /// <summary>
-    /// Jobs S2 and S3 against the service stand-in on this machine: the device connects, uploads
-    /// its queued event logs and takes what the service calls back with (service parameters, a
-    /// file to fetch); a service of another version makes it download the update instead.
+    /// Jobs S1 to S4 against the service stand-in on this machine, which runs the program's
+    /// version: a join stored for a restart resumes and ends at the licence refusal; the device
+    /// connects, downloads its device key though the licence is refused, uploads a tool change
+    /// and its queued event logs and takes what the service calls back with (service parameters,
+    /// a file to fetch, an export); a service of another version makes it download the update.
     /// </summary>
     public class ServiceConnectionTests : DeviceDatabaseTest
     {
-        private const string SERIAL = "T12AA001";
+        private const string SERIAL = "T14AE001";
         private readonly string mServiceFolder = Path.Combine(Path.GetTempPath(), "tcd-svc-" + Guid.NewGuid().ToString("N"));
 
         private static int FreePort()
@@ -64,19 +67,71 @@ namespace ToolControlDevice.Tests.ServiceInterface
             }
         }
 
+        /// <summary>Runs the join worker as the join overlay does; the condition it ended with.</summary>
+        private static ConditionCodes Join(TestDeviceInfo info, JoinServiceInfo joinInfo, bool restartRequired)
+        {
+            ConditionCodes result = ConditionCodes.Success;
+            var done = new ManualResetEvent(false);
+            using (AbstractJoinServiceBGW worker = JoinServiceBGWFactory.Get(info, SERIAL, joinInfo, restartRequired))
+            {
+                worker.RunWorkerCompleted += (sender, e) =>
+                {
+                    result = (e.Error as ToolControlException)?.Condition.Condition ?? ConditionCodes.Exception;
+                    done.Set();
+                };
+                worker.RunWorkerAsync();
+                Assert.True(done.WaitOne(TimeSpan.FromSeconds(60)));
+            }
+            return result;
+        }
+
         [Fact]
-        public void ConnectedDeviceUploadsItsEventLogsAndTakesWhatTheServiceSends()
+        public void JoinStoredForARestartResumesAfterItAndEndsAtTheLicenceRefusal()
         {
             TestDeviceInfo info = StartDevice();
             int port = FreePort();
             using (var service = new CentralServiceStandIn("127.0.0.1", port, FreePort(), AppInfo.AppVersion, mServiceFolder))
             {
-                var connection = new DeviceServiceConnectionManager(SERIAL, "127.0.0.1", port, false, info);
+                service.AddEmployee(new WcfEmployee { Id = 7, Badge = "B7" }, "ann", "hash of ann", Permissions.ServiceConnection);
+
+                // A join from the menu is accepted, then stores its credentials and asks for the restart.
+                Assert.Equal(ConditionCodes.JoinServiceRequiresRestart, Join(info, new JoinServiceInfo("127.0.0.1", port, false, "ann", "hash of ann"), true));
+                info.Dispose();
+
+                // After the restart the program's start resumes it with what was stored.
+                info = new TestDeviceInfo(GuiTypes.ToolboxLocker, Start(DeviceHardwareTypes.ToolChestSim));
+                info.PostSerialNumberValidateInitLoad();
+                Assert.Equal(ConditionCodes.LicenseDownloadUnsuccessful, Join(info, new JoinServiceInfo(info.DeviceParameters), false));
+                // Nothing of the join is kept, so the next start resumes it again.
+                Assert.Equal(1, Read(info, db => new DeviceParametersDb(db).GetDeviceParameters().ResumeJoinServiceCredentialType));
+            }
+            info.Dispose();
+        }
+
+        [Fact]
+        public void ConnectedDeviceUploadsItsEventLogsAndTakesWhatTheServiceSends()
+        {
+            TestDeviceInfo info = StartDevice();
+            // A tool added at the device is queued for the service ahead of the event logs.
+            new ToolChangeLocalUpdater(new List<WcfToolChangeUpdate> { new WcfToolChangeUpdate(0, new WcfTool { Tag = "TAG-1", SerialNumber = "W1" }) },
+                                       info.EventInfo, info.UserDefinedFieldCache).Execute(-1, info.EventManager, info.DbConnectionString);
+            int port = FreePort();
+            using (var service = new CentralServiceStandIn("127.0.0.1", port, FreePort(), AppInfo.AppVersion, mServiceFolder))
+            {
+                var key = new WcfFileTransferRequest { Type = FileTypes.DeviceKey };
+                Directory.CreateDirectory(Path.GetDirectoryName(service.FilePath(key)));
+                File.WriteAllText(service.FilePath(key), "key of the device");
+
+                var connection = info.Connection = new DeviceServiceConnectionManager(SERIAL, "127.0.0.1", port, false, info);
 
                 WaitFor(() => Read(info, db => new EventLogDb(db, false).GetNextBatch()).Count == 0);
                 Assert.True(connection.IsConnected);
                 var uploaded = service.ReportsOf(SERIAL).OfType<List<WcfEventLog>>().Single();
                 Assert.Equal(EventLogTypes.PowerStarted, uploaded.Single().Type);
+                WcfTool tool = Read(info, db => new WcfToolGetter(db).GetByPrimaryKey(100000));
+                Assert.Equal(("W1", "TAG-1"), (tool.SerialNumber, service.ToolOf(100000).Tool.Tag));
+                WaitFor(() => File.Exists(new FileTypesLocator(FileTypes.DeviceKey).FullPath));
+                Assert.Null(new ToolControlGUI.Licensing.LicenseGetter(null, info.GuiType).LicenseInfo);
 
                 service.UpdateServiceParameters(SERIAL, new WcfServiceParameters { IssuedToolsPastDueTimeLength = 30 });
                 WaitFor(() => Read(info, db => new ServiceParametersDb(db).GetIssuedToolPastDueMinutes()) == 30);
@@ -88,6 +143,13 @@ namespace ToolControlDevice.Tests.ServiceInterface
                 string local = new FileTypesLocator(foam).FullPath;
                 WaitFor(() => File.Exists(local));
                 Assert.Equal("foam of drawer 3", File.ReadAllText(local));
+
+                var export = new WcfFileTransferRequest { Type = FileTypes.ExportData, SerialNumber = SERIAL, FileName = "tools.csv", DownloadFromService = true };
+                Directory.CreateDirectory(Path.GetDirectoryName(service.FilePath(export)));
+                File.WriteAllText(service.FilePath(export), "exported tools");
+                service.RequestFileTransfer(SERIAL, export);
+                WaitFor(() => service.ReportsOf(SERIAL).OfType<WcfFileTransferRequest>().Any(r => r.Type == FileTypes.ExportData));
+                Assert.Equal("exported tools", File.ReadAllText(new FileTypesLocator(export).FullPath));
                 connection.Dispose();
             }
             info.Dispose();

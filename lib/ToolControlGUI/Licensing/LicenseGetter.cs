@@ -66,8 +66,9 @@ namespace ToolControlGUI.Licensing
         /// <summary>
         /// Fetches the licence from the service and checks it; a licence that passes replaces the
         /// local copy and is answered, one that fails is dropped and null answered (the local copy
-        /// stays). Null also without a file channel. Throws UnauthorizedAccessException when the
-        /// service refuses this device the licence.
+        /// stays). Null also without a file channel or when the service holds no licence
+        /// (FileDoesNotExist). Throws UnauthorizedAccessException when the service refuses this
+        /// device the licence.
         /// </summary>
         public LicenseInfo ForceGetFromService()
         {
@@ -104,6 +105,11 @@ namespace ToolControlGUI.Licensing
             catch (SecurityAccessDeniedException ex)
             {
                 throw new UnauthorizedAccessException("The service refused the licence: " + ex.Message, ex);
+            }
+            catch (ToolControlException ex) when (ex.Condition?.Condition == ConditionCodes.FileDoesNotExist)
+            {
+                Log.Write(Log.Type.Warning, "The service holds no licence for this device: " + ex.Condition.LogInfo());
+                return null;
             }
 
             if (content == null)

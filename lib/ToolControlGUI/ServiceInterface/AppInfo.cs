@@ -3,7 +3,7 @@ using System.Reflection;
 namespace ToolControlGUI.ServiceInterface
 {
     /// <summary>
-    /// The running program's version as it is compared with the service's: the entry assembly's
+    /// The running program's version as it is compared with the service's: the program's
     /// informational version (the project's InformationalVersion), else its assembly version.
     /// </summary>
     public static class AppInfo
@@ -17,7 +17,7 @@ namespace ToolControlGUI.ServiceInterface
             {
                 if (sAppVersion == null)
                 {
-                    Assembly assembly = Assembly.GetEntryAssembly() ?? typeof(AppInfo).Assembly;
+                    Assembly assembly = typeof(AppInfo).Assembly;
                     string informational = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
                     sAppVersion = string.IsNullOrWhiteSpace(informational) ? assembly.GetName().Version.ToString() : informational;
                 }
