@@ -227,20 +227,26 @@ namespace CentralService
                 fileStream.CopyTo(file);
         }
 
-        /// <summary>
-        /// The records the service keeps of the kind, at the location the key names (all locations,
-        /// or all employees and devices, for the kinds without one).
-        /// </summary>
+        /// <summary>The records the service keeps of the kind the request names, as DbSyncer reads them.</summary>
         public Stream PullDbStream(WcfDbStreamRequest request)
         {
+            List<object> records = JoinRecords(request);
+            return records != null ? RecordsStream(request.DataType, records) : throw NotPlayed();
+        }
+
+        /// <summary>
+        /// The records a joining device streams: those kept at the location the key names (all
+        /// locations, or all employees and devices, for the kinds without one); null for other kinds.
+        /// </summary>
+        private List<object> JoinRecords(WcfDbStreamRequest request)
+        {
             int key = request.DataKey;
-            IEnumerable<object> records;
             lock (mLock)
             {
                 List<WcfToolUpdate> tools = mTools.Values.Where(t => t.Tool?.DeviceLocationID == key).ToList();
                 List<WcfPocket> pockets = mPockets.Values.Where(p => p.LocationID == key).ToList();
                 string serialNumber = mDevices.Values.FirstOrDefault(d => d.InventoryLocationId == key)?.SerialNumber ?? "";
-                records = request.DataType switch
+                IEnumerable<object> records = request.DataType switch
                 {
                     DbStreamDataTypes.Customization or DbStreamDataTypes.CustomizationEmployeesRelation or
                         DbStreamDataTypes.CustomizationLocationsRelation => new object[0],
@@ -259,12 +265,16 @@ namespace CentralService
                     DbStreamDataTypes.ToolMaintenance_AtLocation => tools.SelectMany(t => t.ToolMaintenances ?? new WcfToolMaintenance[0]),
                     DbStreamDataTypes.ToolParentChilds_AtLocation => tools.SelectMany(t => t.KitTools ?? new WcfToolsParentChild[0]),
                     DbStreamDataTypes.IssuedTools_AtLocation => tools.Where(t => t.IssuedTool != null).Select(t => t.IssuedTool),
-                    _ => throw NotPlayed()
+                    _ => null
                 };
-                records = records.ToList();
+                return records?.ToList();
             }
-            // A list of the kind's record type, as DbSyncer reads it.
-            var list = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(DbSyncer.RecordType(request.DataType)));
+        }
+
+        /// <summary>The records as a database stream holds them: a List of the kind's record type (DataContractSerializer).</summary>
+        private static Stream RecordsStream(DbStreamDataTypes dataType, IEnumerable<object> records)
+        {
+            var list = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(DbSyncer.RecordType(dataType)));
             foreach (object record in records)
                 list.Add(record);
             var stream = new MemoryStream();
@@ -441,6 +451,11 @@ namespace CentralService
                         kept.Tool.PocketID = update.PocketIdUpdate == -1 ? null : update.PocketIdUpdate;
                     if (kept.Tool != null && update.QuantityUpdate.HasValue)
                         kept.Tool.Quantity = update.QuantityUpdate.Value;
+                    // Its rows follow the tool to the service's id.
+                    Array.ForEach(kept.ToolStatuses ?? new WcfToolStatus[0], status => status.ToolID = id);
+                    Array.ForEach(kept.ToolMaintenances ?? new WcfToolMaintenance[0], maintenance => maintenance.ToolId = id);
+                    if (kept.IssuedTool != null)
+                        kept.IssuedTool.ToolId = id;
                     return new WcfToolUpdate { ToolID = update.ToolID, Tool = kept.Tool };
                 }).ToList();
             }
