@@ -289,11 +289,13 @@ namespace CentralService
                 : throw Fault(ConditionCodes.NoPermission, "The device has not connected");
         }
 
-        /// <summary>The location of the calling kiosk.</summary>
+        /// <summary>The location of the calling kiosk: where it was placed, else where it joined.</summary>
         private int KioskLocation()
         {
-            return mKiosk.LocationOfDevice.TryGetValue(CallerSerial(), out int locationId)
+            string serialNumber = CallerSerial();
+            return mKiosk.LocationOfDevice.TryGetValue(serialNumber, out int locationId)
                 ? locationId
+                : mDevices.TryGetValue(serialNumber, out WcfDevice device) ? device.InventoryLocationId
                 : throw Fault(ConditionCodes.NoPermission, "The device is no kiosk of the site");
         }
 

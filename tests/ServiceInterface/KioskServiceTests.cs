@@ -41,19 +41,6 @@ namespace ToolControlDevice.Tests.ServiceInterface
         private static readonly WcfEmployee Ann = new WcfEmployee { Id = 1, DisplayName = "Ann Lee" };
         private static readonly WcfEmployee Bob = new WcfEmployee { Id = 2, DisplayName = "Bob Ng" };
 
-        /// <summary>The kiosk's display, with the service channels as the program's Mediator hands them out.</summary>
-        private class KioskDeviceInfo : TestDeviceInfo
-        {
-            public DeviceServiceConnectionManager Connection;
-
-            public KioskDeviceInfo(InitializeResults results) : base(GuiTypes.Kiosk, results)
-            {
-            }
-
-            public override IAdminClientService ServiceInterface => Connection?.IsConnected == true ? Connection.DeviceService : null;
-            public override IFileStreamService StreamInterface => Connection?.IsConnected == true ? Connection.StreamService : null;
-        }
-
         private static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -63,10 +50,10 @@ namespace ToolControlDevice.Tests.ServiceInterface
             return port;
         }
 
-        private void WithConnectedKiosk(Action<KioskDeviceInfo, CentralServiceStandIn> test)
+        private void WithConnectedKiosk(Action<TestDeviceInfo, CentralServiceStandIn> test)
         {
             File.WriteAllBytes(mDeviceFile, new byte[0]);
-            var info = new KioskDeviceInfo(Start(DeviceHardwareTypes.ToolReturnSlotSim));
+            var info = new TestDeviceInfo(GuiTypes.Kiosk, Start(DeviceHardwareTypes.ToolReturnSlotSim));
             info.PostSerialNumberValidateInitLoad(); // places the kiosk at its location
             int port = FreePort();
             using (var service = new CentralServiceStandIn("127.0.0.1", port, FreePort(), AppInfo.AppVersion, Path.GetTempPath()))
@@ -83,7 +70,7 @@ namespace ToolControlDevice.Tests.ServiceInterface
             info.Dispose();
         }
 
-        private static ToolDisplayCache Cache(KioskDeviceInfo info)
+        private static ToolDisplayCache Cache(TestDeviceInfo info)
         {
             using (DbConnection connection = DalFactory.GetDbConnection(info.DbConnectionString))
             {
@@ -96,7 +83,7 @@ namespace ToolControlDevice.Tests.ServiceInterface
         /// Starts the workflow, waits for where WPF stops it (the error shown at its selection step,
         /// after its service step) and returns what it got from the service for that screen.
         /// </summary>
-        private static T RunToSelection<T>(KioskDeviceInfo info, AbstractToolReturnWorkFlow workflow, ConditionLocations selectStep, string candidatesField)
+        private static T RunToSelection<T>(TestDeviceInfo info, AbstractToolReturnWorkFlow workflow, ConditionLocations selectStep, string candidatesField)
         {
             workflow.Start();
             ErrorMessageOverlayVM stop = null;
