@@ -6,8 +6,8 @@ using System.Threading;
 namespace ToolControlDevice.Tests
 {
     /// <summary>
-    /// A board on 127.0.0.1 for the tests: accepts one connection at a time, hands each chunk it
-    /// receives to the test's handler, and sends what the handler answers.
+    /// A board on 127.0.0.1 for the tests: accepts connections, hands each chunk it
+    /// receives to the test's handler, and sends what the handler answers to the latest connection.
     /// </summary>
     public sealed class LoopbackBoard : IDisposable
     {
@@ -41,30 +41,42 @@ namespace ToolControlDevice.Tests
 
         private void Serve()
         {
-            var buffer = new byte[65536];
             while (!mStopped)
             {
                 try
                 {
                     Socket client = mListener.AcceptSocket();
                     mClient = client;
-                    int read;
-                    while ((read = client.Receive(buffer)) > 0)
-                    {
-                        var chunk = new byte[read];
-                        Array.Copy(buffer, chunk, read);
-                        mOnReceived(this, chunk);
-                    }
+                    new Thread(() => Receive(client)) { IsBackground = true }.Start();
                 }
-                catch (Exception) when (mStopped || mClient == null)
+                catch (Exception) when (mStopped)
                 {
                 }
                 catch (SocketException)
                 {
                 }
-                catch (ObjectDisposedException)
+            }
+        }
+
+        /// <summary>Each connection is read on its own thread, so a link left open does not hold up the next.</summary>
+        private void Receive(Socket client)
+        {
+            var buffer = new byte[65536];
+            try
+            {
+                int read;
+                while ((read = client.Receive(buffer)) > 0)
                 {
+                    var chunk = new byte[read];
+                    Array.Copy(buffer, chunk, read);
+                    mOnReceived(this, chunk);
                 }
+            }
+            catch (SocketException)
+            {
+            }
+            catch (ObjectDisposedException)
+            {
             }
         }
 

@@ -63,7 +63,8 @@ namespace ToolControlDevice.Hardware
         public void SendCommandWithRetry(Action command,
             Action failureCallback,
             int timeoutMillisecs,
-            HardwareCommands commandValue)
+            HardwareCommands commandValue,
+            bool isRetriable = true)
         {
             lock (mCommandQueueLock)
             {
@@ -85,7 +86,8 @@ namespace ToolControlDevice.Hardware
                         SendCommandWithRetry(command,
                             failureCallback,
                             timeoutMillisecs,
-                            commandValue);
+                            commandValue,
+                            isRetriable);
                     });
                     return;
                 }
@@ -97,8 +99,8 @@ namespace ToolControlDevice.Hardware
             mFailureCallback = failureCallback;
             mCommand = command;
             mCommandValue = commandValue;
-            // The retry budget resets for every new command.
-            mRemainingSendAttempts = mAllowedRetries;
+            // The retry budget resets for every new command; one that is not retriable gets none.
+            mRemainingSendAttempts = isRetriable ? mAllowedRetries : 0;
             try
             {
                 mCommand?.Invoke();

@@ -16,6 +16,9 @@ namespace ToolControlDevice.Hardware.Commands
         public string DeviceID { get; set; }
         public int TimeoutMillisecs { get; set; }
 
+        /// <summary>False for commands that are not sent again after a timeout.</summary>
+        public bool IsRetriable { get; }
+
         /// <summary>
         /// Starts as Timeout, so if Finished runs without a response, the callback reports Timeout.
         /// </summary>
@@ -27,6 +30,7 @@ namespace ToolControlDevice.Hardware.Commands
             mCommand = command;
             mLogSuccessResponse = logSuccessResponse;
             TimeoutMillisecs = timeoutMillisecs;
+            IsRetriable = isRetriable;
         }
 
 

@@ -75,14 +75,14 @@ namespace ToolControlDevice.Hardware.Commands
                 // Gives the provider the device name for its log lines.
                 mActiveCommandProvider.DeviceID = mDeviceName;
             }
-            SendCommandToDevice(provider.GetHardwareCommand(), provider.GetCommandPayload(), provider.TimeoutMillisecs);
+            SendCommandToDevice(provider.GetHardwareCommand(), provider.GetCommandPayload(), provider.TimeoutMillisecs, (provider as AbstractCommandProvider)?.IsRetriable ?? true);
         }
 
         #endregion
 
         #region Helpers
 
-        private void SendCommandToDevice(HardwareCommands command, byte[] payload, int timeoutMillisecs)
+        private void SendCommandToDevice(HardwareCommands command, byte[] payload, int timeoutMillisecs, bool isRetriable)
         {
             mRetryMonitor.SendCommandWithRetry(
                 () =>
@@ -91,7 +91,8 @@ namespace ToolControlDevice.Hardware.Commands
                 },
                 OnRetryMonitorFailed,
                 timeoutMillisecs,
-                command
+                command,
+                isRetriable
             );
         }
 

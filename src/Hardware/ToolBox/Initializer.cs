@@ -70,7 +70,7 @@ namespace ToolControlDevice.Hardware.Toolbox
             {
                 StartCameraInitialization();
             }
-            else if (result.Condition == ConditionCodes.ERROR)//magic code indicating legacy lock board present, proceed 
+            else if (result.Condition == ConditionCodes.PROG_FAILURE_TRYING_TO_UPDATE_OTHER_BT_DEVICE_WITH_THIS_FIRMWARE)//code the PI bootloader reports for a legacy lock board, proceed 
             {
                 //Update hardware interfaces only if hardware responded
                 Log.Write($"Legacy hardware detected ... retrying");

@@ -320,7 +320,7 @@ namespace ToolControlDevice.Hardware.ToolBox
             Log.Write(changeData.LogInfo());
             
             // really all we need to do is detect the case where we opened a drawer and the unlock state has gone off.
-            if (mLastCommandedMode == SystemModes.Unlock && changeData.IsOpen && mOpenedDrawersThisSessionList.Contains(changeData.DrawerNumber) == false)
+            if (!mLastCommandedMode.IsLockedMode() && changeData.IsOpen && mOpenedDrawersThisSessionList.Contains(changeData.DrawerNumber) == false)
             {
                 mOpenedDrawersThisSessionList.Add(changeData.DrawerNumber);
             }
@@ -442,12 +442,12 @@ namespace ToolControlDevice.Hardware.ToolBox
                              
                          }
                          // The session's drawer images are sent only when a successful command
-                         // leaves Unlock for CameraCaptureWakeUp or Lock; this is computed before
-                         // mLastCommandedMode is overwritten below, because afterwards the
-                         // previous mode is lost.
+                         // leaves an unlocked mode for CameraCaptureWakeUp or a locked mode; this is
+                         // computed before mLastCommandedMode is overwritten below, because
+                         // afterwards the previous mode is lost.
                          bool unlockFreshFromPreviousClose =
-                             mLastCommandedMode == SystemModes.Unlock && (newMode == SystemModes.CameraCaptureWakeUp ||
-                                                                       newMode == SystemModes.Lock) &&
+                             !mLastCommandedMode.IsLockedMode() && (newMode == SystemModes.CameraCaptureWakeUp ||
+                                                                       newMode.IsLockedMode()) &&
                              result == CommandResults.Success;
 
                          // if previously woken and handle opened, transition to a new mode (especially lock) should throw a fast boot hw error
@@ -561,7 +561,7 @@ namespace ToolControlDevice.Hardware.ToolBox
                                      Log.Write(Log.Type.WARNING, "Emulator missing files to fake archive images:\n" + string.Join("\n", errorFilePathList));
 
                                  }
-                             } else if (newMode != SystemModes.Unlock)
+                             } else if (newMode.IsLockedMode())
                              {
                                  mOpenedDrawersThisSessionList.Clear();
                              }

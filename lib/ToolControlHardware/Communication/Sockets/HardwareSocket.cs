@@ -44,13 +44,16 @@ namespace ToolControlHardware.Communication.Sockets
         public HardwareSocket(string name, string ipAddress, int port, int receiveBufferSize, bool logTraffic)
         {
             mName = name;
-            mIpAddress = ipAddress;
+            mIpAddress = AddressOverride ?? ipAddress;
             mPort = port;
             mReceiveBufferSize = receiveBufferSize > 0 ? receiveBufferSize : 4096;
             mLogTraffic = logTraffic;
         }
 
         public bool Connected => mConnected;
+
+        /// <summary>Address every board is reached at in place of its own (a stand-in on this machine); null on the device.</summary>
+        public static string AddressOverride { get; set; }
 
         //---------------------------------------------------------------------------------------------
         /// <summary>
