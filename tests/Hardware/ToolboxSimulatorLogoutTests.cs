@@ -8,6 +8,8 @@ using System.Threading.Tasks;
 using ToolControlDevice.Hardware.DrawerState;
 using ToolControlDevice.Hardware.Toolbox;
 using ToolControlDevice.Hardware.ToolBox;
+using ToolControlDevice.Hardware.Toolbox.UserControls;
+using ToolControlGUI.Shared;
 using ToolControlSystem;
 using ToolControlHardware.Communication.Commands;
 using ToolControlOperations.FileTransfer;
@@ -20,7 +22,7 @@ namespace ToolControlDevice.Tests.Hardware
     /// <summary>
     /// The toolbox simulator locks with the program's locker modes: the box is unlocked, a drawer
     /// is opened and closed, and the lock (AbpBoxLocker) delivers that drawer's images, at logout
-    /// (T2/T13) and for a training image (T10).
+    /// (T2/T13, also after a failed lock retried from its dialog) and for a training image (T10).
     /// </summary>
     public class ToolboxSimulatorLogoutTests : DeviceDatabaseTest
     {
@@ -77,6 +79,26 @@ namespace ToolControlDevice.Tests.Hardware
             Assert.True(loggedOut.Task.Wait(10000), "logout did not complete");
             Assert.Equal(ConditionCodes.Success, loggedOut.Task.Result.Result);
             Assert.Equal(new[] { DRAWER, DRAWER }, loggedOut.Task.Result.ImageSet.Select(i => i.Drawer));
+        }
+
+        [Fact]
+        public void LogoutLockThatFailsCompletesAfterRetryFromTheLockFailDialog()
+        {
+            ToolboxHALMock hal = UnlockedSimulator(SystemModes.Unlocked);
+            OpenAndCloseDrawer(hal);
+            hal.LockBehavior = ToolboxHALMockLockBehaviors.ForceUnlocked;
+
+            var loggedOut = new TaskCompletionSource<ToolboxLogoutData>();
+            new ToolboxLogoutHelper(hal, mInfo, false, false, false, false, data => loggedOut.TrySetResult(data));
+            LockFailDialogVM dialog = null;
+            Assert.True(SpinWait.SpinUntil(() => (dialog = OverlayManager.For(mInfo).CurrentOverlay as LockFailDialogVM) != null, 10000), "no lock fail dialog");
+            Assert.False(loggedOut.Task.IsCompleted);
+
+            hal.LockBehavior = ToolboxHALMockLockBehaviors.Normal;
+            dialog.RetryCommand.Execute(null);
+            Assert.True(loggedOut.Task.Wait(10000), "logout did not complete");
+            Assert.Equal(ConditionCodes.Success, loggedOut.Task.Result.Result);
+            Assert.Contains(loggedOut.Task.Result.ImageSet, i => i.Drawer == DRAWER);
         }
 
         [Fact]
