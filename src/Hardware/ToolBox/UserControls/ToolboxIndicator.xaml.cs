@@ -6,7 +6,7 @@ namespace ToolControlDevice.Hardware.Toolbox.UserControls
     {
         public ToolboxIndicator()
         {
-            // The drawer items are filled in by whatever sets the ItemsControl's source.
+            // The drawer items are the DataContext's DrawerStates (a DrawerStateMonitor).
             InitializeComponent();
         }
     }
