@@ -1,6 +1,8 @@
 using System;
 using System.Data.Common;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using ToolControlDatabase;
 using ToolControlGUI.Shared.Devices;
@@ -42,6 +44,16 @@ namespace ToolControlDevice.Tests
         }
 
         protected static InitializeResults Start(DeviceHardwareTypes expected) => new DeviceInitializer().Run(expected);
+
+        /// <summary>A free TCP port on the loopback address (for a stand-in service).</summary>
+        protected static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
 
         protected static void Execute(DbConnection connection, string sql)
         {

@@ -41,15 +41,6 @@ namespace ToolControlDevice.Tests.ServiceInterface
         private static readonly WcfEmployee Ann = new WcfEmployee { Id = 1, DisplayName = "Ann Lee" };
         private static readonly WcfEmployee Bob = new WcfEmployee { Id = 2, DisplayName = "Bob Ng" };
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         private void WithConnectedKiosk(Action<TestDeviceInfo, CentralServiceStandIn> test)
         {
             File.WriteAllBytes(mDeviceFile, new byte[0]);

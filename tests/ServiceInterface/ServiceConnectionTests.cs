@@ -34,15 +34,6 @@ namespace ToolControlDevice.Tests.ServiceInterface
         private const string SERIAL = "T14AE001";
         private readonly string mServiceFolder = Path.Combine(Path.GetTempPath(), "tcd-svc-" + Guid.NewGuid().ToString("N"));
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         private static void WaitFor(Func<bool> condition)
         {
             for (int i = 0; i < 100 && !condition(); i++)
