@@ -12,8 +12,8 @@ namespace ToolControlGUI.Shared
     /// user naming the command's location), and asks <see cref="CanExecuteDelegate"/> whether it
     /// can run. While a command that updates the operating mode runs, the display is busy and the
     /// other commands that are not always enabled cannot run; buttons re-query when
-    /// <see cref="ThreadHelper.RefreshCommandCanExecute"/> is called and when a command starts and
-    /// ends. Execute runs whether or not CanExecute allows it (callers that care ask first).
+    /// <see cref="ThreadHelper.RefreshCommandCanExecute"/> is called, when a command starts and
+    /// ends, and after user input. Execute runs whether or not CanExecute allows it (callers that care ask first).
     /// </summary>
     public class AdvancedCommand : ICommand
     {
@@ -52,7 +52,25 @@ namespace ToolControlGUI.Shared
         /// <summary>The work of the command.</summary>
         public Action<object> ExecuteDelegate { get; set; }
 
-        public event EventHandler CanExecuteChanged;
+        /// <summary>
+        /// Raised on <see cref="ThreadHelper.RefreshCommandCanExecute"/>, and, as for WPF's own
+        /// commands, whenever WPF suggests a re-query (after user input).
+        /// </summary>
+        public event EventHandler CanExecuteChanged
+        {
+            add
+            {
+                mCanExecuteChanged += value;
+                CommandManager.RequerySuggested += value;
+            }
+            remove
+            {
+                mCanExecuteChanged -= value;
+                CommandManager.RequerySuggested -= value;
+            }
+        }
+
+        private EventHandler mCanExecuteChanged;
 
         //---------------------------------------------------------------------------------------------
         /// <summary>True while a command that updates the operating mode is running.</summary>
@@ -119,7 +137,7 @@ namespace ToolControlGUI.Shared
             }
             foreach (AdvancedCommand command in live)
             {
-                command.CanExecuteChanged?.Invoke(command, EventArgs.Empty);
+                command.mCanExecuteChanged?.Invoke(command, EventArgs.Empty);
             }
         }
 
