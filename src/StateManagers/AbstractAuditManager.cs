@@ -209,8 +209,6 @@ namespace ToolControlDevice.StateManagers
                 // Only audit types for the current location are offered, sorted by display name.
                 auditScreenObjects = new WcfAuditTypeGetter(con).FilterByLocation(mMediator.CurrentLocation.Id).OrderBy(a => a.DisplayName).Select(x => new SelectableScreenObject(new AuditScreenObject(x))).ToList();
             }
-            // Ticking an audit type can enable Start, so the buttons ask their commands again on each change.
-            auditScreenObjects.ForEach(a => AddPropertyChangeHandler(a, ThreadHelper.RefreshCommandCanExecute));
 
             // The bound collection is created on the UI thread. Any exception is rethrown here, so
             // construction fails instead of leaving AuditTypes null.
