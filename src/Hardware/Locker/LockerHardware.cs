@@ -350,11 +350,13 @@ namespace ToolControlDevice.Hardware.Locker
                                 Log.Write("Door opened");
                                 mDoorOpenTimer.Stop(); 
 
-                                // An unlock is pending and no employee session exists yet: this
-                                // opening completes the normal login and arms the RFID scan for
-                                // the next close-and-lock.
-                                if(mUnlockInProcess && !Info.IsEmployeeLoggedIn)
+                                // An unlock is pending (or its door was reported not opened and is
+                                // still unlocked) and no employee session exists yet: this opening
+                                // completes the login and arms the RFID scan for the next
+                                // close-and-lock.
+                                if((mUnlockInProcess || mUnlockedDoorNotOpened) && !Info.IsEmployeeLoggedIn)
                                 {
+                                    mUnlockedDoorNotOpened = false;
                                     // Door unlocked from a normal Login (Not Alt Login)
                                     mDoorOpenDetectedDuringSession = true;
                                     // Complete the door unlock request.
@@ -423,6 +425,7 @@ namespace ToolControlDevice.Hardware.Locker
                         // Check to see if locked & closed while no unlock is in process.
                         if(newStatus.IsLocked && newStatus.IsClosed && !mUnlockInProcess)
                         {
+                            mUnlockedDoorNotOpened = false;
                             DeviceStatusHelper.UpdateDeviceStatusState(false,ToolStatuses.ToolboxUnlocked,Info,Info.Device.ToolId.Value,updateServer:true);
                             if(Info.IsEmployeeLoggedIn)
                             {
@@ -521,6 +524,7 @@ namespace ToolControlDevice.Hardware.Locker
                         if(!Info.IsEmployeeLoggedIn)
                         {
                             Log.Write("Locker door unlocked, but not yet opened.  Reporting status.");
+                            mUnlockedDoorNotOpened = true;
                             CompleteDoorUnlockRequest(ConditionCodes.Device_SolenoidUnlocked_DoorNotOpen);
                         }
                     }
@@ -775,6 +779,7 @@ namespace ToolControlDevice.Hardware.Locker
         private bool mUnlockDetected              = false; // Lock hw indicated the unlock actually occurred        
         private bool mDoorOpenDetectedDuringSession = false; // Door was opened during the current session
         private bool mLogOutProcessStarted        = false;
+        private bool mUnlockedDoorNotOpened       = false; // Reported unlocked but not opened; an opening before it relocks belongs to that login
 
         #endregion
 
