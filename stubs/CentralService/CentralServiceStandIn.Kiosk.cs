@@ -61,7 +61,7 @@ namespace CentralService
         }
 
         /// <summary>Who is logged in at the device (null: nobody), as a log-in there records it.</summary>
-        public void SetEmployeeAtDevice(string serialNumber, int? employeeId)
+        private void SetEmployeeAtDevice(string serialNumber, int? employeeId)
         {
             lock (mLock)
             {
@@ -260,7 +260,12 @@ namespace CentralService
         }
 
         //---------------------------------------------------------------------------------------------
-        /// <summary>The kiosk's database streams: the drop-off candidates of an employee (DataKey), and the history of a tool in process (DataKey).</summary>
+        /// <summary>
+        /// The display streams: the drop-off candidates of an employee (DataKey), the history of a
+        /// tool in process (DataKey), and the tools issued to an employee (DataKey) that lock the
+        /// employee out: every tool the service holds issued to the employee, those the devices
+        /// sent and those issued at kiosks (a device asks only for the tools issued elsewhere).
+        /// </summary>
         private Stream PullKioskDbStream(WcfDbStreamRequest request)
         {
             var stream = new MemoryStream();
@@ -269,7 +274,12 @@ namespace CentralService
                 switch (request.DataType)
                 {
                     case DbStreamDataTypes.ToolDisplays_DropOffCandidates:
-                        DbSyncer.WriteRecords(stream, mKiosk.Tools.Values.Where(t => t.IssuedTools?.Any(i => i.EmployeeId == request.DataKey) == true));
+                        DbSyncer.WriteRecords(stream, KioskToolsIssuedTo(request.DataKey));
+                        break;
+                    case DbStreamDataTypes.ToolDisplays_IssuedToolLockOut:
+                        DbSyncer.WriteRecords(stream, mTools.Values.Where(t => t.Tool != null && t.IssuedTool?.EmployeeId == request.DataKey)
+                            .Select(t => new WcfToolDisplay { Tool = t.Tool, IssuedTools = new[] { t.IssuedTool }, ToolStatuses = t.ToolStatuses, ToolMaintenances = t.ToolMaintenances })
+                            .Concat(KioskToolsIssuedTo(request.DataKey)));
                         break;
                     case DbStreamDataTypes.ToolProcessHistory:
                         DbSyncer.WriteRecords(stream, mKiosk.Records.Where(r => r.ToolInProcess.Id == request.DataKey).Select(r => new WcfToolProcessHistory()));
@@ -298,6 +308,9 @@ namespace CentralService
                 : mDevices.TryGetValue(serialNumber, out WcfDevice device) ? device.InventoryLocationId
                 : throw Fault(ConditionCodes.NoPermission, "The device is no kiosk of the site");
         }
+
+        private IEnumerable<WcfToolDisplay> KioskToolsIssuedTo(int employeeId) =>
+            mKiosk.Tools.Values.Where(t => t.IssuedTools?.Any(i => i.EmployeeId == employeeId) == true);
 
         private IEnumerable<KioskRecord> OpenRecords(Func<KioskRecord, bool> filter) => mKiosk.Records.Where(r => r.IsOpen && filter(r));
 

@@ -4,12 +4,18 @@ using System.Data.Common;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using CentralService;
 using ToolControlDatabase;
 using ToolControlDatabase.Update;
+using ToolControlDevice.Hardware.Commands;
+using ToolControlDevice.Hardware.Interfaces;
 using ToolControlDevice.Hardware.Portal;
 using ToolControlDevice.Login;
+using ToolControlDevice.ServiceInterface;
 using ToolControlGUI;
 using ToolControlGUI.HardwareInterfaces;
+using ToolControlGUI.ServiceInterface;
+using ToolControlGUI.Tools;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
@@ -90,6 +96,58 @@ namespace ToolControlDevice.Tests.Login
                 Assert.Equal(2, refused[0].EmployeeId);
                 Assert.Null(refused[1].EmployeeId);
                 Assert.Equal("ZZ99", refused[1].DataValue);
+            }
+            info.Dispose();
+        }
+
+        /// <summary>The device's hardware as the login steps see it; these logins end before its step.</summary>
+        private class LogInHardware : IMainHwInterface
+        {
+            public string HwInfo => "";
+            public bool SupportsLogin => true;
+            public bool SupportsLogout => true;
+            public void LogIn(Action<ConditionCodes> resultCallback) => throw new NotSupportedException();
+            public void LogOut(bool useLowPowerMode, bool wasLoggedInWithErrorState, object hardwareMonitor, Action<CommandResults, object> resultCallback,
+                               bool suppressAlertWarning = false) => throw new NotSupportedException();
+            public void Initialize(Action<ConditionInfo> resultCallback) => throw new NotSupportedException();
+            public void Shutdown(bool removePower, bool emergencyShutdown, Action<CommandResults> callback) => throw new NotSupportedException();
+            public void SetBatteryEjectMode(bool isEjectMode, Action<ConditionCodes> resultCallback) => throw new NotSupportedException();
+            public void SecureHardware(Action<ConditionCodes> resultCallback) => throw new NotSupportedException();
+            public Action TroubleshootingMenuProvider => null;
+            public Action SystemChangesMenuProvider => null;
+            public bool IsSimulator => true;
+            public ConditionInfo InitializeResult => null;
+        }
+
+        [Fact]
+        public void IssuedToolLockOutDeniesAnEmployeeHoldingAToolIssuedAtAnotherDevice()
+        {
+            TestDeviceInfo info = StartPortal();
+            info.DeviceLocation = new WcfLocation(LocationTypes.ToolCrib) { Id = TestDeviceInfo.LOCATION_ID };
+            info.DeviceConfig.IssuedToolLockOut = IssuedToolLockOutMode.Normal;
+            int port = FreePort();
+            using (var service = new CentralServiceStandIn("127.0.0.1", port, FreePort(), AppInfo.AppVersion, Path.GetTempPath()))
+            {
+                // Ann holds a torque wrench issued at another device; Bo holds nothing.
+                service.IssueTool(new WcfEmployee { Id = 1, DisplayName = "Ann Lee" },
+                                  new WcfToolDisplay { Tool = new WcfTool(100001) { DeviceLocationID = 50 }, MasterTool = new WcfMasterTool { PartNumber = "TW", Description = "Torque wrench" } });
+                info.Connection = new DeviceServiceConnectionManager("T15AE001", "127.0.0.1", port, false, info);
+                for (int i = 0; i < 100 && !info.Connection.IsConnected; i++)
+                    Thread.Sleep(100);
+                var results = new BlockingCollection<ConditionCodes>();
+
+                new LogInStateManagerDb(info, new LogInHardware()).StartLogIn(new WcfEmployee { Id = 1, DisplayName = "Ann Lee" }, data => results.Add(data.Result));
+                var toolsOut = Assert.IsType<ToolListInformationVM>(info.Overlay.CurrentOverlay);
+                Assert.Equal(new[] { "TW/Torque wrench" }, toolsOut.ToolLines);
+                toolsOut.HardCancel();
+                Assert.True(results.TryTake(out ConditionCodes result, Wait));
+                Assert.Equal(ConditionCodes.Cancelled, result);
+
+                // Bo's login passes the lock-out (and stops at the biometric step, which he holds no privilege for).
+                new LogInStateManagerDb(info, new LogInHardware()).StartLogIn(new WcfEmployee { Id = 2, DisplayName = "Bo Ng" }, data => results.Add(data.Result));
+                Assert.True(results.TryTake(out result, Wait));
+                Assert.IsNotType<ToolListInformationVM>(info.Overlay.CurrentOverlay);
+                info.Connection.Dispose();
             }
             info.Dispose();
         }

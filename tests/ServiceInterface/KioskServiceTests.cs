@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.IO;
@@ -16,7 +17,10 @@ using ToolControlDevice.Hardware.ToolKiosk.Delivery;
 using ToolControlDevice.Hardware.ToolKiosk.DropOff;
 using ToolControlDevice.Hardware.ToolKiosk.Pickup;
 using ToolControlDevice.Hardware.ToolKiosk.ToolReceive;
+using ToolControlDevice.Login;
 using ToolControlDevice.ServiceInterface;
+using ToolControlGUI;
+using ToolControlGUI.HardwareInterfaces;
 using ToolControlGUI.PersonalTools;
 using ToolControlGUI.ServiceInterface;
 using ToolControlGUI.Shared;
@@ -30,16 +34,17 @@ using Xunit;
 namespace ToolControlDevice.Tests.ServiceInterface
 {
     /// <summary>
-    /// Kiosk jobs K3–K8 against the service stand-in on this machine, through the kiosk's own
-    /// workflows on a kiosk connected as the program connects it. Under Mono each workflow runs its
-    /// service step and stops at its selection screen (the screens bind their lists through
-    /// PresentationFramework); the test then makes the service call the workflow's later step makes.
+    /// Kiosk jobs K2–K6 and K8 against the service stand-in on this machine, through the kiosk's
+    /// own badge log-in and workflows on a kiosk connected as the program connects it. Under Mono
+    /// each workflow runs its service step and stops at its selection screen (the screens bind
+    /// their lists through PresentationFramework); the test then makes the service call the
+    /// workflow's later step makes.
     /// </summary>
     public class KioskServiceTests : DeviceDatabaseTest
     {
         private const string SERIAL = "T12AA001";
-        private static readonly WcfEmployee Ann = new WcfEmployee { Id = 1, DisplayName = "Ann Lee" };
-        private static readonly WcfEmployee Bob = new WcfEmployee { Id = 2, DisplayName = "Bob Ng" };
+        private static readonly WcfEmployee Ann = new WcfEmployee { Id = 1, DisplayName = "Ann Lee", Badge = "AL01" };
+        private static readonly WcfEmployee Bob = new WcfEmployee { Id = 2, DisplayName = "Bob Ng", Badge = "BN02" };
 
         private void WithConnectedKiosk(Action<TestDeviceInfo, CentralServiceStandIn> test)
         {
@@ -50,6 +55,8 @@ namespace ToolControlDevice.Tests.ServiceInterface
             using (var service = new CentralServiceStandIn("127.0.0.1", port, FreePort(), AppInfo.AppVersion, Path.GetTempPath()))
             {
                 service.PlaceKiosk(SERIAL, TestDeviceInfo.LOCATION_ID);
+                service.AddEmployee(Ann, null, null);
+                service.AddEmployee(Bob, null, null);
                 service.AddPersonalTool(Ann, new WcfPersonalTool { Id = 7, PartNumber = "P7", Description = "Own wrench" });
                 info.Connection = new DeviceServiceConnectionManager(SERIAL, "127.0.0.1", port, false, info);
                 for (int i = 0; i < 100 && !info.Connection.IsConnected; i++)
@@ -59,6 +66,23 @@ namespace ToolControlDevice.Tests.ServiceInterface
                 info.Connection.Dispose();
             }
             info.Dispose();
+        }
+
+        /// <summary>
+        /// K2: the employee's badge scanned at the kiosk; the kiosk's permission checker logs it in
+        /// at the service and starts the login, which leaves the employee logged in.
+        /// </summary>
+        private static void LogIn(TestDeviceInfo info, WcfEmployee employee)
+        {
+            var started = new BlockingCollection<WcfEmployee>();
+            info.EventManager.GetEvent<Events.LogInStartEvent>().Subscribe(started.Add, true);
+            var checker = new LogInPermissionCheckerService(info);
+            info.EventManager.GetEvent<UserScanReceivedEvent>().Publish(new UserScanData(employee.Badge, UserScanSources.ComputerBadgeReader));
+            Assert.True(started.TryTake(out WcfEmployee loggedIn, TimeSpan.FromSeconds(10)));
+            checker.Dispose();
+            info.EventManager.GetEvent<Events.LogInStartEvent>().Unsubscribe(started.Add);
+            Assert.Equal(employee.Id, loggedIn.Id);
+            info.SetLoggedInEmployee(loggedIn, null);
         }
 
         private static ToolDisplayCache Cache(TestDeviceInfo info)
@@ -96,7 +120,7 @@ namespace ToolControlDevice.Tests.ServiceInterface
                 IAdminClientService kiosk = info.ServiceInterface;
 
                 // K3: Ann drops off her issued tool and her own wrench in compartment 3, in bag BAG1.
-                info.SetLoggedInEmployee(Ann, null);
+                LogIn(info, Ann);
                 var dropOff = RunToSelection<List<IDropOffToolDisplay>>(info, new DropOffStateManager(info, Cache(info), new WcfDropOffDeviceLogInInfo { Employee = Ann }, Ann),
                     ConditionLocations.Drop_Off_State_Manager_Select_Drop_Off_Tools, "mDropOffToolCandidates");
                 Assert.Equal(new[] { (false, 100001), (true, 7) }, dropOff.Select(t => (t.IsPersonalTool, t.ItemId)));
@@ -105,8 +129,7 @@ namespace ToolControlDevice.Tests.ServiceInterface
                 Assert.Equal(2, dropped.Select(tip => tip.Id).Distinct().Count());
 
                 // K4: courier Bob takes the bag.
-                info.SetLoggedInEmployee(Bob, null);
-                service.SetEmployeeAtDevice(SERIAL, Bob.Id);
+                LogIn(info, Bob);
                 var bags = RunToSelection<List<ToolDisplayBag>>(info, new PickupStateManager(info, Cache(info), new WcfDropOffDeviceLogInInfo { Employee = Bob }),
                     ConditionLocations.TOOLPICKUP_OVERLAYCREATION, "mBags");
                 ToolDisplayBag bag = Assert.Single(bags);
@@ -114,15 +137,15 @@ namespace ToolControlDevice.Tests.ServiceInterface
                 Assert.Equal(dropped.Select(tip => tip.Id), bag.ToolsInProcess.Select(tip => tip.Id));
                 kiosk.PickUpTools(bag.ToolsInProcess.Select(tip => tip.Id).ToList(), null);
 
-                // K6: Bob brings them back for Ann, to compartment 5.
+                // K5: Bob brings them back for Ann, to compartment 5.
                 var deliveries = RunToSelection<List<(WcfToolInProcess inProcess, IDropOffToolDisplay displayTool)>>(info, new DeliveryStateManager(info, Cache(info)),
                     ConditionLocations.Delivery_PromptEmp, "mDeliveryCandidates");
                 Assert.Equal(new[] { (Ann.Id, "Ann Lee", 100001), (Ann.Id, "Ann Lee", 7) },
                              deliveries.Select(d => (d.inProcess.DestEmpId.Value, d.inProcess.DestEmpDisplayName, d.displayTool.ItemId)));
                 kiosk.ToolsWaitingToBeReceived(5, Ann.Id, deliveries.Select(d => d.inProcess.Id).ToList());
 
-                // K7: Ann finds both in compartment 5 and takes them; the tool is hers again.
-                info.SetLoggedInEmployee(Ann, null);
+                // K6: Ann finds both in compartment 5 and takes them; the tool is hers again.
+                LogIn(info, Ann);
                 var compartments = RunToSelection<List<CompartmentToolDisplay>>(info, new ToolReceiveStateManager(info, Cache(info)),
                     ConditionLocations.ToolSelect, "mToolReceiveCandidates");
                 CompartmentToolDisplay compartment = Assert.Single(compartments);

@@ -85,6 +85,7 @@ namespace ToolControlGUI.ServiceInterface
                 https.WebSocketSettings.TransportUsage = System.ServiceModel.Channels.WebSocketTransportUsage.Always;
                 https.ReaderQuotas.MaxArrayLength = MAX_MESSAGE_BYTES;
                 https.ReaderQuotas.MaxStringContentLength = MAX_MESSAGE_BYTES;
+                https.ReaderQuotas.MaxBytesPerRead = MAX_MESSAGE_BYTES;
                 return https;
             }
             var tcp = new NetTcpBinding(SecurityMode.None)
@@ -97,6 +98,7 @@ namespace ToolControlGUI.ServiceInterface
             };
             tcp.ReaderQuotas.MaxArrayLength = MAX_MESSAGE_BYTES;
             tcp.ReaderQuotas.MaxStringContentLength = MAX_MESSAGE_BYTES;
+            tcp.ReaderQuotas.MaxBytesPerRead = MAX_MESSAGE_BYTES;
             return WithoutTransactionFlow(tcp);
         }
 
