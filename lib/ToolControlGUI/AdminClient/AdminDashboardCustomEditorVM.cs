@@ -29,7 +29,7 @@ namespace ToolControlGUI.AdminClient
         {
             mInfo = info;
             mLocationId = info.CurrentLocation?.Id ?? info.EventInfo?.DeviceLocationId ?? -1;
-            Customizations = new ObservableCollection<WcfCustomization>(DisplayDbReader.Read(info, ReadLocationCustomizations) ?? new List<WcfCustomization>());
+            Customizations = new ObservableCollection<WcfCustomization>(DisplayDbReader.Read(info, connection => ReadLocationCustomizations(connection, mLocationId)) ?? new List<WcfCustomization>());
             foreach (WcfCustomization customization in Customizations)
             {
                 mStoredData[customization.Id] = customization.Data;
@@ -120,7 +120,8 @@ namespace ToolControlGUI.AdminClient
         }
 
         //---------------------------------------------------------------------------------------------
-        private List<WcfCustomization> ReadLocationCustomizations(DbConnection connection)
+        /// <summary>The customizations of the location, by name (the dashboard shows them so too).</summary>
+        internal static List<WcfCustomization> ReadLocationCustomizations(DbConnection connection, int locationId)
         {
             var list = new List<WcfCustomization>();
             using (DbCommand command = DalFactory.GetDbCommand(
@@ -128,7 +129,7 @@ namespace ToolControlGUI.AdminClient
                   INNER JOIN LocationDefaultCustomizations l ON l.CustomizationID = c.ID
                   WHERE l.LocationID = @locationId ORDER BY c.Name", connection))
             {
-                command.Parameters.Add(DalFactory.GetDbParameter("@locationId", SqlDbType.Int, mLocationId));
+                command.Parameters.Add(DalFactory.GetDbParameter("@locationId", SqlDbType.Int, locationId));
                 using (DbDataReader reader = command.ExecuteReader())
                 {
                     while (reader.Read())

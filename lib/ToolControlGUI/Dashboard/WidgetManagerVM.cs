@@ -1,13 +1,17 @@
 using System;
+using System.Collections.Generic;
 using Common;
+using ToolControlGUI.AdminClient;
 using ToolControlSystem.Enums;
+using ToolControlSystem.Wcf;
 
 namespace ToolControlGUI.Dashboard
 {
     /// <summary>
     /// The dashboard of a display: whether it is the selected (shown) page, and which of its widgets
     /// is brought to the front. A hot link to a dashboard widget selects the dashboard and focuses
-    /// that widget.
+    /// that widget. Its widgets are the customizations of the display's location (each a name and a
+    /// text), as the dashboard editor stores them, read again each time the dashboard is selected.
     /// </summary>
     public class WidgetManagerVM : NotifyPropertyChangedBase, IDisposable
     {
@@ -32,10 +36,19 @@ namespace ToolControlGUI.Dashboard
                 if (mIsSelected != value)
                 {
                     mIsSelected = value;
+                    if (value)
+                    {
+                        Customizations = DisplayDbReader.Read(mInfo, connection => AdminDashboardCustomEditorVM.ReadLocationCustomizations(connection,
+                            mInfo.CurrentLocation?.Id ?? mInfo.EventInfo?.DeviceLocationId ?? -1)) ?? new List<WcfCustomization>();
+                        OnPropertyChanged(nameof(Customizations));
+                    }
                     OnPropertyChanged(nameof(IsSelected));
                 }
             }
         }
+
+        /// <summary>The dashboard's widgets: the location's customizations as last read.</summary>
+        public List<WcfCustomization> Customizations { get; private set; } = new List<WcfCustomization>();
 
         /// <summary>The id of the widget brought to the front by the last hot link; null when none.</summary>
         public int? FocusedWidgetId
