@@ -14,8 +14,8 @@ namespace ToolControlDevice
     /// New device setup of a device that keeps its data in its own database: the serial number goes
     /// into the device parameters, and the device gets the records the rest of the program reads
     /// from the start on — its location (named by its serial number, of the kind the serial number
-    /// gives) under a local administrative location, its own tool (homed at that parent, as the
-    /// service join expects), its Devices row and a generic employee. All are numbered locally (below the service's id
+    /// gives) under a local administrative location, its own tool (homed at that parent and kept at
+    /// its location, as the service join expects, with a master tool of the device's kind), its Devices row and a generic employee. All are numbered locally (below the service's id
     /// range); joining the service renumbers them (DevicePreServiceJoinPrepper.DeviceRemap). A device
     /// row already stored under the serial number (an earlier setup that stopped short) is kept.
     /// </summary>
@@ -72,11 +72,18 @@ namespace ToolControlDevice
             AddClosure(connection, parentId, deviceLocationId, 1);
 
             // The device's own tool carries the device's statuses (not functioning, lost
-            // communications) and lives where the device stands.
+            // communications); like every tool it has a master tool (the device's kind), and it is
+            // homed where the device stands and kept at the device's location, where a service
+            // join keeps it.
+            int masterToolId = DeviceDbSql.NextLocalId(connection, "MasterTools");
+            DeviceDbSql.Execute(connection, "INSERT INTO MasterTools (ID, PartNumber, Description) VALUES (@id, @partNumber, @description)",
+                ("@id", SqlDbType.Int, masterToolId), ("@partNumber", SqlDbType.NVarChar, deviceInfo.DefaultDescription),
+                ("@description", SqlDbType.NVarChar, deviceInfo.DefaultDescription));
             var deviceTool = new WcfTool
             {
+                MasterToolID = masterToolId,
                 HomeLocationID = parentId,
-                DeviceLocationID = parentId,
+                DeviceLocationID = deviceLocationId,
                 SerialNumber = serialNumber,
                 Quantity = 1
             };

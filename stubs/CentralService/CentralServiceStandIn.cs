@@ -54,6 +54,8 @@ namespace CentralService
             new Dictionary<(int, PocketTrainingTypes), WcfPocketSignature>();
         /// <summary>The last id the service handed out; its ids start at 100000, below are the devices' own.</summary>
         private int mLastId = 99999;
+        /// <summary>The site, the root of the service's locations, which the devices' locations sit under.</summary>
+        private const int SITE_ID = 1;
 
         //---------------------------------------------------------------------------------------------
         /// <param name="host">The host name or address the service listens on.</param>
@@ -64,6 +66,7 @@ namespace CentralService
             mSoftwareVersion = softwareVersion;
             mStreamingPort = streamingPort;
             mFolder = folder;
+            mLocations[SITE_ID] = new WcfLocation(LocationTypes.Admin) { Id = SITE_ID, Name = "Site" };
             mHost = new ServiceHost(this);
             mHost.AddServiceEndpoint(typeof(IDeviceService), Binding(TransferMode.Buffered), $"net.tcp://{host}:{port}/DeviceService");
             mHost.AddServiceEndpoint(typeof(IFileStreamService), Binding(TransferMode.Streamed), $"net.tcp://{host}:{streamingPort}/FileStreamService");
@@ -235,8 +238,9 @@ namespace CentralService
         }
 
         /// <summary>
-        /// The records a joining device streams: those kept at the location the key names (all
-        /// locations, or all employees and devices, for the kinds without one); null for other kinds.
+        /// The records a joining device streams: those kept at the location the key names (the
+        /// location itself with the ones above it; all locations, or all employees and devices, for
+        /// the kinds without one); null for other kinds.
         /// </summary>
         private List<object> JoinRecords(WcfDbStreamRequest request)
         {
@@ -250,7 +254,7 @@ namespace CentralService
                 {
                     DbStreamDataTypes.Customization or DbStreamDataTypes.CustomizationEmployeesRelation or
                         DbStreamDataTypes.CustomizationLocationsRelation => new object[0],
-                    DbStreamDataTypes.Location => mLocations.Values.Where(l => key == 0 || l.Id == key),
+                    DbStreamDataTypes.Location => key == 0 ? mLocations.Values.OrderBy(l => l.Id) : PathTo(key),
                     DbStreamDataTypes.Employee => mEmployees.Select(e => e.Employee),
                     DbStreamDataTypes.Device or DbStreamDataTypes.Devices => mDevices.Values,
                     DbStreamDataTypes.Batteries_AtLocation => ReportsOf(serialNumber).OfType<List<WcfBattery>>().LastOrDefault() ?? new List<WcfBattery>(),
@@ -270,6 +274,11 @@ namespace CentralService
                 return records?.ToList();
             }
         }
+
+        /// <summary>The location and the ones above it, the root first; none for a location the service does not keep.</summary>
+        private IEnumerable<WcfLocation> PathTo(int locationId) =>
+            !mLocations.TryGetValue(locationId, out WcfLocation location) ? Enumerable.Empty<WcfLocation>()
+                : (location.ParentId.HasValue ? PathTo(location.ParentId.Value) : Enumerable.Empty<WcfLocation>()).Append(location);
 
         /// <summary>The records as a database stream holds them: a List of the kind's record type (DataContractSerializer).</summary>
         private static Stream RecordsStream(DbStreamDataTypes dataType, IEnumerable<object> records)
@@ -301,7 +310,8 @@ namespace CentralService
                     var location = new WcfLocation(AbstractNewDeviceSetupDb.GetLocationType(SerialNumberValidator.GetDeviceInfoFromSerialNumber(serialNumber).Type))
                     {
                         Id = NextId(),
-                        Name = serialNumber
+                        Name = serialNumber,
+                        ParentId = SITE_ID
                     };
                     mLocations[location.Id] = location;
                     device = mDevices[serialNumber] = new WcfDevice { SerialNumber = serialNumber, InventoryLocationId = location.Id, ToolId = NextId() };

@@ -1,12 +1,15 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.Common;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.ServiceModel;
 using System.Threading;
+using System.Transactions;
 using CentralService;
 using ToolControlDatabase;
 using ToolControlDatabase.Getters;
@@ -17,6 +20,7 @@ using ToolControlGUI.Shared.FileManagement;
 using ToolControlOperations.FileTransfer;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
+using ToolControlSystem.Interfaces;
 using ToolControlSystem.Wcf;
 using Xunit;
 
@@ -145,6 +149,105 @@ namespace ToolControlDevice.Tests.ServiceInterface
             }
             info.Dispose();
             Directory.Delete(mServiceFolder, true);
+        }
+
+        /// <summary>The device's own records as its first start stores them, and two tools at it; each tool has its master tool.</summary>
+        private static void AddDeviceAndTools(DbConnection db)
+        {
+            Execute(db, $"INSERT INTO Locations (ID, Name, LocationType) VALUES (20, 'Site', {(int)LocationTypes.Admin}), (30, '{SERIAL}', {(int)LocationTypes.Toolbox})");
+            Execute(db, "INSERT INTO LocationsClosure (Ancestor, Descendant, Depth) VALUES (20, 20, 0), (30, 30, 0), (20, 30, 1)");
+            Execute(db, $"INSERT INTO Devices (SerialNumber, InventoryLocationID, ToolID) VALUES ('{SERIAL}', 30, 40)");
+            Execute(db, "INSERT INTO MasterTools (ID, PartNumber, Description) VALUES (1, 'TW', 'Torque wrench'), (2, 'HX', 'Hex key'), (3, 'TB', 'Toolbox')");
+            Execute(db, "INSERT INTO DefaultTools (ID, PartNumber, Description, MasterIdDefault) VALUES (1, 'TW', 'Torque wrench', 1), (2, 'HX', 'Hex key', 2)");
+            Execute(db, $@"INSERT INTO Tools (ID, MasterToolID, DefaultToolID, HomeLocationID, DeviceLocationID, SerialNumber) VALUES
+                (40, 3, NULL, 20, 30, '{SERIAL}'), (1, 1, 1, 30, 30, 'W1'), (2, 2, 2, 30, 30, 'H1')");
+        }
+
+        /// <summary>
+        /// The join's file channel, which it makes many calls on. Under Mono a streamed TCP channel
+        /// serves one call (the service ends the connection after its reply, where .NET's channels
+        /// keep theirs), so each call here takes a channel of its own from the program's factory.
+        /// </summary>
+        private class StreamChannels : IFileStreamService
+        {
+            private readonly ChannelFactory<IFileStreamService> mFactory;
+
+            public StreamChannels(ChannelFactory<IFileStreamService> factory) => mFactory = factory;
+
+            public Stream PullFile(WcfFileTransferRequest request) => mFactory.CreateChannel().PullFile(request);
+            public void PushFile(Stream fileStream) => throw new NotSupportedException();
+            public Stream PullDbStream(WcfDbStreamRequest request) => mFactory.CreateChannel().PullDbStream(request);
+        }
+
+        /// <summary>The device's join accepted by the service, and the file channel the join opens after it.</summary>
+        private static (IDeviceService Device, WcfDeviceJoinServiceInfo Join, IFileStreamService Stream) JoinAccepted(TestDeviceInfo info, int port)
+        {
+            IDeviceService device = new DeviceServiceConnectionManager(SERIAL, "127.0.0.1", port, false, info, false).GetServiceInterface();
+            WcfDeviceJoinServiceInfo join = device.JoinServiceStart(SERIAL, AppInfo.AppVersion, 1, "ann", "hash of ann");
+            return (device, join, new StreamChannels(ServiceConnector.MakeStreamChannelFactory("127.0.0.1", join.ConnectionInfo.StreamingPort, port, false)));
+        }
+
+        [Fact]
+        public void MergeSendsTheDevicesToolsToTheServiceAndRemapsItsRecordsToTheServicesIds()
+        {
+            TestDeviceInfo info = StartDevice();
+            Read(info, db => { AddDeviceAndTools(db); return 0; });
+            int port = FreePort();
+            using (var service = new CentralServiceStandIn("127.0.0.1", port, FreePort(), AppInfo.AppVersion, mServiceFolder))
+            {
+                service.AddEmployee(new WcfEmployee { Id = 7, Badge = "B7" }, "ann", "hash of ann", Permissions.ServiceConnection);
+                var (device, join, stream) = JoinAccepted(info, port);
+
+                // Past the licence step, as the join worker merges (SyncDeviceDataWithService).
+                Read(info, db =>
+                {
+                    JoinServiceOperations.SyncDatabaseWithServiceMergeMode(db, join, SERIAL, device, stream, info, false, null);
+                    return 0;
+                });
+
+                WcfDevice remapped = Read(info, db => new WcfDeviceGetter(db).GetByPrimaryKey(SERIAL));
+                Assert.Equal((join.JoiningLocationId, join.JoiningToolId), (remapped.InventoryLocationId, remapped.ToolId.Value));
+                // The tools carry the service's ids, which it keeps them under, at the device's new location.
+                List<WcfTool> tools = Read(info, db => WcfToolGetter.Query(db, "WHERE t.SerialNumber IN ('H1', 'W1')"));
+                Assert.Equal(2, tools.Count);
+                Assert.All(tools, tool => Assert.Equal((tool.SerialNumber, join.JoiningLocationId), (service.ToolOf(tool.ID)?.Tool.SerialNumber, tool.DeviceLocationID)));
+            }
+            info.Dispose();
+        }
+
+        [Fact]
+        public void RestoreOntoAnEmptyDatabaseBringsBackTheToolsTheServiceKeepsAtTheDevicesLocation()
+        {
+            TestDeviceInfo info = StartDevice();
+            int port = FreePort();
+            using (var service = new CentralServiceStandIn("127.0.0.1", port, FreePort(), AppInfo.AppVersion, mServiceFolder))
+            {
+                service.AddEmployee(new WcfEmployee { Id = 7, Badge = "B7" }, "ann", "hash of ann", Permissions.ServiceConnection);
+                var (device, join, stream) = JoinAccepted(info, port);
+                // The device's tools as its tool sync sent them when it was joined before.
+                service.UpdateTools(new List<WcfToolUpdate>
+                {
+                    new WcfToolUpdate { Tool = new WcfTool { SerialNumber = "W1", MasterToolID = 1, HomeLocationID = join.JoiningLocationId, DeviceLocationID = join.JoiningLocationId } },
+                    new WcfToolUpdate { Tool = new WcfTool { SerialNumber = "H1", MasterToolID = 2, HomeLocationID = join.JoiningLocationId, DeviceLocationID = join.JoiningLocationId } }
+                });
+                Assert.True(device.JoinServiceStart(SERIAL, AppInfo.AppVersion, 1, "ann", "hash of ann").BackupIsAvailable);
+
+                // Past the licence step, as the join worker restores (DownloadFromServiceBackup).
+                using (var scope = new TransactionScope())
+                {
+                    Read(info, db =>
+                    {
+                        JoinServiceOperations.SyncDatabaseWithServiceBackupMode(db, join, SERIAL, stream, info, null);
+                        return 0;
+                    });
+                    scope.Complete();
+                }
+
+                List<WcfTool> tools = Read(info, db => WcfToolGetter.Query(db, "WHERE t.DeviceLocationID = @id ORDER BY t.SerialNumber", ("@id", SqlDbType.Int, join.JoiningLocationId)));
+                Assert.Equal(new[] { "H1", SERIAL, "W1" }, tools.Select(t => t.SerialNumber));
+                Assert.Equal(join.JoiningLocationId, Read(info, db => new WcfDeviceGetter(db).GetByPrimaryKey(SERIAL)).InventoryLocationId);
+            }
+            info.Dispose();
         }
 
         [Fact]

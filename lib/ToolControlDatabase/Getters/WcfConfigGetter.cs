@@ -59,7 +59,7 @@ namespace ToolControlDatabase.Getters
         {
             using (DbCommand command = DeviceDbSql.Command(mConnection, sql + " LIMIT 1"))
             {
-                command.Transaction = mTransaction;
+                command.Transaction = mTransaction ?? command.Transaction;
                 if (mCommandTimeoutSeconds.HasValue)
                     command.CommandTimeout = mCommandTimeoutSeconds.Value;
                 DeviceDbSql.Add(command, "@locationId", SqlDbType.Int, locationId);

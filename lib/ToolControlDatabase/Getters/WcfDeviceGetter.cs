@@ -47,7 +47,7 @@ namespace ToolControlDatabase.Getters
         {
             using (DbCommand command = DeviceDbSql.Command(mConnection, SELECT_COLUMNS + where + " LIMIT 1"))
             {
-                command.Transaction = mTransaction;
+                command.Transaction = mTransaction ?? command.Transaction;
                 if (mCommandTimeoutSeconds.HasValue)
                     command.CommandTimeout = mCommandTimeoutSeconds.Value;
                 DeviceDbSql.Add(command, parameterName, type, value);

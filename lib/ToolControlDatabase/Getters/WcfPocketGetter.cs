@@ -113,7 +113,7 @@ namespace ToolControlDatabase.Getters
             DbCommand command = DeviceDbSql.Command(mConnection, sql, parameters);
             if (mTransaction != null)
             {
-                command.Transaction = mTransaction;
+                command.Transaction = mTransaction ?? command.Transaction;
             }
             if (mCommandTimeoutSeconds.HasValue)
             {

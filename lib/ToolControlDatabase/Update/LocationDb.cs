@@ -6,9 +6,9 @@ using ToolControlSystem.Wcf;
 namespace ToolControlDatabase.Update
 {
     /// <summary>
-    /// Writes the locations of the device database (table Locations). Only the location rows are
-    /// written; where a location sits in the tree is kept by <see cref="LocationTreeDb"/>. Works on
-    /// the connection it is given and never closes it.
+    /// Writes the locations of the device database (table Locations). Where a location sits in the
+    /// tree is kept by <see cref="LocationTreeDb"/>; a location sent with its parent is placed
+    /// there too. Works on the connection it is given and never closes it.
     /// </summary>
     public class LocationDb
     {
@@ -25,13 +25,15 @@ namespace ToolControlDatabase.Update
         }
 
         //---------------------------------------------------------------------------------------------
-        /// <summary>Adds the location under its own id.</summary>
+        /// <summary>Adds the location under its own id, or overwrites the one of that id (a sync writes the service's copy).</summary>
         public void Add(WcfLocation location)
         {
             DeviceDbSql.Execute(mConnection,
-                @"INSERT INTO Locations (ID, Name, LocationType, CustomerID, ContactID, Deactivated)
+                @"INSERT OR REPLACE INTO Locations (ID, Name, LocationType, CustomerID, ContactID, Deactivated)
                   VALUES (@id, @name, @locationType, @customerId, @contactId, @deactivated)",
                 Parameters(location));
+            if (location.ParentId.HasValue)
+                new LocationTreeDb(mConnection).Place(location.Id, location.ParentId.Value);
             if (mLogChanges)
                 Log.Write($"Location {location.Id} ({location.Name}) added");
         }

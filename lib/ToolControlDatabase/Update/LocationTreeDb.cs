@@ -84,6 +84,22 @@ namespace ToolControlDatabase.Update
 
         //---------------------------------------------------------------------------------------------
         /// <summary>
+        /// Places the location under the parent: its own row, a row for the parent and one for each
+        /// ancestor the tree holds of the parent; rows placing it elsewhere go.
+        /// </summary>
+        public void Place(int locationId, int parentId)
+        {
+            DeviceDbSql.Execute(mConnection, "DELETE FROM LocationsClosure WHERE Descendant = @locationId", ("@locationId", SqlDbType.Int, locationId));
+            DeviceDbSql.Execute(mConnection,
+                @"INSERT INTO LocationsClosure (Ancestor, Descendant, Depth)
+                  SELECT @locationId, @locationId, 0 UNION ALL SELECT @parentId, @locationId, 1
+                  UNION ALL SELECT Ancestor, @locationId, Depth + 1 FROM LocationsClosure WHERE Descendant = @parentId AND Depth > 0",
+                ("@locationId", SqlDbType.Int, locationId),
+                ("@parentId", SqlDbType.Int, parentId));
+        }
+
+        //---------------------------------------------------------------------------------------------
+        /// <summary>
         /// Moves a location to a new id within the tree: every closure row naming the old id, as
         /// ancestor or as descendant, names the new id instead. The Locations row is not touched.
         /// </summary>

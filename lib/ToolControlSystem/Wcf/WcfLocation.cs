@@ -15,6 +15,8 @@ namespace ToolControlSystem.Wcf
         /// <summary>The employee to contact about the location; null when none.</summary>
         [DataMember] public int? ContactId { get; set; }
         [DataMember] public bool Deactivated { get; set; }
+        /// <summary>The location it sits under, as the service sends it; null at the root or when not sent.</summary>
+        [DataMember] public int? ParentId { get; set; }
 
         //---------------------------------------------------------------------------------------------
         public WcfLocation(LocationTypes locationType)
