@@ -1,4 +1,4 @@
 using Xunit;
 
-// Tests share static settings of the program (the program data folder) and fixed board ports.
+// Tests share static settings of the program (the program data folder, the board address and port offset).
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

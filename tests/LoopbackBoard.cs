@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -14,10 +15,14 @@ namespace ToolControlDevice.Tests
         private readonly TcpListener mListener;
         private readonly Thread mThread;
         private readonly Action<LoopbackBoard, byte[]> mOnReceived;
+        private readonly List<Socket> mClients = new List<Socket>();
         private volatile Socket mClient;
         private volatile bool mStopped;
 
         public int Port => ((IPEndPoint)mListener.LocalEndpoint).Port;
+
+        /// <summary>Connections accepted so far.</summary>
+        public int Connections { get; private set; }
 
         public LoopbackBoard(int port, Action<LoopbackBoard, byte[]> onReceived)
         {
@@ -31,12 +36,15 @@ namespace ToolControlDevice.Tests
 
         public void Send(byte[] data) => mClient?.Send(data);
 
-        /// <summary>Closes the current connection, as a board does when it restarts.</summary>
+        /// <summary>Closes every connection, as a board does when it restarts.</summary>
         public void Drop()
         {
-            Socket client = mClient;
             mClient = null;
-            client?.Close();
+            lock (mClients)
+            {
+                mClients.ForEach(c => c.Close());
+                mClients.Clear();
+            }
         }
 
         private void Serve()
@@ -46,6 +54,11 @@ namespace ToolControlDevice.Tests
                 try
                 {
                     Socket client = mListener.AcceptSocket();
+                    lock (mClients)
+                    {
+                        mClients.Add(client);
+                        Connections++;
+                    }
                     mClient = client;
                     new Thread(() => Receive(client)) { IsBackground = true }.Start();
                 }

@@ -5,13 +5,15 @@ using System.Threading.Tasks;
 using ToolControlDevice.Hardware.CbiBoard;
 using ToolControlDevice.Hardware.Commands;
 using ToolControlDevice.Hardware.CommandsDralaNix;
+using ToolControlHardware.Communication.Sockets;
 using Xunit;
 
 namespace ToolControlDevice.Tests.Hardware
 {
     /// <summary>
-    /// Job K1: the kiosk's CBI latch board answers DralaNix text commands over TCP port 10001;
-    /// the board's address comes from the kiosk preferences, here 127.0.0.1.
+    /// Job K1: the kiosk's CBI latch board answers DralaNix text commands over TCP port 10001
+    /// (here a free port, through HardwareSocket.PortOffset); the board's address comes from the
+    /// kiosk preferences, here 127.0.0.1.
     /// </summary>
     public class CbiBoardTests
     {
@@ -34,14 +36,16 @@ namespace ToolControlDevice.Tests.Hardware
         [Fact]
         public void CommandsGoOverTheSocketAndRepliesEndInTheirResults()
         {
-            using (var board = new LoopbackBoard(CBI_PORT, (b, chunk) =>
+            using (var board = new LoopbackBoard(0, (b, chunk) =>
             {
                 foreach (string line in Encoding.ASCII.GetString(chunk).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
                     if (Replies.TryGetValue(line, out string reply))
                         b.Send(Encoding.ASCII.GetBytes(reply));
             }))
             {
+                HardwareSocket.PortOffset = board.Port - CBI_PORT;
                 var hwInterface = new HardwareInterface("127.0.0.1");
+                HardwareSocket.PortOffset = 0; // read when the socket is made
                 using var cbi = new FxCbiBoard(hwInterface); // the board owns and disposes its interface
                 var connected = new TaskCompletionSource<bool>();
                 hwInterface.ConnectionChangedEvent += (sender, isConnected) => { if (isConnected) connected.TrySetResult(true); };

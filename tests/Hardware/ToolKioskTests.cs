@@ -8,6 +8,7 @@ using ToolControlDevice.Hardware.Commands;
 using ToolControlDevice.Hardware.CommandsDralaNix;
 using ToolControlDevice.Hardware.ToolKiosk;
 using ToolControlDevice.Hardware.ToolKiosk.FxLocker;
+using ToolControlHardware.Communication.Sockets;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
@@ -17,8 +18,8 @@ namespace ToolControlDevice.Tests.Hardware
 {
     /// <summary>
     /// Tool kiosk jobs: hardware bring-up (K1) through the kiosk's own initializer against a CBI
-    /// board on 127.0.0.1, the door monitor's user-reported reasons (K3–K7, K10) and the kiosk
-    /// simulator's answers to the diagnostics (K11).
+    /// board on 127.0.0.1 (a free port, through HardwareSocket.PortOffset), the door monitor's
+    /// user-reported reasons (K3–K7, K10) and the kiosk simulator's answers to the diagnostics (K11).
     /// </summary>
     public class ToolKioskTests : DeviceDatabaseTest
     {
@@ -67,25 +68,33 @@ namespace ToolControlDevice.Tests.Hardware
                 ["FMW"] = "<CBI V01.10>\r\nOK\r\n",
                 ["DSC"] = "<Latch 1 Present>\r\n<Latch 2 Present>\r\nOK\r\n",
             };
-            using (new LoopbackBoard(CBI_PORT, (b, chunk) =>
+            using (var board = new LoopbackBoard(0, (b, chunk) =>
             {
                 foreach (string line in Encoding.ASCII.GetString(chunk).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
                     if (replies.TryGetValue(line, out string reply))
                         b.Send(Encoding.ASCII.GetBytes(reply));
             }))
             {
+                HardwareSocket.PortOffset = board.Port - CBI_PORT;
                 var hal = new HwAbstractionLayer();
-                ConditionInfo result = BringUp(hal, Layout(false, 1, 2, 3));
+                try
+                {
+                    ConditionInfo result = BringUp(hal, Layout(false, 1, 2, 3));
 
-                Assert.Equal(ConditionCodes.FxErrorHardwareMismatch, result.Condition);
-                Assert.NotNull(hal.DoorStateChangeInterface);
-                // The board handed on still answers, as latch assignment needs.
-                var installed = new TaskCompletionSource<(CommandResults, List<int>)>();
-                hal.DoorControlInterface.SendCommandToDevice(new GetInstalledLatchNumbersCommand((r, latches) => installed.TrySetResult((r, latches))));
-                var (installedResult, latchNumbers) = Await(installed);
-                Assert.Equal(CommandResults.Success, installedResult);
-                Assert.Equal(new[] { 1, 2 }, latchNumbers);
-                hal.Shutdown(null);
+                    Assert.Equal(ConditionCodes.FxErrorHardwareMismatch, result.Condition);
+                    Assert.NotNull(hal.DoorStateChangeInterface);
+                    // The board handed on still answers, as latch assignment needs.
+                    var installed = new TaskCompletionSource<(CommandResults, List<int>)>();
+                    hal.DoorControlInterface.SendCommandToDevice(new GetInstalledLatchNumbersCommand((r, latches) => installed.TrySetResult((r, latches))));
+                    var (installedResult, latchNumbers) = Await(installed);
+                    Assert.Equal(CommandResults.Success, installedResult);
+                    Assert.Equal(new[] { 1, 2 }, latchNumbers);
+                }
+                finally
+                {
+                    hal.Shutdown(null);
+                    HardwareSocket.PortOffset = 0;
+                }
             }
         }
 

@@ -3,11 +3,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using ToolControlDevice.Hardware;
+using ToolControlDevice.Hardware.Commands;
 using ToolControlDevice.Hardware.Toolbox;
 using ToolControlHardware.Communication.Commands;
 using ToolControlHardware.Communication.Sockets;
 using ToolControlOperations.FileTransfer;
+using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
 using Xunit;
@@ -17,7 +20,7 @@ namespace ToolControlDevice.Tests.Hardware
     /// <summary>
     /// Jobs T1/T6: the toolbox bring-up tries the PI lock board first; a board that reports a legacy
     /// firmware version is brought up as the legacy lock board (no battery board configured).
-    /// The board is reached on loopback through HardwareSocket.AddressOverride.
+    /// The board is reached on a free loopback port through HardwareSocket.AddressOverride and PortOffset.
     /// </summary>
     public class ToolboxInitializerTests : IDisposable
     {
@@ -37,12 +40,13 @@ namespace ToolControlDevice.Tests.Hardware
         public void Dispose()
         {
             HardwareSocket.AddressOverride = null;
+            HardwareSocket.PortOffset = 0;
             FileTypesLocator.ProgramDataFolderOverride = null;
             if (Directory.Exists(mFolder))
                 Directory.Delete(mFolder, true);
         }
 
-        /// <summary>A legacy lock board: boot status with the legacy version, execute (then it restarts), lock delays.</summary>
+        /// <summary>A legacy lock board: boot status with the legacy version, execute (then it restarts), other commands (lock delays, shutdown) succeed.</summary>
         private void OnBoardReceived(LoopbackBoard board, byte[] chunk)
         {
             lock (mBuffered)
@@ -67,7 +71,7 @@ namespace ToolControlDevice.Tests.Hardware
                             mBootMode = 0;
                             board.Drop();
                             break;
-                        case HardwareCommands.SET_LOCK_DELAYS:
+                        default:
                             board.Send(EE_CommandWrapper.CreatePacket(HardwareCommands.responseReceivedSuccess, new byte[] { (byte)command, 0 }));
                             break;
                     }
@@ -78,17 +82,38 @@ namespace ToolControlDevice.Tests.Hardware
         [Fact]
         public void LegacyLockBoardIsBroughtUpAfterThePiBootloaderFindsIt()
         {
-            using (var board = new LoopbackBoard(LOCK_BOARD_PORT, OnBoardReceived))
+            var hal = new HwAbstractionLayer();
+            var shutDown = new TaskCompletionSource<CommandResults>();
+            using (var board = new LoopbackBoard(0, OnBoardReceived))
             {
-                var hal = new HwAbstractionLayer();
-                var parameters = new WcfDeviceParameters { RechargeableHardwareConfig = BatteryControlConfig.Disabled, LockDelayCount = 300, UnlockDelayCount = 400 };
-                hal.GetInitializer(parameters, new WcfConfig()).Start(result => { });
+                HardwareSocket.PortOffset = board.Port - LOCK_BOARD_PORT;
+                try
+                {
+                    var parameters = new WcfDeviceParameters { RechargeableHardwareConfig = BatteryControlConfig.Disabled, LockDelayCount = 300, UnlockDelayCount = 400 };
+                    var broughtUp = new TaskCompletionSource<ConditionInfo>();
+                    hal.GetInitializer(parameters, new WcfConfig()).Start(result => broughtUp.TrySetResult(result));
 
-                Assert.True(SpinWait.SpinUntil(() => hal.SetSystemModeInterface != null, TimeSpan.FromSeconds(60)), "no lock board brought up");
-                Assert.IsType<ToolControlDevice.Hardware.LockBoard.LockBoardHW>(hal.SetSystemModeInterface);
-                lock (mBuffered)
-                    Assert.Equal(new List<HardwareCommands> { HardwareCommands.BootloaderStatus, HardwareCommands.BootloaderStatus, HardwareCommands.BootloaderExecute,
-                        HardwareCommands.BootloaderStatus, HardwareCommands.SET_LOCK_DELAYS }, mReceived);
+                    Assert.True(SpinWait.SpinUntil(() => hal.SetSystemModeInterface != null, TimeSpan.FromSeconds(60)), "no lock board brought up");
+                    Assert.IsType<ToolControlDevice.Hardware.LockBoard.LockBoardHW>(hal.SetSystemModeInterface);
+                    lock (mBuffered)
+                        Assert.Equal(new List<HardwareCommands> { HardwareCommands.BootloaderStatus, HardwareCommands.BootloaderStatus, HardwareCommands.BootloaderExecute,
+                            HardwareCommands.BootloaderStatus, HardwareCommands.SET_LOCK_DELAYS }, mReceived);
+                    // The cameras (there are none) end the bring-up.
+                    Assert.True(broughtUp.Task.Wait(TimeSpan.FromSeconds(60)), "bring-up did not finish");
+                }
+                finally
+                {
+                    hal.Shutdown(0, false, result => shutDown.TrySetResult(result));
+                }
+                Assert.True(shutDown.Task.Wait(TimeSpan.FromSeconds(30)), "no shutdown");
+                Assert.Equal(CommandResults.Success, shutDown.Task.Result);
+
+                // Once the HAL is shut down nothing of the bring-up connects again, even after the board restarts
+                // (a link is retried every 3 s).
+                int connections = board.Connections;
+                board.Drop();
+                Thread.Sleep(4000);
+                Assert.Equal(connections, board.Connections);
             }
         }
     }

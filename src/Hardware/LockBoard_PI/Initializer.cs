@@ -101,7 +101,7 @@ namespace ToolControlDevice.Hardware.LockBoard_PI
                         mHal.BatteryStatusInterface = mInitializedInterface.BatteryStatusProvider;
                         mHal.SystemPowerControllerInterface = mInitializedInterface;
                     }
-                    else if (result.Condition == ConditionCodes.FirmwareVersionMismatch)
+                    else if (result.Condition == ConditionCodes.FirmwareVersionMismatch || result.Condition == ConditionCodes.PROG_FAILURE_TRYING_TO_UPDATE_OTHER_BT_DEVICE_WITH_THIS_FIRMWARE)
                     {
                         mHardwareInterface.Dispose();
                         mHardwareInterface = null;

@@ -45,7 +45,7 @@ namespace ToolControlHardware.Communication.Sockets
         {
             mName = name;
             mIpAddress = AddressOverride ?? ipAddress;
-            mPort = port;
+            mPort = port + PortOffset;
             mReceiveBufferSize = receiveBufferSize > 0 ? receiveBufferSize : 4096;
             mLogTraffic = logTraffic;
         }
@@ -54,6 +54,9 @@ namespace ToolControlHardware.Communication.Sockets
 
         /// <summary>Address every board is reached at in place of its own (a stand-in on this machine); null on the device.</summary>
         public static string AddressOverride { get; set; }
+
+        /// <summary>Added to every board's port, so stand-ins on this machine can listen on free ports; 0 on the device.</summary>
+        public static int PortOffset { get; set; }
 
         //---------------------------------------------------------------------------------------------
         /// <summary>
