@@ -148,10 +148,14 @@ namespace ToolControlDevice.Hardware.Locker
 
         /// <summary>
         /// Alternative login path: the door is treated as already opened, so the next
-        /// close-and-lock starts the tag scan without going through the unlock sequence.
+        /// close-and-lock starts the tag scan without going through the unlock sequence. An opening
+        /// after a not-opened report logs its door start here, once the session has started.
         /// </summary>
         public void MarkDoorOpenedAltLogin()
         {
+            if(mUnlockedDoorNotOpened)
+                Info.SaveEventLogToDatabase(AccessLogBuilder.DoorStarted(Info.EventInfo));
+            mUnlockedDoorNotOpened = false;
             mDoorOpenDetectedDuringSession = true;
             mUnlockInProcess = false;
             mReadyForRFIDScan = true;
@@ -356,13 +360,17 @@ namespace ToolControlDevice.Hardware.Locker
                                 // close-and-lock.
                                 if((mUnlockInProcess || mUnlockedDoorNotOpened) && !Info.IsEmployeeLoggedIn)
                                 {
-                                    mUnlockedDoorNotOpened = false;
+                                    // With no unlock pending the door was reported not opened: the
+                                    // resolver starts the session, then MarkDoorOpenedAltLogin logs
+                                    // the door start.
+                                    mUnlockedDoorNotOpened = !mUnlockInProcess;
                                     // Door unlocked from a normal Login (Not Alt Login)
                                     mDoorOpenDetectedDuringSession = true;
                                     // Complete the door unlock request.
 
                                     CompleteDoorUnlockRequest(ConditionCodes.Successful);
-                                    Info.SaveEventLogToDatabase(AccessLogBuilder.DoorStarted(Info.EventInfo));
+                                    if(!mUnlockedDoorNotOpened)
+                                        Info.SaveEventLogToDatabase(AccessLogBuilder.DoorStarted(Info.EventInfo));
                                     mUnlockInProcess  = false;
                                     mReadyForRFIDScan = true;
                                 }
