@@ -83,7 +83,7 @@ namespace ToolControlDevice
             {
                 // The alert lookup runs through a Throttler with a 2000 ms setting, not inline, so
                 // repeated updates share one lookup.
-                mRefreshThrottler = new Throttler(() => { IsDeviceStatusAlerted = DeviceStatusHelper.IsDeviceStatusAlerted(mInfo, mInfo.Device.ToolId.Value); }, 2000);
+                mRefreshThrottler = new Throttler(() => { IsDeviceStatusAlerted = mInfo.Device.ToolId.HasValue && DeviceStatusHelper.IsDeviceStatusAlerted(mInfo, mInfo.Device.ToolId.Value); }, 2000);
             }
             mRefreshThrottler.RequestAction();
         }

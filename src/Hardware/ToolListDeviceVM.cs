@@ -261,8 +261,7 @@ namespace ToolControlDevice.Hardware
 
         protected override void Refresh(bool rebuildList = false)
         {
-            // Device.ToolId must have a value, or Value throws.
-            AllUsersStats.DeviceHasAlerts = DeviceStatusHelper.IsDeviceStatusAlerted(mInfo, mDeviceInfo.Device.ToolId.Value);
+            AllUsersStats.DeviceHasAlerts = mDeviceInfo.Device.ToolId.HasValue && DeviceStatusHelper.IsDeviceStatusAlerted(mInfo, mDeviceInfo.Device.ToolId.Value);
 
             base.Refresh(rebuildList);
         }
