@@ -119,41 +119,49 @@ namespace ToolControlDevice.Hardware
                 if (bytesToRead > CIRCULAR_BUFFER_SIZE)
                     bytesToRead = CIRCULAR_BUFFER_SIZE;
 
-                // The count is capped at the buffer size, so when unread data is overwritten the
-                // oldest bytes are lost and only 512 count as buffered.
-                mBufferedBytes += bytesToRead;
-                if (mBufferedBytes > CIRCULAR_BUFFER_SIZE)
-                    mBufferedBytes = CIRCULAR_BUFFER_SIZE;
+                int storedBytes = 0;
 
                 // Splits a read that would run past the end into a read up to the end, then a read
                 // from index 0; with put index 500 and 20 bytes, 12 go to 500..511 and 8 go to
                 // 0..7.
                 while (mPutIndex + bytesToRead > CIRCULAR_BUFFER_SIZE)
                 {
+                    int readCount = 0;
                     try
                     {
-                        mSerialPort.Read(mReadBuffer, mPutIndex, CIRCULAR_BUFFER_SIZE - mPutIndex);
+                        readCount = mSerialPort.Read(mReadBuffer, mPutIndex, CIRCULAR_BUFFER_SIZE - mPutIndex);
                     }
                     catch (Exception e0)
                     {
                         Log.Write(Log.Type.ERROR,$"Failed trying to read {mHardwareName} serial port to end of read buffer: {e0}");
                     }
-                    // The count and index are adjusted even if the read threw, so the wrap
-                    // position stays consistent with what was requested.
-                    bytesToRead -= (CIRCULAR_BUFFER_SIZE - mPutIndex); // adjust bytes to read and reset put index so the we can have 2 reads to fit the data
-                    mPutIndex = 0;
+                    // The count and index are adjusted by the bytes actually read; if nothing was
+                    // read, the rest is left in the port.
+                    if (readCount == 0)
+                        bytesToRead = 0;
+                    bytesToRead -= readCount; // adjust bytes to read and wrap put index so the we can have 2 reads to fit the data
+                    mPutIndex = (mPutIndex + readCount) & CBUFF_INDEX_MASK;
+                    storedBytes += readCount;
                 }
 
+                int lastCount = 0;
                 try
                 {
-                    mSerialPort.Read(mReadBuffer, mPutIndex, bytesToRead);
+                    lastCount = mSerialPort.Read(mReadBuffer, mPutIndex, bytesToRead);
                 }
                 catch (Exception e1)
                 {
                     Log.Write(Log.Type.ERROR, $"{mHardwareName}: Failed trying to read serial buffer: size {bytesToRead} putIndex {mPutIndex} : {e1}");
                 }
                 // rotate the circular put buffer pointer
-                mPutIndex = (mPutIndex + bytesToRead) & CBUFF_INDEX_MASK;
+                mPutIndex = (mPutIndex + lastCount) & CBUFF_INDEX_MASK;
+                storedBytes += lastCount;
+
+                // The count is capped at the buffer size, so when unread data is overwritten the
+                // oldest bytes are lost and only 512 count as buffered.
+                mBufferedBytes += storedBytes;
+                if (mBufferedBytes > CIRCULAR_BUFFER_SIZE)
+                    mBufferedBytes = CIRCULAR_BUFFER_SIZE;
 
                 // Runs on the serial port's event thread after every receive, so packet parsing
                 // sees the newly stored bytes.
