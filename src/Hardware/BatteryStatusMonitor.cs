@@ -118,7 +118,7 @@ namespace ToolControlDevice.Hardware
             // because clearing can reset the bound index.
             int oldBatteryIndex = mSelectedBatteryIndex;
             BatteryCollection.ClearAndAddRange(Status.BatteryStatuses.ToList());
-            SelectedBatteryIndex = oldBatteryIndex;
+            SelectedBatteryIndex = oldBatteryIndex < Status.BatteryStatuses.Length ? oldBatteryIndex : -1;
          }
       }
 
