@@ -49,6 +49,11 @@ namespace ToolControlDevice.Hardware.CameraBoard
                 {
                     mTimeoutTimer.StopTimer();
 
+                    if (mCurrentState == BootLoaderStates.InitialBootStatusQuery)
+                    {
+                        SendBootStatusCommand();
+                    }
+
                     if (mCurrentState == BootLoaderStates.FinalBootStatusQuery)
                     {
                         Finished(ConditionCodes.NoError);
