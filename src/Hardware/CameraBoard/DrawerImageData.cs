@@ -47,8 +47,9 @@ namespace ToolControlDevice.Hardware.CameraBoard
 
             index++;
 
-            using (var ms = new System.IO.MemoryStream(payload, index, payload.Length - index))
-                DecodedImage = (Bitmap)Bitmap.FromStream(ms);
+            // The stream stays open for the lifetime of the bitmap, which reads from it.
+            var ms = new System.IO.MemoryStream(payload, index, payload.Length - index);
+            DecodedImage = (Bitmap)Bitmap.FromStream(ms);
 
             DecodedImage.SetResolution(96, 96);
         }
