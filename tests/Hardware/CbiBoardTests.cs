@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using ToolControlDevice.Hardware.CbiBoard;
 using ToolControlDevice.Hardware.Commands;
@@ -36,10 +37,18 @@ namespace ToolControlDevice.Tests.Hardware
         [Fact]
         public void CommandsGoOverTheSocketAndRepliesEndInTheirResults()
         {
+            int latchQueries = 0;
             using (var board = new LoopbackBoard(0, (b, chunk) =>
             {
                 foreach (string line in Encoding.ASCII.GetString(chunk).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
-                    if (Replies.TryGetValue(line, out string reply))
+                    if (line == "DSC" && ++latchQueries == 2)
+                    {
+                        // The second reply arrives with its first byte alone.
+                        b.Send(Encoding.ASCII.GetBytes("<"));
+                        Thread.Sleep(200);
+                        b.Send(Encoding.ASCII.GetBytes(Replies[line].Substring(1)));
+                    }
+                    else if (Replies.TryGetValue(line, out string reply))
                         b.Send(Encoding.ASCII.GetBytes(reply));
             }))
             {
@@ -59,6 +68,9 @@ namespace ToolControlDevice.Tests.Hardware
                 var (installedResult, latchNumbers) = Await(installed);
                 Assert.Equal(CommandResults.Success, installedResult);
                 Assert.Equal(new[] { 1, 2 }, latchNumbers);
+                installed = new TaskCompletionSource<(CommandResults, List<int>)>();
+                cbi.SendCommandToDevice(new GetInstalledLatchNumbersCommand((result, latches) => installed.TrySetResult((result, latches))));
+                Assert.Equal(new[] { 1, 2 }, Await(installed).Item2);
 
                 var opened = new TaskCompletionSource<CommandResults>();
                 cbi.SendCommandToDevice(new OpenLatchCommand(2, result => opened.TrySetResult(result), 3));

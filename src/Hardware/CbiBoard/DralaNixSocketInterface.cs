@@ -103,7 +103,7 @@ namespace ToolControlDevice.Hardware.CbiBoard
 
                 // Bytes after the last CR are kept for the next chunk, except a lone trailing LF.
                 // For "A\r\nB", "\nB" is kept.
-                if (startIndex != data.Length - 1)
+                if (startIndex != data.Length - 1 || data[startIndex] != 13)
                 {
                     var length = data.Length - startIndex;
                     if (length != 1 || data[data.Length - 1] != 10) //  \n
