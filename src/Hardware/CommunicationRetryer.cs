@@ -177,9 +177,10 @@ namespace ToolControlDevice.Hardware
             {
                 // The failure callback runs on its own task, so a slow or throwing callback cannot
                 // keep the queue from draining.
+                var failureCallback = mFailureCallback;
                 System.Threading.Tasks.Task.Run(delegate
                 {
-                    mFailureCallback?.Invoke();
+                    failureCallback?.Invoke();
                 });
                 FinishCommand();
             }
