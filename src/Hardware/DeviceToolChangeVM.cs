@@ -115,9 +115,10 @@ namespace ToolControlDevice.Hardware
                 // loaded later, and only if the user includes them.
                 bool hasChildren = new WcfPalletGetter(con).FilterByPalletPocketId(SelectedToolDisplay.PocketInfo.ID).Count > 0;
 
-                pocketSignature =
+                var storedSignature = db.GetByPocketId(SelectedToolDisplay.PocketInfo.ID);
+                pocketSignature = storedSignature == null ? null :
                     new PocketSignatureFull(
-                        db.GetByPocketId(SelectedToolDisplay.PocketInfo.ID), hasChildren);
+                        storedSignature, hasChildren);
                 toolRoi = new WcfRoiGetter(con).GetByPrimaryKey(SelectedToolDisplay.PocketInfo.ROIID);
             }
 
