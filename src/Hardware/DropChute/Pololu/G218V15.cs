@@ -62,7 +62,18 @@ namespace ToolControlDevice.Hardware.DropChute.Pololu
                         // when stopping itself fails, the remaining devices are still tried.
                         if (speed != 0)
                         {
-                            Go(percentOfMaxSpeed: 0, inReverse: false);
+                            foreach (var other in mDevices)
+                            {
+                                try
+                                {
+                                    other.resume();
+                                    other.setSpeed(0);
+                                }
+                                catch (Exception stopError)
+                                {
+                                    Log.Write(stopError);
+                                }
+                            }
                             break;
                         }
                     }
