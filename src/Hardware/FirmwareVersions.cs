@@ -119,10 +119,12 @@ namespace ToolControlDevice.Hardware
             var provider = new CultureInfo("en-US");
             // Element names are matched exactly. Unknown elements are ignored, and a repeated
             // element overwrites the earlier value.
-            while (reader.Read())
+            reader.Read();
+            while (!reader.EOF)
             {
                 if (reader.NodeType != XmlNodeType.Element)
                 {
+                    reader.Read();
                     continue;
                 }
 
@@ -157,6 +159,10 @@ namespace ToolControlDevice.Hardware
                 else if (reader.Name == "LockBoardPiChecksum")
                 {
                     LockBoardPiChecksum = Parse(reader.ReadElementContentAsString(),provider);
+                }
+                else
+                {
+                    reader.Read();
                 }
             }
         }

@@ -134,6 +134,16 @@ namespace ToolControlDevice.Tests.Hardware
         }
 
         [Fact]
+        public void VersionsFileWithoutWhitespaceBetweenElementsIsReadWhole()
+        {
+            File.WriteAllText(new FileTypesLocator(FileTypes.FirmwareVersionsFile).FullPath,
+                $"<FirmwareVersions><LockBoardVersion>{NEW_VERSION:X4}</LockBoardVersion><LockBoardChecksum>{NEW_CHECKSUM:X4}</LockBoardChecksum></FirmwareVersions>");
+            var versions = new FirmwareVersions();
+            Assert.Equal(NEW_VERSION, versions.LockBoardVersion);
+            Assert.Equal(NEW_CHECKSUM, versions.LockBoardChecksum);
+        }
+
+        [Fact]
         public void RecordWithBadChecksumStopsProgrammingWithFormatInvalid()
         {
             string corrupt = S1(0x1004, 0xA0, 0xB0);
