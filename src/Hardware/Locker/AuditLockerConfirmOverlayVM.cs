@@ -174,7 +174,7 @@ namespace ToolControlDevice.Hardware.Locker
                     // issued; every tool not in a kit is shown.
                     return tool.IsIssued || !tool.IsInKit;
                 case AuditToolTypes.Issued:
-                    return tool.IsStatusAlerted;
+                    return tool.IsIssued;
                 case AuditToolTypes.Status:
                     // For example, with ids {3, 7}, a tool is shown if one of its statuses has
                     // type 3 or 7. With no ids, any status at all is enough.
