@@ -111,7 +111,7 @@ namespace ToolControlDevice.Hardware.Locker
             // then confirms it without the user pressing a button.
             lock (mAuditQueueCompleteLock)
             {
-                if (mAuditQueue.Count() == 0)
+                if (mAuditQueue != null && mAuditQueue.Count() == 0)
                 {
                     if (mCurrentConfirmation?.Audit.AuditType.AssumeConfirm ?? false)
                     {
