@@ -199,9 +199,10 @@ namespace ToolControlDevice.Hardware.Locker
                 var previousUpdate = mPendingToolChangeUpdates.FirstOrDefault(pu => pu.Id == u.Id);
                 if (previousUpdate != null)
                 {
-                    // Both arrays are read without null checks; current entries come first, then
-                    // the earlier pending ones.
-                    u.ToolStatusChanges = u.ToolStatusChanges.Concat(previousUpdate.ToolStatusChanges).ToArray();
+                    // A missing status-change array counts as empty; event logs are read without
+                    // null checks. Current entries come first, then the earlier pending ones.
+                    if (previousUpdate.ToolStatusChanges != null)
+                        u.ToolStatusChanges = u.ToolStatusChanges?.Concat(previousUpdate.ToolStatusChanges).ToArray() ?? previousUpdate.ToolStatusChanges;
                     u.IncludedEventLogs = u.IncludedEventLogs.Concat(previousUpdate.IncludedEventLogs).ToArray();
                 }
             });
