@@ -162,7 +162,7 @@ namespace ToolControlDevice.Hardware.Locker.UserControls
             ProcessActive = true;
             // Without a door interface the response is reported at once as an error, so
             // ProcessActive is always reset.
-            if (mHal.DoorStatusInterface is not null)
+            if (mHal?.DoorStatusInterface is not null)
             {
                 mHal.DoorStatusInterface.UnlockDoor(OnDoorUnlockCommandResponse);
             }
