@@ -299,6 +299,8 @@ namespace ToolControlDevice.Hardware
 
             if (continueImport)
             {
+                mToolboxHardware.Shutdown(false, false, null);
+
                 // A null spacing list means the training import runs without calibration data.
                 new PleaseWaitVM(() => FinishToolboxLegacyImport(null), GUIStrings.Importing, mMediator, ConditionLocations.LegacyToolboxImportDataFileSelectTrainingFiles,
                     null, true, () => ImportLegacyDataFailureRecovery()).Launch();
