@@ -425,7 +425,7 @@ namespace ToolControlDevice.Hardware.Portal
         /// </summary>
         public void SendCommandToDevice(AbstractPortalControlCommand portalCommand)
         {
-            lock (mPortalCommandQueue)
+            lock (mPortalCommandQueueLock)
             {
                 if (mPortalCommandInFlight)
                 {
@@ -512,8 +512,8 @@ namespace ToolControlDevice.Hardware.Portal
 
                 // A status query delivers at most one pending item, in this order of priority:
                 // link report, info report, function key, entered text, switch change. Anything
-                // else still pending waits for the following polls. When nothing is pending, this
-                // query gets no reply and no completion, so mCommandIsActive stays set.
+                // else still pending waits for the following polls. When nothing is pending, the
+                // query is simply acknowledged.
                 if (cmd == HardwareCommands.CtrlBoardStatusQuery)
                 {
                     if (mReportLink)
@@ -613,6 +613,23 @@ namespace ToolControlDevice.Hardware.Portal
                                 LightBeamSwitchIsBroken = LightBeamSwitchIsBlocked
                             });
 
+                            lock (mCommandActiveLock)
+                            {
+                                mCommandIsActive = false;
+                                provider.ProcessResponse(new byte[] { 6 });
+                                provider.Finished();
+                                if (mCommandQueue.Count > 0)
+                                {
+                                    SendCommandToDevice(mCommandQueue.Dequeue());
+                                }
+                            }
+                        });
+                    }
+                    else
+                    {
+                        Task.Run(() =>
+                        {
+                            System.Threading.Thread.Sleep(10);
                             lock (mCommandActiveLock)
                             {
                                 mCommandIsActive = false;
