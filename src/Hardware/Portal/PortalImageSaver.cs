@@ -32,7 +32,8 @@ namespace ToolControlDevice.Hardware.Portal
             }
 
             // FileMode.Create overwrites an older file of the same name.
-            using (var fileStream = new FileStream(typesLocator.FullPath, FileMode.Create))
+            string filePath = directoryPathOverride == null ? typesLocator.FullPath : Path.Combine(directoryPath, Path.GetFileName(typesLocator.FullPath));
+            using (var fileStream = new FileStream(filePath, FileMode.Create))
             {
                 var jpegFrame = new JpegBitmapEncoder { QualityLevel = imageQuality };
 
