@@ -271,8 +271,8 @@ namespace ToolControlDevice.Hardware.Portal.UserControls
             NotSelectedCollection.AddRange(toolsNotIssued, false);
             SelectedCollection.AddRange(toolsIssuedToEmployee, false);
 
-            NotSelectedIsEmpty = toolsNotIssued.Count == 0;
-            SelectedIsEmpty = toolsIssuedToEmployee.Count == 0;
+            NotSelectedIsEmpty = NotSelectedCollection.Count == 0;
+            SelectedIsEmpty = SelectedCollection.Count == 0;
 
             OtherEditsCollection.ClearAndAddRange(existingOtherEditsList);
             OtherEditsIsEmpty = existingOtherEditsList.Count == 0;
