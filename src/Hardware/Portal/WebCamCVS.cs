@@ -162,6 +162,8 @@ namespace ToolControlDevice.Hardware.Portal
                             // thread.
                             newImageForSending.Freeze();
                             DebugImage = newImageForSending;
+                            shotsForDebug.GetMat()?.Dispose();
+                            shotsForDebug.Dispose();
                         }
                         else
                         {
@@ -175,7 +177,7 @@ namespace ToolControlDevice.Hardware.Portal
                         if (imageReadyCallback != null)
                         {
                             imageReadyCallback.Invoke(DebugImage);
-                            mImageReadyCallback = null;
+                            Interlocked.CompareExchange(ref mImageReadyCallback, null, imageReadyCallback);
                         }
                     }
 
