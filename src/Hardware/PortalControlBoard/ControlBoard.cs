@@ -49,11 +49,11 @@ namespace ToolControlDevice.Hardware.PortalControlBoard
                 if (payload.Length == 14 && payload[1]=='S' && payload[2]=='W')
                 {
                     // A '0' in position 5 means the light beam is broken; a '1' in position 8
-                    // fills FrontDoorSwitchIsOpen.
+                    // means the front door is closed.
                     bool lbOpen = payload[5] == '0';
                     bool frontDoorClosed = payload[8] == '1';
 
-                    SwitchStatesReportedEvent?.Invoke(new PortalSwitchStates { FrontDoorSwitchIsOpen = frontDoorClosed, LightBeamSwitchIsBroken = lbOpen});
+                    SwitchStatesReportedEvent?.Invoke(new PortalSwitchStates { FrontDoorSwitchIsOpen = !frontDoorClosed, LightBeamSwitchIsBroken = lbOpen});
                 }
                 else
                 {
