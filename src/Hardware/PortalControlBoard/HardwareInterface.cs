@@ -118,13 +118,13 @@ namespace ToolControlDevice.Hardware.PortalControlBoard
                     // Restarting the running XOR at SOH means a second SOH before EOT drops the
                     // earlier partial frame.
                     runningCrcCount = value;
+                    sizeCount = 1;
                 }
                 else if (value == EOT)
                 {
                     if (sohFound)
                     {
-                        // The count covers every byte scanned since the last reset, including
-                        // bytes before a late SOH, so the array may be longer than the frame.
+                        // The count covers the bytes from the last SOH through this EOT.
                         byte[] payload = new byte[sizeCount];
                         if (sizeCount > 0)
                         {
