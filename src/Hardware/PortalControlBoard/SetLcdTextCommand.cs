@@ -25,7 +25,7 @@ namespace ToolControlDevice.Hardware.PortalControlBoard
 
             const int TIMEOUT = 2000;
             // Control bytes and text share this limit, so up to three text characters move into
-            // the second frame.
+            // a later frame.
             const int MAX_PACKET_SIZE = 40;
             // Non-ASCII characters become '?' under ASCII encoding, so byte and character counts
             // match.
@@ -44,8 +44,8 @@ namespace ToolControlDevice.Hardware.PortalControlBoard
             {
                 numBytes += 1;
             }
-            // A message over 40 bytes is sent as two frames, each preceded by its own send
-            // request.
+            // A message over 40 bytes is sent as frames of up to 40 bytes, each preceded by its
+            // own send request.
             int sendSize = numBytes > MAX_PACKET_SIZE ? MAX_PACKET_SIZE : numBytes;
             int leftover = numBytes - sendSize;
 
@@ -72,11 +72,15 @@ namespace ToolControlDevice.Hardware.PortalControlBoard
                 new SendCommand(lcdMessage, TIMEOUT),
             };
 
-            if (leftover > 0)
+            int textOff = sendSize - off;
+            while (leftover > 0)
             {
-                byte[] message2 = new byte[leftover];
-                // The second frame resumes at the first text byte left out of frame one.
-                Array.Copy(messageBuffer,sendSize-off+1-1,message2,0,leftover);
+                int chunk = leftover > MAX_PACKET_SIZE ? MAX_PACKET_SIZE : leftover;
+                byte[] message2 = new byte[chunk];
+                // Each further frame resumes at the first text byte not yet sent.
+                Array.Copy(messageBuffer,textOff,message2,0,chunk);
+                textOff += chunk;
+                leftover -= chunk;
                 CommandList.Add(new RequestCommand(true, TIMEOUT));
                 CommandList.Add(new SendCommand(message2, TIMEOUT));
             }
