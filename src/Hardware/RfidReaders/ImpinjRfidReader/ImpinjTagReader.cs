@@ -200,7 +200,15 @@ namespace ToolControlDevice.Hardware.RfidReaders.ImpinjRfidReader
                     mReader.TagsReported += Report;
 
                     // Start reading.
-                    mReader.Start();
+                    try
+                    {
+                        mReader.Start();
+                    }
+                    catch
+                    {
+                        mReader.TagsReported -= Report;
+                        throw;
+                    }
 
 
                     // The timer only stops the reader; with BatchAfterStop the tags arrive in one
