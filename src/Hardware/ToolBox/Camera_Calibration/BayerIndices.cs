@@ -64,13 +64,12 @@ namespace ToolControlDevice.Hardware.Toolbox.Camera_Calibration
         {
             get
             {
-                // Row and column are worked out from the flat index. Only row 0 and column 0 are
-                // reported Invalid, because columns can never equal the width and rows reach the
-                // height only past the end.
+                // Row and column are worked out from the flat index. The first and last row and
+                // column, and any index past the end, are reported Invalid.
                 int rows = MiddleCenter / mHorizontalResolution;
                 int columns = MiddleCenter % mHorizontalResolution;
 
-                if (rows == 0 || columns == 0 || rows == mVerticalResolution || columns == mHorizontalResolution)
+                if (rows == 0 || columns == 0 || rows >= mVerticalResolution - 1 || columns == mHorizontalResolution - 1)
                 {
                     return PixelColor.Invalid;
                 }

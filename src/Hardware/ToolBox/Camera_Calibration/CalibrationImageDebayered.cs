@@ -19,8 +19,7 @@ namespace ToolControlDevice.Hardware.Toolbox.Camera_Calibration
 
         private int[] CreateImageData(CalibrationImage calImage)
         {
-            // Pixels that are never reached, such as the first row, the first column and the last
-            // row, stay 0.
+            // Pixels that are never reached, such as the first and last row and column, stay 0.
             var debayeredImage = new int[calImage.Resolution.Width * calImage.Resolution.Height];
 
             var pixelIndexHelper = new BayerIndices(calImage.Resolution.Width, calImage.Resolution.Height);
