@@ -270,7 +270,7 @@ namespace ToolControlDevice.Hardware.Toolbox.Camera_Calibration.CameraChipConfig
                 {
                     string message = ToolControlSystem.LocalizedText.GUIStrings.CameraChipConfigurationChangeWarning;
 
-                    if (updatedConfig.TargetIntensity != mInitialConfigData.TargetIntensity)
+                    if (updatedConfig.TargetIntensity != null && updatedConfig.TargetIntensity != mInitialConfigData.TargetIntensity)
                     {
                         message = ToolControlSystem.LocalizedText.GUIStrings.CameraChipConfigurationTargetIntensityChangeWarning;
                     }
@@ -325,7 +325,7 @@ namespace ToolControlDevice.Hardware.Toolbox.Camera_Calibration.CameraChipConfig
                                             {
                                                 // Event log entries and the in-memory update happen
                                                 // only after every camera has burned successfully.
-                                                if(mInitialConfigData.TargetIntensity != updatedConfig.TargetIntensity)
+                                                if(updatedConfig.TargetIntensity != null && mInitialConfigData.TargetIntensity != updatedConfig.TargetIntensity)
                                                 {
                                                     mInfo.SaveEventLogToDatabase(
                                                                     ToolControlOperations.EventLog.Events.Device.CalibrationLogBuilder.TargetIntensityChanged(mInfo.EventInfo,
@@ -333,7 +333,7 @@ namespace ToolControlDevice.Hardware.Toolbox.Camera_Calibration.CameraChipConfig
                                                                     updatedConfig.TargetIntensity?.ToString() ?? string.Empty));
                                                 }
 
-                                                if(mInitialConfigData.ShutterWidth != updatedConfig.ShutterWidth)
+                                                if(updatedConfig.ShutterWidth != null && mInitialConfigData.ShutterWidth != updatedConfig.ShutterWidth)
                                                 {
                                                     mInfo.SaveEventLogToDatabase(
                                                                     ToolControlOperations.EventLog.Events.Device.CalibrationLogBuilder.ShutterWidthChanged(mInfo.EventInfo,
