@@ -566,7 +566,7 @@ namespace ToolControlDevice.Hardware.Toolbox.Camera_Calibration
 			// The finder is logged only while a search or verification callback is pending.
 			if(mValidCallback != null || mVerifiedCallback != null)
 			{
-				WriteToLog($"{finder.LogInfo()} {SpecificLogInfo()}");
+				WriteToLog($"{finder?.LogInfo()} {SpecificLogInfo()}");
 			}
 
 			// The valid callback has priority. Verification is not counted while a valid search is
@@ -681,7 +681,7 @@ namespace ToolControlDevice.Hardware.Toolbox.Camera_Calibration
 						{
 							var finder = ProcessImage(calImage);
 							var displayDetails = GetDetailsForDisplay();
-							displayDetails.AddRange(finder.DetailDisplays ?? new List<string>(0));
+							displayDetails.AddRange(finder?.DetailDisplays ?? new List<string>(0));
 							Details = string.Join(",", displayDetails);
 							DetermineNextStep(finder);
 						}
