@@ -346,6 +346,11 @@ namespace ToolControlDevice.Hardware.Toolbox.DrawerTraining
         bool NavigateForwardCommandCanExecute()
         {
             // The user must choose an option for the current item before moving forward.
+            if (mCurrentItemNumber < 1)
+            {
+                return true;
+            }
+
             var curr = mChangeList[mCurrentItemNumber - 1];
             return curr.UserSelectedOption != ColorTagChangeUserOptions.NotSelected;
         }
