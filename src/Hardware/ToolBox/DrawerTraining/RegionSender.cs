@@ -28,6 +28,7 @@ namespace ToolControlDevice.Hardware.Toolbox.DrawerTraining
         private List<SingleCameraRegionSender> mCameraRegionSenders;
         private readonly Action<ConditionInfo> mCallback;
         private ConditionInfo mFirstErrorResponse;
+        private bool mCallbackFired;
 
         public RegionSender(int drawerNumber, List<IHardwareCommandExecuter> cameraSetInterface, List<AssignedSilData> assignedRegions, Action<ConditionInfo> callback)
         {
@@ -106,9 +107,10 @@ namespace ToolControlDevice.Hardware.Toolbox.DrawerTraining
 
                 // Each sender reports exactly once, when IsFinished becomes true, so the last one
                 // to report triggers the callback.
-                if (mCameraRegionSenders.All(crs => crs.IsFinished))
+                if (!mCallbackFired && mCameraRegionSenders.All(crs => crs.IsFinished))
                 {
                     allFinished = true;
+                    mCallbackFired = true;
                 }
             }
 
