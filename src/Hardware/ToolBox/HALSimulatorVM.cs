@@ -320,7 +320,7 @@ namespace ToolControlDevice.Hardware.Toolbox
             
             ToolDetectionSummaryData detectionInfo = new ToolDetectionSummaryData(drawer);
 
-            foreach (var tdd in ToolData)
+            foreach (var tdd in ToolData ?? Enumerable.Empty<ToolDetectDataDisplay>())
             {
                 if (IsTrainingMode)
                 {
@@ -429,7 +429,7 @@ namespace ToolControlDevice.Hardware.Toolbox
         /// </summary>
         private void SetAllToolsPartialCommandExecute(bool value)
         {
-            foreach (var item in ToolData)
+            foreach (var item in ToolData ?? Enumerable.Empty<ToolDetectDataDisplay>())
             {
                 item.IsPartial = value;
             }
@@ -437,7 +437,7 @@ namespace ToolControlDevice.Hardware.Toolbox
 
         private void SetAllToolsWrongCommandExecute(bool value)
         {
-            foreach (var item in ToolData)
+            foreach (var item in ToolData ?? Enumerable.Empty<ToolDetectDataDisplay>())
             {
                 item.IsWrong = value;
             }
@@ -445,7 +445,7 @@ namespace ToolControlDevice.Hardware.Toolbox
 
         private void SetAllToolsIssuedCommandExecute(bool value)
         {
-            foreach (var item in ToolData)
+            foreach (var item in ToolData ?? Enumerable.Empty<ToolDetectDataDisplay>())
             {
                 // Issued is shown to the HAL as an absent tool.
                 item.IsAbsent = value;
