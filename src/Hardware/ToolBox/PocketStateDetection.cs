@@ -146,14 +146,14 @@ namespace ToolControlDevice.Hardware.Toolbox
                 // A Wrong result stands only when no camera viewed more than one region and no
                 // camera has more than one saved region; otherwise it is downgraded to NoData so
                 // the operation ignores it.
-                bool allSingleViews = true;
-                if (!pocketScore.ViewedRegions.Any(r => r > 1))
+                bool allSingleViews = !pocketScore.ViewedRegions.Any(r => r > 1);
+                if (allSingleViews)
                 {
                     for (int i = 0; i < pocketScore.ViewedRegions.Length; i++)
                     {
-                        // Regions are counted here with a zero-based camera index, while
-                        // ViewedRegions is filled with CameraNumber-1.
-                        if (savedPocketSignature.Regions.Count(r => r.CameraNumber == i) > 1)
+                        // ViewedRegions is filled with CameraNumber-1, so index i holds the
+                        // one-based camera number i+1.
+                        if (savedPocketSignature.Regions.Count(r => r.CameraNumber == i + 1) > 1)
                         {
                             allSingleViews = false;
                         }
