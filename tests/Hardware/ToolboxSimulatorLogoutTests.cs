@@ -82,6 +82,19 @@ namespace ToolControlDevice.Tests.Hardware
         }
 
         [Fact]
+        public void LockCancelledWhileItsCommandIsOutReportsOnlyTheCancel()
+        {
+            // As the foam training cancels its box mode change while the command is with the hardware.
+            ToolboxHALMock hal = UnlockedSimulator(SystemModes.Unlocked);
+            var results = new System.Collections.Concurrent.ConcurrentQueue<ConditionCodes>();
+            var secure = new ToolBoxSecureHelper(mInfo, SystemModes.smMaintenanceUnlocked, results.Enqueue);
+            hal.SetSystemModeManaged(secure);
+            secure.Cancel();
+            Thread.Sleep(500);
+            Assert.Equal(new[] { ConditionCodes.Cancelled }, results.ToArray());
+        }
+
+        [Fact]
         public void LogoutLockThatFailsCompletesAfterRetryFromTheLockFailDialog()
         {
             ToolboxHALMock hal = UnlockedSimulator(SystemModes.Unlocked);

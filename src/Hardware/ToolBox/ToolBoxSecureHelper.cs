@@ -55,12 +55,18 @@ namespace ToolControlDevice.Hardware.Toolbox
         }
 
         /// <summary>
-        /// Sets mFinished without mLockingObject, unlike CancelInternal.
+        /// Sets mFinished under mLockingObject, like CancelInternal.
         /// </summary>
         protected override void ResultReceived(ConditionCodes result)
         {
-            mFinished = true;
-            mCallback?.Invoke(result);
+            lock (mLockingObject)
+            {
+                if (!mFinished)
+                {
+                    mFinished = true;
+                    mCallback?.Invoke(result);
+                }
+            }
         }
 
         protected override void CancelInternal(bool continueWithError)

@@ -45,8 +45,14 @@ namespace ToolControlDevice.Hardware.Toolbox
 
         protected override void ResultReceived(ConditionCodes result)
         {
-            mFinished = true;
-            mCallback?.Invoke(result);
+            lock (mLockingObject)
+            {
+                if (!mFinished)
+                {
+                    mFinished = true;
+                    mCallback?.Invoke(result);
+                }
+            }
         }
 
         protected override void CancelInternal(bool continueWithError)
