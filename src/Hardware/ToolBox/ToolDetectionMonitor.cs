@@ -1055,11 +1055,17 @@ namespace ToolControlDevice.Hardware.Toolbox
                 catch (ToolControlValidationException ex)
                 {
                     // Only the alias-training conflict is handled: the user is told to reopen the
-                    // drawer. Other validation errors are swallowed here.
+                    // drawer. Other validation errors are logged and the drawer is reported as
+                    // not successfully processed.
                     if (ex.ValidationErrors.Any(e => (e.Field == FieldTypes.ToolAliasTrainingFlag) && (e.Type == ValidationErrorTypes.ExistsAlready) && (e.ItemId < 100000)))
                     {
                         new MessageOverlayVM(GUIStrings.ToolsUpdatingAfterTraining + "\n" + string.Format(GUIStrings.OpenAndCloseTargetDrawerPrompt, drawerNumber), mInfo, null, 15).Launch();
                         mInfo.EventManager.GetEvent<SoundRequestEvent>().Publish(new SoundInfo(SoundFiles.FRSystemUpdateSigTrainingAgain + drawerNumber - 1));
+                    }
+                    else
+                    {
+                        Log.Write(ex);
+                        drawerDataSuccessfullyProcessed = false;
                     }
                 }
             }
