@@ -176,6 +176,8 @@ namespace ToolControlDevice.Hardware.Toolbox
         {
             mMediator.EventManager.GetEvent<ToolUpdateEvent>().Unsubscribe(OnToolUpdated);
             mHardwareLayer.HardwareLayer.DrawerStateChangeProvider.DrawerStateChangedEvent -= OnDrawerStateChanged;
+            mToolUpdaterThrottler?.Dispose();
+            mToolUpdaterThrottler = null;
             base.CancelCommandExecute();
         }
     }
