@@ -188,6 +188,7 @@ namespace ToolControlDevice.Hardware.ToolKiosk.Diagnostics
             if (isOpen)
             {
                mCurrentMonitor.UpdateDetails(LocalizedText.FxDoorPlungerSensor + " " + LocalizedText.Open);
+               mCurrentMonitor.Finish(Constants.ConditionCodes.NormalCondition, null, true);
                AddNewTestHeader(Constants.ConditionLocations.FxDoorNoCloseGUI, LocalizedText.CheckingFor + ": " + LocalizedEnums.EnumStrings.ToolStatuses_UnlockedWithKey);
                mCurrentMonitor.UpdateDetails(LocalizedText.UserPrompt + ": " + LocalizedText.CheckKeySlotOrientationPrompt);
                // The dialog's first button, Vertical, returns true (locked). Horizontal returns
@@ -281,6 +282,7 @@ namespace ToolControlDevice.Hardware.ToolKiosk.Diagnostics
 
       void HaveUserCloseDoor()
       {
+         mCurrentMonitor.Finish(Constants.ConditionCodes.NormalCondition, null, true);
          AddNewTestHeader(Constants.ConditionLocations.FxDoorNoCloseLatch, LocalizedText.CyclingSolenoid, LocalizedText.UserPrompt + ": " + LocalizedText.StuckLatchDoorHoldThenReleasePrompt);
 
          // The buttons are Cancel then OK, so the callback's true means cancel. The 10 is the
