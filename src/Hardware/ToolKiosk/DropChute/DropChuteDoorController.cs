@@ -109,9 +109,9 @@ namespace ToolControlDevice.Hardware.ToolKiosk.DropChute
 					}
 					
 					if (deviceCnt == 0)
-						detectMsg.AppendLine($"Failed to detect {controller.GetType()}");
+						detectMsg.AppendLine($"Failed to detect {controller?.GetType()}");
 					else
-						detectMsg.AppendLine($"Detected incorrect number of {controller.GetType()} devices: {deviceCnt}");
+						detectMsg.AppendLine($"Detected incorrect number of {controller?.GetType()} devices: {deviceCnt}");
 					
 					// Failed candidates are disposed so the next type can open the hardware.
 					controller?.Dispose();
