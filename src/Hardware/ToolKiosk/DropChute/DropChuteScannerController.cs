@@ -79,10 +79,11 @@ namespace ToolControlDevice.Hardware.ToolKiosk.DropChute
 				
 				Log.Write("Barcode Scanned: " + data);
 				
-				// Cleared after invoking so each request gets exactly one result, whether from a
+				// Cleared before invoking so each request gets exactly one result, whether from a
 				// read or the timeout.
-				mRequestedScanFeedback?.Invoke(data);
+				var feedback = mRequestedScanFeedback;
 				mRequestedScanFeedback = null;
+				feedback?.Invoke(data);
 			}
 		}
 
