@@ -54,7 +54,7 @@ namespace ToolControlDevice.Hardware.ToolKiosk.FxLocker
                 // The grid is always 24 rows. The width is the rightmost module edge, but at least
                 // 4 columns per reserved frame. For example, edges reaching 10 with 3 reserved
                 // frames give 12 columns.
-                this.Columns = Math.Max(fxModuleItems.Max(i => i.X + i.Width), minimumReservedFrameSpace * 4);
+                this.Columns = Math.Max(fxModuleItems.Select(i => i.X + i.Width).DefaultIfEmpty(0).Max(), minimumReservedFrameSpace * 4);
 
                 // The two brushes are shared by every door built here; FxLockerDoor freezes them
                 // when they are assigned.
