@@ -221,9 +221,12 @@ namespace ToolControlDevice.Hardware.ToolKiosk.Pickup
                 return;
             }
 
-            if (!mScannedBags.Contains(scannedBag))
+            lock (mLockObject)
             {
-                mScannedBags.Add(scannedBag);
+                if (!mScannedBags.Contains(scannedBag))
+                {
+                    mScannedBags.Add(scannedBag);
+                }
             }
 
             // Each accepted scan refreshes colours and LEDs, and this may finish the process.
@@ -263,9 +266,10 @@ namespace ToolControlDevice.Hardware.ToolKiosk.Pickup
                 var selectedBagsToLookup = mSelectedBags.ToLookup(b => b.ToolsInProcess[0].Compartment);
                 var selectedDoors = mSelectedBags.GetDistinctListOfCompartments();
                 // A door counts as scanned only when every selected bag in it has been scanned,
-                // e.g. 2 of 3 bags scanned leaves it unscanned. A duplicate entry in mScannedBags
-                // can lift the count to match early.
+                // e.g. 2 of 3 bags scanned leaves it unscanned. A bag entered twice in mScannedBags
+                // counts once.
                 var scannedDoors = mScannedBags
+                    .Distinct()
                     .GroupBy(b => b.ToolsInProcess[0].Compartment)
                     .Where(b => selectedBagsToLookup[b.Key].Count() == b.Count())
                     .Select(b => b.Key!.Value)
@@ -477,7 +481,10 @@ namespace ToolControlDevice.Hardware.ToolKiosk.Pickup
                 }
                 
                 // Finish manually scanned bags
-                mScannedBags.AddRange(confirmedBags);
+                lock (mLockObject)
+                {
+                    mScannedBags.AddRange(confirmedBags);
+                }
 
                 // Completion is not re-checked here; it happens on the next door update or scan.
                 if (!AllTasksCompleted)
@@ -503,11 +510,14 @@ namespace ToolControlDevice.Hardware.ToolKiosk.Pickup
 
                 // Dropped from both lists, so a deselected bag no longer holds back the check for
                 // every bag being scanned.
-                bagsToDeselect.ForEach(bag =>
+                lock (mLockObject)
                 {
-                    mScannedBags.Remove(bag);
-                    mSelectedBags.Remove(bag);
-                });
+                    bagsToDeselect.ForEach(bag =>
+                    {
+                        mScannedBags.Remove(bag);
+                        mSelectedBags.Remove(bag);
+                    });
+                }
                 
             }).Launch();
         }
@@ -602,7 +612,10 @@ namespace ToolControlDevice.Hardware.ToolKiosk.Pickup
                 mBagsWithoutTags.AddRange(bagsWithUnattachedTags);
 
                 // Finish scanning without tag
-                mScannedBags.AddRange(bagsWithUnattachedTags);
+                lock (mLockObject)
+                {
+                    mScannedBags.AddRange(bagsWithUnattachedTags);
+                }
 
                 mInfo.EventManager.GetEvent<SoundRequestEvent>().Publish(new SoundInfo(SoundFiles.CUI_RepairNeeded));
 
