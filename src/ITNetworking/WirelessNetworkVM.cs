@@ -96,10 +96,10 @@ namespace ToolControlDevice.ITNetworking
 
             var dir = Path.GetFullPath(mLocator.Directory);
 
-            // key=clear writes the wireless keys in plain text into this directory; OnFinished and
+            // Profiles are exported without clear-text keys into this directory; OnFinished and
             // the next export delete the files again.
             var startInfo = OperatingSystemProcessHelper.CreateElevatedProcessStartInfo("netsh",
-                $"wlan export profile folder=\"{dir}\" key=clear",
+                $"wlan export profile folder=\"{dir}\"",
                 windowState: ProcessWindowStyle.Hidden //<- This window is an ugly UI.
                 );
             OperatingSystemProcessHelper.LaunchProcessInBringToTopMode(
@@ -182,8 +182,7 @@ namespace ToolControlDevice.ITNetworking
 
         protected override void OnFinished()
         {
-            // Removes exported profile files, which may hold clear-text keys, whenever the overlay
-            // closes.
+            // Removes exported profile files whenever the overlay closes.
             DeleteProfileFiles();
             base.OnFinished();
         }
