@@ -97,21 +97,32 @@ namespace ToolControlDevice.Login
             mInfo.EventManager.GetEvent<Events.LogInScanRouteRequestEvent>().Publish(new LogInScanRouteRequest(true, 
                 "AbstractLogInStateManager", "AbstractLogInStateManager", null));
 
-            // Throws if Employee is null. On failure the language is reset to null.
-            mInfo.SetSelectedLanguage(loginStartData.Employee.Language);
-
-            mLogInProcessListIndex = processStartIndex;
-            mCallback = callback;
-            mLogInData = loginStartData;
-
-            //get login permissions
-            using (DbConnection conn = DalFactory.GetDbConnection(mInfo.DbConnectionString))
+            try
             {
-                conn.Open();
-                ProfileDb profDb = new ProfileDb(conn, false);
-                // Permissions are loaded before any step runs, so steps can read
-                // mLoginPermissions. A database error here throws after scans are already blocked.
-                mLoginPermissions = profDb.GetEmployeeCombinedPermissions(mLogInData.Employee.Id, mInfo.DeviceLocation.Id);
+                // Throws if Employee is null. On failure the language is reset to null.
+                mInfo.SetSelectedLanguage(loginStartData.Employee.Language);
+
+                mLogInProcessListIndex = processStartIndex;
+                mCallback = callback;
+                mLogInData = loginStartData;
+
+                //get login permissions
+                using (DbConnection conn = DalFactory.GetDbConnection(mInfo.DbConnectionString))
+                {
+                    conn.Open();
+                    ProfileDb profDb = new ProfileDb(conn, false);
+                    // Permissions are loaded before any step runs, so steps can read
+                    // mLoginPermissions. A database error here ends the login with a failure code.
+                    mLoginPermissions = profDb.GetEmployeeCombinedPermissions(mLogInData.Employee.Id, mInfo.DeviceLocation.Id);
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Write("Login could not be started: " + ex);
+                mCallback = callback;
+                mLogInData = loginStartData;
+                AdvanceLogInProcess(ConditionCodes.DBError);
+                return;
             }
             
             AdvanceLogInProcess(ConditionCodes.DEVICE_LOGIN_IN_PROGRESS);

@@ -153,6 +153,22 @@ namespace ToolControlDevice.Tests.Login
         }
 
         [Fact]
+        public void LogInWhosePermissionsCannotBeReadEndsWithADatabaseError()
+        {
+            TestDeviceInfo info = StartPortal();
+            using (DbConnection connection = DalFactory.GetDbConnection(info.DbConnectionString))
+            {
+                connection.Open();
+                Execute(connection, "DROP TABLE Profiles");
+            }
+            var results = new BlockingCollection<ConditionCodes>();
+            new LogInStateManagerDb(info, new LogInHardware()).StartLogIn(new WcfEmployee { Id = 1, DisplayName = "Ann Lee" }, data => results.Add(data.Result));
+            Assert.True(results.TryTake(out ConditionCodes result, Wait));
+            Assert.Equal(ConditionCodes.DBError, result);
+            info.Dispose();
+        }
+
+        [Fact]
         public void SessionIsLoggedAndItsEndQueuesThePendingUpdateForTheService()
         {
             TestDeviceInfo info = StartPortal();
