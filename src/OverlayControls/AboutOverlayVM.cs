@@ -79,7 +79,7 @@ namespace ToolControlDevice.OverlayControls
         private void OnToolUpdatedEvent(List<int> updatedList)
         {
             // Reloads only when the updated tool ids include this device's tool.
-            if (updatedList.Contains(mDeviceInfo.Device.ToolId.Value)) RefreshItems();
+            if (mDeviceInfo.Device.ToolId.HasValue && updatedList.Contains(mDeviceInfo.Device.ToolId.Value)) RefreshItems();
         
         }
 
