@@ -956,6 +956,22 @@ namespace ToolControlDevice.OverlayControls
                 this.mRequiresImageOptionsRestore = false;
                 this.AdvanceCurrentState();
             }
+            else
+            {
+                new ErrorMessageOverlayVM(
+                    new ConditionInfo(result.Condition, ConditionLocations.emDrawerTraining),
+                    this.mInfo,
+                    () =>
+                    {
+                        this.MessageText = GUIStrings.Error;
+                        if (this.mCurrentState != DrawerTrainingSteps.RestoringImageOptionsAfterCancel)
+                        {
+                            this.SetCurrentState(DrawerTrainingSteps.WaitingForCancelProcessToComplete);
+                        }
+
+                        this.AdvanceCurrentState();
+                    }).Launch();
+            }
         }
 
         /// <summary>
@@ -1070,8 +1086,8 @@ namespace ToolControlDevice.OverlayControls
         }
 
         /// <summary>
-        /// A failure here only sets the message. The state does not change, so the process stays
-        /// active.
+        /// A failure during training moves into recovery. A failure during recovery still
+        /// finishes recovery.
         /// </summary>
         private void OnReturnToProductionModeResult(ConditionCodes result)
         {
@@ -1082,6 +1098,18 @@ namespace ToolControlDevice.OverlayControls
             else
             {
                 this.MessageText = GUIStrings.Error + ": production mode";
+                new ErrorMessageOverlayVM(
+                    new ConditionInfo(result, ConditionLocations.emDrawerTrainingEnterProductionMode),
+                    this.mInfo,
+                    () =>
+                    {
+                        if (this.mCurrentState != DrawerTrainingSteps.RestoringProductionModeAfterCancel)
+                        {
+                            this.SetCurrentState(DrawerTrainingSteps.WaitingForCancelProcessToComplete);
+                        }
+
+                        this.AdvanceCurrentState();
+                    }).Launch();
             }
         }
 
@@ -1253,8 +1281,13 @@ namespace ToolControlDevice.OverlayControls
                 this.mInfo.EventManager.GetEvent<ServicePendingUpdatePauseRequestEvent>().Publish(false);
                 this.MessageText = GUIStrings.Cancelled + " ... " + GUIStrings.Waiting;
                 this.mWasCancelled = true;
+                bool nothingPending = this.mCurrentState == DrawerTrainingSteps.ParseTargetFoamFile;
                 this.SetCurrentState(DrawerTrainingSteps.WaitingForCancelProcessToComplete);
                 this.CancelPendingBackgroundWorker();
+                if (nothingPending)
+                {
+                    this.AdvanceCurrentState();
+                }
             }
         }
 
