@@ -28,9 +28,9 @@ namespace ToolControlDevice.OverlayControls
             // Pixels are locked only while BitmapSource.Create copies them and unlocked right
             // after.
             var data = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height),
-                System.Drawing.Imaging.ImageLockMode.ReadOnly, bitmap.PixelFormat);
-            // Pixels are read as Bgra32 whatever the bitmap's own format is, so a bitmap in
-            // another format is shown with wrong colours.
+                System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            // Pixels are locked as 32-bit ARGB whatever the bitmap's own format is, which
+            // matches the Bgra32 layout read below.
             var bitmapSource = BitmapSource.Create(
                    data.Width,
                    data.Height,
