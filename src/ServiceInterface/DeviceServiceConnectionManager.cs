@@ -1176,8 +1176,8 @@ namespace ToolControlDevice.ServiceInterface
                 if (kitTool != null)
                 {
                     Log.Write(
-                        $"Pending kit tool update for {toolId} has un-synced child id {kitTool.Id}.  Syncing child instead.");
-                    HandleToolPendingUpdate(kitTool.Id, pendingUpdateDb, dbConnection, out idRemapRequired);
+                        $"Pending kit tool update for {toolId} has un-synced child id {kitTool.ChildId.Value}.  Syncing child instead.");
+                    HandleToolPendingUpdate(kitTool.ChildId.Value, pendingUpdateDb, dbConnection, out idRemapRequired);
                     return;
                 }
             }
