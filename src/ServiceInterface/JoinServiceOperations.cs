@@ -233,6 +233,9 @@ namespace ToolControlDevice.ServiceInterface
                     if (asdf != null)
                     {
                         var tool = toolGetter.GetByPocketId(asdf.ID);
+                        if (tool == null)
+                            Log.Write(Log.Type.Warning, $"No tool in pocket {asdf.ID} for drawer {drawer} snumber {drawerNum}, skipping kit import");
+                        else
                         // The imported children are attached to the tool in the matched pocket and
                         // given that tool's home location.
                         new ToolImporterSilent(joinServiceInfo.JoiningLocationId,
