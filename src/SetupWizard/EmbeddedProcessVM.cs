@@ -37,12 +37,20 @@ namespace ToolControlDevice.SetupWizard
         {
             ProcessStartInfo processStart = new ProcessStartInfo("intl.cpl");
             mProcess = Process.Start(processStart);
-            // Waits until the panel's message loop is idle, so MainWindowHandle is read after a
-            // window can exist.
-            mProcess.WaitForInputIdle();
+            if (mProcess == null)
+                return;
+            try
+            {
+                // Waits until the panel's message loop is idle, so MainWindowHandle is read after a
+                // window can exist.
+                mProcess.WaitForInputIdle();
 
-            // Can be zero if the started process has no main window yet.
-            mHandle = mProcess.MainWindowHandle;
+                // Can be zero if the started process has no main window yet.
+                mHandle = mProcess.MainWindowHandle;
+            }
+            catch (InvalidOperationException)
+            {
+            }
         }
 
         public void FryMeNow()
