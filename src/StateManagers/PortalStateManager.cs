@@ -146,7 +146,14 @@ namespace ToolControlDevice.StateManagers
 		/// </summary>
 		protected override void DeviceSpecificShutdown()
 		{
-			mShutdownCallback?.Invoke( obj: true );
+			lock ( mStateLock )
+			{
+				mShutdownRequested = true;
+				if ( mCurrentState == PortalStates.Idle )
+				{
+					StateChangeRequest( PortalStates.Idle );
+				}
+			}
 		}
 
 		protected override void LogOutCommandExecute()
@@ -785,6 +792,7 @@ namespace ToolControlDevice.StateManagers
 					//	Device doesn't have a scanner, we're done here.  Indicate a failed rfid scan as well as a cancelled login
 					CheckGateEvent( isLogInGate: false, isLogInCancelled: true );
 					CheckGateEvent( isLogInGate: true, isLogInCancelled: true );
+					StateChangeRequest( PortalStates.Idle );
 				}
 				else
 				{
@@ -835,7 +843,7 @@ namespace ToolControlDevice.StateManagers
 			{
 				//	Things are not going well, cancel this thing before some poor tech gets stuck.
 				CheckGateEvent( isLogInGate: true, isLogInCancelled: true );
-				// Only a failed or cancelled login returns the state to Idle. A failed scan alone
+				// A failed or cancelled login returns the state to Idle. A failed scan alone
 				// leaves it at TerminalSessionActive.
 				StateChangeRequest( PortalStates.Idle );
 			}
