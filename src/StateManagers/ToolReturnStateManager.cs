@@ -218,9 +218,9 @@ namespace ToolControlDevice.StateManagers
                     mWaitingForEmployeeLegendItem
                 });
 
-            // The ONLINE status is flagged when initialization reported any condition other than
-            // eNoError. On success, OFFLINE is also cleared below.
-            DeviceStatusHelper.UpdateDeviceStatusState(result.Condition != ConditionCodes.eNoError,
+            // The ONLINE status is flagged when initialization reported eNoError. On success,
+            // OFFLINE is also cleared below.
+            DeviceStatusHelper.UpdateDeviceStatusState(result.Condition == ConditionCodes.eNoError,
                 ToolStatuses.ONLINE, mMediator, mMediator.Device.ToolId.Value);
 
             if (result.Condition == ConditionCodes.eNoError)

@@ -21,7 +21,7 @@ namespace ToolControlGUI.Tools.ToolStatus
     public static class DeviceStatusHelper
     {
         /// <summary>Statuses that do not count as an alert on the device.</summary>
-        private static readonly ToolStatuses[] NonAlertStatuses = { ToolStatuses.InService, ToolStatuses.Issued };
+        private static readonly ToolStatuses[] NonAlertStatuses = { ToolStatuses.InService, ToolStatuses.Issued, ToolStatuses.ONLINE };
 
         //---------------------------------------------------------------------------------------------
         /// <summary>
@@ -59,7 +59,7 @@ namespace ToolControlGUI.Tools.ToolStatus
         }
 
         //---------------------------------------------------------------------------------------------
-        /// <summary>Whether the device's tool holds any status other than being in service or issued.</summary>
+        /// <summary>Whether the device's tool holds any status other than being in service, issued or online.</summary>
         public static bool IsDeviceStatusAlerted(IDisplayManagerInfo info, int toolId)
         {
             using (DbConnection connection = DalFactory.GetDbConnection(info.DbConnectionString))
