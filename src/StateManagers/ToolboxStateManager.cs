@@ -604,10 +604,13 @@ namespace ToolControlDevice.StateManagers
             {
                 return ConditionCodes.AUDIT_NOT_SUPPORTED;
             }
+            else if (mLastLoginData == null)
+            {
+                return ConditionCodes.AuditNotLoggedInError;
+            }
             else
             {
-                // The audit reuses the previous login, so mLastLoginData must be non-null here. If
-                // nobody has logged in since start-up, this line throws.
+                // The audit reuses the previous login, so mLastLoginData is non-null here.
                 mAuditLoginData = mLastLoginData.Copy();
                 mAuditLoginData.AuditMode = true;
                 mSuppressNextLogoutAlertWarning = true;
