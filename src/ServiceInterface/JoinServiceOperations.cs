@@ -229,12 +229,12 @@ namespace ToolControlDevice.ServiceInterface
                     int drawerNum = infoFromFile.DrawerNum;
                     // A null result means no pocket matches after the sync. The kit is skipped,
                     // but its file is still deleted below.
-                    var asdf = pocketsGetter.GetByDrawerAndSNumber(drawer, drawerNum);
-                    if (asdf != null)
+                    var pocket = pocketsGetter.GetByDrawerAndSNumber(drawer, drawerNum);
+                    if (pocket != null)
                     {
-                        var tool = toolGetter.GetByPocketId(asdf.ID);
+                        var tool = toolGetter.GetByPocketId(pocket.ID);
                         if (tool == null)
-                            Log.Write(Log.Type.Warning, $"No tool in pocket {asdf.ID} for drawer {drawer} snumber {drawerNum}, skipping kit import");
+                            Log.Write(Log.Type.Warning, $"No tool in pocket {pocket.ID} for drawer {drawer} snumber {drawerNum}, skipping kit import");
                         else
                         // The imported children are attached to the tool in the matched pocket and
                         // given that tool's home location.
