@@ -11,8 +11,8 @@ using ToolControlSystem.LocalizedText;
 namespace ToolControlDevice.Hardware.Toolbox
 {
     /// <summary>
-    /// Logout warning that auto-closes after 10 seconds; the callback gets true to go on or false
-    /// to stay.
+    /// Logout warning that auto-closes after 10 seconds; the callback gets true to cancel the
+    /// logout or false to go on with it.
     /// </summary>
     public class LogOutWarningVM : AbstractStandardDeviceOverlayVM
     {
