@@ -138,9 +138,9 @@ namespace ToolControlDevice.Hardware.ToolKiosk.Delivery
                                                                             return;
                                                                           }
                                                                         }, true);
-                         // This runs after the service call wrapper returns, whether or not the
-                         // call succeeded. The timeout path below is the only place this step
-                         // reports a condition.
+                         // Reached only if the service call above did not throw (it rethrows); a
+                         // failure goes to the error path below, the only place this step reports
+                         // a condition.
                          NextTask(null);
                        },
                        GUIStrings.Downloading,
