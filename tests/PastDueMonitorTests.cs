@@ -15,7 +15,7 @@ using Xunit;
 namespace ToolControlDevice.Tests
 {
     /// <summary>
-    /// Job D10: the past-due monitor flags tools issued longer than the service's past-due time,
+    /// The past-due monitor flags tools issued longer than the service's past-due time,
     /// unflags those no longer past due, and clears every flag when the service turns it off.
     /// </summary>
     public class PastDueMonitorTests : DeviceDatabaseTest

@@ -13,9 +13,9 @@ using Xunit;
 namespace ToolControlDevice.Tests
 {
     /// <summary>
-    /// Jobs D6 and S3: each start writes a power log, a start after a crash (the heartbeat left the
+    /// Each start writes a power log, a start after a crash (the heartbeat left the
     /// device marked running) an improper-shutdown log too; the logs queue in the device database
-    /// as the batch the service upload sends. A window reinitialize (D4, D5) ends the device's run
+    /// as the batch the service upload sends. A window reinitialize ends the device's run
     /// properly, with no power log, before the window starts it anew.
     /// </summary>
     public class PowerEventLogTests : DeviceDatabaseTest

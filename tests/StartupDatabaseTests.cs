@@ -11,7 +11,7 @@ using Xunit;
 namespace ToolControlDevice.Tests
 {
     /// <summary>
-    /// Job D1, the database half of start-up: AbstractDeviceInitializer opens the local "Device"
+    /// The database half of start-up: AbstractDeviceInitializer opens the local "Device"
     /// file, brings its schema up to date, validates and loads the device parameters and finds the
     /// config applied to the device's location.
     /// </summary>

@@ -12,7 +12,7 @@ using Xunit;
 namespace ToolControlDevice.Tests.Hardware
 {
     /// <summary>
-    /// Job K1: the kiosk's CBI latch board answers DralaNix text commands over TCP port 10001
+    /// The kiosk's CBI latch board answers DralaNix text commands over TCP port 10001
     /// (here a free port, through HardwareSocket.PortOffset); the board's address comes from the
     /// kiosk preferences, here 127.0.0.1.
     /// </summary>

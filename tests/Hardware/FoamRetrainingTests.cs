@@ -8,7 +8,7 @@ using static ToolControlDevice.Hardware.Toolbox.DrawerTraining.FoamComparer;
 namespace ToolControlDevice.Tests.Hardware
 {
     /// <summary>
-    /// Job T10: when a drawer's foam is replaced, the new foam file is parsed into its pockets and
+    /// When a drawer's foam is replaced, the new foam file is parsed into its pockets and
     /// compared with the old one, so pockets that stay keep their training and the rest are
     /// trained anew.
     /// </summary>

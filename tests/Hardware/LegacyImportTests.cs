@@ -13,7 +13,7 @@ using Xunit;
 namespace ToolControlDevice.Tests.Hardware
 {
     /// <summary>
-    /// Job D3: a new locker takes an older unit's data. The setup's screens are answered as the
+    /// A new locker takes an older unit's data. The setup's screens are answered as the
     /// user would: Import, the sn.bin of the legacy folder, confirm; the serial number is stored,
     /// the legacy parameters imported and the import's results shown.
     /// </summary>

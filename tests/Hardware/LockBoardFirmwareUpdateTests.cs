@@ -15,7 +15,7 @@ using Xunit;
 namespace ToolControlDevice.Tests.Hardware
 {
     /// <summary>
-    /// Job T1: the lock board's firmware is checked at bring-up and reprogrammed from the S19 file
+    /// The lock board's firmware is checked at bring-up and reprogrammed from the S19 file
     /// in the program data folder, over the board's TCP link.
     /// </summary>
     public class LockBoardFirmwareUpdateTests : IDisposable

@@ -18,7 +18,7 @@ using TmReaderDevice = ThingMagic.TestReaderDevice;
 namespace ToolControlDevice.Tests.Hardware
 {
     /// <summary>
-    /// Jobs L1, L3, L6 and P1: the locker's ThingMagic reader and the portal's Impinj reader, as
+    /// The locker's ThingMagic reader and the portal's Impinj reader, as
     /// the stand-in reader libraries give them (a reader only where the test attaches one), and
     /// the locker's scan-to-issue/return rule.
     /// </summary>

@@ -17,9 +17,9 @@ using Xunit;
 namespace ToolControlDevice.Tests.Hardware
 {
     /// <summary>
-    /// Tool kiosk jobs: hardware bring-up (K1) through the kiosk's own initializer against a CBI
+    /// Tool kiosk: hardware bring-up through the kiosk's own initializer against a CBI
     /// board on 127.0.0.1 (a free port, through HardwareSocket.PortOffset), the door monitor's
-    /// user-reported reasons (K3–K7, K10) and the kiosk simulator's answers to the diagnostics (K11).
+    /// user-reported reasons and the kiosk simulator's answers to the diagnostics.
     /// </summary>
     public class ToolKioskTests : DeviceDatabaseTest
     {

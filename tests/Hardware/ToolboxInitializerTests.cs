@@ -18,7 +18,7 @@ using Xunit;
 namespace ToolControlDevice.Tests.Hardware
 {
     /// <summary>
-    /// Jobs T1/T6: the toolbox bring-up tries the PI lock board first; a board that reports a legacy
+    /// The toolbox bring-up tries the PI lock board first; a board that reports a legacy
     /// firmware version is brought up as the legacy lock board (no battery board configured).
     /// The board is reached on a free loopback port through HardwareSocket.AddressOverride and PortOffset.
     /// </summary>

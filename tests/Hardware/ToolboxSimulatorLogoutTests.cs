@@ -22,7 +22,7 @@ namespace ToolControlDevice.Tests.Hardware
     /// <summary>
     /// The toolbox simulator locks with the program's locker modes: the box is unlocked, a drawer
     /// is opened and closed, and the lock (AbpBoxLocker) delivers that drawer's images, at logout
-    /// (T2/T13, also after a failed lock retried from its dialog) and for a training image (T10).
+    /// (also after a failed lock retried from its dialog) and for a training image.
     /// </summary>
     public class ToolboxSimulatorLogoutTests : DeviceDatabaseTest
     {

@@ -24,7 +24,7 @@ using Xunit;
 namespace ToolControlDevice.Tests.Login
 {
     /// <summary>
-    /// Job D7: a badge scan on the event manager reaches the device's permission checker, which
+    /// A badge scan on the event manager reaches the device's permission checker, which
     /// starts the login of an employee allowed to unlock the device here and logs a refused
     /// attempt otherwise; a session is logged and its end queued for the service; it ends by itself
     /// after the configured time without activity.

@@ -17,7 +17,7 @@ using Xunit;
 namespace ToolControlDevice.Tests.OverlayControls
 {
     /// <summary>
-    /// Job D8 as the kiosk's menus use it: a menu item that passes several permissions opens, on a
+    /// Menu access as the kiosk's menus use it: a menu item that passes several permissions opens, on a
     /// scanned badge, for an employee holding any one of them and for no one else.
     /// </summary>
     public class MenuItemWrappedAccessTests : DeviceDatabaseTest

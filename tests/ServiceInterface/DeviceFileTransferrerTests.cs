@@ -11,7 +11,7 @@ using Xunit;
 namespace ToolControlDevice.Tests.ServiceInterface
 {
     /// <summary>
-    /// Job S3, the file-transfer rules: requests the device cannot take (an unknown kind, a name
+    /// The file-transfer rules: requests the device cannot take (an unknown kind, a name
     /// that leaves its folder, no file channel) fail before the service is asked. A transfer
     /// carried out is in ServiceConnectionTests.
     /// </summary>

@@ -11,7 +11,7 @@ using Xunit;
 namespace ToolControlDevice.Tests.ServiceInterface
 {
     /// <summary>
-    /// Job S1: before a device joins the service and merges its data, the device database keeps
+    /// Before a device joins the service and merges its data, the device database keeps
     /// only the device's own location subtree, its own device row and tools, and the joining
     /// employee, who is then overwritten with a temporary record.
     /// </summary>

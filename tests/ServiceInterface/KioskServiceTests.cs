@@ -34,8 +34,9 @@ using Xunit;
 namespace ToolControlDevice.Tests.ServiceInterface
 {
     /// <summary>
-    /// Kiosk jobs K2–K6 and K8 against the service stand-in on this machine, through the kiosk's
-    /// own badge log-in and workflows on a kiosk connected as the program connects it. Under Mono
+    /// The kiosk's log-in, drop-off, pick-up, delivery, receipt and personal tool deletion against
+    /// the service stand-in on this machine, through the kiosk's own badge log-in and workflows on
+    /// a kiosk connected as the program connects it. Under Mono
     /// each workflow runs its service step and stops at its selection screen (the screens bind
     /// their lists through PresentationFramework); the test then makes the service call the
     /// workflow's later step makes.
@@ -69,7 +70,7 @@ namespace ToolControlDevice.Tests.ServiceInterface
         }
 
         /// <summary>
-        /// K2: the employee's badge scanned at the kiosk; the kiosk's permission checker logs it in
+        /// The employee's badge scanned at the kiosk; the kiosk's permission checker logs it in
         /// at the service and starts the login, which leaves the employee logged in.
         /// </summary>
         private static void LogIn(TestDeviceInfo info, WcfEmployee employee)
@@ -119,7 +120,7 @@ namespace ToolControlDevice.Tests.ServiceInterface
                 service.AddTrackingBags("BAG1");
                 IAdminClientService kiosk = info.ServiceInterface;
 
-                // K3: Ann drops off her issued tool and her own wrench in compartment 3, in bag BAG1.
+                // Ann drops off her issued tool and her own wrench in compartment 3, in bag BAG1.
                 LogIn(info, Ann);
                 var dropOff = RunToSelection<List<IDropOffToolDisplay>>(info, new DropOffStateManager(info, Cache(info), new WcfDropOffDeviceLogInInfo { Employee = Ann }, Ann),
                     ConditionLocations.Drop_Off_State_Manager_Select_Drop_Off_Tools, "mDropOffToolCandidates");
@@ -128,7 +129,7 @@ namespace ToolControlDevice.Tests.ServiceInterface
                 List<WcfToolInProcess> dropped = kiosk.DropOffTools(new List<int> { 100001 }, new List<int> { 7 }, 3, new List<WcfToolStatusUpdate>(), "BAG1");
                 Assert.Equal(2, dropped.Select(tip => tip.Id).Distinct().Count());
 
-                // K4: courier Bob takes the bag.
+                // Courier Bob takes the bag.
                 LogIn(info, Bob);
                 var bags = RunToSelection<List<ToolDisplayBag>>(info, new PickupStateManager(info, Cache(info), new WcfDropOffDeviceLogInInfo { Employee = Bob }),
                     ConditionLocations.TOOLPICKUP_OVERLAYCREATION, "mBags");
@@ -137,14 +138,14 @@ namespace ToolControlDevice.Tests.ServiceInterface
                 Assert.Equal(dropped.Select(tip => tip.Id), bag.ToolsInProcess.Select(tip => tip.Id));
                 kiosk.PickUpTools(bag.ToolsInProcess.Select(tip => tip.Id).ToList(), null);
 
-                // K5: Bob brings them back for Ann, to compartment 5.
+                // Bob brings them back for Ann, to compartment 5.
                 var deliveries = RunToSelection<List<(WcfToolInProcess inProcess, IDropOffToolDisplay displayTool)>>(info, new DeliveryStateManager(info, Cache(info)),
                     ConditionLocations.Delivery_PromptEmp, "mDeliveryCandidates");
                 Assert.Equal(new[] { (Ann.Id, "Ann Lee", 100001), (Ann.Id, "Ann Lee", 7) },
                              deliveries.Select(d => (d.inProcess.DestEmpId.Value, d.inProcess.DestEmpDisplayName, d.displayTool.ItemId)));
                 kiosk.ToolsWaitingToBeReceived(5, Ann.Id, deliveries.Select(d => d.inProcess.Id).ToList());
 
-                // K6: Ann finds both in compartment 5 and takes them; the tool is hers again.
+                // Ann finds both in compartment 5 and takes them; the tool is hers again.
                 LogIn(info, Ann);
                 var compartments = RunToSelection<List<CompartmentToolDisplay>>(info, new ToolReceiveStateManager(info, Cache(info)),
                     ConditionLocations.ToolSelect, "mToolReceiveCandidates");

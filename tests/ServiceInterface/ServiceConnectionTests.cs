@@ -27,8 +27,9 @@ using Xunit;
 namespace ToolControlDevice.Tests.ServiceInterface
 {
     /// <summary>
-    /// Jobs S1 to S4 against the service stand-in on this machine, which runs the program's
-    /// version: a join stored for a restart resumes and ends at the licence refusal; the device
+    /// Join, connection, upload and update against the service stand-in on this machine, which
+    /// runs the program's version: a join stored for a restart resumes and ends at the licence
+    /// refusal; the device
     /// connects, downloads its device key though the licence is refused, uploads a tool change
     /// and its queued event logs and takes what the service calls back with (service parameters,
     /// a file to fetch, an export); a service of another version makes it download the update.
