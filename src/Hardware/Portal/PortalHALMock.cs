@@ -528,7 +528,7 @@ namespace ToolControlDevice.Hardware.Portal
                             lock (mCommandActiveLock)
                             {
                                 mCommandIsActive = false;
-                                provider.ProcessResponse(new byte[] { 6 });
+                                provider.ProcessResponse(new byte[] { HardwareInterface.ACK });
                                 provider.Finished();
                                 if (mCommandQueue.Count > 0)
                                 {
@@ -547,7 +547,7 @@ namespace ToolControlDevice.Hardware.Portal
                             lock (mCommandActiveLock)
                             {
                                 mCommandIsActive = false;
-                                provider.ProcessResponse(new byte[] { 6 });
+                                provider.ProcessResponse(new byte[] { HardwareInterface.ACK });
                                 provider.Finished();
                                 if (mCommandQueue.Count > 0)
                                 {
@@ -570,7 +570,7 @@ namespace ToolControlDevice.Hardware.Portal
                             lock (mCommandActiveLock)
                             {
                                 mCommandIsActive = false;
-                                provider.ProcessResponse(new byte[] { 6 });
+                                provider.ProcessResponse(new byte[] { HardwareInterface.ACK });
                                 provider.Finished();
                                 if (mCommandQueue.Count > 0)
                                 {
@@ -590,7 +590,7 @@ namespace ToolControlDevice.Hardware.Portal
                             lock (mCommandActiveLock)
                             {
                                 mCommandIsActive = false;
-                                provider.ProcessResponse(new byte[] { 6 });
+                                provider.ProcessResponse(new byte[] { HardwareInterface.ACK });
                                 provider.Finished();
                                 if (mCommandQueue.Count > 0)
                                 {
@@ -616,7 +616,7 @@ namespace ToolControlDevice.Hardware.Portal
                             lock (mCommandActiveLock)
                             {
                                 mCommandIsActive = false;
-                                provider.ProcessResponse(new byte[] { 6 });
+                                provider.ProcessResponse(new byte[] { HardwareInterface.ACK });
                                 provider.Finished();
                                 if (mCommandQueue.Count > 0)
                                 {
@@ -633,7 +633,7 @@ namespace ToolControlDevice.Hardware.Portal
                             lock (mCommandActiveLock)
                             {
                                 mCommandIsActive = false;
-                                provider.ProcessResponse(new byte[] { 6 });
+                                provider.ProcessResponse(new byte[] { HardwareInterface.ACK });
                                 provider.Finished();
                                 if (mCommandQueue.Count > 0)
                                 {
@@ -653,7 +653,7 @@ namespace ToolControlDevice.Hardware.Portal
                         lock (mCommandActiveLock)
                         {
                             mCommandIsActive = false;
-                            provider.ProcessResponse(new byte[] { 6 });
+                            provider.ProcessResponse(new byte[] { HardwareInterface.ACK });
                             provider.Finished();
                             if (mCommandQueue.Count > 0)
                             {
@@ -757,7 +757,7 @@ namespace ToolControlDevice.Hardware.Portal
                         lock (mCommandActiveLock)
                         {
                             mCommandIsActive = false;
-                            provider.ProcessResponse(new byte[] { 6 });
+                            provider.ProcessResponse(new byte[] { HardwareInterface.ACK });
                             provider.Finished();
                             if (mCommandQueue.Count > 0)
                             {
