@@ -93,46 +93,26 @@ namespace ToolControlDevice.Hardware.ToolKiosk.DropOff
             {
                 IDropOffDeviceService serviceInterface = this.mInfo.ServiceInterface;
                 this.mDropOffToolCandidates = this.GetDropOffToolCandidates(serviceInterface);
-                int? count1;
-                if (this.mDropOffToolCandidates == null)
-                {
-                    count1 = new int?();
-                }
-                else
-                {
-                    count1 = this.mDropOffToolCandidates?.Count();
-                }
-
-                Log.Write($"Loaded {count1?.ToString() ?? "0"} Drop Off Tool Candidates");
+                Log.Write($"Loaded {this.mDropOffToolCandidates?.Count() ?? 0} Drop Off Tool Candidates");
                 this.mToolsInProcess = serviceInterface.ToolsInProcessFilterByLocationIdOrDestLocationId(this.mInfo.DeviceLocation.Id);
-                int? count2;
-                if (this.mToolsInProcess == null)
-                {
-                    count2 = new int?();
-                }
-                else
-                {
-                    count2 = this.mToolsInProcess?.Count();
-                }
-
-                Log.Write($"Loaded {count2?.ToString() ?? "0"} drop off Tools In Process");
+                Log.Write($"Loaded {this.mToolsInProcess?.Count() ?? 0} drop off Tools In Process");
             }, true);
             // Reached only if the service call above did not throw; a failure goes to the
             // please-wait handler, which keeps the user on the page.
-            this.NextTask((ConditionInfo) null, true);
-        }, GUIStrings.Downloading, this.mInfo, ConditionLocations.Drop_Off_State_Manager_Get_Info_From_Service, (Action) null, false, (Action) (() => this.NextTask(new ConditionInfo(ConditionCodes.Stay_On_Page, ConditionLocations.Drop_Off_State_Manager_Get_Info_From_Service, (string) null), true)))
+            this.NextTask(null, true);
+        }, GUIStrings.Downloading, this.mInfo, ConditionLocations.Drop_Off_State_Manager_Get_Info_From_Service, null, false, () => this.NextTask(new ConditionInfo(ConditionCodes.Stay_On_Page, ConditionLocations.Drop_Off_State_Manager_Get_Info_From_Service, null), true))
             .Launch();
 
         private void SelectDropOffTools()
         {
-            ThreadHelper.BackgroundTaskWithDisplayHandler(ConditionLocations.Drop_Off_State_Manager_Select_Drop_Off_Tools, this.mInfo, (Action) (() => new ToolDropOffSelectVM(this.mDropOffToolCandidates, this.mTargetEmployee, this.mToolDisplayCache, this.mCurrentLoggedInInfo, this.mInfo, (Action<List<IDropOffToolDisplay>>) (selectedTools =>
+            ThreadHelper.BackgroundTaskWithDisplayHandler(ConditionLocations.Drop_Off_State_Manager_Select_Drop_Off_Tools, this.mInfo, () => new ToolDropOffSelectVM(this.mDropOffToolCandidates, this.mTargetEmployee, this.mToolDisplayCache, this.mCurrentLoggedInInfo, this.mInfo, selectedTools =>
             {
                 // A null or empty selection is treated as a cancel.
-                int num = selectedTools != null ? selectedTools.Count() : 0;
-                Log.Write($"User selected {num} tools");
+                int selectedCount = selectedTools != null ? selectedTools.Count() : 0;
+                Log.Write($"User selected {selectedCount} tools");
                 this.mSelectedTools = selectedTools;
-                this.NextTask(num != 0 ? (ConditionInfo) null : new ConditionInfo(ConditionCodes.Cancel, ConditionLocations.Drop_Off_State_Manager_Select_Drop_Off_Tools, (string) null), true);
-            }), true).Launch()), (Action) null);
+                this.NextTask(selectedCount != 0 ? null : new ConditionInfo(ConditionCodes.Cancel, ConditionLocations.Drop_Off_State_Manager_Select_Drop_Off_Tools, null), true);
+            }, true).Launch(), null);
         }
 
         private void SelectDropOffCompartment()
@@ -140,13 +120,8 @@ namespace ToolControlDevice.Hardware.ToolKiosk.DropOff
             // An address is not selectable when its module item is not a drop-off candidate, or
             // when any tool in process already holds that compartment. Address 0 or below is
             // excluded only on the type test, so an occupied address is blocked whatever its type.
-            List<int> notSelectableAddresses = this.mInfo.DeviceParameters.ToolReturnSetup.GetListOfModuleItems().Where(item => !item.ItemType.IsDropOffCandidate() && item.Address > 0 || this.mToolsInProcess.Any(tip =>
-            {
-                int? compartment = tip.Compartment;
-                int address = item.Address;
-                return compartment.GetValueOrDefault() == address && compartment.HasValue;
-            })).Select(item => item.Address).ToList();
-            DoorOperations.LedIndicateAvailableDoors(this.mInfo, notSelectableAddresses, (Action) (() => new FxDoorPickerVM(this.mInfo, (Action<int?>) (selectedDoorAddress =>
+            List<int> notSelectableAddresses = this.mInfo.DeviceParameters.ToolReturnSetup.GetListOfModuleItems().Where(item => !item.ItemType.IsDropOffCandidate() && item.Address > 0 || this.mToolsInProcess.Any(tip => tip.Compartment == item.Address)).Select(item => item.Address).ToList();
+            DoorOperations.LedIndicateAvailableDoors(this.mInfo, notSelectableAddresses, () => new FxDoorPickerVM(this.mInfo, selectedDoorAddress =>
             {
                 Log.Write($"selected door address: {selectedDoorAddress}");
                 if (selectedDoorAddress.HasValue)
@@ -162,11 +137,11 @@ namespace ToolControlDevice.Hardware.ToolKiosk.DropOff
                         this.AlterTaskList(this.GetDropChuteActions());
                     else
                         this.AlterTaskList(this.GetNonDropChuteActions());
-                    this.NextTask((ConditionInfo) null, true);
+                    this.NextTask(null, true);
                 }
                 else
-                    this.NextTask(new ConditionInfo(ConditionCodes.Cancel, ConditionLocations.Drop_Off_State_Manager_Select_Drop_Off_Compartment, (string) null), true);
-            }), GUIStrings.Select + ": " + GUIStrings.DropOffCompartment, true, notSelectableAddresses, null).Launch()));
+                    this.NextTask(new ConditionInfo(ConditionCodes.Cancel, ConditionLocations.Drop_Off_State_Manager_Select_Drop_Off_Compartment, null), true);
+            }, GUIStrings.Select + ": " + GUIStrings.DropOffCompartment, true, notSelectableAddresses, null).Launch());
         }
 
         private void ObtainTagFromDrawer()
@@ -181,7 +156,7 @@ namespace ToolControlDevice.Hardware.ToolKiosk.DropOff
                         FxDoorOperationCancelReasons.Door_Open_User_Cancel,
                         FxDoorOperationCancelReasons.Faulted_Door,
                         FxDoorOperationCancelReasons.Latch_Failure
-                    }, (Action<ConditionCodes>) (r =>
+                    }, r =>
                     {
                         // Drawer_Request means the user still has the drawer open, so it has to be
                         // closed before the flow continues; every other result ends this step with
@@ -189,33 +164,33 @@ namespace ToolControlDevice.Hardware.ToolKiosk.DropOff
                         if (r == ConditionCodes.Drawer_Request)
                             this.MakeUserCloseDoorThenProceed(bagTagDrawer.Address, GUIStrings.CloseDoor, r, ConditionLocations.Drop_Off_State_Manager_Obtain_Tag_From_Drawer);
                         else
-                            DoorOperations.TurnOffAllLeds(this.mInfo, () => this.NextTask(new ConditionInfo(r, ConditionLocations.Drop_Off_State_Manager_Obtain_Tag_From_Drawer, (string) null), true));
-                    }), null)));
+                            DoorOperations.TurnOffAllLeds(this.mInfo, () => this.NextTask(new ConditionInfo(r, ConditionLocations.Drop_Off_State_Manager_Obtain_Tag_From_Drawer, null), true));
+                    }, null)));
             }
             else
             {
                 Log.Write("No bag/tag drawer available, moving on to next step");
-                this.NextTask((ConditionInfo) null, true);
+                this.NextTask(null, true);
             }
         }
 
-        private void ExternalTagScan() => new UserScanRequestVM(GUIStrings.TagScanPrompt, (Action<string>) (scanResult =>
+        private void ExternalTagScan() => new UserScanRequestVM(GUIStrings.TagScanPrompt, scanResult =>
         {
             Log.Write("User scan: " + scanResult);
             this.mScannedTag = scanResult;
             // A blank scan lets the user scan again, with the prompt rerun on a new task, or
             // cancel the drop-off.
             if (string.IsNullOrWhiteSpace(scanResult))
-                new DialogOverlayVM(GUIStrings.TagNotScanned, this.mInfo, (Action<bool>) (ans =>
+                new DialogOverlayVM(GUIStrings.TagNotScanned, this.mInfo, ans =>
                 {
                     if (ans)
-                        Task.Run(new Action(this.ExternalTagScan));
+                        Task.Run(this.ExternalTagScan);
                     else
-                        this.NextTask(new ConditionInfo(ConditionCodes.Cancel, ConditionLocations.Drop_Off_State_Manager_External_Tag_Scan, (string) null), true);
-                }), GUIStrings.Continue, GUIStrings.Cancel, 0, true).Launch();
+                        this.NextTask(new ConditionInfo(ConditionCodes.Cancel, ConditionLocations.Drop_Off_State_Manager_External_Tag_Scan, null), true);
+                }, GUIStrings.Continue, GUIStrings.Cancel, 0, true).Launch();
             else
                 this.ValidateTag();
-        }), this.mInfo, 10000, true, (Func<UserScanData, bool>) null).Launch();
+        }, this.mInfo, 10000, true, null).Launch();
 
         private void ValidateTag()
         {
@@ -226,8 +201,8 @@ namespace ToolControlDevice.Hardware.ToolKiosk.DropOff
                     this.mInfo.ServiceInterface.ValidateAvailableTag(this.mScannedTag);
                     Log.Write("Tag validated");
                 }, true);
-                this.NextTask((ConditionInfo) null, true);
-            }, GUIStrings.Validating, this.mInfo, ConditionLocations.Drop_Off_State_Manager_Validate_Tag, (Action) null, false, (Action) (() => new DialogOverlayVM(GUIStrings.Tag + ": " + GUIStrings.Invalid + ".  " + GUIStrings.SelectOptionPrompt, this.mInfo, (Action<bool>) (ans =>
+                this.NextTask(null, true);
+            }, GUIStrings.Validating, this.mInfo, ConditionLocations.Drop_Off_State_Manager_Validate_Tag, null, false, () => new DialogOverlayVM(GUIStrings.Tag + ": " + GUIStrings.Invalid + ".  " + GUIStrings.SelectOptionPrompt, this.mInfo, ans =>
           {
               if (ans)
               {
@@ -242,14 +217,14 @@ namespace ToolControlDevice.Hardware.ToolKiosk.DropOff
                   else
                   {
                       this.AlterTaskList(this.GetNonDropChuteActions());
-                      this.NextTask((ConditionInfo) null, true);
+                      this.NextTask(null, true);
                   }
               }
               else if (this.mIsDropChute)
                   this.MakeUserCloseDoorThenProceed(this.mCompartmentAddress, GUIStrings.RemoveItemsAndCloseDoor, ConditionCodes.Cancel, ConditionLocations.Drop_Off_State_Manager_Validate_Tag_Select_Again_Close_Door_Then_Success);
               else
-                  this.NextTask(new ConditionInfo(ConditionCodes.Cancel, ConditionLocations.Drop_Off_State_Manager_Validate_Tag, (string) null), true);
-          }), GUIStrings.SelectNewBagTag, GUIStrings.Cancel, 0, false).Launch())).Launch();
+                  this.NextTask(new ConditionInfo(ConditionCodes.Cancel, ConditionLocations.Drop_Off_State_Manager_Validate_Tag, null), true);
+          }, GUIStrings.SelectNewBagTag, GUIStrings.Cancel, 0, false).Launch()).Launch();
         }
 
         private void SecureTool()
@@ -277,7 +252,7 @@ namespace ToolControlDevice.Hardware.ToolKiosk.DropOff
             // left out of the reasons the user can choose for that case.
             if (this.mIsDropChute)
                 selectableErrors.Remove(FxDoorOperationCancelReasons.Timeout_Door_Closed);
-            DoorOperations.LedIndicateOpenDoor(this.mInfo, this.mCompartmentAddress, (Action) (() => DoorOperations.OpenDoorAndMonitor(this.mInfo, this.mCompartmentAddress, this.mIsDropChute ? GUIStrings.SecureToolInDropChute : GUIStrings.SecureToolInCompartment, selectableErrors, (Action<ConditionCodes>) (r => DoorOperations.TurnOffAllLeds(this.mInfo, (Action) (() =>
+            DoorOperations.LedIndicateOpenDoor(this.mInfo, this.mCompartmentAddress, () => DoorOperations.OpenDoorAndMonitor(this.mInfo, this.mCompartmentAddress, this.mIsDropChute ? GUIStrings.SecureToolInDropChute : GUIStrings.SecureToolInCompartment, selectableErrors, r => DoorOperations.TurnOffAllLeds(this.mInfo, () =>
             {
                 // Both conditions send the user back to an earlier step: an undropped tool returns
                 // to compartment selection, and missing tags rerun the non-chute sequence. In
@@ -288,7 +263,7 @@ namespace ToolControlDevice.Hardware.ToolKiosk.DropOff
                     if (r == ConditionCodes.Tool_Not_Dropped)
                         this.AlterTaskList(new List<Action>()
                         {
-                            new Action(this.SelectDropOffCompartment)
+                            this.SelectDropOffCompartment
                         });
                     else
                         this.AlterTaskList(this.GetNonDropChuteActions());
@@ -297,21 +272,21 @@ namespace ToolControlDevice.Hardware.ToolKiosk.DropOff
                 else if (r == ConditionCodes.Cancel)
                     this.MakeUserCloseDoorThenProceed(this.mCompartmentAddress, GUIStrings.RemoveItemsAndCloseDoor, ConditionCodes.Cancel, ConditionLocations.Drop_Off_State_Manager_Secure_Tool_After_Turn_off_LEDs);
                 else if (r != ConditionCodes.NoError)
-                    this.NextTask(new ConditionInfo(r, ConditionLocations.Drop_Off_State_Manager_Secure_Tool_After_Turn_off_LEDs, (string) null), true);
+                    this.NextTask(new ConditionInfo(r, ConditionLocations.Drop_Off_State_Manager_Secure_Tool_After_Turn_off_LEDs, null), true);
                 else
-                    this.NextTask((ConditionInfo) null, true);
-            }))), null)));
+                    this.NextTask(null, true);
+            }), null));
         }
 
         private void DropChuteTagScan()
         {
             bool scanSuccess = false;
-            new PleaseWaitVM((Action) (() =>
+            new PleaseWaitVM(() =>
             {
                 ManualResetEvent resetEvent = new ManualResetEvent(false);
                 try
                 {
-                    DropChuteHelper.GetDropChuteScannerInterface(this.mInfo, ConditionLocations.Drop_Off_State_Manager_Drop_Chute_Scan_Bar_Code).ScanBarcode((Action<string>) (data =>
+                    DropChuteHelper.GetDropChuteScannerInterface(this.mInfo, ConditionLocations.Drop_Off_State_Manager_Drop_Chute_Scan_Bar_Code).ScanBarcode(data =>
                     {
                         // An empty or whitespace read clears any earlier tag, so a retried scan
                         // cannot reuse a stale value; the event is set only after the dialog is
@@ -320,8 +295,8 @@ namespace ToolControlDevice.Hardware.ToolKiosk.DropOff
                         if (string.IsNullOrWhiteSpace(data))
                         {
                             Log.Write("Tag Not Scanned");
-                            this.mScannedTag = (string) null;
-                            this.ShowDialogThenDefineCallback((Action) (() => resetEvent.Set()));
+                            this.mScannedTag = null;
+                            this.ShowDialogThenDefineCallback(() => resetEvent.Set());
                         }
                         else
                         {
@@ -330,7 +305,7 @@ namespace ToolControlDevice.Hardware.ToolKiosk.DropOff
                             scanSuccess = true;
                             resetEvent.Set();
                         }
-                    }), 3000);
+                    }, 3000);
                     // Blocks the please-wait worker until the scanner callback fires; the callback
                     // is the only place the event is set, so a scanner that never calls back
                     // leaves this wait open.
@@ -340,7 +315,7 @@ namespace ToolControlDevice.Hardware.ToolKiosk.DropOff
                 {
                     resetEvent?.Dispose();
                 }
-            }), GUIStrings.DropChute + ": " + GUIStrings.Scanning, this.mInfo, ConditionLocations.Drop_Off_State_Manager_Drop_Chute_Scan_Bar_Code, (Action) (() =>
+            }, GUIStrings.DropChute + ": " + GUIStrings.Scanning, this.mInfo, ConditionLocations.Drop_Off_State_Manager_Drop_Chute_Scan_Bar_Code, () =>
             {
                 // Runs when the worker finishes without throwing; validation is reached only on a
                 // real scan, otherwise the task list already rewritten by
@@ -348,28 +323,28 @@ namespace ToolControlDevice.Hardware.ToolKiosk.DropOff
                 if (scanSuccess)
                     this.ValidateTag();
                 else
-                    this.NextTask((ConditionInfo) null, true);
-            }), false, (Action) (() => this.ShowDialogThenDefineCallback((Action) (() => this.NextTask((ConditionInfo) null, true))))).Launch();
+                    this.NextTask(null, true);
+            }, false, () => this.ShowDialogThenDefineCallback(() => this.NextTask(null, true))).Launch();
         }
 
         private void ShowDialogThenDefineCallback(Action callback)
         {
             this.mInfo.EventManager.GetEvent<SoundRequestEvent>().Publish(new SoundInfo(SoundFiles.Beep, GUIStrings.TagNotScanned));
-            new MessageOverlayVM(GUIStrings.TagNotScanned, this.mInfo, (Action) (() =>
+            new MessageOverlayVM(GUIStrings.TagNotScanned, this.mInfo, () =>
             {
                 // Puts SecureTool and DropChuteTagScan back at the head of the remaining tasks, so
                 // the next NextTask repeats the secure-and-scan pair before the chute opens.
                 List<Action> currentTaskList = this.GetCurrentTaskList();
-                currentTaskList.Insert(0, new Action(this.SecureTool));
-                currentTaskList.Insert(1, new Action(this.DropChuteTagScan));
+                currentTaskList.Insert(0, this.SecureTool);
+                currentTaskList.Insert(1, this.DropChuteTagScan);
                 this.AlterTaskList(currentTaskList);
                 callback();
-            }), 0, false).Launch();
+            }, 0, false).Launch();
         }
 
-        private void OpenDropChute() => this.DropChuteCommand((Action<IDropChuteDoors, Action<ConditionInfo>>) ((intrfc, cb) => intrfc.OpenChute(cb)), ConditionLocations.Drop_Off_State_Manager_Drop_Chute_Open_Door, GUIStrings.Opening);
+        private void OpenDropChute() => this.DropChuteCommand((intrfc, cb) => intrfc.OpenChute(cb), ConditionLocations.Drop_Off_State_Manager_Drop_Chute_Open_Door, GUIStrings.Opening);
 
-        private void CloseDropChute() => this.DropChuteCommand((Action<IDropChuteDoors, Action<ConditionInfo>>) ((intrfc, cb) => intrfc.CloseChute(cb)), ConditionLocations.Drop_Off_State_Manager_Drop_Chute_Close_Door, GUIStrings.Closing, true);
+        private void CloseDropChute() => this.DropChuteCommand((intrfc, cb) => intrfc.CloseChute(cb), ConditionLocations.Drop_Off_State_Manager_Drop_Chute_Close_Door, GUIStrings.Closing, true);
 
         private void DropChuteCommand(
             Action<IDropChuteDoors, Action<ConditionInfo>> commandWithCallback,
@@ -381,41 +356,41 @@ namespace ToolControlDevice.Hardware.ToolKiosk.DropOff
             // command; the stored error is reported later by FinalUserFeedback.
             if (skipOnPrevError && this.mDropChuteErrorInfo != null)
             {
-                this.NextTask((ConditionInfo) null, true);
+                this.NextTask(null, true);
             }
             else
             {
                 // Captured by both the callback and the failure handler, so a non-success result
                 // is carried to the retry prompt; without a result, a generic Drop_Chute_Error is
                 // used instead.
-                ConditionInfo errorInfo = (ConditionInfo) null;
-                new PleaseWaitVM((Action) (() =>
+                ConditionInfo errorInfo = null;
+                new PleaseWaitVM(() =>
                 {
                     using (ManualResetEvent resetEvent = new ManualResetEvent(false))
                     {
-                        commandWithCallback(DropChuteHelper.GetDropChuteDoorInterface(this.mInfo, location), (Action<ConditionInfo>)(result =>
+                        commandWithCallback(DropChuteHelper.GetDropChuteDoorInterface(this.mInfo, location), result =>
                         {
                             if (result.Condition != ConditionCodes.NoError)
                                 errorInfo = new ConditionInfo(result.Condition, location, result.Details);
                             resetEvent.Set();
-                        }));
+                        });
                         // The door command reports through a callback; waiting here turns it into
                         // a blocking step, so a failure can be thrown and routed to the retry
                         // prompt.
                         resetEvent.WaitOne();
                         if (errorInfo != null)
-                            throw new ToolControlException(errorInfo, (Exception) null);
+                            throw new ToolControlException(errorInfo, null);
                     }
-                }), GUIStrings.DropChute + ": " + commandTitle, this.mInfo, location, (Action) (() => this.NextTask((ConditionInfo) null, true)), false, (Action) (() => this.DropChuteRetryPrompt((Action) (() => this.DropChuteCommand(commandWithCallback, location, commandTitle, skipOnPrevError)), errorInfo ?? new ConditionInfo(ConditionCodes.Drop_Chute_Error, location, (string) null)))).Launch();
+                }, GUIStrings.DropChute + ": " + commandTitle, this.mInfo, location, () => this.NextTask(null, true), false, () => this.DropChuteRetryPrompt(() => this.DropChuteCommand(commandWithCallback, location, commandTitle, skipOnPrevError), errorInfo ?? new ConditionInfo(ConditionCodes.Drop_Chute_Error, location, null))).Launch();
             }
         }
 
-        private void DropChuteRetryPrompt(Action retryAction, ConditionInfo errorInfo) => new DialogOverlayVM(GUIStrings.DropChute + ": " + GUIStrings.Error, this.mInfo, (Action<bool>) (r =>
+        private void DropChuteRetryPrompt(Action retryAction, ConditionInfo errorInfo) => new DialogOverlayVM(GUIStrings.DropChute + ": " + GUIStrings.Error, this.mInfo, r =>
         {
             Log.Write($"Drop chute failed: User response to retry: {(object) r}");
             // The follow-up runs on a new task rather than on the dialog callback, since a retry
             // opens another blocking please-wait flow.
-            Task.Run((Action) (() =>
+            Task.Run(() =>
             {
                 if (r)
                     retryAction();
@@ -424,12 +399,12 @@ namespace ToolControlDevice.Hardware.ToolKiosk.DropOff
                     // Declining a retry records the error and moves on, so the remaining steps
                     // still run and the error is passed on at the end.
                     this.mDropChuteErrorInfo = errorInfo;
-                    this.NextTask((ConditionInfo) null, true);
+                    this.NextTask(null, true);
                 }
-            }));
-        }), GUIStrings.Retry, GUIStrings.ReportError, 0, false).Launch();
+            });
+        }, GUIStrings.Retry, GUIStrings.ReportError, 0, false).Launch();
 
-        private void RequestDroppedOffToolUpdates() => new PleaseWaitVM((Action) (() =>
+        private void RequestDroppedOffToolUpdates() => new PleaseWaitVM(() =>
        {
            this.mEventTime = DateTime.UtcNow;
            // A chute drop is reported against the first LockPlaceholder address rather than the
@@ -445,18 +420,18 @@ namespace ToolControlDevice.Hardware.ToolKiosk.DropOff
                statusUpdates = this.mSelectedTools.Where(t => t is DropOffToolDisplay).SelectMany(td => ((DropOffToolDisplay) td).WcfUpdate(this.mEventTime, this.mInfo.CurrentEmployee).ToolStatusChanges).ToList();
                ServiceOperationWrapper.TryServiceOp_Exception(this.mInfo, ConditionLocations.Drop_Off_State_Manager_Request_Dropped_Off_Tool_Updates_Create_Updates, () => this.mUpdatedToolsInProcess = this.mInfo.ServiceInterface.DropOffTools(this.mSelectedTools.Where(t => t is DropOffToolDisplay).Select(t => t.ItemId).ToList(), this.mSelectedTools.Where(t => t is DropOffPersonalTool).Select(t => t.ItemId).ToList(), compartment, statusUpdates, this.mScannedTag), true);
            }
-           this.NextTask((ConditionInfo) null, true);
-       }), GUIStrings.Downloading, this.mInfo, ConditionLocations.Drop_Off_State_Manager_Request_Dropped_Off_Tool_Updates_Loading, (Action) null, false, (Action) (() => this.NextTask(new ConditionInfo(ConditionCodes.Stay_On_Page, ConditionLocations.Drop_Off_State_Manager_Request_Dropped_Off_Tool_Updates_Loading, (string) null), true))).Launch();
+           this.NextTask(null, true);
+       }, GUIStrings.Downloading, this.mInfo, ConditionLocations.Drop_Off_State_Manager_Request_Dropped_Off_Tool_Updates_Loading, null, false, () => this.NextTask(new ConditionInfo(ConditionCodes.Stay_On_Page, ConditionLocations.Drop_Off_State_Manager_Request_Dropped_Off_Tool_Updates_Loading, null), true)).Launch();
 
-        private void FinalUserFeedback() => ThreadHelper.BackgroundTaskWithDisplayHandler(ConditionLocations.Drop_Off_State_Manager_Final_User_Feedback, this.mInfo, (Action) (() =>
+        private void FinalUserFeedback() => ThreadHelper.BackgroundTaskWithDisplayHandler(ConditionLocations.Drop_Off_State_Manager_Final_User_Feedback, this.mInfo, () =>
         {
             try
             {
                 string msg;
                 // The print action is offered only when a printer supports it; passing null leaves
                 // the summary without a print option.
-                Action action = ReceiptMaker.IsPrintSupported(this.mInfo.Printers, out msg) ? new Action(this.PrintDropOffReceipt) : (Action) null;
-                SessionSummaryFactory.CreateToolDropOffSessionSumaryVM(this.mSelectedTools, this.mInfo, action, 10, (Action) null).Launch();
+                Action action = ReceiptMaker.IsPrintSupported(this.mInfo.Printers, out msg) ? this.PrintDropOffReceipt : null;
+                SessionSummaryFactory.CreateToolDropOffSessionSumaryVM(this.mSelectedTools, this.mInfo, action, 10, null).Launch();
             }
             finally
             {
@@ -464,9 +439,9 @@ namespace ToolControlDevice.Hardware.ToolKiosk.DropOff
                 // drop-chute error to the workflow as the final condition.
                 this.NextTask(this.mDropChuteErrorInfo, true);
             }
-        }), (Action) null);
+        }, null);
 
-        private void PrintDropOffReceipt() => ExceptionHelper.ExceptionDisplayHandler(ConditionLocations.Drop_Off_State_Manager_Print_Drop_Off_Receipt, this.mInfo, (Action) (() =>
+        private void PrintDropOffReceipt() => ExceptionHelper.ExceptionDisplayHandler(ConditionLocations.Drop_Off_State_Manager_Print_Drop_Off_Receipt, this.mInfo, () =>
        {
            List<string> receiptScanList = new List<string>()
            {
@@ -480,22 +455,12 @@ namespace ToolControlDevice.Hardware.ToolKiosk.DropOff
                // personal tool id or tool id; a tool with no matching record gets a null
                // InProcessId.
                if (selectedTool.IsPersonalTool)
-                   selectedTool.InProcessId = this.mUpdatedToolsInProcess.FirstOrDefault<WcfToolInProcess>(tip =>
-                   {
-                       int? personalToolId = tip.PersonalToolID;
-                       int num = selectedTool.ItemId;
-                       return personalToolId.GetValueOrDefault() == num && personalToolId.HasValue;
-                   })?.Id;
+                   selectedTool.InProcessId = this.mUpdatedToolsInProcess.FirstOrDefault(tip => tip.PersonalToolID == selectedTool.ItemId)?.Id;
                else
-                   selectedTool.InProcessId = this.mUpdatedToolsInProcess.FirstOrDefault<WcfToolInProcess>(tip =>
-                   {
-                       int? toolId = tip.ToolID;
-                       int num = selectedTool.ItemId;
-                       return toolId.GetValueOrDefault() == num && toolId.HasValue;
-                   })?.Id;
+                   selectedTool.InProcessId = this.mUpdatedToolsInProcess.FirstOrDefault(tip => tip.ToolID == selectedTool.ItemId)?.Id;
            }
-           ReceiptMaker.PrintToolDetailsReceipt(this.mInfo, (IEnumerable<string>) receiptScanList, (IEnumerable<IToolDisplay>) this.mSelectedTools);
-       }), (Action) null);
+           ReceiptMaker.PrintToolDetailsReceipt(this.mInfo, receiptScanList, this.mSelectedTools);
+       }, null);
 
         private List<IDropOffToolDisplay> GetDropOffToolCandidates(IDropOffDeviceService dropOffService)
         {
