@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -24,6 +25,9 @@ namespace ToolControlDevice.Hardware.LockBoard_PI
         private const byte SELF_UPDATE_CONFIRM_BYTE = 0xA2;
         private const int SELF_UPDATE_TIMEOUT_SECONDS = 16;
         private const string OUR_APP_PRODUCT_NAME = "Dortatro.ToolBoxLockBoardPi.CertV2";
+        // The board's administrator account, for its share and SSH: app settings LockBoardUserName and LockBoardPassword.
+        private static readonly string LOCK_BOARD_USER_NAME = ConfigurationManager.AppSettings["LockBoardUserName"];
+        private static readonly string LOCK_BOARD_PASSWORD = ConfigurationManager.AppSettings["LockBoardPassword"];
 
         #region Member Variables
 
@@ -380,7 +384,7 @@ namespace ToolControlDevice.Hardware.LockBoard_PI
 
                 // Disconnecting should always happen in spite of an exception.
                 NetworkShare.DisconnectFromShare(destDirectory, true);
-                NetworkShare.ConnectToShare(destDirectory, "172.17.2.1\\administrator", "<lockboard-password>");
+                NetworkShare.ConnectToShare(destDirectory, "172.17.2.1\\" + LOCK_BOARD_USER_NAME, LOCK_BOARD_PASSWORD);
 
                 var destPath = Path.Combine(destDirectory, destFileName);
                 CopyFile(sourcePath, destPath);
@@ -487,7 +491,7 @@ namespace ToolControlDevice.Hardware.LockBoard_PI
         private void ExecuteLockboardCommand(UInt32 nConnectionRetries, Action<SshClient> command)
         {
             // Connect via SSH
-            using (SshClient client = new SshClient("172.17.2.1", "administrator", "<lockboard-password>"))
+            using (SshClient client = new SshClient("172.17.2.1", LOCK_BOARD_USER_NAME, LOCK_BOARD_PASSWORD))
             {
                 while (true)
                 {
@@ -656,7 +660,7 @@ namespace ToolControlDevice.Hardware.LockBoard_PI
                         for (var appRetries = 20; appRetries > 0; appRetries--)
                         {
                             SendStatusMessage("Finalizing Special Update - Verify Update (~ 60 sec.)");
-                            var appLine = SendAndLogSshCommand(client, $"iotstartup headed list").Split('\n').FirstOrDefault(line => line.Contains(OUR_APP_PRODUCT_NAME));
+                            var appLine = SendAndLogSshCommand(client, $"iotstartup list headed").Split('\n').FirstOrDefault(line => line.Contains(OUR_APP_PRODUCT_NAME));
                             // Takes the text after the last colon as the full app name; stays null
                             // when no line names our product, which ends the loop as a failure
                             // after the retries.
