@@ -53,11 +53,11 @@ namespace ToolControlDevice.Hardware.BatteryStatus
       // Max charge is between 0-2052
       if (maxCharge >= 1500)
       {
-        return 60;
+        return 120;
       }
       else
       {
-        return 120;
+        return 60;
       }
     }
 
