@@ -246,11 +246,11 @@ namespace ToolControlDevice.Hardware.BatteryStatus
           }
           // A failed or thrown read leaves the old value and moves on, so one bad register never
           // stalls the walk.
-          try
-          {
-            (int command, Action<int> setter) = statusesToGet.Dequeue();
-            ThreadHelper.BackgroundTaskWithExceptionLoggingAsync(() => 
-            {         
+          (int command, Action<int> setter) = statusesToGet.Dequeue();
+          ThreadHelper.BackgroundTaskWithExceptionLoggingAsync(() => 
+          {         
+            try
+            {
               // This is really a hack - but the battery board gets tied up trying to talk to the battery...
               // Time to burn now so it can recover - not all slots are being serviced every 2 seconds-ish..
               System.Threading.Thread.Sleep(100);
@@ -262,13 +262,13 @@ namespace ToolControlDevice.Hardware.BatteryStatus
                 }
                 getNextStatus();
               }));
-            });                    
-          }
-          catch (Exception exc)
-          {
-            Log.Write($"{nextBattery.Slot}: {exc}");
-            getNextStatus();
-          }
+            }
+            catch (Exception exc)
+            {
+              Log.Write($"{nextBattery.Slot}: {exc}");
+              getNextStatus();
+            }
+          });
         }
 
         getNextStatus();        
