@@ -135,9 +135,6 @@ namespace ToolControlDevice.ServiceInterface
             bool getLicenseSuccess = DownloadLicenseFile();
             if (!getLicenseSuccess)
                 throw new ToolControlException(new ConditionInfo(ConditionCodes.LicenseDownloadUnsuccessful, ConditionLocations.DeviceJoinServiceBgw));
-            // The device key is deleted before the restore or merge and downloaded again only
-            // after it, so a failure in between leaves the device with no key.
-            DeviceKeyGetter.Delete();
             bool cancelled = false;
             ManualResetEvent proceedEvent = new ManualResetEvent(false);
             // The cancel callback only flips a local flag; the exception is thrown on this thread
@@ -149,6 +146,10 @@ namespace ToolControlDevice.ServiceInterface
             proceedEvent.WaitOne();
             if (cancelled)
                 throw new ToolControlException(new ConditionInfo(ConditionCodes.OperationCancelled, ConditionLocations.AbstractJoinServiceBgw));
+            // The device key is deleted once the join goes on (a cancel keeps it), before the
+            // restore or merge, and downloaded again only after it, so a failure in between
+            // leaves the device with no key.
+            DeviceKeyGetter.Delete();
             if (IsRestore)
             {
                 Report(ReportProgressGroupingIds.Synchronizing, GUIStrings.Synchronization + ": " + GUIStrings.Restore);
