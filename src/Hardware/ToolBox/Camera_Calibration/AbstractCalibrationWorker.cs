@@ -259,8 +259,8 @@ namespace ToolControlDevice.Hardware.Toolbox.Camera_Calibration
             {
                 // Starting entries are inserted at the front of the log in reverse order, so they
                 // read in camera order ahead of the task log. Each camera's label lands above its
-                // own data.
-                foreach (var cam in mStartingDewarpCorrected.AsEnumerable().Reverse())
+                // own data. A camera that reported no dewarp data has no entry.
+                foreach (var cam in mStartingDewarpCorrected.Where(c => c != null).Reverse())
                 {
                     mLogInfo.Insert(0, cam.LogInfo().PrependAllLines("\t"));
                     mLogInfo.Insert(0, $"Starting Dewarp {cam.CameraId}:" + Environment.NewLine);
@@ -273,7 +273,7 @@ namespace ToolControlDevice.Hardware.Toolbox.Camera_Calibration
             mLogInfo.AppendLine("Final Calibration Data:");
             mLogInfo.AppendLine(CameraCalibrationData.LogInfo(mFinalCameraCalibrationData).PrependAllLines("\t"));
 
-            foreach (var cam in mFinalDewarpCorrected)
+            foreach (var cam in mFinalDewarpCorrected.Where(c => c != null))
             {
                 mLogInfo.AppendLine($"Final Dewarp {cam.CameraId}:");
                 mLogInfo.Append(cam.LogInfo().PrependAllLines("\t"));
