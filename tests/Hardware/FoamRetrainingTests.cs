@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using ToolControlDatabase.DisplayClasses;
+using ToolControlDevice.Hardware.Toolbox.DrawerTraining;
 using ToolControlOperations.FoamFiles;
 using Xunit;
 using static ToolControlDevice.Hardware.Toolbox.DrawerTraining.FoamComparer;
@@ -44,6 +47,12 @@ namespace ToolControlDevice.Tests.Hardware
             Assert.Equal(new[] { "SD-2" }, results.AddedItems.Select(i => i.PartNumber));
             Assert.Equal(new[] { "WR-10", "WR-12" }, results.SameItems.Select(i => i.PartNumber));
             Assert.Equal(new[] { "PL-1" }, results.RemovedItems.Select(i => i.PartNumber));
+
+            // A first training, with no valid old foam, gives every new item a new pocket and an
+            // empty (not a missing) list of old items left over, which the drawer updater counts.
+            var firstTraining = UniqueToolChecker.ToolChangeMatchWithUniques(new List<ToolDisplay>(), CompareFoamItemsGrouped(newFoam.FoamItems, null));
+            Assert.Equal(new[] { -1, -1, -1 }, firstTraining.baseMatches.Select(m => m.pocketRecordId));
+            Assert.Empty(firstTraining.unmatchedItems);
         }
 
         [Fact]

@@ -92,9 +92,7 @@ namespace ToolControlDevice.Hardware.Toolbox.DrawerTraining
 
 
         /// <summary>
-        /// Returns pocket record ID -1 for a new foam item that has no old pocket. The unmatched
-        /// list is returned as null when RemovedItems is null, even if old items were already
-        /// collected.
+        /// Returns pocket record ID -1 for a new foam item that has no old pocket.
         /// </summary>
         public static (List<(FoamFileItem foamItem, int pocketRecordId)> baseMatches, List<FoamFileItem> unmatchedItems) ToolChangeMatchWithUniques(List<ToolDisplay> oldToolDisplays, FoamCompareResultsGrouped foamChangesGrouped)
         {
@@ -161,12 +159,6 @@ namespace ToolControlDevice.Hardware.Toolbox.DrawerTraining
             if (foamChangesGrouped.RemovedItems is not null)
             {
                 unmatchedItems.AddRange(foamChangesGrouped.RemovedItems); //Add manual removals
-            }
-            else
-            {
-                // A null RemovedItems discards every leftover collected above, not only the
-                // removals.
-                unmatchedItems = null;
             }
 
             return (baseMatches, unmatchedItems);
