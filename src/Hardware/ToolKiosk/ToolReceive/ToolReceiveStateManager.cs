@@ -78,8 +78,8 @@ namespace ToolControlDevice.Hardware.ToolKiosk.ToolReceive
 						.ToList();
 				}, true);
 
-				// Runs after the service call whether or not it threw, so the wrapper's handling
-				// decides what the user sees on failure.
+				// Reached only if the service call above did not throw; a failure is shown by the
+				// please-wait, whose error callback ends the flow.
 				NextTask(null, true);
 			}, LocalizedText.GUIStrings.Downloading, mInfo, ConditionLocations.ToolReceive, null, false,
 				() => NextTask(new ConditionInfo(ConditionCodes.UserCanceled, ConditionLocations.ToolReceive), true)).Launch();
